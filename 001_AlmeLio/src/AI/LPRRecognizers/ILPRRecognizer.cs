@@ -1,0 +1,16 @@
+using AlmeLio.AI.ObjectRecognizers;
+using Emgu.CV.Structure;
+using Emgu.CV;
+using Emgu.CV.Dnn;
+
+namespace AlmeLio.AI.LPRRecognizers
+{
+    /// <summary>
+    /// Number plate recognition over a single frame, given as JPEG bytes and decoded Mat.
+    /// </summary>
+    public interface ILPRRecognizer
+    {
+        public Task Process(ArraySegment<byte> jpeg, Mat frame);
+        public bool Available { get; }
+    }
+}

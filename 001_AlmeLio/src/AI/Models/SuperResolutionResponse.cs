@@ -1,0 +1,7 @@
+namespace AlmeLio.AI.Models
+{
+    public class SuperResolutionResponse : BaseResponse
+    {
+        public string imageBase64 { get; set; }
+    }
+}

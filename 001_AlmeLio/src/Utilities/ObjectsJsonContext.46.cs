@@ -1,0 +1,7 @@
+using System.Text.Json.Serialization;
+
+namespace AlmeLio.Utilities;
+
+[JsonSerializable(typeof(ConfigurationData.objects))]
+[JsonSourceGenerationOptions(WriteIndented = true)]
+internal partial class ObjectsJsonContext : JsonSerializerContext { }
