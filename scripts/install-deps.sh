@@ -1,0 +1,14 @@
+#!/usr/bin/env bash
+# Installs what the program and its tests need on a new Debian 12 machine.
+# The README's start and .ci/run both call it; it skips what is already there.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+
+need=()
+for p in libgtk-3-0; do
+  dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
+done
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}"
+fi
