@@ -104,7 +104,7 @@ namespace AlmeLio.Objects.Helpers
             BlendYuvA(image, _rentedYuv, rec, style.Opacity * 10);
         }
 
-        private bool RenderTimestamp(string rawFmt)
+        internal bool RenderTimestamp(string rawFmt)
         {
             string rawAppend = _camera.CameraObject.settings.timestampappend;
             // The template is rebuilt only when the format or append text changes, which keeps the
@@ -119,7 +119,7 @@ namespace AlmeLio.Objects.Helpers
             return !string.IsNullOrEmpty(_cachedFormatTemplate);
         }
 
-        private string FormatTimestamp(Size resolution, double framerate, DateTime time, bool isLive)
+        internal string FormatTimestamp(Size resolution, double framerate, DateTime time, bool isLive)
         {
             var sb = _sbTs ?? (_sbTs = new StringBuilder(256));
             sb.Clear();

@@ -1,0 +1,380 @@
+using System.Globalization;
+using System.Text.Json;
+using AlmeLio.Enums;
+using AlmeLio.Utilities;
+using ConfigurationData;
+
+namespace AlmeLio.Objects.Helpers
+{
+    /// <summary>
+    /// A device's schedule: the entries of the server schedule that name this device, fired at
+    /// their minute while the device's schedule is on, replayed after a restart, and kept in step
+    /// with sunrise and sunset. Also the sun times and schedule descriptions shared with the server
+    /// schedule.
+    /// </summary>
+    public class ScheduleController
+    {
+        /// <summary>
+        /// Sunrise and sunset used where a location has no coordinates, in minutes after midnight.
+        /// </summary>
+        private const int DefaultSunrise = 6 * 60, DefaultSunset = 18 * 60;
+
+        private static readonly TimeSpan MaxCatchUp = TimeSpan.FromDays(2);
+
+        private readonly IAgentControl _ctrl;
+        private int _lastMinute = -1;
+        private int _sunDay = -1;
+
+        public ScheduleController(IAgentControl ctrl)
+        {
+            _ctrl = ctrl;
+        }
+
+        /// <summary>
+        /// The server schedule entries that belong to this device.
+        /// </summary>
+        public List<objectsScheduleEntry> Schedule =>
+            Statics.Schedule.Where(s => s.objectid == _ctrl.ObjectID && s.objecttypeid == _ctrl.ObjectTypeID).ToList();
+
+        /// <summary>
+        /// The device's schedule switch, stored in its settings.
+        /// </summary>
+        public bool ScheduleActive
+        {
+            get => _ctrl switch
+            {
+                Camera c => c.CameraObject.settings.schedule,
+                Microphone m => m.MicrophoneObject.settings.schedule,
+                _ => false
+            };
+            set
+            {
+                switch (_ctrl)
+                {
+                    case Camera c:
+                        c.CameraObject.settings.schedule = value;
+                        break;
+                    case Microphone m:
+                        m.MicrophoneObject.settings.schedule = value;
+                        break;
+                }
+                Statics.SaveObjectsSchedule();
+            }
+        }
+
+        /// <summary>
+        /// Forgets the minute last fired and recomputes the sun times, so edited entries apply.
+        /// </summary>
+        public void ReloadSchedule()
+        {
+            _lastMinute = -1;
+            UpdateSunRiseSchedule();
+        }
+
+        /// <summary>
+        /// Fills the sunrise and sunset entries of this device with today's minutes.
+        /// </summary>
+        public void UpdateSunRiseSchedule()
+        {
+            _sunDay = DateTime.Now.DayOfYear;
+            var rows = Schedule.Where(s => s.timetype != 0).ToList();
+            if (rows.Count == 0)
+                return;
+            var (rise, set) = SunTimes(_ctrl.LocationIndex);
+            ApplySunTimes(rows, rise, set);
+        }
+
+        /// <summary>
+        /// Called on each housekeeping tick: fires the active entries due this minute.
+        /// </summary>
+        public Task CheckSchedule()
+        {
+            try
+            {
+                var now = DateTime.Now;
+                var minute = now.Hour * 60 + now.Minute;
+                // Several ticks can land in one minute; only the first one fires entries.
+                if (minute == _lastMinute)
+                    return Task.CompletedTask;
+                _lastMinute = minute;
+                if (!ScheduleActive)
+                    return Task.CompletedTask;
+
+                if (now.DayOfYear != _sunDay)
+                    UpdateSunRiseSchedule();
+
+                foreach (var en in Schedule.Where(s => s.active && s.time == minute && Runs(s, now)))
+                    Apply(en, true);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(ex, _ctrl, "CheckSchedule", false);
+            }
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Brings the device to the state its schedule gives it now, from today's entries up to
+        /// this minute. True when an entry switched the device on or off.
+        /// </summary>
+        public Task<bool> ApplySchedule()
+        {
+            return ApplySchedule(null);
+        }
+
+        /// <summary>
+        /// As ApplySchedule, but also replays the entries missed since sinceUtc (at most two days
+        /// back; actions run only then). Entries apply in time order, so the latest wins.
+        /// </summary>
+        public Task<bool> ApplySchedule(DateTime? sinceUtc)
+        {
+            var switched = false;
+            try
+            {
+                UpdateSunRiseSchedule();
+                var now = DateTime.Now;
+                var bounded = sinceUtc.HasValue && sinceUtc.Value > DateTime.MinValue &&
+                              now.ToUniversalTime() - sinceUtc.Value < MaxCatchUp;
+                var since = bounded ? sinceUtc.Value.ToLocalTime() : now.Date;
+
+                var due = new List<(DateTime at, objectsScheduleEntry en)>();
+                foreach (var en in Schedule.Where(s => s.active))
+                {
+                    for (var day = since.Date; day <= now.Date; day = day.AddDays(1))
+                    {
+                        if (!Runs(en, day))
+                            continue;
+                        var at = day.AddMinutes(en.time);
+                        if ((bounded ? at > since : at >= since) && at <= now)
+                            due.Add((at, en));
+                    }
+                }
+
+                foreach (var d in due.OrderBy(d => d.at))
+                    switched |= Apply(d.en, bounded);
+
+                _lastMinute = now.Hour * 60 + now.Minute;
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(ex, _ctrl, "ApplySchedule", false);
+            }
+            return Task.FromResult(switched);
+        }
+
+        private static bool Runs(objectsScheduleEntry en, DateTime day)
+        {
+            // A set date makes a one-off entry that ignores daysofweek.
+            if (en.date > DateTime.MinValue)
+                return en.date.Date == day.Date;
+            var days = (en.daysofweek ?? "").Split(',');
+            return days.Contains(((int)day.DayOfWeek).ToString(CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>
+        /// Performs one entry on the device. Returns true when it switched the device on or off.
+        /// runActions is false when only states are being restored.
+        /// </summary>
+        private bool Apply(objectsScheduleEntry en, bool runActions)
+        {
+            var cam = _ctrl as Camera;
+            switch ((ScheduleActionTypes)en.typeid)
+            {
+                case ScheduleActionTypes.SwitchOn:
+                    _ctrl.Enable();
+                    return true;
+                case ScheduleActionTypes.SwitchOff:
+                    _ctrl.Disable();
+                    return true;
+                case ScheduleActionTypes.RecordOn:
+                    if (runActions)
+                        _ctrl.RecordSwitch(true);
+                    break;
+                case ScheduleActionTypes.RecordOff:
+                    if (runActions)
+                        _ctrl.RecordSwitch(false);
+                    break;
+                case ScheduleActionTypes.AlertsOn:
+                    _ctrl.Alerts = true;
+                    break;
+                case ScheduleActionTypes.AlertsOff:
+                    _ctrl.Alerts = false;
+                    break;
+                case ScheduleActionTypes.DetectorOn:
+                    _ctrl.Detect = true;
+                    break;
+                case ScheduleActionTypes.DetectorOff:
+                    _ctrl.Detect = false;
+                    break;
+                case ScheduleActionTypes.RecordOnDetect:
+                    _ctrl.RecordMode = RecordMode.Detect;
+                    break;
+                case ScheduleActionTypes.RecordOnAlert:
+                    _ctrl.RecordMode = RecordMode.Alert;
+                    break;
+                case ScheduleActionTypes.RecordingOff:
+                    _ctrl.RecordMode = RecordMode.Disabled;
+                    break;
+                case ScheduleActionTypes.SetSensitivity:
+                    _ctrl.MinSensitivity = en.minsensitivity;
+                    _ctrl.MaxSensitivity = en.maxsensitivity;
+                    break;
+                case ScheduleActionTypes.SetArea:
+                    cam?.SetArea(en.area);
+                    break;
+                case ScheduleActionTypes.TimelapseOn:
+                case ScheduleActionTypes.TimelapseOff:
+                    if (cam != null)
+                        cam.CameraObject.recorder.timelapseenabled = (ScheduleActionTypes)en.typeid == ScheduleActionTypes.TimelapseOn;
+                    break;
+                case ScheduleActionTypes.PTZScheduleOn:
+                case ScheduleActionTypes.PTZScheduleOff:
+                    if (cam != null)
+                        cam.CameraObject.ptzschedule.active = (ScheduleActionTypes)en.typeid == ScheduleActionTypes.PTZScheduleOn;
+                    break;
+                case ScheduleActionTypes.EnableAction:
+                case ScheduleActionTypes.DisableAction:
+                case ScheduleActionTypes.RunAction:
+                {
+                    var preset = Statics.Actions.FirstOrDefault(p => p.ident == en.parameter);
+                    if (preset == null)
+                        break;
+                    if ((ScheduleActionTypes)en.typeid == ScheduleActionTypes.EnableAction)
+                    {
+                        preset.active = true;
+                        if (preset.perwindow)
+                            preset.runcount = 0;
+                    }
+                    else if ((ScheduleActionTypes)en.typeid == ScheduleActionTypes.DisableAction)
+                        preset.active = false;
+                    else if (runActions)
+                        AlertProcessor.AlertTask(new List<objectsActionsEntry> { preset }, "", "", "", "", _ctrl, null, null, null, null);
+                    break;
+                }
+            }
+            Statics.SaveObjectsSchedule();
+            return false;
+        }
+
+        /// <summary>
+        /// Sets the minute of each sun-linked entry: timetype 1 follows sunrise and 2 sunset, moved
+        /// by the entry's offset in minutes and kept within the day.
+        /// </summary>
+        public static void ApplySunTimes(IEnumerable<objectsScheduleEntry> entries, int rise, int set)
+        {
+            foreach (var en in entries)
+            {
+                var basis = en.timetype switch
+                {
+                    1 => rise,
+                    2 => set,
+                    _ => -1
+                };
+                if (basis < 0)
+                    continue;
+                en.time = Math.Clamp(basis + en.offset, 0, 1439);
+            }
+        }
+
+        /// <summary>
+        /// Today's sunrise and sunset at a location, in local minutes after midnight. A location
+        /// without coordinates (or -1) gives 06:00 and 18:00.
+        /// </summary>
+        public static (int, int) SunTimes(int locationIndex)
+        {
+            if (locationIndex < 0 || locationIndex >= Statics.Locations.Count)
+                return (DefaultSunrise, DefaultSunset);
+            var parts = (Statics.Locations[locationIndex].latlng ?? "").Split(',');
+            if (parts.Length != 2 ||
+                !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var lat) ||
+                !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var lng))
+                return (DefaultSunrise, DefaultSunset);
+
+            var today = DateTime.Now.Date;
+            var offset = TimeZoneInfo.Local.GetUtcOffset(today.AddHours(12)).TotalMinutes;
+            var rise = SunEvent(today, lat, lng, true);
+            var set = SunEvent(today, lat, lng, false);
+            // Polar day or night has no sunrise or sunset; the defaults stand in for them.
+            return (rise.HasValue ? ToLocalMinute(rise.Value + offset) : DefaultSunrise,
+                set.HasValue ? ToLocalMinute(set.Value + offset) : DefaultSunset);
+        }
+
+        private static int ToLocalMinute(double minutes)
+        {
+            var m = (int)Math.Round(minutes) % 1440;
+            return m < 0 ? m + 1440 : m;
+        }
+
+        /// <summary>
+        /// Sunrise or sunset in UTC minutes after midnight, by the NOAA solar equations (zenith
+        /// 90.833 degrees); null when the sun does not rise or set that day.
+        /// </summary>
+        private static double? SunEvent(DateTime date, double lat, double lng, bool rise)
+        {
+            var gamma = 2 * Math.PI / 365 * (date.DayOfYear - 1);
+            var eqTime = 229.18 * (0.000075 + 0.001868 * Math.Cos(gamma) - 0.032077 * Math.Sin(gamma)
+                                   - 0.014615 * Math.Cos(2 * gamma) - 0.040849 * Math.Sin(2 * gamma));
+            var decl = 0.006918 - 0.399912 * Math.Cos(gamma) + 0.070257 * Math.Sin(gamma)
+                       - 0.006758 * Math.Cos(2 * gamma) + 0.000907 * Math.Sin(2 * gamma)
+                       - 0.002697 * Math.Cos(3 * gamma) + 0.00148 * Math.Sin(3 * gamma);
+            var latRad = lat * Math.PI / 180;
+            var cosHa = Math.Cos(90.833 * Math.PI / 180) / (Math.Cos(latRad) * Math.Cos(decl)) - Math.Tan(latRad) * Math.Tan(decl);
+            if (cosHa < -1 || cosHa > 1)
+                return null;
+            var ha = Math.Acos(cosHa) * 180 / Math.PI;
+            return 720 - 4 * (lng + (rise ? ha : -ha)) - eqTime;
+        }
+
+        /// <summary>
+        /// The schedule of every device as a summary for the schedule page.
+        /// </summary>
+        public static string Describe(string lc)
+        {
+            return "{\"summary\":" + JsonSerializer.Serialize(Summarizer.GenerateSchedule(lc)) + "}";
+        }
+
+        /// <summary>
+        /// One entry in words: its days, its time and what it does.
+        /// </summary>
+        public static string SummariseScheduleEntry(objectsScheduleEntry e, IAgentControl obj, string lc)
+        {
+            CultureInfo culture;
+            try
+            {
+                culture = CultureInfo.GetCultureInfo(string.IsNullOrEmpty(lc) ? "en" : lc);
+            }
+            catch (CultureNotFoundException)
+            {
+                culture = CultureInfo.InvariantCulture;
+            }
+
+            string days;
+            if (e.date > DateTime.MinValue)
+                days = e.date.ToString("d", culture);
+            else
+            {
+                var d = (e.daysofweek ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)
+                    .Select(s => int.TryParse(s, out var i) && i is >= 0 and <= 6 ? culture.DateTimeFormat.GetAbbreviatedDayName((DayOfWeek)i) : null)
+                    .Where(s => s != null).ToList();
+                days = d.Count == 7 ? LocRm.GetString("everyday", lc) : string.Join(", ", d);
+            }
+
+            var time = e.timetype switch
+            {
+                1 => LocRm.GetString("sunrise", lc) + (e.offset != 0 ? $" {e.offset:+0;-0}m" : ""),
+                2 => LocRm.GetString("sunset", lc) + (e.offset != 0 ? $" {e.offset:+0;-0}m" : ""),
+                _ => Statics.FormatTime(e.time)
+            };
+
+            var action = LocRm.GetString(((ScheduleActionTypes)e.typeid).ToString(), lc);
+            if (!string.IsNullOrEmpty(e.parameter))
+            {
+                var preset = Statics.Actions.FirstOrDefault(p => p.ident == e.parameter);
+                action += ": " + System.Net.WebUtility.HtmlEncode(preset?.name ?? e.parameter);
+            }
+
+            var text = $"{days} {time}: {action}";
+            return e.active ? text : "<s>" + text + "</s>";
+        }
+    }
+}
