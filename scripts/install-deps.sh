@@ -12,3 +12,6 @@ if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}"
 fi
+
+# FFmpeg 7.1 shared libraries (FFmpeg.AutoGen 7.1.1 binds libavcodec 61), built from source.
+bash scripts/build-ffmpeg.sh

@@ -17,7 +17,7 @@ namespace AlmeLio.FFmpegHelpers
 {
     public class FindFFmpegBase
     {
-        public static string FFMpegVersion = "9.0.1";
+        public static string FFMpegVersion = "7";
         public static bool Found;
         public static string Error;
         public static string BuildConfiguration = "";
