@@ -253,7 +253,7 @@ namespace AgentCore
                         AlmeLio.Statics.Conf.License = args[i + 1].Trim().Trim('"');
                         AlmeLio.Statics.SaveConfig();
                         bool licenseFlag = false;
-                        AlmeLio.Statics.GetLicense("en", ref licenseFlag);
+                        AlmeLio.Statics.GetLicense("en", out licenseFlag);
                         AlmeLio.Statics.CreateDefaultAccount();
                         EndConfigEdit(windows);
                         return 0;
