@@ -180,6 +180,11 @@ public class AgentControlBase
     _schedule.ReloadSchedule();
   }
 
+  public bool ScheduleActiveEntry(ConfigurationData.objectsScheduleEntry entry)
+  {
+    return _schedule.ActiveEntry(entry);
+  }
+
   public async Task<bool> ApplySchedule()
   {
     return await _schedule.ApplySchedule().ConfigureAwait(false);

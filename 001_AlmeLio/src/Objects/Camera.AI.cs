@@ -363,7 +363,7 @@ public partial class Camera
                 _ = CommsFlow.SendEvent("alert", this, image, "",
                     LocRm.GetString(manual ? "json.manualalert" : "json.alert", Statics.Conf.Language), "Alert");
 
-            var alertid = await AgentDatabase.Database.AddAlert(this, p.Reason, msg, p.Tags).ConfigureAwait(false);
+            var alertid = await AgentDatabase.Database.AddAlert(this, p.Reason, msg, p.Tags, image, p.AIJson).ConfigureAwait(false);
             SendPluginEvent(manual ? "ManualAlert" : "Alert");
             RTCServer.SendToAll(p.Reason, ObjectName + ": " + msg, this);
 

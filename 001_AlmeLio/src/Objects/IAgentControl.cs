@@ -76,6 +76,10 @@ namespace AlmeLio.Objects
         /// </summary>
         Task<bool> ApplySchedule(DateTime? sinceUtc);
         void ReloadSchedule();
+        /// <summary>
+        /// True for an active schedule entry that belongs to this device.
+        /// </summary>
+        bool ScheduleActiveEntry(ConfigurationData.objectsScheduleEntry entry);
         object DataObject { get; set; }
         bool ErrorState { get; set; }
         bool ActivityDetected { get; set; }

@@ -36,6 +36,9 @@ namespace AlmeLio.Objects.Helpers
         public List<objectsScheduleEntry> Schedule =>
             Statics.Schedule.Where(s => s.objectid == _ctrl.ObjectID && s.objecttypeid == _ctrl.ObjectTypeID).ToList();
 
+        public bool ActiveEntry(objectsScheduleEntry entry) =>
+            entry.active && entry.objectid == _ctrl.ObjectID && entry.objecttypeid == _ctrl.ObjectTypeID;
+
         /// <summary>
         /// The device's schedule switch, stored in its settings.
         /// </summary>
