@@ -43,6 +43,13 @@ public partial class Camera
         LPRController = new LPRController(this);
         AIAsker = new AIAsker(this);
         AnalyticsRunner = new AnalyticsRunner(this);
+    }
+
+    /// <summary>
+    /// Clears the AI results of an earlier run, so no stale boxes are drawn after a start.
+    /// </summary>
+    private void ResetAI()
+    {
         ObjectController.Init();
         FaceController.Init();
         LPRController.Init();

@@ -197,6 +197,7 @@ public partial class Camera
             StartRawMonitor();
 
         _needAnalyzer = true;
+        ResetAI();
 
         IsSetEnabled = true;
         _pluginUpdate = true;
