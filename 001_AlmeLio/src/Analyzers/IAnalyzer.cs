@@ -1,6 +1,5 @@
 using AlmeLio.Objects;
 using Emgu.CV;
-using Emgu.CV.Dnn;
 using System.Drawing;
 
 namespace AlmeLio.Analyzers

@@ -5,7 +5,6 @@ using AlmeLio.RealTime;
 using AlmeLio.Server.Controls;
 using AlmeLio.Server.WebRTC;
 using AlmeLio.Utilities;
-using Emgu.CV.XImgproc;
 using MimeKit;
 using PuppeteerSharp;
 using System.Buffers.Text;

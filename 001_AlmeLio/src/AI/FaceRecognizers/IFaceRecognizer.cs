@@ -1,5 +1,4 @@
 using AlmeLio.AI.ObjectRecognizers;
-using Emgu.CV.Dnn;
 using Emgu.CV;
 using Emgu.CV.Structure;
 using System.Collections.Concurrent;

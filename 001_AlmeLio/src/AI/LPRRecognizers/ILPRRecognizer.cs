@@ -1,7 +1,6 @@
 using AlmeLio.AI.ObjectRecognizers;
 using Emgu.CV.Structure;
 using Emgu.CV;
-using Emgu.CV.Dnn;
 
 namespace AlmeLio.AI.LPRRecognizers
 {

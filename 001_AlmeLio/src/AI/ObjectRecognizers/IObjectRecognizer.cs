@@ -2,7 +2,6 @@ using AlmeLio.AI.Models;
 using Emgu.CV;
 using Emgu.CV.Structure;
 using System.Collections.Concurrent;
-using Emgu.CV.Dnn;
 using System.Text.Json;
 using static AlmeLio.AI.Models.ObjectResponse;
 

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Emgu.CV;
 using static AlmeLio.Statics;
 using AlmeLio.Sources;
-using Emgu.Util;
 namespace AlmeLio.Objects.Helpers
 {
     /// <summary>
