@@ -1,4 +1,3 @@
-using SIPSorcery.Media;
 using System;
 using System.Diagnostics;
 using System.IO;

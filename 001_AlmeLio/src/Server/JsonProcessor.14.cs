@@ -22,7 +22,6 @@ using AlmeLio.SQL;
 using AlmeLio.Utilities;
 using Enums;
 using MimeKit;
-using OnvifDiscovery;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

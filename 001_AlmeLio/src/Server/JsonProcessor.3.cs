@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using OnvifDiscovery;
 using AlmeLio.SQL;
 using AlmeLio.Utilities;
 using AlmeLio.Objects;

@@ -3,7 +3,6 @@ using AlmeLio.NDI;
 using AlmeLio.Objects;
 using AlmeLio.Utilities;
 using PuppeteerSharp;
-using SIPSorceryMedia.Abstractions;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;

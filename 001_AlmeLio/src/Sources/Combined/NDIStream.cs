@@ -1,4 +1,5 @@
-using NewTek.NDIlib;
+using NewTek;
+using static NewTek.NDIlib;
 
 using System;
 using System.Collections.Generic;
