@@ -12,7 +12,6 @@ namespace Novell.Directory.Ldap
     public class LdapConnection : IDisposable
     {
         public const int ScopeBase = 0;
-        public const int ScopeOne = 1;
         public const int ScopeSub = 2;
         public const int Ldapv3 = 3;
 

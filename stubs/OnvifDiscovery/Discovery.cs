@@ -35,9 +35,10 @@ namespace OnvifDiscovery
             var clients = new List<UdpClient>();
             foreach (var local in MulticastInterfaceAddresses())
             {
+                UdpClient client = null;
                 try
                 {
-                    var client = new UdpClient(new IPEndPoint(local, 0));
+                    client = new UdpClient(new IPEndPoint(local, 0));
                     client.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, local.GetAddressBytes());
                     client.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 4);
                     clients.Add(client);
@@ -45,6 +46,7 @@ namespace OnvifDiscovery
                 catch (SocketException)
                 {
                     // This interface can't be bound (e.g. it went down meanwhile); the others still probe.
+                    client?.Dispose();
                 }
             }
             if (clients.Count == 0)
@@ -216,7 +218,6 @@ namespace OnvifDiscovery
                 {
                     Address = from.ToString(),
                     EndpointReference = Child(Child(match, "EndpointReference"), "Address")?.Value.Trim(),
-                    Types = Words(Child(match, "Types")),
                     Scopes = scopes,
                     XAddresses = Words(Child(match, "XAddrs")),
                     Mfr = ScopeValue(scopes, "onvif://www.onvif.org/name/"),

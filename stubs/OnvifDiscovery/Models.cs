@@ -18,8 +18,6 @@ namespace OnvifDiscovery.Models
 
         public IEnumerable<string> Scopes { get; set; } = Array.Empty<string>();
 
-        public IEnumerable<string> Types { get; set; } = Array.Empty<string>();
-
         /// <summary>The device's endpoint reference address, e.g. urn:uuid:....</summary>
         public string EndpointReference { get; set; }
     }

@@ -92,7 +92,7 @@ namespace Rtsp.Sdp
         }
     }
 
-    /// <summary>"rtpmap:96 MP4A-LATM/16000/1": payload type, encoding name, clock rate, parameters.</summary>
+    /// <summary>"rtpmap:96 MP4A-LATM/16000/1": payload type, encoding name, clock rate (and channels).</summary>
     public class AttributeRtpMap : SdpAttribute
     {
         public AttributeRtpMap(string value)
@@ -105,7 +105,6 @@ namespace Rtsp.Sdp
                 var encoding = parts[1].Split('/');
                 EncodingName = encoding[0].Trim();
                 ClockRate = encoding.Length > 1 ? encoding[1].Trim() : "";
-                EncodingParameters = encoding.Length > 2 ? encoding[2].Trim() : "";
             }
         }
 
@@ -114,8 +113,6 @@ namespace Rtsp.Sdp
         public string EncodingName { get; set; } = "";
 
         public string ClockRate { get; set; } = "";
-
-        public string EncodingParameters { get; set; } = "";
     }
 
     /// <summary>"fmtp:96 profile-level-id=15;config=40002410;cpresent=0".</summary>
@@ -128,8 +125,7 @@ namespace Rtsp.Sdp
             var parts = value.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length > 0 && int.TryParse(parts[0], out int pt))
                 PayloadNumber = pt;
-            FormatParameter = parts.Length > 1 ? parts[1] : "";
-            foreach (var p in FormatParameter.Split(';', StringSplitOptions.RemoveEmptyEntries))
+            foreach (var p in (parts.Length > 1 ? parts[1] : "").Split(';', StringSplitOptions.RemoveEmptyEntries))
             {
                 var kv = p.Split('=', 2);
                 _parameters.TryAdd(kv[0].Trim(), kv.Length > 1 ? kv[1].Trim() : "");
@@ -137,8 +133,6 @@ namespace Rtsp.Sdp
         }
 
         public int PayloadNumber { get; set; }
-
-        public string FormatParameter { get; set; }
 
         /// <summary>The value of one "name=value" parameter (any case), or null.</summary>
         public string GetParameter(string name) => _parameters.TryGetValue(name, out var v) ? v : null;
