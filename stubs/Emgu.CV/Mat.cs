@@ -72,7 +72,8 @@ namespace Emgu.CV
         public int Cols => CvMat.Cols;
         public int NumberOfChannels => CvMat.Channels();
         public DepthType Depth => (DepthType)CvMat.Depth();
-        public bool IsEmpty => CvMat.Empty();
+        /// <summary>True when the Mat holds no data (or is disposed).</summary>
+        public bool IsEmpty => _disposed || CvMat.Empty();
         public bool IsContinuous => CvMat.IsContinuous();
 
         /// <summary>Number of elements (rows x cols).</summary>

@@ -17,9 +17,6 @@ namespace Emgu.CV.Structure
         public double Blue { get; set; }
         public double Green { get; set; }
         public double Red { get; set; }
-
-        /// <summary>The colour as a scalar (blue, green, red, 0).</summary>
-        public MCvScalar MCvScalar => new MCvScalar(Blue, Green, Red);
     }
 
     /// <summary>Up to four doubles (cv::Scalar).</summary>
