@@ -121,9 +121,8 @@ public partial class Camera
     }
 
     /// <summary>
-    /// Picks the source for the configured source type: image URLs for JPEG and MJPEG, the device
-    /// SDK readers for NDI and the P2P types, a test picture for the dummy type, and the FFmpeg
-    /// source for network streams, files and local devices.
+    /// Picks the source for the configured source type: image URLs for JPEG and MJPEG, the NDI
+    /// reader for NDI, and the FFmpeg source for network streams, files and local devices.
     /// </summary>
     private IVideoSource CreateSource()
     {
@@ -134,12 +133,6 @@ public partial class Camera
                 return new ImageStream(this);
             case Enums.DeviceTypesVideo.NDI:
                 return new NDIStream(this);
-            case Enums.DeviceTypesVideo.P2P:
-                return new P2PStream(this);
-            case Enums.DeviceTypesVideo.Lib32100:
-                return new Lib32100(this);
-            case Enums.DeviceTypesVideo.Dummy:
-                return new DummyStream(this);
             default:
                 var s = new AsyncMediaSourceAdapter(this);
                 s.InitForCamera();

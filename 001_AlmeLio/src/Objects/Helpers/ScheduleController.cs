@@ -175,85 +175,33 @@ namespace AlmeLio.Objects.Helpers
         }
 
         /// <summary>
-        /// Performs one entry on the device. Returns true when it switched the device on or off.
-        /// runActions is false when only states are being restored.
+        /// Performs one entry for the device: it switches its action on or off, or runs it.
+        /// runActions is false when only states are being restored. Returns true when the entry
+        /// switched the device itself on or off, which no action entry does.
         /// </summary>
         private bool Apply(objectsScheduleEntry en, bool runActions)
         {
-            var cam = _ctrl as Camera;
+            var preset = Statics.Actions.FirstOrDefault(p => p.ident == en.parameter);
+            // An entry whose parameter names no action does nothing.
+            if (preset == null)
+                return false;
             switch ((ScheduleActionTypes)en.typeid)
             {
-                case ScheduleActionTypes.SwitchOn:
-                    _ctrl.Enable();
-                    return true;
-                case ScheduleActionTypes.SwitchOff:
-                    _ctrl.Disable();
-                    return true;
-                case ScheduleActionTypes.RecordOn:
-                    if (runActions)
-                        _ctrl.RecordSwitch(true);
-                    break;
-                case ScheduleActionTypes.RecordOff:
-                    if (runActions)
-                        _ctrl.RecordSwitch(false);
-                    break;
-                case ScheduleActionTypes.AlertsOn:
-                    _ctrl.Alerts = true;
-                    break;
-                case ScheduleActionTypes.AlertsOff:
-                    _ctrl.Alerts = false;
-                    break;
-                case ScheduleActionTypes.DetectorOn:
-                    _ctrl.Detect = true;
-                    break;
-                case ScheduleActionTypes.DetectorOff:
-                    _ctrl.Detect = false;
-                    break;
-                case ScheduleActionTypes.RecordOnDetect:
-                    _ctrl.RecordMode = RecordMode.Detect;
-                    break;
-                case ScheduleActionTypes.RecordOnAlert:
-                    _ctrl.RecordMode = RecordMode.Alert;
-                    break;
-                case ScheduleActionTypes.RecordingOff:
-                    _ctrl.RecordMode = RecordMode.Disabled;
-                    break;
-                case ScheduleActionTypes.SetSensitivity:
-                    _ctrl.MinSensitivity = en.minsensitivity;
-                    _ctrl.MaxSensitivity = en.maxsensitivity;
-                    break;
-                case ScheduleActionTypes.SetArea:
-                    cam?.SetArea(en.area);
-                    break;
-                case ScheduleActionTypes.TimelapseOn:
-                case ScheduleActionTypes.TimelapseOff:
-                    if (cam != null)
-                        cam.CameraObject.recorder.timelapseenabled = (ScheduleActionTypes)en.typeid == ScheduleActionTypes.TimelapseOn;
-                    break;
-                case ScheduleActionTypes.PTZScheduleOn:
-                case ScheduleActionTypes.PTZScheduleOff:
-                    if (cam != null)
-                        cam.CameraObject.ptzschedule.active = (ScheduleActionTypes)en.typeid == ScheduleActionTypes.PTZScheduleOn;
-                    break;
                 case ScheduleActionTypes.EnableAction:
+                    preset.active = true;
+                    // A per-window action starts the new window with a fresh run count.
+                    if (preset.perwindow)
+                        preset.runcount = 0;
+                    break;
                 case ScheduleActionTypes.DisableAction:
+                    preset.active = false;
+                    break;
                 case ScheduleActionTypes.RunAction:
-                {
-                    var preset = Statics.Actions.FirstOrDefault(p => p.ident == en.parameter);
-                    if (preset == null)
-                        break;
-                    if ((ScheduleActionTypes)en.typeid == ScheduleActionTypes.EnableAction)
-                    {
-                        preset.active = true;
-                        if (preset.perwindow)
-                            preset.runcount = 0;
-                    }
-                    else if ((ScheduleActionTypes)en.typeid == ScheduleActionTypes.DisableAction)
-                        preset.active = false;
-                    else if (runActions)
+                case ScheduleActionTypes.RunSubRoutine:
+                case ScheduleActionTypes.RunSubRoutineBlocking:
+                    if (runActions)
                         AlertProcessor.AlertTask(new List<objectsActionsEntry> { preset }, "", "", "", "", _ctrl, null, null, null, null);
                     break;
-                }
             }
             Statics.SaveObjectsSchedule();
             return false;
