@@ -204,7 +204,7 @@ namespace AlmeLio.Objects.Helpers
         /// </summary>
         public void Open(string filename, AVCodecID codec, string tags, EventHandler closedHandler)
         {
-            var writer = new MediaWriter(_ctrl, false) { SourceFormat = Statics.OutFormat };
+            var writer = new MediaWriter(_ctrl, true) { SourceFormat = Statics.OutFormat };
             StartWriter(writer, tags, null, closedHandler, null,
                 () => writer.Open(filename, 0, 0, AVCodecID.AV_CODEC_ID_NONE, 0, codec, 0));
         }
