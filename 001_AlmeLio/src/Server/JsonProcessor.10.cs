@@ -31,7 +31,7 @@ namespace AlmeLio.Server
         /// type and id used when a new action is created or actions are listed; io is the device
         /// the command targets and may be null.
         /// </summary>
-        public static async Task<CommandResult> ProcessJson(IAgentControl io, string command, string fullcmd, string lc, bool session, int ot, int oid)
+        private static async Task<CommandResult> LoadActions(string command, int oid, int ot, string lc, string fullcmd, string body, WebRTC.RTCSession session, IAgentControl io)
         {
             var result = "";
             var handled = false;

@@ -20,7 +20,7 @@ namespace AlmeLio.Server;
 
 public static partial class JsonProcessor
 {
-    private static async Task<CommandResult> ProcessCore(string command, string fullcmd, string data, AgentSession session, int oid, IAgentObject io, string lc)
+    private static async Task<CommandResult> LoadMedia(string command, int oid, int ot, string lc, string fullcmd, string data, WebRTC.RTCSession session, IAgentControl io)
     {
         var plg = new ProcessLoopGlobals() { oid = oid, io = io };
 

@@ -43,7 +43,7 @@ namespace AlmeLio.Server
 		/// <param name="fullcmd">URL encode command string - Should contain all command variables</param>
 		/// <param name="data">POST data sent with command</param>
 		/// <param name="session">RTC session, used to check for local access</param>
-		public static async ValueTask<CommandResult> Process(string lc, string command, string fullcmd, string data, RTCSession session)
+		private static async Task<CommandResult> LoadServer(string command, int oid, int ot, string lc, string fullcmd, string data, RTCSession session, IAgentControl io)
 		{
 			string response = "";
 			bool updateconfig = false, updateobjects = false;

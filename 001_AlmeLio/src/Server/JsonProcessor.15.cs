@@ -24,8 +24,8 @@ public static partial class JsonProcessor
     /// <param name="ot">Object type queried by level requests</param>
     /// <param name="oid">Object id queried by level requests</param>
     /// <returns>JSON response string to send back</returns>
-    public static async Task<CommandResult> Process(string lc, string command, IAgentControl io, string fullcmd,
-        RTCSession session, int ot, int oid)
+    private static async Task<CommandResult> LoadLive(string command, int oid, int ot, string lc, string fullcmd, string data,
+        RTCSession session, IAgentControl io)
     {
         string msg = "";
         bool save = false;

@@ -22,7 +22,7 @@ namespace AlmeLio.Server
         /// other name, so callers can try other processors. The changed flag is only set by
         /// commands that modify schedule, PTZ or patrol data.
         /// </summary>
-        private static async Task<CommandResult> ProcessScheduleCommand(string command, string fullcmd, string data, int oid, int ot, IAgentControl io, string lc)
+        private static async Task<CommandResult> LoadSchedules(string command, int oid, int ot, string lc, string fullcmd, string data, WebRTC.RTCSession session, IAgentControl io)
         {
             string response = "";
             bool changed = false;

@@ -10,9 +10,10 @@ namespace AlmeLio.Server
 {
     public static partial class JsonProcessor
     {
-        public static async Task<CommandResult> Process(
+        private static async Task<CommandResult> SaveAI(
             string command,
             System.Text.Json.Nodes.JsonNode d,
+            int oid, int ot, string lc, WebRTC.RTCSession session,
             Objects.IAgentControl io
         ) {
             string response = ok;

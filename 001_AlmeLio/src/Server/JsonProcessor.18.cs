@@ -18,13 +18,13 @@ public static partial class JsonProcessor
     /// <summary>
     /// edit* 系コマンドや ptztracking などの入力を ConfigurationData モデルに反映する。
     /// </summary>
-    public static async Task<CommandResult> ExecuteAsync(
-        int oid,
+    private static async Task<CommandResult> SaveDevice(
         string command,
-        AlmeLio.Objects.IAgentControl? io,
         JsonNode d,
+        int oid, int ot,
         string lc,
-        RTCSession? session)
+        RTCSession? session,
+        AlmeLio.Objects.IAgentControl? io)
     {
         // Shared result for every branch; a branch that finds no matching object leaves it at ok,
         // so an unknown id still reports success.

@@ -29,7 +29,7 @@ namespace AlmeLio.Server
         /// <param name="lang">The language used for localized responses.</param>
         /// <param name="objectTypeId">The type of the target object (1 = microphone, 2 = camera).</param>
         /// <returns>The command result, or an unhandled result if the command is unknown.</returns>
-        public static async Task<CommandResult> ProcessCommandAsync(string command, JsonNode data, IAgentControl io, string lang, int objectTypeId)
+        private static async Task<CommandResult> SaveUtility(string command, JsonNode data, int oid, int objectTypeId, string lang, WebRTC.RTCSession session, Objects.IAgentControl io)
         {
             var response = ok;
             var apply = false;
@@ -433,7 +433,7 @@ namespace AlmeLio.Server
                                         }
                                         catch (Exception ex)
                                         {
-                                            Logger.LogError(ex.ToString(), "FFmpeg", nameof(ProcessCommandAsync));
+                                            Logger.LogError(ex.ToString(), "FFmpeg", nameof(SaveUtility));
                                             WebRTC.RTCServer.SendToAll("broadcast", LocRm.GetString("ffmpegdownloadfail"));
                                         }
                                     });

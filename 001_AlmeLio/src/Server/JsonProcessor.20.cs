@@ -33,7 +33,7 @@ public static partial class JsonProcessor
     /// is a microphone, ot 2 is a camera). An unknown command returns CommandResult.Unhandled
     /// before any shared post-processing runs.
     /// </summary>
-    public static async Task<CommandResult> ProcessJson(string command, JsonNode d, int oid, int ot, IAgentControl io, string lc)
+    private static async Task<CommandResult> SaveConfig(string command, JsonNode d, int oid, int ot, string lc, WebRTC.RTCSession session, IAgentControl io)
     {
         // Each case may overwrite this. When cases set several responses in sequence, the last
         // assignment is the one returned.

@@ -189,33 +189,6 @@ namespace AlmeLio.Server
         private static readonly string optionTemplate = @"<option value={0}>{1}</option>";
         private readonly static string optionTemplateInfo = @"<option value={0} data-type='info' data-value={1}>{2}</option>";
 
-        /// <summary>
-        /// The discovery handler copies this list into NetworkDeviceList. Later changes here are
-        /// not seen by the option builders until the next discovery event.
-        /// </summary>
-        public static List<ConfigurationData.device> ScanResults { get; set; } = new();
-
-
-        /// <summary>
-        /// Format storage display with customizable unlimited text
-        /// </summary>
-        private static string FormatStorage(ConfigurationData.configurationDirectory cfg, string lc)
-        {
-            var unlimitedText = LocRm.GetWebString("boundless", lc, "Unlimited");
-            var cacheConfig = Statics.GetCache(cfg.ident);
-            var maxGB = cacheConfig?.Cache ?? 0;
-
-            // A missing cache entry and a limit of 0 both count as unlimited.
-            if (maxGB == 0)
-            {
-                return $"{cfg.Entry} ({unlimitedText}: {cfg.UsedStorage.FormatBytes()})";
-            }
-
-            // The limit is in decimal gigabytes: 2 becomes 2,000,000,000 bytes. The long literal
-            // keeps the product out of 32-bit int arithmetic, so 3 GB (3,000,000,000) is still
-            // shown correctly although it exceeds int.MaxValue.
-            return $"{cfg.Entry} ({cfg.UsedStorage.FormatBytes()} / {(maxGB * 1000000000L).FormatBytes()})";
-        }
 
         /// <summary>
         /// Builds the option list for one device: a PortScan placeholder with value false, the

@@ -627,11 +627,11 @@ namespace AlmeLio.Server
             lock (_usbDebounce) { _usbDebounce.Stop(); _usbDebounce.Start(); }
         }
 
-        // Watches for USB camera hot-plug/unplug and triggers immediate device checks
-        // through a CM_Register_Notification device-interface callback.
+        // Watches for USB camera hot-plug/unplug and triggers immediate device checks: a
+        // CM_Register_Notification device-interface callback on Windows, inotify elsewhere.
         private static void StartLocalDeviceWatcher()
         {
-            try { StartWindowsDeviceWatcher(); }
+            try { if (OperatingSystem.IsWindows()) StartWindowsDeviceWatcher(); else StartLinuxDeviceWatcher(); }
             catch (Exception ex) { Logger.LogException(ex, null); }
         }
 

@@ -12,7 +12,7 @@ namespace AlmeLio.Server
 {
     public static partial class JsonProcessor
     {
-        public static async Task<CommandResult> ProcessCommand(string command, string fullcmd, string data, int oid, string lc, WebServer.ConnectionSession? session = null)
+        private static async Task<CommandResult> LoadAnalytics(string command, int oid, int ot, string lc, string fullcmd, string data, WebRTC.RTCSession session, Objects.IAgentControl io)
         {
             // The admin check runs before the switch, so every analytics command is refused
             // without an admin session. This includes those that never check the subscription,
@@ -226,7 +226,7 @@ namespace AlmeLio.Server
                 case "analyticsheat":
                 case "analyticslive":
                 case "analyticscounterhistory":
-                    return CommandResult.Ok(AnalyticsRunner.Allowed ? await AnalyticsData(command, fullcmd).ConfigureAwait(false) : JsonProcessor.FormatResponse(JsonProcessor.ResponseErrorTemplate, "subscriptionrequired", lc), false, false);
+                    return CommandResult.Ok(AnalyticsRunner.Allowed ? await AnalyticsJson(command, fullcmd).ConfigureAwait(false) : JsonProcessor.FormatResponse(JsonProcessor.ResponseErrorTemplate, "subscriptionrequired", lc), false, false);
 
                 case "showanalytics":
                 {
