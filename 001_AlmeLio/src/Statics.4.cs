@@ -1264,13 +1264,13 @@ namespace AlmeLio
                     break;
 
                 case "reloadobjects":
-                    await UpdateObjects();
+                    await LoadObjects();
                     RTCServer.SendToAll("reload", "");
                     break;
 
                 case "reloadconfig":
                     await ReloadConfig();
-                    await UpdateObjects();
+                    await LoadObjects();
                     RTCServer.SendToAll("reload", "");
                     break;
 
@@ -1547,7 +1547,7 @@ namespace AlmeLio
                     var iden = GetVar(req, "ident", "");
                     ConfigurationData.configurationRTMPServer server = null;
                     if (iden != "")
-                        server = Statics.Conf.RTMPServers.FirstOrDefault(c => c.Identifier == iden);
+                        server = Statics.Conf.RTMPServers.FirstOrDefault(c => c.ident == iden);
                     else
                         server = Statics.Conf.RTMPServers.FirstOrDefault();
 

@@ -279,9 +279,9 @@ namespace AlmeLio.Server
         // Builds the WHERE clause from the selected objects (narrowed by location and access group) and the
         // filter's tags, class members, flags and time range; args are appended in '?' order. Returns false
         // when no object is left.
-        private static bool BuildFilesWhere(SpanReqObject[] objects, SpanReqFilter f, out string where, out List<object> args)
+        private static bool BuildFilesWhere(SpanReqObject[] objects, SpanReqFilter f, out string where, out List<object> argsOut)
         {
-            args = new List<object>();
+            var args = argsOut = new List<object>();
             where = null;
             var selected = new List<(int oid, int ot, string name)>();
             foreach (var o in objects)

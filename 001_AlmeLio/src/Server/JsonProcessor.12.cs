@@ -19,7 +19,7 @@ namespace AlmeLio.Server
         /// so another handler can try; every other path returns Ok with the built JSON text, the
         /// handled flag and whether the config should be refreshed.
         /// </summary>
-        private static async Task<CommandResult> LoadDevices(string command, int oid, int ot, string lc, string fullcmd, string data, WebRTC.RTCSession session, IAgentControl io)
+        private static async Task<CommandResult> LoadDevices(string command, int oid, int ot, string lc, string fullcmd, string body, WebRTC.RTCSession session, IAgentControl io)
         {
             string result = "";
             bool refreshconfig = false;

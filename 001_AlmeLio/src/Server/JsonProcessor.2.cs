@@ -452,7 +452,7 @@ namespace AlmeLio.Server
                     // An empty ident selects the first configured server. A server without a URL
                     // counts as not configured.
                     if (ident != "")
-                        svr = Statics.Conf.RTMPServers.FirstOrDefault(osi => osi.Ident == ident);
+                        svr = Statics.Conf.RTMPServers.FirstOrDefault(osi => osi.ident == ident);
                     else
                         svr = Statics.Conf.RTMPServers.FirstOrDefault();
 
@@ -484,7 +484,7 @@ namespace AlmeLio.Server
                     string ident2 = Statics.GetVar(fullcmd, "ident", "");
                     ConfigurationData.configurationRTMPServer? svr2 = null;
                     if (ident2 != "")
-                        svr2 = Statics.Conf.RTMPServers.FirstOrDefault(osi => osi.Ident == ident2);
+                        svr2 = Statics.Conf.RTMPServers.FirstOrDefault(osi => osi.ident == ident2);
                     else
                         svr2 = Statics.Conf.RTMPServers.FirstOrDefault();
 

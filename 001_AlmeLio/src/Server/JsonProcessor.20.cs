@@ -242,7 +242,7 @@ public static partial class JsonProcessor
                 {
                     if (Guid.TryParse(floorplanIdent, out _))
                     {
-                        var floorplanUser = Statics.Conf.Users.FirstOrDefault(p => p.id == floorplanIdent);
+                        var floorplanUser = Statics.Conf.Users.FirstOrDefault(p => p.ident == floorplanIdent);
                         // A GUID that matches no user keeps the raw GUID as the subfolder name.
                         if (floorplanUser != null)
                             floorplanIdent = floorplanUser.ownViews ? floorplanIdent + Statics.DS : "";

@@ -220,7 +220,7 @@ namespace AlmeLio.Server
                         // reported as lastentry. Sending ignoreSkip "true" forces the full
                         // listing.
                         if (eData["ignoreSkip"]?.ToString() != "true" && (eData["tl"]?.ToString() ?? "-1") == "1")
-                            if (intCache != null && intCache.TryGetValue(io.id, out var skip))
+                            if (intCache != null && intCache.TryGetValue(io.ObjectID, out var skip))
                                 return CommandResult.Ok($"{{\"files\":[],\"count\":0,\"lastentry\":{skip[1]},\"path\":\"{Json.EscapeJs(Statics.GetVar(fullcmd, "id"))}\",\"skip\":true}}", false);
                         return CommandResult.Ok(SessionMedia.GetFilesListPost(data, session, true), false);
                     }

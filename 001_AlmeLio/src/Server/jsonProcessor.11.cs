@@ -196,7 +196,7 @@ namespace AlmeLio.Server
                     // Clearing is allowed only for a camera that already appears among the stored
                     // sources. A missing or non-numeric source becomes 0 and must still match a
                     // source.
-                    if ((await analyticsStore.Sources().ConfigureAwait(false)).Any(source => source.cam == ccam) == false)
+                    if ((await analyticsStore.Sources().ConfigureAwait(false)).Any(source => source.Kind == AnalyticsSourceRow.Camera && source.Id == ccam) == false)
                         return CommandResult.Ok("{\"error\":\"unknown source\"}", false, false);
                     // The second argument selects paths when true and heat otherwise. The 'what'
                     // value was limited to these two just above.
