@@ -375,26 +375,38 @@ namespace AlmeLio
         public static bool ImporterRunning;
 
         /// <summary>
-        /// Adds the recordings in a device's folder that the database does not hold yet, each
-        /// analysed as a new recording would be.
+        /// Adds recordings to a device: those in its own folder that the database does not hold
+        /// yet or, with from, the recordings in that folder, copied in under the device's file
+        /// names. Each is analysed as a new recording would be.
         /// </summary>
-        public static async Task ImportFolder(IAgentControl io)
+        public static async Task ImportFolder(IAgentControl io, string from = null)
         {
             try
             {
-                var dir = new DirectoryInfo(io.Folder);
+                var dir = new DirectoryInfo(from ?? io.Folder);
                 if (!dir.Exists)
                     return;
-                foreach (var fi in dir.GetFiles())
+                foreach (var src in dir.GetFiles())
                 {
                     if (ShuttingDown)
                         break;
-                    var ext = fi.Extension.Trim('.').ToLowerInvariant();
+                    var ext = src.Extension.Trim('.').ToLowerInvariant();
                     if (ext != "mp4" && ext != "mkv" && ext != "mp3")
                         continue;
-                    if (await SQL.AgentDatabase.Database.GetAgentFileAsync(io.ObjectID, io.ObjectTypeID, fi.Name).ConfigureAwait(false) != null)
+                    var fi = src;
+                    if (from != null)
+                    {
+                        string template = io is Camera c ? c.CameraObject.recorder.filename : (io as Microphone)?.MicrophoneObject.recorder.filename;
+                        var target = Helper.GenerateFilename(io, template, src.Extension, src.CreationTime);
+                        if (File.Exists(target))
+                            continue;
+                        File.Copy(src.FullName, target);
+                        fi = new FileInfo(target);
+                    }
+                    else if (await SQL.AgentDatabase.Database.GetAgentFileAsync(io.ObjectID, io.ObjectTypeID, fi.Name).ConfigureAwait(false) != null)
                         continue;
                     var af = GenerateAgentFile(io, fi);
+                    af.CreatedDateTicksUTC = src.CreationTimeUtc.Ticks;
                     await FFmpegFileAnalyzer.Analyze(io, af).ConfigureAwait(false);
                 }
             }

@@ -318,7 +318,7 @@ namespace AlmeLio.Server
                         // from this command.
                         if (autoEnabled || (Statics.Conf.MQTT.Enable && _newMqttSig != _priorMqttSig))
                         {
-                            _ = Task.Run(() => MQTTHelpers.ConnectAndPublishDiscovery());
+                            _ = Task.Run(() => MQTT.MQTTGateway.Init());
                         }
 
                         Statics.SaveConfig();
@@ -512,7 +512,7 @@ namespace AlmeLio.Server
                         //mqtt settings changed (incl. HA discovery prefix) - reconnect and republish discovery.
                         if (newMqttSettings != mqttSig)
                         {
-                            _ = Task.Run(() => MQTTHelpers.ConnectAndPublishDiscovery());
+                            _ = Task.Run(() => MQTT.MQTTGateway.Init());
                         }
 
                         //logging settings may have changed

@@ -310,5 +310,79 @@ namespace AlmeLio.Server
         }
 
         #endregion
+
+        #region small utilities
+
+        /// <summary>Imports recordings from a folder into a device, one import at a time.</summary>
+        internal static class MediaImporter
+        {
+            public static bool Busy => Statics.ImporterRunning;
+
+            /// <summary>Starts importing the recordings in path; false while another import runs.</summary>
+            public static bool TryImport(string path, IAgentControl io)
+            {
+                if (io == null || Statics.ImporterRunning)
+                    return false;
+                Statics.ImporterRunning = true;
+                _ = Statics.ImportFolder(io, path);
+                return true;
+            }
+        }
+
+        /// <summary>Edits of a form's JSON text.</summary>
+        internal static class JsonModifier
+        {
+            /// <summary>Drops every object whose property name has the given value.</summary>
+            public static string RemoveObjectByProperty(string json, string name, string value)
+            {
+                var root = JsonNode.Parse(json, null, FormOptions);
+                Remove(root);
+                return root?.ToJsonString() ?? json;
+
+                void Remove(JsonNode n)
+                {
+                    if (n is JsonArray a)
+                    {
+                        for (int i = a.Count - 1; i >= 0; i--)
+                        {
+                            if (a[i] is JsonObject o && o[name]?.ToString() == value)
+                                a.RemoveAt(i);
+                            else
+                                Remove(a[i]);
+                        }
+                    }
+                    else if (n is JsonObject o)
+                    {
+                        foreach (var kv in o.ToList())
+                        {
+                            if (kv.Value is JsonObject c && c[name]?.ToString() == value)
+                                o.Remove(kv.Key);
+                            else
+                                Remove(kv.Value);
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>The network path behind a mapped drive letter (Windows); other paths stay as they are.</summary>
+        internal static class MappedDriveResolver
+        {
+            [System.Runtime.InteropServices.DllImport("mpr.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+            private static extern int WNetGetConnection(string localName, StringBuilder remoteName, ref int length);
+
+            public static string GetUNCPath(string path)
+            {
+                if (!OperatingSystem.IsWindows() || string.IsNullOrEmpty(path) || path.Length < 2 || path[1] != ':')
+                    return path;
+                var sb = new StringBuilder(512);
+                int len = sb.Capacity;
+                if (WNetGetConnection(path.Substring(0, 2), sb, ref len) != 0)
+                    return path;
+                return sb.ToString().TrimEnd('\\') + path.Substring(2);
+            }
+        }
+
+        #endregion
     }
 }
