@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
@@ -20,7 +21,7 @@ namespace AlmeLio
 
         /// <summary>
         /// The name/value pairs of a command's query text ("cmd=x&amp;oid=1" or
-        /// "command.cgi?cmd=x&amp;oid=1"); names compare regardless of case, values stay as sent.
+        /// "command.cgi?cmd=x&amp;oid=1"), URL-decoded; names compare regardless of case.
         /// </summary>
         public class QueryTable
         {
@@ -39,7 +40,7 @@ namespace AlmeLio
                     // A part without "=" (the command name in "getobject&oid=1") names no value.
                     if (eq <= 0)
                         continue;
-                    t._values.TryAdd(part.Substring(0, eq), part.Substring(eq + 1));
+                    t._values.TryAdd(WebUtility.UrlDecode(part.Substring(0, eq)), WebUtility.UrlDecode(part.Substring(eq + 1)));
                 }
                 return t;
             }
@@ -51,12 +52,6 @@ namespace AlmeLio
         public static string GetVar(QueryTable req, string name, string def = "")
         {
             return req?[name] ?? def ?? "";
-        }
-
-        /// <summary>A value of the command's query text; def (or "" when def is null) when it is not there.</summary>
-        public static string GetVar(this string fullcmd, string name, string def = "")
-        {
-            return GetVar(QueryTable.Parse(fullcmd), name, def);
         }
 
         public static readonly string OK = "{\"status\":\"ok\"}";
@@ -79,10 +74,10 @@ namespace AlmeLio
             var cmd = GetVar(req, "cmd", "");
             if (!int.TryParse(GetVar(req, "ot", "0"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int ot))
                 ot = 0;
-            return DoCommand(cmd, (DeviceTypesObject)ot, GetVar(req, "oid", "0"), req);
+            return DoCommand(cmd, (ObjectType)ot, GetVar(req, "oid", "0"), req);
         }
 
-        public static IAgentControl GetControl(DeviceTypesObject otid, string oid)
+        public static IAgentControl GetControl(ObjectType otid, string oid)
         {
             return int.TryParse(oid, NumberStyles.Integer, CultureInfo.InvariantCulture, out int id) ? GetControl((int)otid, id) : null;
         }
@@ -141,23 +136,6 @@ namespace AlmeLio
         #endregion
 
         #region objects
-
-        /// <summary>Read and cleared by the main timer, which then tells the clients.</summary>
-        public static bool SendObjectsUpdatedNotification;
-
-        /// <summary>Marks the object list as changed, so the clients are told on the next tick.</summary>
-        public static void SetObjectsUpdated()
-        {
-            SendObjectsUpdatedNotification = true;
-        }
-
-        /// <summary>
-        /// A source address as typed: white space and the quotes of a pasted address go.
-        /// </summary>
-        public static string CleanSourceInput(string source)
-        {
-            return (source ?? "").Trim().Trim('"', '\'').Trim();
-        }
 
         /// <summary>
         /// Adds a new camera of the given source type to the objects and starts its control
@@ -238,30 +216,7 @@ namespace AlmeLio
 
         #endregion
 
-        #region profiles and arming
-
-        /// <summary>Arm and disarm targets waiting for their time (the main timer applies them).</summary>
-        public static readonly List<ArmTargetConfig> ArmTargetConfigs = new();
-
-        /// <summary>Arms or disarms the devices in any of the access groups (csv).</summary>
-        public static void ArmGroups(string groups, bool arm)
-        {
-            var list = (groups ?? "").Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
-            if (list.Length == 0)
-                return;
-            foreach (var c in Controls.ToList())
-            {
-                var own = (c.AccessGroups ?? "").Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
-                if (!own.Any(g => list.Contains(g, StringComparer.OrdinalIgnoreCase)))
-                    continue;
-                if (arm)
-                    c.Arm();
-                else
-                    c.DisArm();
-            }
-            SaveObjectsSchedule();
-            SetObjectsUpdated();
-        }
+        #region profiles
 
         /// <summary>
         /// Puts every device back to the state the profile at index ind saved (what runs, what
@@ -350,27 +305,6 @@ namespace AlmeLio
 
         #region streams and imports
 
-        /// <summary>The frame sizes an RTMP stream can be sent at, by name.</summary>
-        public static readonly List<Resolution> RTMPSizes = new()
-        {
-            new Resolution("426x240", 426, 240, 400),
-            new Resolution("640x360", 640, 360, 800),
-            new Resolution("854x480", 854, 480, 1200),
-            new Resolution("1280x720", 1280, 720, 2500),
-            new Resolution("1920x1080", 1920, 1080, 4500),
-            new Resolution("2560x1440", 2560, 1440, 9000),
-            new Resolution("3840x2160", 3840, 2160, 20000),
-        };
-
-        /// <summary>The RTMP size with this name ("854x480", or its height as "480p"); 854x480 when unknown.</summary>
-        public static Resolution RTMPSize(string name)
-        {
-            name = (name ?? "").Trim();
-            return RTMPSizes.FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase))
-                   ?? RTMPSizes.FirstOrDefault(r => string.Equals(r.Height.ToString(CultureInfo.InvariantCulture) + "p", name, StringComparison.OrdinalIgnoreCase))
-                   ?? RTMPSizes[2];
-        }
-
         /// <summary>True while ImportFolder runs.</summary>
         public static bool ImporterRunning;
 
@@ -431,7 +365,7 @@ namespace AlmeLio
             /// Applies one switch (alerton, recordconstant, snapshot, ...) to the device named by
             /// otid and oid or, without one, to the devices of the request's group and location.
             /// </summary>
-            public static async Task SetFlag(string cmd, DeviceTypesObject otid, string oid, QueryTable req)
+            public static async Task SetFlag(string cmd, ObjectType otid, string oid, QueryTable req)
             {
                 var io = GetControl(otid, oid);
                 var targets = io != null ? new List<IAgentControl> { io } : FilterTarget(req);

@@ -100,7 +100,7 @@ namespace AlmeLio.Server
                 if (!r.Handled)
                 {
                     var req = Statics.QueryTable.Parse(fullcmd);
-                    var (res, _) = await Statics.DoCommand(command, (DeviceTypesObject)ot, oid.ToString(CultureInfo.InvariantCulture), req).ConfigureAwait(false);
+                    var (res, _) = await Statics.DoCommand(command, (ObjectType)ot, oid.ToString(CultureInfo.InvariantCulture), req).ConfigureAwait(false);
                     return res;
                 }
             }

@@ -1,0 +1,119 @@
+using System.Text.Json.Nodes;
+using AlmeLio;
+using AlmeLio.Server;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>
+/// The API's command groups, run the way the web server, the relay and the MCP client run
+/// them: through JsonProcessor.LoadJson, on the program's own configuration and objects.
+/// </summary>
+[Collection("Statics")]
+public class JsonProcessorTests
+{
+    private static async Task<JsonNode> Run(string cmd, string args = "", string data = "", int oid = 0, int ot = 0)
+    {
+        string reply = await JsonProcessor.LoadJson(oid, ot, "en", cmd, cmd + args, data);
+        return JsonNode.Parse(reply);
+    }
+
+    // A posted settings form: one section whose items are bound to members of the edited object.
+    private static string Form(string ident, params (string bindto, JsonNode value)[] items)
+    {
+        var list = new JsonArray(items.Select(i => (JsonNode)new JsonObject { ["bindto"] = i.bindto, ["value"] = i.value }).ToArray());
+        return new JsonObject { ["ident"] = ident, ["sections"] = new JsonArray(new JsonObject { ["items"] = list }) }.ToJsonString();
+    }
+
+    private static async Task<int> AddCamera()
+    {
+        var added = await Run("adddevice", "&ot=2&sourceTypeID=2");
+        Assert.Equal("editsource", added["actionResult"]!.ToString());
+        Assert.Equal(2, (int)added["typeID"]!);
+        return (int)added["ID"]!;
+    }
+
+    [Fact]
+    public async Task AddedCameraIsInTheObjectList()
+    {
+        int id = await AddCamera();
+        var list = (await Run("loadobjects")).AsArray();
+        Assert.Contains(list, o => (int)o!["typeID"]! == 2 && (int)o["id"]! == id);
+    }
+
+    [Fact]
+    public async Task CameraSettingsFormSavesIntoItsConfiguration()
+    {
+        int id = await AddCamera();
+        var saved = await Run("editcamera", data: Form(id.ToString(), ("name", "Porch"), ("settings.substream", "/tmp/porch.mp4"), ("recorder.filename", "porch")), oid: id, ot: 2);
+        Assert.Equal("ok", saved["actionResult"]!.ToString());
+        var config = await Run("getobject", $"&ot=2&oid={id}", oid: id, ot: 2);
+        Assert.Equal("Porch", config["name"]!.ToString());
+        Assert.Equal("/tmp/porch.mp4", config["settings"]!["substream"]!.ToString());
+    }
+
+    [Fact]
+    public async Task CameraWithoutASourceIsNotSaved()
+    {
+        int id = await AddCamera();
+        var saved = await Run("editcamera", data: Form(id.ToString(), ("settings.substream", ""), ("recorder.filename", "x")), oid: id, ot: 2);
+        Assert.NotNull(saved["error"]);
+    }
+
+    [Fact]
+    public async Task AlertListAnswers()
+    {
+        var alerts = await Run("getalerts", "&limit=10");
+        Assert.NotNull(alerts);
+        Assert.Null(alerts["error"]);
+    }
+
+    [Fact]
+    public async Task NewScheduleEntryIsStored()
+    {
+        int id = await AddCamera();
+        int before = Statics.Schedule.Count(s => s.objectid == id && s.objecttypeid == 2);
+        await Run("editschedule", data: Form("new", ("time", 480), ("daysofweek", "1,2,3")), oid: id, ot: 2);
+        var entries = Statics.Schedule.Where(s => s.objectid == id && s.objecttypeid == 2).ToList();
+        Assert.Equal(before + 1, entries.Count);
+        Assert.Equal("1,2,3", entries.Last().daysofweek);
+    }
+
+    [Fact]
+    public async Task NewProfileIsListed()
+    {
+        await Run("editprofile", "&ind=-1&name=Night");
+        var profiles = (await Run("loadprofiles")).AsArray();
+        Assert.Contains(profiles, p => p!["name"]!.ToString() == "Night");
+    }
+
+    [Fact]
+    public async Task NewStorageLocationIsAdded()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "json-storage-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+        var saved = await Run("editstorage", data: Form("new", ("Entry", folder)));
+        Assert.Equal("reloadStorage", saved["actionResult"]!.ToString());
+        Assert.Contains(Statics.Conf.MediaDirectories, d => d.Entry == folder);
+        Assert.True(Directory.Exists(folder));
+    }
+
+    [Fact]
+    public async Task NewUserIsAddedAndMismatchedPasswordsAreRefused()
+    {
+        string name = "user" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        var refused = await Run("edituser", data: Form("new", ("username", name), ("password", "secret1"), (null, "secret2"), ("groups", ""), ("isAdmin", true)));
+        Assert.NotNull(refused["error"]);
+        Assert.DoesNotContain(Statics.Conf.Users, u => u.username == name);
+
+        var saved = await Run("edituser", data: Form("new", ("username", name), ("password", "secret1"), (null, "secret1"), ("groups", ""), ("isAdmin", true)));
+        Assert.Equal("reloadUsers", saved["actionResult"]!.ToString());
+        Assert.Contains(Statics.Conf.Users, u => u.username == name);
+    }
+
+    [Fact]
+    public async Task UnknownCommandIsReportedAsNotFound()
+    {
+        string reply = await JsonProcessor.LoadJson(0, 0, "en", "nosuchcommand", "nosuchcommand", "");
+        Assert.Equal(Statics.NotFound, reply);
+    }
+}
