@@ -826,7 +826,7 @@ namespace AlmeLio
                                 ptzCam.CameraObject.ptzschedule.active = s;
                             else
                             {
-                                var ctl = ptzCam.CameraObject.ptzschedule.entries.FirstOrDefault(c => c.ident == entryIdent);
+                                var ctl = ptzCam.CameraObject.ptzschedule.entries.FirstOrDefault(c => c.id == entryIdent);
                                 if (ctl != null)
                                     ctl.active = s;
                             }

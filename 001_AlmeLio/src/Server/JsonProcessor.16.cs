@@ -147,7 +147,7 @@ namespace AlmeLio.Server
                             // The ident is an index into this object's own schedule entries, in
                             // their order within Statics.Schedule, not a global index.
                             int num3 = Convert.ToInt32(text2);
-                            List<ConfigurationData.objectsScheduleEntry> list = Statics.Schedule.Where(p => p.id == oid.ToString() && p.otype == ot).ToList();
+                            List<ConfigurationData.objectsScheduleEntry> list = Statics.Schedule.Where(p => p.objectid == oid && p.objecttypeid == ot).ToList();
                             // An index past the end leaves the unpopulated template as the
                             // response rather than failing.
                             if (list.Count > num3)
@@ -243,11 +243,11 @@ namespace AlmeLio.Server
                         // editschedule; the object's entries are then removed from the shared list
                         // and the shortened copy is appended, moving them to the end of
                         // Statics.Schedule.
-                        List<ConfigurationData.objectsScheduleEntry> list3 = Statics.Schedule.Where(p => p.id == oid.ToString() && p.otype == ot).ToList();
+                        List<ConfigurationData.objectsScheduleEntry> list3 = Statics.Schedule.Where(p => p.objectid == oid && p.objecttypeid == ot).ToList();
                         if (list3.Count > num5)
                         {
                             list3.RemoveAt(num5);
-                            Statics.Schedule.RemoveAll(p => p.id == oid.ToString() && p.otype == ot);
+                            Statics.Schedule.RemoveAll(p => p.objectid == oid && p.objecttypeid == ot);
                             Statics.Schedule.AddRange(list3);
                             // The object reloads so it runs on the updated entries right away.
                             io?.ReloadSchedule();
@@ -259,7 +259,7 @@ namespace AlmeLio.Server
                         break;
                     }
                 case "clearschedule":
-                    Statics.Schedule.RemoveAll(p => p.id == oid.ToString() && p.otype == ot);
+                    Statics.Schedule.RemoveAll(p => p.objectid == oid && p.objecttypeid == ot);
                     // Unlike deleteschedule, io is used without a null check here.
                     io.ReloadSchedule();
                     changed = true;
@@ -270,7 +270,7 @@ namespace AlmeLio.Server
                         string ident2 = Statics.GetVar(fullcmd, "ident");
                         // First throws if no camera has this oid; removal by id does nothing if no
                         // entry matches.
-                        Statics.Cameras.First(p => p.id == oid.ToString()).ptzschedule.entries.RemoveAll((ConfigurationData.objectsCameraPtzscheduleEntry p) => p.id == ident2);
+                        Statics.Cameras.First(p => p.id == oid).ptzschedule.entries.RemoveAll((ConfigurationData.objectsCameraPtzscheduleEntry p) => p.id == ident2);
                         changed = true;
                         response = "{\"actionResult\":\"reloadPTZSchedule\"}";
                         break;
@@ -285,7 +285,7 @@ namespace AlmeLio.Server
                         int num6 = Convert.ToInt32(Statics.GetVar(fullcmd, "ident"));
                         // First throws on no match, so the null-conditional after it never takes
                         // the null path.
-                        ConfigurationData.objectsCamera objectsCamera = Statics.Cameras.First(p => p.id == oid.ToString());
+                        ConfigurationData.objectsCamera objectsCamera = Statics.Cameras.First(p => p.id == oid);
                         List<ConfigurationData.objectsCameraPtzpatrolEntry> list4 = objectsCamera?.ptzpatrol.entries.ToList();
                         if (list4?.Count > num6)
                         {
@@ -299,7 +299,7 @@ namespace AlmeLio.Server
                         break;
                     }
                 case "clearptzpatrol":
-                    Statics.Cameras.First(p => p.id == oid.ToString())?.ptzpatrol.entries.Clear();
+                    Statics.Cameras.First(p => p.id == oid)?.ptzpatrol.entries.Clear();
                     changed = true;
                     response = "{\"actionResult\":\"reloadPTZPatrol\"}";
                     break;

@@ -328,7 +328,7 @@ public static partial class JsonProcessor
 
                         // A format the browser cannot show is rejected by throwing, before the
                         // image is decoded.
-                        var mimetype = Decoder.GetBrowserMimeType(fileBytes);
+                        var mimetype = Imaging.Decoder.GetBrowserMimeType(fileBytes);
 
                         if (mimetype == null)
                             throw new NotSupportedException("Unsupported logo image format.");

@@ -205,8 +205,8 @@ namespace AlmeLio.Server
                     List<string> conllst = new List<string>();
                     // Deletion is refused while any camera or microphone still records to this
                     // location, and the blocking device names are returned and logged.
-                    conllst.AddRange(Statics.Cameras.Where(p => p.directoryIndex == delstorageInput.id).Select(p => p.name));
-                    conllst.AddRange(Statics.Microphones.Where(p => p.directoryIndex == delstorageInput.id).Select(p => p.name));
+                    conllst.AddRange(Statics.Cameras.Where(p => p.settings.directoryIndex == delstorageInput.id).Select(p => p.name));
+                    conllst.AddRange(Statics.Microphones.Where(p => p.settings.directoryIndex == delstorageInput.id).Select(p => p.name));
 
                     if (conllst.Count > 0)
                     {
