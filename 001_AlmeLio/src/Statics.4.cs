@@ -1377,7 +1377,7 @@ namespace AlmeLio
                         armed,
                         objects = Statics.Controls.Count,
                         objectsOnline = Statics.Controls.Count(c => c.IsEnabled),
-                        objectsRunning = Statics.Controls.Count(c => (c.Source?.Width ?? 0) > 0),
+                        objectsRunning = Statics.Controls.Count(c => c.MediaSource?.IsRunning == true),
                         commsConnected = CommsFlow.Connected,
                         machineid = Conf.UniqueID,
                         machinename = Conf.MachineName,
