@@ -64,7 +64,7 @@ namespace AlmeLio.Server
 
         /// <summary>
         /// Runs one API command: the web server's command.jpg, the relay and the MCP client call
-        /// it. The command goes to the save handlers when data holds JSON, then to the load
+        /// it. The command goes to the save handlers when data is a JSON object, then to the load
         /// handlers, and last to the device commands of Statics.DoCommand. Returns the JSON reply.
         /// </summary>
         public static async Task<string> LoadJson(int oid, int ot, string lc, string cmd, string fullcmd, string data, RTCSession session = null)
@@ -80,8 +80,8 @@ namespace AlmeLio.Server
                 if (command == "loadobjects")
                     return GetObjectsListJson();
 
-                JsonNode d = GetJsonObject(data);
-                if (d != null)
+                // Posted forms and settings are JSON objects; other data goes to the load handlers.
+                if (GetJsonObject(data) is JsonObject d)
                 {
                     foreach (var h in SaveHandlers)
                     {
