@@ -38,6 +38,19 @@ namespace AlmeLio.Server
             };
         }
 
+        /// <summary>The OAuth client file of a Nest device-access project, as kept in Conf.NestConfig.</summary>
+        internal sealed class NestAuth
+        {
+            public NestAuthClient web { get; set; }
+
+            internal sealed class NestAuthClient
+            {
+                public string client_id { get; set; }
+                public string project_id { get; set; }
+                public string client_secret { get; set; }
+            }
+        }
+
         // USB hot-plug notifications of Windows (cfgmgr32).
         private const int CM_NOTIFY_ACTION_DEVICEINTERFACEARRIVAL = 0;
         private const int CM_NOTIFY_ACTION_DEVICEINTERFACEREMOVAL = 1;
