@@ -47,7 +47,6 @@ namespace AlmeLio.Server
             {
                 public string client_id { get; set; }
                 public string project_id { get; set; }
-                public string client_secret { get; set; }
             }
         }
 
