@@ -570,7 +570,7 @@ namespace AlmeLio.Server
                 case "aiobject":
                     response = Helper.GetResourceText($"api/aiobject.json");
                     // First throws when no camera has this oid.
-                    var cam = Statics.Cameras.First(p => p.oid == oid);
+                    var cam = Statics.Cameras.First(p => p.id == oid);
                     var ct = LLMs.AI.GetContextObjects(cam);
                     var n = PopulateResponse(response, cam.Conf.Ai, lc);
                     ((JsonNode)n.AsObject())["ICODE"] = JsonValue.Create(cam.oid);
