@@ -1,5 +1,6 @@
 using FFmpeg.AutoGen;
 using System.Diagnostics;
+using AlmeLio.RealTime;
 using Logger = AlmeLio.Utilities.Logger;
 
 

@@ -6,7 +6,6 @@ using System.Collections.Concurrent;
 using AlmeLio.Utilities;
 using AlmeLio.Objects;
 using System.Text.Json;
-using AlmeLio.Helpers;
 
 namespace AlmeLio
 {

@@ -1,6 +1,4 @@
-using AlmeLio.ObjectInterfaces;
 using AlmeLio.Objects;
-using AlmeLio.PTZControllers;
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;

@@ -17,7 +17,6 @@ using AlmeLio.Server.WebRTC;
 using AlmeLio.SignalR;
 using AlmeLio.Utilities;
 using SharedLogic.Utilities;
-using static ConfigurationData.VsdSettings;
 using AlmeLio.Sources.Audio;
 using System.Text.Json;
 
@@ -25,7 +24,7 @@ namespace AlmeLio
 {
     public static partial class Statics
     {
-        public static async Task<(string, bool)> DoCommand(string cmd, DeviceTypesObject otid, string oid, QueryTable req)
+        public static async Task<(string, bool)> DoCommand(string cmd, ObjectType otid, string oid, QueryTable req)
         {
             bool restartScheduler = false;
             string result = OK;

@@ -2,14 +2,10 @@ using ConfigurationData;
 using AlmeLio.AI.Models;
 using AlmeLio.AI.ONNX;
 using AlmeLio.Analyzers;
-using AlmeLio.Core.Recorders;
-using AlmeLio.Database.DataModels;
+using AlmeLio.Enums;
 using AlmeLio.Objects;
 using AlmeLio.Objects.Helpers;
-using AlmeLio.PlateRecognizer;
 using AlmeLio.Utilities;
-using AlmeLio.Utilities.IO;
-using SharedCrypto;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -171,14 +167,14 @@ namespace AlmeLio
                         // The source name of a WASAPI device is cleared because the old device
                         // name may not exist on this machine, and that case is logged as an error
                         // so the user picks the device again.
-                        if (mic.settings.sourceindex == (int)MicrophoneSourceType.MP3)
+                        if (mic.settings.sourceindex == (int)DeviceTypesAudio.MP3)
                         {
-                            mic.settings.sourceindex = (int)MicrophoneSourceType.Network;
+                            mic.settings.sourceindex = (int)DeviceTypesAudio.FFMPEG;
                             Logger.LogMessage(mic.name + ": MP3 source type retired - moved to Network Microphone");
                         }
-                        else if (mic.settings.sourceindex == (int)MicrophoneSourceType.WASAPI)
+                        else if (mic.settings.sourceindex == (int)DeviceTypesAudio.WASAPI)
                         {
-                            mic.settings.sourceindex = (int)MicrophoneSourceType.Computer;
+                            mic.settings.sourceindex = (int)DeviceTypesAudio.Local;
                             mic.settings.sourcename = "";
                             Logger.LogError(mic.name + ": WASAPI source type retired - moved to Local Device, select the device again");
                         }
@@ -741,7 +737,7 @@ namespace AlmeLio
                                 {
                                     ident = Guid.NewGuid().ToString(),
                                     objectid = cam.id,
-                                    objecttypeid = (int)AgentObjectType.Camera,
+                                    objecttypeid = (int)ObjectType.Camera,
                                     type = "TR",
                                     mode = "objectfound",
                                     zonematch = cam.objectdetect.zonematch,

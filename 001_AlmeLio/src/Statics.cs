@@ -2,7 +2,7 @@ using AlmeLio.DataConverter;
 using AlmeLio.RealTime;
 using AlmeLio.Utilities;
 using ConfigurationData;
-using Enums;
+using AlmeLio.Enums;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

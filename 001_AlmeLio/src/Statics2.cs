@@ -10,24 +10,8 @@ namespace AlmeLio
         /// Streaming configuration. These are the single places where the
         /// stream-size ceilings live, so policy changes don't need a tour of Statics.
         /// </summary>
-        public static class Streaming
+        public static partial class Streaming
         {
-            /// <summary>
-            /// Local-network stream ceiling for unlicensed (free) installs -- 720p.
-            /// Intentionally not tied to <see cref="FreeLicense"/> so the two can
-            /// diverge later (e.g. if the free install limit grows the local cap can stay).
-            /// </summary>
-            public const string FreeMaxStreamSize = "720p";
-
-            /// <summary>Internet/remote (GES/Relay) stream ceiling -- 1440p.</summary>
-            public const string RemoteMaxStreamSize = "1440p";
-
-            /// <summary>
-            /// The top stream size the current license entitles ("4K" for premium,
-            /// "1440p" for free). Derived from the existing license entitlements.
-            /// </summary>
-            public static string LicenseMaxStreamSize => FreeLicense ? RemoteMaxStreamSize : "4K";
-
             /// <summary>
             /// Activation-time default. When the license cap is enforced locally, the stored
             /// ceiling is set to the license cap if it's missing, above the cap, or

@@ -4,7 +4,6 @@ using AlmeLio.Objects;
 using AlmeLio.RealTime;
 using AlmeLio.Sources.Audio;
 using AlmeLio.Sources.Combined.FFAsync;
-using AlmeLio.Sources.Files;
 using AlmeLio.Utilities;
 using AlmeLio.YUVTools;
 using System;
@@ -438,7 +437,7 @@ public unsafe class StreamController
         _cts.Dispose();
     }
 
-    public event NewPacketEventHandler NewPacket;
+    public event AlmeLio.Sources.NewPacketEventHandler NewPacket;
 
     /// <summary>
     /// Runs at most once per stream position; _endOfStreamReached is cleared only by a seek. The

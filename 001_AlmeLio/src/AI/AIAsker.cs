@@ -7,7 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Text.RegularExpressions;
-using static AlmeLio.Enums;
+using AlmeLio.Enums;
 using System.Collections.Concurrent;
 using Emgu.CV.Structure;
 
@@ -282,7 +282,7 @@ namespace AlmeLio.AI
 
             // In Interval mode the timing check inside Process is the only gate; in other modes
             // NeedsRun decides.
-            if (NeedsRun() || _obj.mode == (int)AskMode.Interval)
+            if (NeedsRun() || _obj.mode == (int)GeminiMode.Interval)
             {
                 Process(frame);
             }

@@ -33,8 +33,8 @@ namespace AlmeLio.AI
         private bool _failed;
         public Enums.AIProvider Provider;
 
-        private Lazy<Encoder> _lazyEncoder;
-        internal Encoder Encoder => _lazyEncoder.Value;
+        private Lazy<Imaging.Encoder> _lazyEncoder;
+        internal Imaging.Encoder Encoder => _lazyEncoder.Value;
 
         private readonly Queue<double> _inferenceTimes = new Queue<double>();
         private double _inferenceTimeTotal;
@@ -88,7 +88,7 @@ namespace AlmeLio.AI
         {
             _mode = mode;
 
-            _lazyEncoder = new Lazy<Encoder>(() =>
+            _lazyEncoder = new Lazy<Imaging.Encoder>(() =>
             {
                 return EncoderPool.Pool.Get();
             });

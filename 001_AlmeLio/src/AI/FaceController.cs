@@ -1,9 +1,7 @@
-using AgentOffice;
 using AlmeLio.AI.FaceRecognizers;
 using AlmeLio.AI.Models;
 using AlmeLio.MQTT;
 using AlmeLio.Objects;
-using AlmeLio.Objects.CameraProperties;
 using AlmeLio.Objects.Helpers;
 using AlmeLio.Utilities;
 using Emgu.CV;
@@ -15,7 +13,7 @@ using System.Net.Http;
 using System.Text.Json;
 using AlmeLio;
 using AlmeLio.YUVTools;
-using static AlmeLio.Enums;
+using AlmeLio.Enums;
 using static AlmeLio.MQTT.MQTTGateway;
 /// <summary>
 /// Orchestrates face detection and recognition for a camera stream, binding configuration,

@@ -9,7 +9,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using AlmeLio.DataBase;
 using AlmeLio.Utilities;
 
 namespace AlmeLio.Analytics
@@ -275,7 +274,7 @@ namespace AlmeLio.Analytics
 
         internal static string CameraName(string ident)
         {
-            foreach (AlmeLio.ConfigurationData.objectsCamera cam in Statics.Cameras)
+            foreach (ConfigurationData.objectsCamera cam in Statics.Cameras)
             {
                 // Returns the first camera whose analytics ident matches, or null when none does.
                 if (cam?.analytics?.ident == ident)

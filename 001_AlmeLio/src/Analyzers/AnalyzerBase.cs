@@ -1,4 +1,4 @@
-using AlmeLio.ConfigurationData;
+using ConfigurationData;
 using AlmeLio.Utilities;
 using Emgu.CV;
 using Emgu.CV.CvEnum;

@@ -8,7 +8,6 @@ using Amazon.S3;
 using Amazon.S3.Model;
 using Amazon.S3.Transfer;
 using AlmeLio;
-using AlmeLio.Interfaces;
 using AlmeLio.Utilities;
 using CloudProvider = AlmeLio.Cloud.CloudBase;
 

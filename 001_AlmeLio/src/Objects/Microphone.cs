@@ -1,11 +1,11 @@
 using System.Xml.Serialization;
-using Agent.Sources.Audio.streams;
 using AlmeLio.AI.Audio;
 using AlmeLio.Sources;
 using AlmeLio.Sources.Audio.streams;
 using AlmeLio.Sources.Combined;
 using AlmeLio.Sources.Combined.FFAsync;
 using AlmeLio.Sources.Video;
+using AlmeLio.Enums;
 using AlmeLio.Utilities;
 namespace AlmeLio.Objects;
 
@@ -17,9 +17,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using AI;
-using ClarityML;
 using Emgu.CV;
-using FFmpeg.AutoGen;
+using global::FFmpeg.AutoGen;
 using Helpers;
 using Imaging;
 using MailKit;
@@ -38,7 +37,6 @@ using Sources.Combined.FFAsync;
 using Sources.Video;
 using SQL;
 using Utilities;
-using static Server.SMTP;
 using static AlmeLio.Utilities.PluginHelper.PluginConfig;
 
 public class Microphone : AgentControlBase, IAgentControl, IDisposable, IAsyncTickable

@@ -14,7 +14,7 @@ using AlmeLio.Utilities;
 using Rtsp;
 using Rtsp.Messages;
 using Rtsp.Sdp;
-using static AlmeLio.Enums;
+using AlmeLio.Enums;
 
 namespace AlmeLio.Onvif
 {

@@ -16,7 +16,6 @@ using AlmeLio.Sources.Video;
 using AlmeLio.Objects;
 using AlmeLio.SQL;
 using AlmeLio.Objects.Helpers;
-using AlmeLio.Objects.Clustering;
 using AlmeLio.Talk;
 using AlmeLio.YUVTools;
 
@@ -28,7 +27,6 @@ using AlmeLio.Imaging;
 using ConfigurationData;
 using System.Collections.Concurrent;
 using AlmeLio.Server.WebRTC;
-using AlmeLio.SQL.SQLObjects;
 using AlmeLio.Server;
 using System.Text;
 using AlmeLio.Utilities;

@@ -1,7 +1,8 @@
 using AlmeLio.LocalServer;
 using AlmeLio.Imaging;
 using AlmeLio.YUVTools;
-using Enums;
+using AlmeLio.Enums;
+using System.Drawing;
 using AlmeLio.Utilities;
 using Emgu.CV.Structure;
 using AlmeLio.Objects;
@@ -48,7 +49,7 @@ namespace AlmeLio.RealTime
 
             try
             {
-                Encoder enc = null;
+                Imaging.Encoder enc = null;
                 var token = req.RequestAborted;
                 try
                 {

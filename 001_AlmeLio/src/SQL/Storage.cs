@@ -2,8 +2,6 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Text.Json;
-using AlmeLio.Extensions;
-using AlmeLio.HTML;
 using AlmeLio.Utilities;
 using SQLite;
 

@@ -1,7 +1,5 @@
 using AlmeLio.Objects;
 using AlmeLio.Objects.Helpers;
-using AlmeLio.Objects.Mobile;
-using AlmeLio.PushServices;
 using AlmeLio.SQL;
 using AlmeLio.Utilities;
 using System;

@@ -10,7 +10,6 @@ using AlmeLio.Utilities;
 using AlmeLio.Objects;
 using System.Text;
 using System.Text.Json;
-using AlmeLio.Sip;
 using System.Text.Json.Nodes;
 using System.Drawing;
 using AlmeLio.FFmpegHelpers;

@@ -1,10 +1,8 @@
-global using Ai;
 global using AlmeLio;
 global using AlmeLio.MQTT;
 global using AlmeLio.Server;
 global using AlmeLio.Server.WebRTC;
 global using AlmeLio.SQL;
-global using Enums;
 global using System.Text;
 global using System.Text.Encodings.Web;
 global using System.Text.Json;
@@ -12,7 +10,6 @@ global using System.Text.Json.Nodes;
 global using System.Threading.Tasks;
 global using System.Web;
 using AlmeLio.Cloud;
-using AlmeLio.Database;
 using AlmeLio.FFmpegHelpers;
 using AlmeLio.MQTT;
 using AlmeLio.Objects;
@@ -20,7 +17,7 @@ using AlmeLio.Objects.Helpers;
 using AlmeLio.SignalR;
 using AlmeLio.SQL;
 using AlmeLio.Utilities;
-using Enums;
+using AlmeLio.Enums;
 using MimeKit;
 using OnvifDiscovery;
 using System;
@@ -29,7 +26,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using static AlmeLio.AgentServer;
 
 namespace AlmeLio.Server
 {

@@ -10,8 +10,8 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using static AlmeLio.ConfigurationData;
-using static AlmeLio.Enums;
+using ConfigurationData;
+using AlmeLio.Enums;
 
 namespace AlmeLio.Server
 {

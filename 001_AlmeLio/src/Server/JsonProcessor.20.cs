@@ -1,4 +1,3 @@
-using AgentDVR.Fonts;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -16,13 +15,10 @@ using System.Web;
 using AlmeLio.Imaging;
 using AlmeLio.AI.ONNX;
 using AlmeLio.Analytics;
-using AlmeLio.Motion;
 using AlmeLio.Objects;
 using AlmeLio.SQL;
-using AlmeLio.Server.API;
 using AlmeLio.Server.WebRTC;
 using AlmeLio.Utilities;
-using AlmeLio.Web;
 
 namespace AlmeLio.Server;
 

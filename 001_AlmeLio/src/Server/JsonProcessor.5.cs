@@ -19,7 +19,6 @@ using System.Threading.Tasks;
 using System.Web;
 using AlmeLio.Analytics;
 using AlmeLio.AI.ONNX;
-using AlmeLio.AI.Vendors.AgentDVR.Commands;
 using AlmeLio.Objects;
 using AlmeLio.Server.WebRTC;
 using AlmeLio.SQL;

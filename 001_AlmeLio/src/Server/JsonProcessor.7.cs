@@ -1,8 +1,6 @@
 using AlmeLio.Objects;
 using AlmeLio.Objects.Helpers;
-using AlmeLio.Objects.ViewModels;
 using AlmeLio.RealTime;
-using AlmeLio.Server.Controls;
 using AlmeLio.Server.WebRTC;
 using AlmeLio.Utilities;
 using Emgu.CV.XImgproc;
@@ -21,15 +19,10 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Policy;
-using System.ServiceModel.Channels;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using static ConfigurationData;
-using static AlmeLio.CustomLayout;
-using static AlmeLio.CustomLayoutElement;
-using static AlmeLio.Objects.Helpers.AgentModels;
-using static AlmeLio.Server.Controls.SMTP_Server;
+using ConfigurationData;
 using static AlmeLio.Statics;
 using static System.Net.Mime.MediaTypeNames;
 
@@ -133,8 +126,8 @@ namespace AlmeLio.Server
                     // simple form.
                     switch (Statics.Platform)
                     {
-                        case Enums.Platforms.PLATFORM_WINDOWS:
-                        case Enums.Platforms.PLATFORM_MAC:
+                        case Enums.Platforms.Windows32 or Enums.Platforms.Windows64:
+                        case Enums.Platforms.OSX64 or Enums.Platforms.OSXARM64:
                             resp = Helper.GetResourceText("api/editstorage.json");
                             break;
                         default:

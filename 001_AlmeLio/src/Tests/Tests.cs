@@ -3,11 +3,10 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 
 using AlmeLio;
-using AlmeLio.LPR;
 using AlmeLio.Objects;
 using AlmeLio.PTZController;
 using AlmeLio.Sources.Video;
-using static AlmeLio.ConfigurationData;
+using ConfigurationData;
 
 namespace AlmeLio.Tests
 {

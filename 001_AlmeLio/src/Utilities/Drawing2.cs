@@ -4,6 +4,7 @@ using ConfigurationData;
 using Emgu.CV.Structure;
 using Emgu.CV;
 using SixLabors.Fonts;
+using Font = SixLabors.Fonts.Font;
 using U = AlmeLio.YUVTools.Processing;
 using AlmeLio.YUVTools;
 

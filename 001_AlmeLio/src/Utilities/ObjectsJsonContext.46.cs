@@ -2,6 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace AlmeLio.Utilities;
 
-[JsonSerializable(typeof(ConfigurationData.objects))]
+[JsonSerializable(typeof(global::ConfigurationData.objects))]
 [JsonSourceGenerationOptions(WriteIndented = true)]
 internal partial class ObjectsJsonContext : JsonSerializerContext { }

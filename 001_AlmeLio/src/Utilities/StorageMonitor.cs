@@ -8,14 +8,10 @@ using System.Threading;
 using System.Text;
 using System.Text.Json;
 using System.Globalization;
-using AlmeLio.Controls;
 using AlmeLio.Objects;
 using AlmeLio.Server.WebRTC;
-using AlmeLio.Server.Http;
 using AlmeLio.SQL;
-using AlmeLio.Services.Audio;
 using System.Net.Http.Headers;
-using AgentDVR.Fonts;
 
 namespace AlmeLio.Utilities
 {

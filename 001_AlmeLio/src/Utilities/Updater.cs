@@ -1,4 +1,3 @@
-using AlmeLio.Entities;
 using AlmeLio.Enums;
 using AlmeLio.Objects;
 using AlmeLio.Server.WebRTC;

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using AlmeLio.Entities;
 using AlmeLio.Enums;
 
 namespace AlmeLio.Utilities

@@ -13,7 +13,6 @@ using AlmeLio.AI.ONNX;
 using AlmeLio.Imaging;
 using AlmeLio.YUVTools;
 using AlmeLio.AI.Models;
-using ConfigurationData = AlmeLio.ConfigurationData;
 using AlmeLio.Objects;
 using Emgu.CV.Util;
 using Microsoft.ML.OnnxRuntime;
@@ -737,7 +736,7 @@ namespace AlmeLio.AI.FaceRecognizers
                 CvInvoke.Resize(faceCrop, thumbMat, new Size(64, 64), 0, 0, Inter.Area);
 
                 // 2. Encode once at the end
-                Encoder enc = EncoderPool.Pool.Get();
+                Imaging.Encoder enc = EncoderPool.Pool.Get();
                 Mat convert = null;
                 try
                 {

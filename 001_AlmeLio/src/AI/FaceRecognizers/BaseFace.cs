@@ -2,7 +2,6 @@ using AlmeLio.Objects;
 using Emgu.CV;
 using System;
 using System.Threading.Tasks;
-using ConfigurationData = AlmeLio.ConfigurationData;
 
 namespace AlmeLio.AI.FaceRecognizers
 {

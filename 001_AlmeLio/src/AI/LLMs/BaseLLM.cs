@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 
 using AlmeLio.Objects;
 using AlmeLio.Utilities;
-using AgentOffline;
 using Emgu.CV;
 
 namespace AlmeLio.AI.LLMs

@@ -1,5 +1,4 @@
 using AlmeLio.AI.ONNX;
-using AlmeLio.Helpers;
 using AlmeLio.Objects;
 using AlmeLio.Utilities;
 using AlmeLio.YUVTools;

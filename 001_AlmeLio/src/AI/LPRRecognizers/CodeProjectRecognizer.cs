@@ -1,5 +1,4 @@
 using AlmeLio.AI.Models;
-using AlmeLio.Helpers;
 using AlmeLio.Objects;
 using AlmeLio.Utilities;
 using AlmeLio.YUVTools;

@@ -7,7 +7,7 @@ using Emgu.CV;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using System.Text.Json;
-using static AlmeLio.ConfigurationData;
+using ConfigurationData;
 using FoundObject = AlmeLio.AI.Models.ObjectResponse.FoundObject;
 
 namespace AlmeLio.AI.ObjectRecognizers

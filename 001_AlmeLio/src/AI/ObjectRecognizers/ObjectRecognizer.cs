@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 using AlmeLio.AI.Models;
 using AlmeLio.Objects;
 using Emgu.CV;
-using static AlmeLio.Utilities.Extensions;
+using static AlmeLio.Extensions;
 
 namespace AlmeLio.AI.ObjectRecognizers
 {

@@ -10,7 +10,7 @@ using AlmeLio.YUVTools;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
-using Enums;
+using AlmeLio.Enums;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -220,11 +220,11 @@ public class TimelapseController : IDisposable
             // a .jpg extension. A second full-size image is written next to it with the
             // "_large.jpg" suffix.
             var fn = fileName.Replace(_camera.Folder, _camera.Folder + "thumbs" + Statics.DS).ReplaceExtension(".jpg");
-            Encoder.EncodeStaticToFile(bmp, new Size(96, 72), fn);
+            Imaging.Encoder.EncodeStaticToFile(bmp, new Size(96, 72), fn);
             FileOperations.SetFilePermissions(fn);
 
             fn = fn.ReplaceExtension("_large.jpg");
-            Encoder.EncodeStaticToFile(bmp, s, fn, 0, "Timelapse");
+            Imaging.Encoder.EncodeStaticToFile(bmp, s, fn, 0, "Timelapse");
             FileOperations.SetFilePermissions(fn);
 
             _timelapseStart = DateTime.UtcNow;
@@ -421,7 +421,7 @@ public class TokenHelper
         // snapshot.
         if (_camera.Connected)
         {
-            Encoder enc = null;
+            Imaging.Encoder enc = null;
             try
             {
                 enc = EncoderPool.Pool.Get();

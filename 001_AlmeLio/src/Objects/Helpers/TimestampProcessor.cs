@@ -10,7 +10,7 @@ using Emgu.CV;
 using Emgu.CV.CvEnum;
 using Emgu.CV.Util;
 using SixLabors.Fonts;
-using static AlmeLio.ConfigurationData;
+using ConfigurationData;
 
 namespace AlmeLio.Objects.Helpers
 {
@@ -306,7 +306,7 @@ namespace AlmeLio.Objects.Helpers
             // changes.
             int fontSize = style.FontSizeFor(imageWidth);
 
-            Font font = Drawing.GetFont(
+            SixLabors.Fonts.Font font = Drawing.GetFont(
                 camera.settings.fontfamily,
                 fontSize,
                 camera.settings.fontbold,

@@ -13,7 +13,6 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Timers;
-using AlmeLio.Services;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Xml;

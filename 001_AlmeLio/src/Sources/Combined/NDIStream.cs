@@ -8,7 +8,7 @@ using AlmeLio.Sources.Video;
 using AlmeLio.Utilities;
 using Emgu.CV;
 using NAudio.Wave;
-using Extensions = AlmeLio.Utilities.Extensions;
+using Extensions = AlmeLio.Extensions;
 using Timer = System.Timers.Timer;
 using System.Drawing;
 using System.Runtime.InteropServices;

@@ -8,7 +8,6 @@ using System.Text;
 using FFmpeg.AutoGen;
 using System.Runtime.InteropServices;
 using AlmeLio.Utilities;
-using AlmeLio.Video;
 using AlmeLio.YUVTools;
 using AlmeLio.RealTime;
 using AlmeLio.Objects;

@@ -1,6 +1,6 @@
 using AlmeLio.Objects;
 using AlmeLio.Utilities;
-using AlmeLio.Communication;
+using ConfigurationData;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
 using System;

@@ -5,7 +5,7 @@ using AlmeLio.Talk;
 using AlmeLio.Utilities;
 using Emgu.CV;
 using Emgu.CV.Structure;
-using Enums;
+using AlmeLio.Enums;
 using NAudio.Wave;
 using System;
 using System.Buffers;

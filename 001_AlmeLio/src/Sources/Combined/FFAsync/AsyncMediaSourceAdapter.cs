@@ -4,7 +4,7 @@ using AlmeLio.Sources.Video;
 using AlmeLio.Talk;
 using AlmeLio.Utilities;
 using Emgu.CV;
-using Enums;
+using AlmeLio.Enums;
 using NAudio.Wave;
 using System;
 using System.Buffers;

@@ -37,7 +37,7 @@ public class SourceConfigurator
 		public unsafe AVDictionary* ConfigureMicrophoneInput(string finalUrl)
 			{
 				AVDictionary* opts=null;
-				if(_config.AudioType==Enums.AudioTypes.FF)
+				if(_config.AudioType==Enums.DeviceTypesAudio.Local)
 					{
 						_inputFormat=ffmpeg.av_find_input_format(_currentDevice.Library);
 						if(_inputFormat==null)
