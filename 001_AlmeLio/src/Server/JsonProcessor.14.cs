@@ -19,7 +19,6 @@ using AlmeLio.SQL;
 using AlmeLio.Utilities;
 using AlmeLio.Enums;
 using MimeKit;
-using OnvifDiscovery;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

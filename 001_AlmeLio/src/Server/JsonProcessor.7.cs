@@ -3,7 +3,6 @@ using AlmeLio.Objects.Helpers;
 using AlmeLio.RealTime;
 using AlmeLio.Server.WebRTC;
 using AlmeLio.Utilities;
-using Emgu.CV.XImgproc;
 using MimeKit;
 using PuppeteerSharp;
 using System.Buffers.Text;
