@@ -12,7 +12,7 @@ namespace AlmeLio.Server
 {
     public static partial class JsonProcessor
     {
-        public static async Task<CommandResult> ProcessCommand(string command, string fullcmd, string data, int oid, string lc, WebServer.ConnectionSession? session = null)
+        private static async Task<CommandResult> LoadAnalytics(string command, int oid, int ot, string lc, string fullcmd, string data, WebRTC.RTCSession session, Objects.IAgentControl io)
         {
             // The admin check runs before the switch, so every analytics command is refused
             // without an admin session. This includes those that never check the subscription,
@@ -196,7 +196,7 @@ namespace AlmeLio.Server
                     // Clearing is allowed only for a camera that already appears among the stored
                     // sources. A missing or non-numeric source becomes 0 and must still match a
                     // source.
-                    if ((await analyticsStore.Sources().ConfigureAwait(false)).Any(source => source.cam == ccam) == false)
+                    if ((await analyticsStore.Sources().ConfigureAwait(false)).Any(source => source.Kind == AnalyticsSourceRow.Camera && source.Id == ccam) == false)
                         return CommandResult.Ok("{\"error\":\"unknown source\"}", false, false);
                     // The second argument selects paths when true and heat otherwise. The 'what'
                     // value was limited to these two just above.
@@ -226,7 +226,7 @@ namespace AlmeLio.Server
                 case "analyticsheat":
                 case "analyticslive":
                 case "analyticscounterhistory":
-                    return CommandResult.Ok(AnalyticsRunner.Allowed ? await AnalyticsData(command, fullcmd).ConfigureAwait(false) : JsonProcessor.FormatResponse(JsonProcessor.ResponseErrorTemplate, "subscriptionrequired", lc), false, false);
+                    return CommandResult.Ok(AnalyticsRunner.Allowed ? await AnalyticsJson(command, fullcmd).ConfigureAwait(false) : JsonProcessor.FormatResponse(JsonProcessor.ResponseErrorTemplate, "subscriptionrequired", lc), false, false);
 
                 case "showanalytics":
                 {
