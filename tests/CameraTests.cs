@@ -1,0 +1,175 @@
+using System.Drawing;
+using AlmeLio;
+using AlmeLio.Enums;
+using AlmeLio.Imaging;
+using AlmeLio.Objects;
+using AlmeLio.YUVTools;
+using ConfigurationData;
+using Emgu.CV;
+using Emgu.CV.Structure;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>
+/// A camera reading a local video file, started the way the program starts its cameras, with
+/// its own source, frame path, detector and writers, its media in a folder of its own.
+/// </summary>
+[Collection("Statics")]
+public class CameraTests
+{
+    // A video file of raw MJPEG (JPEG pictures back to back, which FFmpeg plays at 25 fps):
+    // a white square sliding to and fro over a grey picture, or standing still.
+    private static string VideoFile(bool moving)
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"camtest-{Guid.NewGuid():N}.mjpeg");
+        using var file = File.Create(path);
+        for (int i = 0; i < 100; i++)
+        {
+            using var frame = Processing.CreateMat(new Size(320, 240), new Bgr(128, 128, 128));
+            int x = moving ? Math.Abs(i * 8 % 400 - 200) : 100;
+            Processing.FillRectangle(frame, new Rectangle(x, 60, 120, 120), new Bgr(255, 255, 255));
+            file.Write(Encoder.EncodeStatic(frame));
+        }
+        return path;
+    }
+
+    private static Camera StartCamera(bool moving, Action<objectsCamera> setup = null)
+    {
+        var media = new configurationDirectory
+        {
+            ID = Statics.Conf.MediaDirectories.Max(d => d.ID) + 1,
+            Entry = Path.Combine(Path.GetTempPath(), $"camtest-{Guid.NewGuid():N}") + Path.DirectorySeparatorChar
+        };
+        Statics.Conf.MediaDirectories.Add(media);
+
+        var cam = Statics.NewCamera(DeviceTypesVideo.File);
+        var oc = cam.CameraObject;
+        oc.settings.directoryIndex = media.ID;
+        oc.settings.substream = VideoFile(moving);
+        oc.settings.loopfile = true;
+        oc.detector.type = "Simple";
+        oc.detector.enabled = true;
+        setup?.Invoke(oc);
+        cam.Enable();
+        return cam;
+    }
+
+    private static bool WaitFor(Func<bool> done, int seconds = 30)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < until)
+        {
+            if (done())
+                return true;
+            Thread.Sleep(100);
+        }
+        return done();
+    }
+
+    private static void Stop(Camera cam)
+    {
+        cam.Disable();
+        WaitFor(() => !cam.IsEnabled, 10);
+        Statics.Controls.Remove(cam);
+        cam.Dispose();
+    }
+
+    [Fact]
+    public void DeliversFramesFromAVideoFile()
+    {
+        var cam = StartCamera(true);
+        try
+        {
+            Assert.True(WaitFor(() => cam.LastFrameVersion > 10));
+            using var frame = new Mat();
+            Assert.True(cam.GetLastFrame(frame));
+            Assert.Equal(new Size(320, 240), frame.RealSize());
+            Assert.Equal((320, 240), (cam.Width, cam.Height));
+        }
+        finally
+        {
+            Stop(cam);
+        }
+    }
+
+    [Fact]
+    public void DetectsMotionAndRaisesItsAlert()
+    {
+        var cam = StartCamera(true, oc =>
+        {
+            oc.alerts.active = true;
+            oc.alerts.mode = "detected";
+        });
+        try
+        {
+            Assert.True(WaitFor(() => cam.AlertCount > 0));
+            Assert.True(cam.AnalyzerLevel > 0);
+        }
+        finally
+        {
+            Stop(cam);
+        }
+    }
+
+    // The same camera on a picture that does not change: the detector settles and no alert is
+    // raised.
+    [Fact]
+    public void StillPictureRaisesNoAlert()
+    {
+        var cam = StartCamera(false, oc =>
+        {
+            oc.alerts.active = true;
+            oc.alerts.mode = "detected";
+        });
+        try
+        {
+            Assert.True(WaitFor(() => cam.LastFrameVersion > 10));
+            Thread.Sleep(4000);
+            Assert.Equal(0, cam.AlertCount);
+        }
+        finally
+        {
+            Stop(cam);
+        }
+    }
+
+    [Fact]
+    public void RecordsAClipOfTheMotion()
+    {
+        var cam = StartCamera(true, oc =>
+        {
+            oc.detector.recordmode = (int)RecordMode.Detect;
+            oc.recorder.minrecordtime = 1;
+            oc.recorder.maxrecordtime = 3;
+            oc.recorder.inactiverecord = 1;
+        });
+        try
+        {
+            Assert.True(WaitFor(() => cam.Recording));
+            Assert.True(WaitFor(() => !cam.Recording && Directory.Exists(cam.Folder) &&
+                                      Directory.GetFiles(cam.Folder, "*" + cam.FileExtension).Any(f => new FileInfo(f).Length > 1000)));
+        }
+        finally
+        {
+            Stop(cam);
+        }
+    }
+
+    [Fact]
+    public void SavesASnapshotToItsFolder()
+    {
+        var cam = StartCamera(true);
+        try
+        {
+            Assert.True(WaitFor(() => cam.LastFrameVersion > 0));
+            var path = cam.SaveFrame("manual", false);
+            Assert.StartsWith(cam.Folder + "grabs", path);
+            Assert.True(new FileInfo(path).Length > 0);
+        }
+        finally
+        {
+            Stop(cam);
+        }
+    }
+}
