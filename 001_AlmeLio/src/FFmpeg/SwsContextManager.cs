@@ -4,6 +4,14 @@ using System.Collections.Concurrent;
 
 namespace AlmeLio.FFmpeg
 {
+    /// <summary>
+    /// Key of a pooled scaler: source and target size and pixel format plus the SWS_* scale flags.
+    /// </summary>
+    public readonly record struct ConversionParams(
+        int SrcWidth, int SrcHeight, AVPixelFormat SrcFormat,
+        int DstWidth, int DstHeight, AVPixelFormat DstFormat,
+        int scaleMode);
+
     public sealed class SwsContextManager
     {
         private static readonly Lazy<SwsContextManager> _lazyInstance = new(() => new SwsContextManager());

@@ -4,7 +4,7 @@ using Emgu.CV;
 using FFmpeg.AutoGen;
 using ffmpeg = FFmpeg.AutoGen.ffmpeg;
 
-namespace AlmeLio.JPEG
+namespace AlmeLio.Imaging
 {
     public unsafe partial class Decoder : IDisposable
     {
@@ -16,7 +16,7 @@ namespace AlmeLio.JPEG
 
         private byte_ptrArray4 dstData;
         private int_array4     dstLinesize;
-        private static int     DSTAlign = 16;
+        private static int     DSTAlign = 1;
 
         private bool _initializedConversion;
         private bool _disposed;

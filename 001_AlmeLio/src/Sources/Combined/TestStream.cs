@@ -51,10 +51,10 @@ namespace AlmeLio.Sources.Combined
         public unsafe int InterruptCb(void* ctx)
         {
 
-            var now = Stopwatch.GetTimestamp();
-            // Converts Stopwatch ticks to microseconds. For example, 20,000,000 ticks at a
-            // frequency of 10,000,000 gives 2,000,000 µs.
-            var nowMicro = ((now - _lastPacket) * 1000000) / Stopwatch.Frequency;
+            var now = DateTime.UtcNow;
+            // The elapsed time in microseconds; a tick is 100 ns, so 20,000,000 ticks give
+            // 2,000,000 µs.
+            var nowMicro = (now - _lastPacket).Ticks / 10;
 
             if (nowMicro > _timeoutMicroSeconds)
             {
@@ -145,7 +145,7 @@ namespace AlmeLio.Sources.Combined
                 
             }
             // Reset so stream probing gets a full timeout window after the open.
-            _lastPacket = Stopwatch.GetTimestamp();
+            _lastPacket = DateTime.UtcNow;
             Throw("FIND_STREAM_INFO", ffmpeg.avformat_find_stream_info(_formatContext, null), "");
 
             var vi = FindStream(AVMediaType.AVMEDIA_TYPE_VIDEO, true);
@@ -171,7 +171,7 @@ namespace AlmeLio.Sources.Combined
         {
             AVFormatContext* ic = ffmpeg.avformat_alloc_context();
 
-            _lastPacket = Stopwatch.GetTimestamp();
+            _lastPacket = DateTime.UtcNow;
             _interruptCallback = InterruptCb;
 
             // The delegate is kept in a field so the GC cannot collect it while native code holds
