@@ -1,3 +1,4 @@
+using AlmeLio.RealTime;
 using FFmpeg.AutoGen;
 using System.Diagnostics;
 using Logger = AlmeLio.Utilities.Logger;
@@ -136,6 +137,104 @@ namespace AlmeLio;
                 _pkt = null;
             }
             base.Dispose(disposing);
+        }
+
+        /// <summary>
+        /// Creates the file (its type from the extension) with one video stream of the codec.
+        /// </summary>
+        public unsafe void Open(string filename, int width, int height, AVCodecID codec)
+        {
+            using (_writeLock.EnterScope())
+            {
+                Filename = filename;
+                // The YUV encoders need even sides.
+                _width = width + (width & 1);
+                _height = height + (height & 1);
+                _lastPacket = Stopwatch.GetTimestamp();
+                try
+                {
+                    AVFormatContext* ctx = null;
+                    Throw("ALLOC_OUTPUT", ffmpeg.avformat_alloc_output_context2(&ctx, null, null, filename));
+                    _formatContext = ctx;
+                    _interruptCallback = InterruptCb;
+                    _interruptCallbackAddress = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(_interruptCallback);
+                    _aviocb = new AVIOInterruptCB_callback_func { Pointer = _interruptCallbackAddress };
+                    ctx->interrupt_callback.callback = _aviocb;
+
+                    AddVideoStream(codec);
+                    Throw("PARAMETERS", ffmpeg.avcodec_parameters_from_context(_videoStream->codecpar, _videoCodecContext));
+
+                    _videoFrame = ffmpeg.av_frame_alloc();
+                    _videoFrame->format = (int)_videoCodecContext->pix_fmt;
+                    _videoFrame->width = _width;
+                    _videoFrame->height = _height;
+                    Throw("FRAME_BUFFER", ffmpeg.av_frame_get_buffer(_videoFrame, 0));
+
+                    if ((ctx->oformat->flags & ffmpeg.AVFMT_NOFILE) == 0)
+                    {
+                        AVIOContext* pb = null;
+                        Throw("AVIO_OPEN", ffmpeg.avio_open2(&pb, filename, ffmpeg.AVIO_FLAG_WRITE, &ctx->interrupt_callback, null));
+                        ctx->pb = pb;
+                    }
+                    Throw("WRITE_HEADER", ffmpeg.avformat_write_header(ctx, null));
+                    _pkt = ffmpeg.av_packet_alloc();
+                    _nextPtsMs = 0;
+                    _opened = true;
+                }
+                catch
+                {
+                    Failed = true;
+                    Dispose();
+                    throw;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Encodes one YUV420P frame shown for delayMs before the next.
+        /// </summary>
+        public unsafe void WriteFrame(Emgu.CV.Mat yuv420, int delayMs)
+        {
+            using (_writeLock.EnterScope())
+            {
+                if (!_opened || _closing)
+                    return;
+                var size = YUVTools.Processing.RealSize(yuv420);
+                if (_pConvertContext == null || _finalSize != size)
+                {
+                    if (_pConvertContext != null)
+                        ffmpeg.sws_freeContext(_pConvertContext);
+                    _pConvertContext = Imaging.Decoder.CreateScaler(size.Width, size.Height, AVPixelFormat.AV_PIX_FMT_YUV420P, false,
+                        _width, _height, _videoCodecContext->pix_fmt, _videoCodecContext->pix_fmt != AVPixelFormat.AV_PIX_FMT_YUV420P, ffmpeg.SWS_BICUBIC);
+                    _finalSize = size;
+                }
+
+                Throw("MAKE_WRITABLE", ffmpeg.av_frame_make_writable(_videoFrame));
+                var data = new byte_ptrArray4();
+                var linesize = new int_array4();
+                byte* p = (byte*)yuv420.DataPointer;
+                int step = yuv420.Step;
+                data[0] = p;
+                data[1] = p + step * size.Height;
+                data[2] = data[1] + step / 2 * (size.Height / 2);
+                linesize[0] = step;
+                linesize[1] = linesize[2] = step / 2;
+                ffmpeg.sws_scale(_pConvertContext, data, linesize, 0, size.Height, _videoFrame->data, _videoFrame->linesize);
+
+                _videoFrame->pts = _nextPtsMs;
+                _videoFrame->duration = Math.Max(1, delayMs);
+                _nextPtsMs += Math.Max(1, delayMs);
+
+                Throw("SEND_FRAME", ffmpeg.avcodec_send_frame(_videoCodecContext, _videoFrame));
+                while (ffmpeg.avcodec_receive_packet(_videoCodecContext, _pkt) == 0)
+                {
+                    AdjustTimeStamps(_pkt, _videoCodecContext->time_base, _videoStream->time_base, true);
+                    _pkt->stream_index = _videoStream->index;
+                    _lastPacket = Stopwatch.GetTimestamp();
+                    Throw("WRITE_FRAME", ffmpeg.av_interleaved_write_frame(_formatContext, _pkt));
+                }
+                FramesWritten++;
+            }
         }
 
         private unsafe void Flush()

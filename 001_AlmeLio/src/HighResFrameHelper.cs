@@ -1,6 +1,5 @@
 using AlmeLio;
 using AlmeLio.Enums;
-using AlmeLio.NDIProcessing;
 using AlmeLio.Objects;
 using AlmeLio.Objects.Helpers;
 using AlmeLio.YUVTools;

@@ -4,7 +4,6 @@ using AlmeLio.Objects;
 using AlmeLio.RealTime;
 using AlmeLio.Sources.Audio;
 using AlmeLio.Sources.Combined.FFAsync;
-using AlmeLio.Sources.Files;
 using AlmeLio.Utilities;
 using AlmeLio.YUVTools;
 using System;
@@ -227,6 +226,8 @@ public unsafe class StreamController
             _videoPacketQueue = new BlockingCollection<QueuedPacket>(new ConcurrentQueue<QueuedPacket>(), boundedCapacity: VIDEO_BUFFER_CAPACITY);
             _audioPacketQueue = new BlockingCollection<QueuedPacket>(new ConcurrentQueue<QueuedPacket>(), boundedCapacity: AUDIO_BUFFER_CAPACITY);
             _packetBuffer = new PacketBuffer(_config.Control, false);
+            // Live camera streams keep their packets for raw recording.
+            _packetBufferActive = _config.Camera != null && !_config.IsPlayback;
             Task videoProducer = Task.CompletedTask;
             Task audioConsumer = Task.CompletedTask;
             Task videoConsumer = Task.CompletedTask;
@@ -438,7 +439,7 @@ public unsafe class StreamController
         _cts.Dispose();
     }
 
-    public event NewPacketEventHandler NewPacket;
+    public event AlmeLio.Sources.NewPacketEventHandler NewPacket;
 
     /// <summary>
     /// Runs at most once per stream position; _endOfStreamReached is cleared only by a seek. The
@@ -589,14 +590,11 @@ public unsafe class StreamController
                     // Populate Raw Packet Buffer before the consumers may free the packet
                     if (_packetBufferActive)
                     {
-                        var rbp = new RawBufferPacket();
-                        var packet = new AVPacket();
-                        ffmpeg.av_packet_ref(&packet, avPacket);
-                        rbp.packet = packet;
-                        rbp.codecpar = (*_mediaSource.InputFormatContext).streams[ptr.streamIndex]->codecpar;
-                        rbp.WallClock = DateTime.Now;
-                        rbp.timescale = ptr.timebase.den;
-                        _packetBuffer.RawBuffer.Enqueue(rbp);
+                        _packetBuffer.BufferPacket(packetIntPtr, ptr.isVideo ? Level : AudioLevel);
+                        // A latched record request starts on a video keyframe (any packet for
+                        // audio-only sources), so the recording begins with a decodable picture.
+                        if (RecordRequestCallback != null && (ptr.isKey || _mediaSource.VideoStream == null))
+                            Interlocked.Exchange(ref RecordRequestCallback, null)?.Invoke(this, EventArgs.Empty);
                     }
 
                     if (ptr.isVideo)

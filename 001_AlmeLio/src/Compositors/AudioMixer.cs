@@ -4,8 +4,8 @@ using System.Buffers;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using static AlmeLio.Sources.Audio;
-using static AlmeLio.Talk;
+using AlmeLio.Sources.Audio;
+using AlmeLio.Talk;
 
 namespace AlmeLio.Compositors
 {

@@ -2,8 +2,8 @@ using AlmeLio.Utilities;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using System.Collections.Concurrent;
-using static AlmeLio.Sources.Audio;
-using static AlmeLio.Talk;
+using AlmeLio.Sources.Audio;
+using AlmeLio.Talk;
 using System.Runtime.InteropServices;
 
 

@@ -6,7 +6,6 @@ using AlmeLio.Sources;
 using AlmeLio.Sources.Audio;
 using AlmeLio.Sources.Combined;
 using AlmeLio.Sources.Combined.FFAsync;
-using AlmeLio.Sources.Streaming.TurboJPEG;
 using AlmeLio.SQL;
 using AlmeLio.Talk;
 using AlmeLio.Utilities;

@@ -3,8 +3,6 @@ using System.IO;
 using AlmeLio.DataConverter;
 using AlmeLio.Dewarp;
 using AlmeLio.FFmpeg;
-using AlmeLio.FFmpeg.Encoder;
-using AlmeLio.Listeners;
 using AlmeLio.Objects;
 using AlmeLio.Server.WebRTC;
 using AlmeLio.Utilities;

@@ -2,9 +2,9 @@ namespace AlmeLio.RealTime;
 
 using System;
 using System.Collections.Concurrent;
-using FFmpeg.AutoGen;
-using unsafe AVFrame = FFmpeg.AutoGen.AVFrame;
-using unsafe ffmpeg = FFmpeg.AutoGen.ffmpeg;
+using global::FFmpeg.AutoGen;
+using unsafe AVFrame = global::FFmpeg.AutoGen.AVFrame;
+using unsafe ffmpeg = global::FFmpeg.AutoGen.ffmpeg;
 
 /// <summary>
 /// Wraps one pooled AVFrame; Dispose unrefs it and returns it to the owning pool, and a second

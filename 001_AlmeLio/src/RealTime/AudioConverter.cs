@@ -5,17 +5,17 @@ using AlmeLio.Sources;
 using AlmeLio.Sources.Audio;
 using AlmeLio.Talk;
 using AlmeLio.Utilities;
-using FFmpeg.AutoGen;
+using global::FFmpeg.AutoGen;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
-using unsafe AVCodec = FFmpeg.AutoGen.AVCodec;
-using unsafe AVCodecContext = FFmpeg.AutoGen.AVCodecContext;
-using unsafe AVFrame = FFmpeg.AutoGen.AVFrame;
-using unsafe AVPacket = FFmpeg.AutoGen.AVPacket;
-using unsafe ffmpeg = FFmpeg.AutoGen.ffmpeg;
-using unsafe SwrContext = FFmpeg.AutoGen.SwrContext;
+using unsafe AVCodec = global::FFmpeg.AutoGen.AVCodec;
+using unsafe AVCodecContext = global::FFmpeg.AutoGen.AVCodecContext;
+using unsafe AVFrame = global::FFmpeg.AutoGen.AVFrame;
+using unsafe AVPacket = global::FFmpeg.AutoGen.AVPacket;
+using unsafe ffmpeg = global::FFmpeg.AutoGen.ffmpeg;
+using unsafe SwrContext = global::FFmpeg.AutoGen.SwrContext;
 
 public unsafe partial class AudioConverter : FFmpegBaseHelpers
 {

@@ -4,17 +4,17 @@ using AlmeLio.Objects;
 using AlmeLio.Sources;
 using AlmeLio.Sources.Audio;
 using AlmeLio.Utilities;
-using FFmpeg.AutoGen;
+using global::FFmpeg.AutoGen;
 using System;
 using System.Runtime.InteropServices;
-using unsafe AVCodec = FFmpeg.AutoGen.AVCodec;
-using unsafe AVCodecContext = FFmpeg.AutoGen.AVCodecContext;
-using unsafe AVFormatContext = FFmpeg.AutoGen.AVFormatContext;
-using unsafe AVFrame = FFmpeg.AutoGen.AVFrame;
-using unsafe AVStream = FFmpeg.AutoGen.AVStream;
-using unsafe ffmpeg = FFmpeg.AutoGen.ffmpeg;
-using unsafe SwsContext = FFmpeg.AutoGen.SwsContext;
-using unsafe SwrContext = FFmpeg.AutoGen.SwrContext;
+using unsafe AVCodec = global::FFmpeg.AutoGen.AVCodec;
+using unsafe AVCodecContext = global::FFmpeg.AutoGen.AVCodecContext;
+using unsafe AVFormatContext = global::FFmpeg.AutoGen.AVFormatContext;
+using unsafe AVFrame = global::FFmpeg.AutoGen.AVFrame;
+using unsafe AVStream = global::FFmpeg.AutoGen.AVStream;
+using unsafe ffmpeg = global::FFmpeg.AutoGen.ffmpeg;
+using unsafe SwsContext = global::FFmpeg.AutoGen.SwsContext;
+using unsafe SwrContext = global::FFmpeg.AutoGen.SwrContext;
 
 public unsafe partial class AudioEncoder : FFmpegBaseHelpers
 {

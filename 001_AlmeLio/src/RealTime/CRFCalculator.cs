@@ -1,6 +1,6 @@
 namespace AlmeLio.RealTime;
 
-using FFmpeg.AutoGen;
+using global::FFmpeg.AutoGen;
 using System;
 using System.Collections.Generic;
 

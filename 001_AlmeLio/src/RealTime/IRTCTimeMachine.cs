@@ -1,5 +1,6 @@
 using Emgu.CV.Structure;
 using System.Drawing;
+using System.Drawing;
 
 namespace AlmeLio.RealTime
 {

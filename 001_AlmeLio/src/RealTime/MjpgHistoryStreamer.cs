@@ -1,7 +1,8 @@
 using AlmeLio.LocalServer;
 using AlmeLio.Imaging;
 using AlmeLio.YUVTools;
-using Enums;
+using AlmeLio.Enums;
+using System.Drawing;
 using AlmeLio.Utilities;
 using Emgu.CV;
 using Emgu.CV.Structure;
@@ -9,7 +10,6 @@ using SixLabors.Fonts;
 using System.Text;
 using AlmeLio.Objects;
 using AlmeLio.Sources;
-using AlmeLio.Interfaces;
 
 namespace AlmeLio.RealTime
 {

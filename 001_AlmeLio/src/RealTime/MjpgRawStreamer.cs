@@ -2,7 +2,8 @@ using System.Net.Sockets;
 using AlmeLio.LocalServer;
 using AlmeLio.Imaging;
 using AlmeLio.YUVTools;
-using Enums;
+using AlmeLio.Enums;
+using System.Drawing;
 using AlmeLio.Utilities;
 using Emgu.CV;
 using Emgu.CV.Structure;
@@ -10,7 +11,6 @@ using SixLabors.Fonts;
 using System.Text;
 using AlmeLio.Objects;
 using AlmeLio.Sources;
-using AlmeLio.Interfaces;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 

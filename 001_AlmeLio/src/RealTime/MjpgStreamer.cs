@@ -1,7 +1,8 @@
 using AlmeLio.LocalServer;
 using AlmeLio.Imaging;
 using AlmeLio.YUVTools;
-using Enums;
+using AlmeLio.Enums;
+using System.Drawing;
 using AlmeLio.Utilities;
 using Emgu.CV.Structure;
 using AlmeLio.Objects;

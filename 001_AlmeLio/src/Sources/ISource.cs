@@ -4,7 +4,6 @@ using AlmeLio.AI.FaceRecognizers;
 using AlmeLio.AI.LPRRecognizers;
 using AlmeLio.AI.ObjectRecognizers;
 using AlmeLio.Dewarp;
-using AlmeLio.Helpers;
 using AlmeLio.Objects;
 using AlmeLio.Onvif;
 using AlmeLio.RealTime;

@@ -22,12 +22,12 @@ namespace AlmeLio.Sources
     /// </summary>
     public class AVPacketEventArgs : EventArgs
     {
-        public AVPacketEventArgs(FFmpeg.AutoGen.AVPacket packet)
+        public AVPacketEventArgs(global::FFmpeg.AutoGen.AVPacket packet)
         {
             Packet = packet;
         }
 
-        public FFmpeg.AutoGen.AVPacket Packet { get; }
+        public global::FFmpeg.AutoGen.AVPacket Packet { get; }
     }
 
     /// <summary>
@@ -36,6 +36,22 @@ namespace AlmeLio.Sources
     /// </summary>
     public class NewFrameEventArgs : EventArgs
     {
+        public NewFrameEventArgs()
+        {
+        }
+
+        public NewFrameEventArgs(Emgu.CV.Mat frame)
+        {
+            Frame = frame;
+        }
+
+        public NewFrameEventArgs(Emgu.CV.Mat frame, IAgentControl control, Enums.FitType fitType)
+        {
+            Frame = frame;
+            Control = control;
+            FitType = fitType;
+        }
+
         public Emgu.CV.Mat Frame { get; private set; }
         public byte[] Data { get; }
         public IAgentControl Control { get; }
@@ -57,8 +73,8 @@ namespace AlmeLio.Sources
     {
         public byte[] Data;
         public bool IsVideo;
-        public FFmpeg.AutoGen.AVCodecID CodecID;
-        public FFmpeg.AutoGen.AVSampleFormat Format;
+        public global::FFmpeg.AutoGen.AVCodecID CodecID;
+        public global::FFmpeg.AutoGen.AVSampleFormat Format;
         public System.Drawing.Size Size;
         public int SampleRate;
         public int Channels;
@@ -68,7 +84,7 @@ namespace AlmeLio.Sources
         /// The video constructor leaves the audio fields (sample rate, channels, format) at their
         /// defaults.
         /// </summary>
-        public P2PEventArgs(byte[] data, FFmpeg.AutoGen.AVCodecID codec, System.Drawing.Size size, bool keyFrame)
+        public P2PEventArgs(byte[] data, global::FFmpeg.AutoGen.AVCodecID codec, System.Drawing.Size size, bool keyFrame)
         {
             IsVideo = true;
             Data = data;
@@ -80,7 +96,7 @@ namespace AlmeLio.Sources
         /// <summary>
         /// The audio constructor leaves Size and KeyFrame at their defaults.
         /// </summary>
-        public P2PEventArgs(byte[] data, FFmpeg.AutoGen.AVCodecID codec, FFmpeg.AutoGen.AVSampleFormat format, int sampleRate, int channels)
+        public P2PEventArgs(byte[] data, global::FFmpeg.AutoGen.AVCodecID codec, global::FFmpeg.AutoGen.AVSampleFormat format, int sampleRate, int channels)
         {
             IsVideo = false;
             Data = data;

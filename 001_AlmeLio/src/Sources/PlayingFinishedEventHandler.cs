@@ -19,6 +19,8 @@ namespace AlmeLio.Sources
         StoppedByUser,
         DeviceLost,
         SourceError,
-        Restart
+        Restart,
+        ConnectionTimeout,
+        CorruptPacket
     }
 }

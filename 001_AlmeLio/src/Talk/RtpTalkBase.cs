@@ -1,4 +1,3 @@
-using AlmeLio.Events;
 using AlmeLio.Objects;
 using AlmeLio.Sources.Audio;
 using AlmeLio.Sources.Audio.codecs;

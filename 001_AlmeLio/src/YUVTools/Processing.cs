@@ -123,6 +123,15 @@ namespace AlmeLio.YUVTools
 		}
 
 		/// <summary>
+		/// Wraps a packed YUV420P picture (as av_image_fill_arrays lays it out with alignment 1)
+		/// in a Mat without copying; the buffer must outlive the Mat.
+		/// </summary>
+		public static Mat CreateMat(IntPtr buffer, global::FFmpeg.AutoGen.int_array4 linesize, int width, int height)
+		{
+			return new Mat(height * 3 / 2, width, DepthType.Cv8U, 1, buffer, linesize[0]);
+		}
+
+		/// <summary>
 		/// Same layout as CreateMat, but the buffer is rented from MatPool and then painted through
 		/// Fill.
 		/// </summary>

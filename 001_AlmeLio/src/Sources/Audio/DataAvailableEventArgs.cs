@@ -9,6 +9,15 @@ public class DataAvailableEventArgs : EventArgs
     public WaveFormat Format;
     public int Level;
 
+    public DataAvailableEventArgs()
+    {
+    }
+
+    public DataAvailableEventArgs(byte[] rawData, int bytesRecorded, WaveFormat format)
+    {
+        SetData(rawData, bytesRecorded, format);
+    }
+
     /// <summary>
     /// Reuses RawData and grows it only when too small, so RawData can be longer than the data.
     /// Readers must use BytesRecorded.

@@ -9,7 +9,7 @@ using AlmeLio.Sources.Video;
 using AlmeLio.Utilities;
 using Emgu.CV;
 using NAudio.Wave;
-using Extensions = AlmeLio.Utilities.Extensions;
+using Extensions = AlmeLio.Extensions;
 using Timer = System.Timers.Timer;
 using System.Drawing;
 using System.Runtime.InteropServices;
@@ -411,7 +411,7 @@ namespace AlmeLio.Sources.Combined
             }
         }
 
-        public List<AlmeLio.RealTime.Tag> TagList { get; } = new List<AlmeLio.RealTime.Tag>();
+        public List<AlmeLio.Tag> TagList { get; } = new List<AlmeLio.Tag>();
 
         #region Recording
         public long FramesWritten { get; set; }
@@ -449,11 +449,12 @@ namespace AlmeLio.Sources.Combined
 
         public int DisplayDuration => Duration;
         public bool IsTimelapse => false;
+        public bool IsAudio { get; set; }
 
         public long SizeBytes { get; set; }
         public string MediaContains { get; set; }
         public string Tags { get; set; }
-        public string TagJSON { get => AlmeLio.RealTime.Tag.JSON(TagList); }
+        public string TagJSON { get => AlmeLio.Tag.JSON(TagList); }
         public bool ContainsAlert { get; set; }
         public bool ContainsAIAlert { get; set; }
         public bool IsRaw => true;

@@ -8,7 +8,6 @@ using System.Text;
 using FFmpeg.AutoGen;
 using System.Runtime.InteropServices;
 using AlmeLio.Utilities;
-using AlmeLio.Video;
 using AlmeLio.YUVTools;
 using AlmeLio.RealTime;
 using AlmeLio.Objects;
@@ -27,7 +26,7 @@ namespace AlmeLio.Sources.Combined
     /// and decodes video only when a frame consumer or codec parameters need it. Stop and Restart
     /// only raise _abort; the interrupt callback and the read loop act on it.
     /// </summary>
-    internal class RawMonitor : VideoBase, IMediaProvider, IRawRecordSupport
+    internal partial class RawMonitor : VideoBase, IMediaProvider, IRawRecordSupport
     {
         public event EventHandler RecordRequestCallback;
 
@@ -527,7 +526,7 @@ namespace AlmeLio.Sources.Combined
                                             if (_camera.CameraObject.dewarp.applymain)
                                                 mat = _dewarper.Process(mat);
 
-                                            FrameProcessor.EnqueueFrame(mat, _camera.NewRawFrame, AdjustedFrameRate, displayFrame: true);
+                                            FrameProcessor.EnqueueFrame(mat, _camera.NewRawFrame, AdjustedFrameRate, displayFrame: true, sender: _camera);
                                         }
                                         _lastVideoFrame = DateTime.UtcNow;
                                         ffmpeg.av_frame_unref(srcFrame);

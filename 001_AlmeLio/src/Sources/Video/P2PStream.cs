@@ -1,6 +1,6 @@
 using AlmeLio.Objects;
+using ConfigurationData;
 using AlmeLio.Utilities;
-using AlmeLio.Communication;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
 using System;

@@ -1,5 +1,4 @@
 using AlmeLio.Enums;
-using AlmeLio.Exceptions;
 using AlmeLio.Imaging;
 using AlmeLio.Objects.Helpers;
 using AlmeLio.Sources.Audio;

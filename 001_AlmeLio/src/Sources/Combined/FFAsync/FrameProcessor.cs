@@ -1,7 +1,5 @@
 using AlmeLio.Imaging;
-using AlmeLio.MLModels;
 using AlmeLio.Objects;
-using AlmeLio.Objects.BatonBreaker;
 using AlmeLio.Objects.Helpers;
 using AlmeLio.Utilities;
 using Emgu.CV;

@@ -496,7 +496,7 @@ namespace AlmeLio.Sources.Combined.FFAsync
             if (target < 0)
                 target = 0;
 
-            if (ffmpeg.avio_seek(_formatContext->pb, target, ffmpeg.SEEK_SET) < 0)
+            if (ffmpeg.avio_seek(_formatContext->pb, target, 0 /* SEEK_SET */) < 0)
                 return false;
             // After a manual avio_seek, stale EOF and error flags are cleared and the demuxer
             // buffers flushed. Otherwise reads would keep failing from the old position.
@@ -516,7 +516,7 @@ namespace AlmeLio.Sources.Combined.FFAsync
         {
             if (_formatContext == null || !_isFile || _formatContext->pb == null)
                 return false;
-            if (ffmpeg.avio_seek(_formatContext->pb, 0, ffmpeg.SEEK_SET) < 0)
+            if (ffmpeg.avio_seek(_formatContext->pb, 0, 0 /* SEEK_SET */) < 0)
                 return false;
             _formatContext->pb->eof_reached = 0;
             _formatContext->pb->error = 0;
