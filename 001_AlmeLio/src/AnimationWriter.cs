@@ -1,6 +1,6 @@
-using AlmeLio.RealTime;
 using FFmpeg.AutoGen;
 using System.Diagnostics;
+using AlmeLio.RealTime;
 using Logger = AlmeLio.Utilities.Logger;
 
 

@@ -49,7 +49,7 @@ namespace AlmeLio.RealTime
 
             try
             {
-                Encoder enc = null;
+                Imaging.Encoder enc = null;
                 var token = req.RequestAborted;
                 try
                 {

@@ -1,6 +1,6 @@
 using AlmeLio.Objects;
-using ConfigurationData;
 using AlmeLio.Utilities;
+using ConfigurationData;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
 using System;
