@@ -186,7 +186,7 @@ namespace AlmeLio
             {
                 if (Statics.IsWindows)
                 {
-                   Windows.Load();
+                   FFmpegHelpers.Windows.Load();
                 }
                 if (Statics.IsOSX)
                 {

@@ -19,7 +19,7 @@ using Emgu.CV;
 using System.Diagnostics;
 using AlmeLio.Sources;
 
-public unsafe class StreamController
+public class StreamController
 {
     public int AudioOutputLatencyMs { get; set; } = 120;
     private readonly StreamConfiguration _config;
@@ -260,6 +260,8 @@ public unsafe class StreamController
 
                     // HD sources create their video decoder lazily in the
                     // video consumer, once somebody needs decoded frames.
+                    unsafe
+                    {
                     if (_mediaSource.VideoStream != null &&
                         _mediaSource.VideoStream->codecpar != null)
                     {
@@ -285,6 +287,7 @@ public unsafe class StreamController
                             _visualizer = new AudioFileVisualizer(_config, _audioDecoder.TargetFormat);
                             _visualizer.NewFrame += _visualizer_NewFrame;
                         }
+                    }
                     }
 
                     // && binds tighter than ||, so the check means "no video and no audio", or
@@ -560,6 +563,8 @@ public unsafe class StreamController
                         break;
                     }
 
+                    unsafe
+                    {
                     var avPacket = (AVPacket*)(packetIntPtr);
 
                     ptr.corrupt = ((*avPacket).flags & ffmpeg.AV_PKT_FLAG_CORRUPT) == ffmpeg.AV_PKT_FLAG_CORRUPT;
@@ -585,6 +590,7 @@ public unsafe class StreamController
                         FFmpeg.AutoGen.ffmpeg.av_packet_free(&avPacket);
                         ptr.ptr = IntPtr.Zero;
                         continue;
+                    }
                     }
 
                     // Populate Raw Packet Buffer before the consumers may free the packet
@@ -637,7 +643,7 @@ public unsafe class StreamController
         }
     }
 
-    private void FreePacket(ref QueuedPacket qp)
+    private unsafe void FreePacket(ref QueuedPacket qp)
     {
         if (qp.ptr != IntPtr.Zero)
         {
@@ -686,6 +692,9 @@ public unsafe class StreamController
     private async Task HandleDecodedAudioFrame(AVRational timebase, nint framePtr, CancellationToken token)
     {
         var framePTS = 0;
+        (byte[], int) result;
+        unsafe
+        {
         var frame = (AVFrame*)framePtr;
         // Live audio is never paced. Only file playback waits on the shared timer.
         if (_mediaSource._isFile)
@@ -721,8 +730,9 @@ public unsafe class StreamController
             }
         }
 
-        var result = _audioDecoder.Process(frame);
+        result = _audioDecoder.Process(frame);
         _currentAudioPts = (*frame).pts;
+        }
         if (framePTS > 0)
         {
             await Task.Delay(framePTS, token).ConfigureAwait(false);
@@ -763,6 +773,8 @@ public unsafe class StreamController
     {
         var waitMs = 0;
         double ptsSeconds = 0;
+        unsafe
+        {
         var frame = (AVFrame*)framePtr;
         // The previous pts moves only when the pts changes, so a repeated frame does not wipe out
         // the step-back target.
@@ -784,6 +796,7 @@ public unsafe class StreamController
                 _ff.Init(ptsSeconds);
             }
             waitMs = _ff.WaitTimeMS(ptsSeconds);
+        }
         }
         if (waitMs > 0)
         {
@@ -825,6 +838,8 @@ public unsafe class StreamController
             if (status != DecodeStatus.Success)
                 return;
 
+            unsafe
+            {
             var softwareFrame = (AVFrame*)softwareFramePtr;
             // Interlocked.Exchange takes the request exactly once, even if RequestNativeFrame runs
             // at the same moment. A new request made during the callback waits for the next frame.
@@ -885,6 +900,7 @@ public unsafe class StreamController
                 FrameReady?.Invoke(_config.Id, mat);
                 Interlocked.Increment(ref _videoFramesEmitted);
             }
+            }
         }
         catch (OperationCanceledException)
         {
@@ -931,7 +947,10 @@ public unsafe class StreamController
                             // End-of-stream sentinel: drain the decoder
                             if (_mediaSource._isFile)
                             {
+                                unsafe
+                                {
                                 sent = _audioDecoder.SendPacket(null);
+                                }
                                 while (sent)
                                 {
                                     var (status, framePtr) = _audioDecoder.ReceiveFrame();
@@ -952,15 +971,21 @@ public unsafe class StreamController
                                     }
                                     finally
                                     {
+                                        unsafe
+                                        {
                                         var decodedFrame = (AVFrame*)framePtr;
                                         ffmpeg.av_frame_free(&decodedFrame);
+                                        }
                                     }
                                 }
                             }
                             continue;
                         }
 
+                        unsafe
+                        {
                         sent = _audioDecoder.SendPacket((AVPacket*)item.ptr);
+                        }
                         while (sent)
                         {
                             var (status, framePtr) = _audioDecoder.ReceiveFrame();
@@ -971,7 +996,10 @@ public unsafe class StreamController
                             // stream information missing after probing is available afterwards.
                             if (_mediaSource.NeedAudioStreamInfo)
                             {
+                                unsafe
+                                {
                                 ffmpeg.avcodec_parameters_from_context(_mediaSource.AudioStream->codecpar, _audioDecoder.CodecContext);
+                                }
                                 _mediaSource.NeedAudioStreamInfo = false;
                             }
                             try
@@ -980,8 +1008,11 @@ public unsafe class StreamController
                             }
                             finally
                             {
+                                unsafe
+                                {
                                 var decodedFrame = (AVFrame*)framePtr;
                                 ffmpeg.av_frame_free(&decodedFrame);
+                                }
                             }
                         }
                     }
@@ -1001,8 +1032,11 @@ public unsafe class StreamController
                     }
                     if (item.ptr != IntPtr.Zero)
                     {
+                        unsafe
+                        {
                         var avPacket = (AVPacket*)item.ptr;
                         ffmpeg.av_packet_free(&avPacket);
+                        }
                     }
                 }
             }
@@ -1162,7 +1196,7 @@ public unsafe class StreamController
     /// Consumes video packets. Every packet is freed in the finally whatever the outcome, and the
     /// pause frame is disposed when the loop exits.
     /// </summary>
-    private unsafe async Task ProcessVideoPacketsLoop(CancellationTokenSource sourceToken)
+    private async Task ProcessVideoPacketsLoop(CancellationTokenSource sourceToken)
     {
         var token = sourceToken.Token;
         try
@@ -1211,7 +1245,10 @@ public unsafe class StreamController
                             {
                                 if (_mediaSource._isFile && _videoDecoder != null)
                                 {
+                                    unsafe
+                                    {
                                     result = _videoDecoder.SendPacket(null);
+                                    }
                                     while (true)
                                     {
                                         var (status, framePtr) = _videoDecoder.ReceiveFrame();
@@ -1275,7 +1312,10 @@ public unsafe class StreamController
                             if (!wanted)
                                 continue;
 
+                            unsafe
+                            {
                             result = _videoDecoder.SendPacket((AVPacket*)item.ptr);
+                            }
 
                             // Decoder input full: drain frames, then resend the same packet.
                             while (result == ffmpeg.AVERROR(ffmpeg.EAGAIN))
@@ -1295,7 +1335,10 @@ public unsafe class StreamController
                                     sourceToken.Cancel();
                                     return;
                                 }
+                                unsafe
+                                {
                                 result = _videoDecoder.SendPacket((AVPacket*)item.ptr);
+                                }
                             }
 
                             // A result of 2 is this decoder's own too-many-errors signal. It ends
@@ -1321,7 +1364,10 @@ public unsafe class StreamController
                                 received++;
                                 if (_mediaSource.NeedVideoStreamInfo)
                                 {
+                                    unsafe
+                                    {
                                     ffmpeg.avcodec_parameters_from_context(_mediaSource.VideoStream->codecpar, _videoDecoder.CodecContext);
+                                    }
                                     _mediaSource.NeedVideoStreamInfo = false;
                                     // The frame that filled in the stream information is not
                                     // emitted, and it is not freed here.
@@ -1358,8 +1404,11 @@ public unsafe class StreamController
                         }
                         if (item.ptr != IntPtr.Zero)
                         {
+                            unsafe
+                            {
                             var avPacket = (AVPacket*)item.ptr;
                             ffmpeg.av_packet_free(&avPacket);
+                            }
                         }
                     }
                 }
@@ -1449,9 +1498,12 @@ public unsafe class StreamController
                 // ms, then 120000 ticks at a time base of 1/48000.
                 if (_mediaSource._isAudio)
                 {
+                    unsafe
+                    {
                     _currentAudioPts = ffmpeg.av_rescale_q((long)(actualSeekTime * 1000), new AVRational() { num = 1, den = 1000 }, _mediaSource.AudioStream->time_base);
                     TimeUpdate?.Invoke(_config.Id, (long)(actualSeekTime * 1000));
                     _ff.Init(_currentAudioPts * ffmpeg.av_q2d(_mediaSource.AudioStream->time_base));
+                    }
                     return;
                 }
 
@@ -1507,15 +1559,22 @@ public unsafe class StreamController
                     // never queued, so audio restarts with packets read after the seek.
                     if (!seekPacket.isVideo)
                     {
+                        unsafe
+                        {
                         var avPacket = (AVPacket*)packetPtr;
                         ffmpeg.av_packet_free(&avPacket);
+                        }
                         seekPacket.ptr = IntPtr.Zero;
                         continue;
                     }
 
                     // _videoDecoder is dereferenced here without a null check. This path is
                     // reached only for video packets in a file that has a video decoder.
-                    var sendResult = _videoDecoder.SendPacket((AVPacket*)seekPacket.ptr);
+                    int sendResult;
+                    unsafe
+                    {
+                    sendResult = _videoDecoder.SendPacket((AVPacket*)seekPacket.ptr);
+                    }
                     try
                     {
                         while (true)
@@ -1526,16 +1585,24 @@ public unsafe class StreamController
                             // again; if not, the loop ends.
                             if (decodeStatus != DecodeStatus.Success && sendResult == ffmpeg.AVERROR(ffmpeg.EAGAIN))
                             {
+                                unsafe
+                                {
                                 sendResult = _videoDecoder.SendPacket((AVPacket*)seekPacket.ptr);
+                                }
                                 if (sendResult == 0)
                                     continue;
                             }
                             if (decodeStatus != DecodeStatus.Success)
                                 break;
 
+                            double ptsSeconds;
+                            long framePts;
+                            unsafe
+                            {
                             var frame = (AVFrame*)framePtr;
-                            var ptsSeconds = PtsSecondsNormalized(frame->pts, _mediaSource.VideoStreamTimeBase, _mediaSource.VideoStreamStartTime);
-                            var framePts = frame->pts;
+                            ptsSeconds = PtsSecondsNormalized(frame->pts, _mediaSource.VideoStreamTimeBase, _mediaSource.VideoStreamStartTime);
+                            framePts = frame->pts;
+                            }
                             // Frames before the target are decoded only to build up reference
                             // state, then discarded. Their frames are not freed here.
                             if (ptsSeconds < targetSeconds)
@@ -1570,8 +1637,11 @@ public unsafe class StreamController
                     {
                         // The finally block frees the seek packet on every exit, including the
                         // return after the target frame is found.
+                        unsafe
+                        {
                         var avPacket = (AVPacket*)seekPacket.ptr;
                         ffmpeg.av_packet_free(&avPacket);
+                        }
                         seekPacket.ptr = IntPtr.Zero;
                     }
                 }
@@ -1594,7 +1664,7 @@ public unsafe class StreamController
     /// Runs from both the seek and the cleanup paths. A consumer may hold a taken item at the same
     /// time, but only its own copy, so nothing is freed twice.
     /// </summary>
-    private void ClearPacketQueues()
+    private unsafe void ClearPacketQueues()
     {
         // Frees the packets still held by the queues; the queues themselves stay usable.
         if (_audioPacketQueue != null)

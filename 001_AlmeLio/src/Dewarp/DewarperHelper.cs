@@ -99,6 +99,20 @@ namespace AlmeLio.Dewarp
             }
         }
 
+        /// <summary>
+        /// Dewarps into a new picture of the dewarper's output size; with dewarping off the source
+        /// comes back as it is.
+        /// </summary>
+        public Mat Process(Mat source)
+        {
+            if (!_camera.CameraObject.dewarp.enabled || Dewarper == null)
+                return source;
+            var size = Dewarper.Init(source).ToYUVSize();
+            var destination = new Mat(size.Height, size.Width, Emgu.CV.CvEnum.DepthType.Cv8U, 1);
+            Process(source, destination);
+            return destination;
+        }
+
         public IDewarper Dewarper
         {
             get

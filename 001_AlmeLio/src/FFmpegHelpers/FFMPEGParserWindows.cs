@@ -127,7 +127,7 @@ namespace AlmeLio.FFmpegHelpers
             return matched;
         }
 
-        public static void GetVideoOptions(DeviceList.DeviceConfig cfg, bool isTest)
+        public static void GetVideoOptions(DeviceList.DeviceConfig cfg, bool isTest = false)
         {
             System.Collections.Generic.List<string>? r;
             if (isTest)
@@ -167,7 +167,7 @@ namespace AlmeLio.FFmpegHelpers
 
         }
 
-        public static void GetAudioOptions(DeviceList.DeviceConfig cfg, bool isTest)
+        public static void GetAudioOptions(DeviceList.DeviceConfig cfg, bool isTest = false)
         {
             System.Collections.Generic.List<string>? r;
             if (isTest)

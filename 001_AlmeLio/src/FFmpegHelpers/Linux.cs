@@ -54,7 +54,7 @@ namespace AlmeLio.FFmpegHelpers
             {
                 var ptr = GnuGetLibcVersion();
                 string? v = Marshal.PtrToStringAnsi(ptr);
-                if (Version.TryParse(v, out var ver))
+                if (System.Version.TryParse(v, out var ver))
                     return ver;
             }
             catch

@@ -76,6 +76,20 @@ public sealed unsafe partial class Encoder
         _swsContext = Decoder.CreateScaler(srcWidth, srcHeight, sourceFormat, srcFullRange, dstWidth, dstHeight, AV_PIX_FMT_YUV420P, true, SWS_BILINEAR);
     }
 
+    public static byte[] EncodeStatic(Mat frame, Size size)
+    {
+        Encoder? encoder = null;
+        try
+        {
+            encoder = EncoderPool.Pool.Get();
+            return encoder.EncodeSingleImage(frame, size, 0);
+        }
+        finally
+        {
+            EncoderPool.Pool.Return(encoder);
+        }
+    }
+
     public ReadOnlySpan<byte> EncodeSingleImageToSpan(Mat mat, Size targetSize, int quality, string? overlayText = null)
     {
         Size src = YUVTools.Processing.RealSize(mat);

@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 
 namespace AlmeLio.RealTime
 {
-    public static unsafe class FFmpegFileAnalyzer
+    public static class FFmpegFileAnalyzer
     {
         public readonly struct DurationResult
         {
@@ -48,7 +48,7 @@ namespace AlmeLio.RealTime
             return true;
         }
 
-        public static DurationResult TryGetDuration(string path)
+        public static unsafe DurationResult TryGetDuration(string path)
         {
             AVFormatContext* fmt = null;
             try

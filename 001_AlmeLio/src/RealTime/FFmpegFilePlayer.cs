@@ -556,7 +556,7 @@ namespace AlmeLio.RealTime
                     bwp.AddSamples(ret, 0, ret.Length);
                     // The aggregator works on samples, so the byte count is halved for 16-bit
                     // data.
-                    _aggregator.Read(_sampbuff.AsSpan(0, ret.Length / 2));
+                    _aggregator.Read(_sampbuff, 0, ret.Length / 2);
                   }
                 }
 
@@ -571,7 +571,7 @@ namespace AlmeLio.RealTime
                     _converter = new WaveFormatConverter(RecordingFormat, newFormat, null);
                     _lastPlaySpeed = PlaySpeed;
                   }
-                  ret = _converter.OutputBuffer.AsSpan(0, _converter.Process(ret.AsSpan(0, retVal))).ToArray();
+                  ret = _converter.Process(ret, retVal);
 
                   retVal = ret.Length;
                   ad.Invoke(this, new DataAvailableEventArgs(ret, retVal, RecordingFormat));
@@ -694,7 +694,7 @@ namespace AlmeLio.RealTime
               // target shows nothing.
               if (_seekTarget == -1)
               {
-                FrameProcessor.EnqueueFrame(mat, nf, 0, false, AgentControl);
+                FrameProcessor.EnqueueFrame(mat, nf, 0, false);
                 if (OneShot)
                 {
                   _abort = true;
@@ -708,7 +708,7 @@ namespace AlmeLio.RealTime
               {
                 hadPaused = true;
                 Task.Delay(200).Wait();
-                FrameProcessor.EnqueueFrame(mat, nf, 0, false, AgentControl);
+                FrameProcessor.EnqueueFrame(mat, nf, 0, false);
               }
               // After a pause, the clock and the base are reset so the pause time does not show up
               // as playback lag. _lastPacket is refreshed so the interrupt callback does not time

@@ -21,6 +21,7 @@ namespace AlmeLio.Sources
         SourceError,
         Restart,
         ConnectionTimeout,
-        CorruptPacket
+        CorruptPacket,
+        Unknown
     }
 }

@@ -2,6 +2,7 @@ using AlmeLio.Objects;
 using AlmeLio.Sources.Audio;
 using AlmeLio.Utilities;
 using System;
+using System.Buffers;
 using System.IO.Pipelines;
 using System.Net.Http;
 using System.Runtime.CompilerServices;

@@ -25,9 +25,9 @@ namespace AlmeLio.YUVTools
         private static (int, int, int) GetKey(int rows, int cols, int channels) => (cols, rows, channels);
         private static (int, int, int) GetKey(Mat mat) => (mat.Cols, mat.Rows, mat.NumberOfChannels);
 
-        public static Mat Rent(int rows, int cols, int channels = 1)
+        public static Mat Rent(int rows, int cols, int numChannels = 1)
         {
-            var key = GetKey(rows, cols, channels);
+            var key = GetKey(rows, cols, numChannels);
             // On a pool miss a new 8-bit Mat is allocated. Callers must not rely on its contents,
             // whether it is pooled or new.
             if (_pools.TryGetValue(key, out var queue))
@@ -37,7 +37,7 @@ namespace AlmeLio.YUVTools
                     return result;
                 }
             }
-            return new Mat(rows, cols, DepthType.Cv8U, channels);
+            return new Mat(rows, cols, DepthType.Cv8U, numChannels);
         }
 
         public static void Return(Mat mat)

@@ -55,10 +55,9 @@ namespace AlmeLio.Sources.Audio.streams
                 if(value)
                 {
                     // Holds 500 ms; when full, new audio is dropped so the writer never blocks.
-                    WaveOutProvider = new BufferedWaveProvider(RecordingFormat)
+                    WaveOutProvider = new BufferedWaveProvider(RecordingFormat, System.TimeSpan.FromMilliseconds(500))
                     {
-                        DiscardOnBufferOverflow = true,
-                        BufferDuration = System.TimeSpan.FromMilliseconds(500)
+                        DiscardOnBufferOverflow = true
                     };
 
                 }

@@ -140,7 +140,7 @@ namespace AlmeLio.Sources.Combined.FFAsync
                 if (matAudio == null)
                     matAudio = CreateMatFromMatPool(new System.Drawing.Size(480, 480), new Bgr(20, 20, 20));
                 else
-                    Fill(matAudio, new Bgr(20, 20, 20));
+                    matAudio.Fill(new Bgr(20, 20, 20));
 
                 if (_config.Microphone != null)
                 {

@@ -234,6 +234,41 @@ namespace AlmeLio.Sources.Combined.FFAsync
             }
         }
 
+        /// <summary>
+        /// Resamples a decoded frame to 16-bit PCM in TargetFormat. The buffer is rented from
+        /// ArrayPool&lt;byte&gt;.Shared and the caller returns it; the second value is the number of
+        /// bytes filled. A change in the source layout rebuilds the resampler first.
+        /// </summary>
+        public unsafe (byte[], int) Process(AVFrame* frame)
+        {
+            lock (_disposeLock)
+            {
+                if (_isDisposed || frame == null || frame->nb_samples <= 0)
+                    return (null, 0);
+
+                var format = (AVSampleFormat)frame->format;
+                if (_swrContext == null || frame->sample_rate != _swrSampleRate || frame->ch_layout.nb_channels != _swrChannels || format != _swrSampleFmt)
+                    InitSwrFromSource(frame->ch_layout, format, frame->sample_rate);
+
+                int maxOut = (int)ffmpeg.av_rescale_rnd(ffmpeg.swr_get_delay(_swrContext, frame->sample_rate) + frame->nb_samples,
+                    TargetFormat.SampleRate, frame->sample_rate, AVRounding.AV_ROUND_UP);
+                int bytesPerSample = 2 * TargetFormat.Channels;
+                var buffer = System.Buffers.ArrayPool<byte>.Shared.Rent(Math.Max(1, maxOut * bytesPerSample));
+                int converted;
+                fixed (byte* p = buffer)
+                {
+                    byte* output = p;
+                    converted = ffmpeg.swr_convert(_swrContext, &output, maxOut, (byte**)&frame->data, frame->nb_samples);
+                }
+                if (converted < 0)
+                {
+                    Logger.LogDebug("Resample Error: " + FFmpegHelper.GetErrorMessage(converted), _config.Camera);
+                    converted = 0;
+                }
+                return (buffer, converted * bytesPerSample);
+            }
+        }
+
         public unsafe void Flush()
         {
             lock (_disposeLock)

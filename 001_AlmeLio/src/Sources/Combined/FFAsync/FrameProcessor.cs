@@ -114,7 +114,7 @@ public partial class FrameProcessor : IDisposable
         // The frame is treated as full range if either the pixel format implies it (J formats) or
         // the frame's color_range says JPEG.
         isFullRange = isFullRange || frameFullRange;
-        _swsContext = Decoder.CreateScaler(_srcSize.Width, _srcSize.Height, localFormat, isFullRange, _finalSize.Width, _finalSize.Height, AVPixelFormat.AV_PIX_FMT_YUV420P, false, _scaleMode);
+        _swsContext = Imaging.Decoder.CreateScaler(_srcSize.Width, _srcSize.Height, localFormat, isFullRange, _finalSize.Width, _finalSize.Height, AVPixelFormat.AV_PIX_FMT_YUV420P, false, _scaleMode);
 
 
         //  get buffer size

@@ -199,6 +199,41 @@ public sealed class StreamHealth
 						Height=height;
 					}
 			}
+		// Finds the stream a log line belongs to from the logging context's opaque tag
+		// (see Tag), for the lines Classify recognises. Only format and codec contexts
+		// carry tags.
+		public static unsafe bool TryMatch(void* ptr,string fmt,out LogMatch match)
+			{
+				match=default;
+				if(ptr==null || fmt==null)
+					return false;
+				var signal=Classify(fmt);
+				if(signal==LogSignal.None)
+					return false;
+				if(_formatClass==null)
+					_formatClass=ffmpeg.avformat_get_class();
+				if(_codecClass==null)
+					_codecClass=ffmpeg.avcodec_get_class();
+				var cls=*(AVClass**)ptr;
+				void* opaque;
+				int width=0,height=0;
+				if(cls==_formatClass)
+					opaque=((AVFormatContext*)ptr)->opaque;
+				else if(cls==_codecClass)
+					{
+						var codec=(AVCodecContext*)ptr;
+						opaque=codec->opaque;
+						width=codec->width;
+						height=codec->height;
+					}
+				else
+					return false;
+				if(!_tokens.TryGetValue((nint)opaque,out var entry)
+				 || !entry.Health.TryGetTarget(out var health))
+					return false;
+				match=new LogMatch(health,entry.Hd,signal,width,height);
+				return true;
+			}
 		private static LogSignal Classify(string fmt)
 			{
 				if(fmt.StartsWith("RTP: missed ",StringComparison.Ordinal))
