@@ -599,7 +599,7 @@ public class StreamController
                         _packetBuffer.BufferPacket(packetIntPtr, ptr.isVideo ? Level : AudioLevel);
                         // A latched record request starts on a video keyframe (any packet for
                         // audio-only sources), so the recording begins with a decodable picture.
-                        if (RecordRequestCallback != null && (ptr.isKey || _mediaSource.VideoStream == null))
+                        if (RecordRequestCallback != null && (ptr.isKey || _mediaSource.VideoStreamIndex < 0))
                             Interlocked.Exchange(ref RecordRequestCallback, null)?.Invoke(this, EventArgs.Empty);
                     }
 

@@ -24,7 +24,7 @@ namespace AlmeLio.Compositors
         {
             if (_disposed) throw new ObjectDisposedException(nameof(AudioResampler));
 
-            fromFormat ??= throw new ArgumentNullException(nameof(fromFormat));
+            if (fromFormat == null) throw new ArgumentNullException(nameof(fromFormat));
             // With no target given, the shared output format is used; a null there also throws.
             toFormat ??= Statics.OutFormat ?? throw new ArgumentNullException(nameof(toFormat));
 

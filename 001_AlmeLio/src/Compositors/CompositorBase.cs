@@ -33,7 +33,7 @@ using System.Web;
 
 namespace AlmeLio.Compositors
 {
-    public class CompositorBase : IAsyncDisposable
+    public partial class CompositorBase : IAsyncDisposable
     {
         public bool FileMode = false;
         internal LayoutCalculator layoutCalculator;

@@ -17,6 +17,7 @@ using AlmeLio.Onvif;
 using System.Net;
 using System.Linq;
 using AlmeLio.Sources.Video;
+using AlmeLio.Sources.Combined.FFAsync;
 using AlmeLio.Dewarp;
 
 namespace AlmeLio.Sources.Combined
