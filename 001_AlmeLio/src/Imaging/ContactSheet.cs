@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Globalization;
 using AlmeLio.Utilities;
 using AlmeLio.YUVTools;
 using Emgu.CV;
@@ -20,6 +21,14 @@ namespace AlmeLio.Imaging
             // A null JPEG is stored as empty, which decodes to nothing and renders as a dark cell.
             Jpeg = jpeg ?? Array.Empty<byte>();
             Caption = caption ?? "";
+        }
+        /// <summary>
+        /// A tile captioned with its offset into the recording ("T+01:23") and the clock time it shows.
+        /// </summary>
+        public ContactSheetTile(byte[] jpeg, double seconds, DateTime at)
+            : this(jpeg, "T+" + TimeSpan.FromSeconds(Math.Max(0, Math.Floor(seconds))).ToString(seconds >= 3600 ? @"h\:mm\:ss" : @"mm\:ss", CultureInfo.InvariantCulture)
+                         + "  " + at.ToString("HH:mm:ss", CultureInfo.InvariantCulture))
+        {
         }
         public byte[] Jpeg { get; }
         public string Caption { get; }

@@ -76,7 +76,7 @@ namespace AlmeLio.RealTime
                     return (int)(FramesWritten / _framerate);
                 double video = _lastVideoPts / 1000d;
                 double audio = _audioSampleRate > 0 && _audioSamples > 0 ? _audioSamples / (double)_audioSampleRate : 0;
-                return (int)Math.Max(0, Math.Max(video, audio));
+                return (int)Math.Round(Math.Max(0, Math.Max(video, audio)));
             }
         }
 

@@ -45,7 +45,7 @@ namespace AlmeLio.RealTime
 
         public override bool IsRaw => true;
 
-        public override int Duration => _firstTimestamp < 0 ? 0 : (int)((_lastWrittenTimestamp - _firstTimestamp) / Stopwatch.Frequency);
+        public override int Duration => _firstTimestamp < 0 ? 0 : (int)Math.Round((_lastWrittenTimestamp - _firstTimestamp) / (double)Stopwatch.Frequency);
 
         public RawWriter(StreamController controller, Camera camera, bool generatePts, WriteRequest wr) : this(camera, generatePts, wr)
         {

@@ -9,7 +9,7 @@ namespace AlmeLio.Talk
     /// Talk class (HikVision for TalkHikVision, ONVIF for the ONVIF back channel and so on);
     /// None, an empty model and models without a class give no target.
     /// </summary>
-    internal static class TalkHelper
+    public static class TalkHelper
     {
         public static ITalkTarget GetTalkTarget(Camera camera, ITalkSource source)
         {
