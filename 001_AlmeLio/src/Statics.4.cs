@@ -825,7 +825,7 @@ namespace AlmeLio
                                 ptzCam.CameraObject.ptzschedule.active = s;
                             else
                             {
-                                var ctl = ptzCam.CameraObject.ptzschedule.entries.FirstOrDefault(c => c.ident == entryIdent);
+                                var ctl = ptzCam.CameraObject.ptzschedule.entries.FirstOrDefault(c => c.id == entryIdent);
                                 if (ctl != null)
                                     ctl.active = s;
                             }
@@ -1263,13 +1263,13 @@ namespace AlmeLio
                     break;
 
                 case "reloadobjects":
-                    await UpdateObjects();
+                    await LoadObjects();
                     RTCServer.SendToAll("reload", "");
                     break;
 
                 case "reloadconfig":
                     await ReloadConfig();
-                    await UpdateObjects();
+                    await LoadObjects();
                     RTCServer.SendToAll("reload", "");
                     break;
 
@@ -1376,7 +1376,7 @@ namespace AlmeLio
                         armed,
                         objects = Statics.Controls.Count,
                         objectsOnline = Statics.Controls.Count(c => c.IsEnabled),
-                        objectsRunning = Statics.Controls.Count(c => (c.Source?.Width ?? 0) > 0),
+                        objectsRunning = Statics.Controls.Count(c => c.MediaSource?.IsRunning == true),
                         commsConnected = CommsFlow.Connected,
                         machineid = Conf.UniqueID,
                         machinename = Conf.MachineName,
@@ -1546,7 +1546,7 @@ namespace AlmeLio
                     var iden = GetVar(req, "ident", "");
                     ConfigurationData.configurationRTMPServer server = null;
                     if (iden != "")
-                        server = Statics.Conf.RTMPServers.FirstOrDefault(c => c.Identifier == iden);
+                        server = Statics.Conf.RTMPServers.FirstOrDefault(c => c.ident == iden);
                     else
                         server = Statics.Conf.RTMPServers.FirstOrDefault();
 

@@ -29,7 +29,7 @@ public static partial class JsonProcessor
     /// is a microphone, ot 2 is a camera). An unknown command returns CommandResult.Unhandled
     /// before any shared post-processing runs.
     /// </summary>
-    public static async Task<CommandResult> ProcessJson(string command, JsonNode d, int oid, int ot, IAgentControl io, string lc)
+    private static async Task<CommandResult> SaveConfig(string command, JsonNode d, int oid, int ot, string lc, WebRTC.RTCSession session, IAgentControl io)
     {
         // Each case may overwrite this. When cases set several responses in sequence, the last
         // assignment is the one returned.
@@ -238,7 +238,7 @@ public static partial class JsonProcessor
                 {
                     if (Guid.TryParse(floorplanIdent, out _))
                     {
-                        var floorplanUser = Statics.Conf.Users.FirstOrDefault(p => p.id == floorplanIdent);
+                        var floorplanUser = Statics.Conf.Users.FirstOrDefault(p => p.ident == floorplanIdent);
                         // A GUID that matches no user keeps the raw GUID as the subfolder name.
                         if (floorplanUser != null)
                             floorplanIdent = floorplanUser.ownViews ? floorplanIdent + Statics.DS : "";
@@ -324,7 +324,7 @@ public static partial class JsonProcessor
 
                         // A format the browser cannot show is rejected by throwing, before the
                         // image is decoded.
-                        var mimetype = Decoder.GetBrowserMimeType(fileBytes);
+                        var mimetype = Imaging.Decoder.GetBrowserMimeType(fileBytes);
 
                         if (mimetype == null)
                             throw new NotSupportedException("Unsupported logo image format.");
