@@ -1,0 +1,233 @@
+using System.Diagnostics;
+using System.Drawing;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using AlmeLio;
+using AlmeLio.FFmpegHelpers;
+using AlmeLio.Imaging;
+using AlmeLio.Objects;
+using AlmeLio.RealTime;
+using AlmeLio.Server;
+using AlmeLio.Sources.Audio.streams;
+using AlmeLio.SQL;
+using AlmeLio.Talk;
+using AlmeLio.Utilities;
+using Emgu.CV;
+using Emgu.CV.CvEnum;
+using FFmpeg.AutoGen;
+using NAudio.Codecs;
+using NAudio.Wave;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>
+/// Recordings, contact sheets, cuts, JPEG frames and talk packets, made by the program's own
+/// writers, encoders and talk classes on the FFmpeg 7.1 libraries copied beside the tests.
+/// </summary>
+[Collection("Statics")]
+public class MediaTests
+{
+    private const int Width = 320, Height = 240, Fps = 25;
+
+    static MediaTests()
+    {
+        ffmpeg.RootPath = Path.Combine(AppContext.BaseDirectory, "ffmpeg-v7", "workspace", "lib");
+    }
+
+    // A camera frame (YUV 4:2:0): grey with a bright square that moves right frame by frame.
+    private static unsafe Mat Frame(int i)
+    {
+        var m = new Mat(Height * 3 / 2, Width, DepthType.Cv8U, 1);
+        var p = (byte*)m.DataPointer;
+        new Span<byte>(p, Width * Height).Fill(60);
+        new Span<byte>(p + Width * Height, Width * Height / 2).Fill(128);
+        int x0 = (i * 4) % (Width - 64);
+        for (int y = 88; y < 152; y++)
+            new Span<byte>(p + y * Width + x0, 64).Fill(220);
+        return m;
+    }
+
+    // A recording of the moving square with a 440 Hz tone; the motion level peaks in the middle.
+    private static MediaWriter Record(MediaWriter writer, string path, int frames)
+    {
+        writer.SourceFormat = new WaveFormat(8000, 16, 1);
+        writer.Open(path, Width, Height, AVCodecID.AV_CODEC_ID_H264, Fps, AVCodecID.AV_CODEC_ID_AAC, 8);
+        long t0 = Stopwatch.GetTimestamp();
+        var pcm = new byte[8000 * 2 / Fps];
+        for (int i = 0; i < frames; i++)
+        {
+            long ts = t0 + i * Stopwatch.Frequency / Fps;
+            using (var f = Frame(i))
+                Assert.True(writer.WriteFrame(f, Math.Abs(i - frames / 2) < 5 ? 80 : 0, ts));
+            for (int s = 0; s < pcm.Length / 2; s++)
+            {
+                short v = (short)(Math.Sin((i * pcm.Length / 2 + s) * 2 * Math.PI * 440 / 8000) * 8000);
+                pcm[s * 2] = (byte)v;
+                pcm[s * 2 + 1] = (byte)(v >> 8);
+            }
+            Assert.True(writer.WriteAudio(pcm, pcm.Length, ts, 0));
+        }
+        writer.Close();
+        return writer;
+    }
+
+    private static string TempFile(string ext) => Path.Combine(Path.GetTempPath(), "media-" + Guid.NewGuid().ToString("N") + ext);
+
+    private static async Task<Camera> AddCamera()
+    {
+        string reply = await JsonProcessor.LoadJson(0, 0, "en", "adddevice", "adddevice&ot=2&sourceTypeID=2", "");
+        int id = (int)JsonNode.Parse(reply)!["ID"]!;
+        return (Camera)Statics.GetControl(2, id);
+    }
+
+    [Fact]
+    public unsafe void RecordingReadsBackWithItsStreamsAndDuration()
+    {
+        string path = TempFile(".mp4");
+        try
+        {
+            var writer = Record(new MediaWriter("Generic", "test"), path, 50);
+            Assert.Equal("video,audio", writer.MediaContains);
+
+            AVFormatContext* ctx = null;
+            Assert.Equal(0, ffmpeg.avformat_open_input(&ctx, path, null, null));
+            try
+            {
+                Assert.True(ffmpeg.avformat_find_stream_info(ctx, null) >= 0);
+                var codecs = new List<AVCodecID>();
+                for (int s = 0; s < ctx->nb_streams; s++)
+                    codecs.Add(ctx->streams[s]->codecpar->codec_id);
+                Assert.Equal(new[] { AVCodecID.AV_CODEC_ID_H264, AVCodecID.AV_CODEC_ID_AAC }, codecs);
+                Assert.Equal(Width, ctx->streams[0]->codecpar->width);
+
+                var pkt = ffmpeg.av_packet_alloc();
+                int video = 0;
+                while (ffmpeg.av_read_frame(ctx, pkt) >= 0)
+                {
+                    if (pkt->stream_index == 0) video++;
+                    ffmpeg.av_packet_unref(pkt);
+                }
+                ffmpeg.av_packet_free(&pkt);
+                Assert.Equal(50, video);
+            }
+            finally
+            {
+                ffmpeg.avformat_close_input(&ctx);
+            }
+            Assert.InRange(FFmpegFileAnalyzer.TryGetDuration(path).Seconds, 1.9, 2.2);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public async Task ContactSheetOfARecording()
+    {
+        var cam = await AddCamera();
+        Directory.CreateDirectory(cam.Folder);
+        string name = "sheet-" + Guid.NewGuid().ToString("N") + ".mp4";
+        var writer = Record(new MediaWriter(cam, true), cam.Folder + name, 75);
+        var af = new AgentFile
+        {
+            Filename = name,
+            CreatedDateTicksUTC = writer.CreatedDate,
+            DurationSeconds = writer.Duration,
+            AlertData = writer.AlertData,
+            ObjectId = cam.ObjectID,
+            ObjectTypeId = 2
+        };
+
+        var sample = await PreviewGenerator.SampleFrames(cam, af, 4, 160);
+        Assert.Equal("motion", sample.Selection);
+        Assert.Equal(4, sample.Frames.Count);
+
+        var start = new DateTime(af.CreatedDateTicksUTC, DateTimeKind.Utc).ToLocalTime();
+        byte[] sheet = ContactSheet.Compose(
+            sample.Frames.Select(f => new ContactSheetTile(f.Jpeg, f.Seconds, start + TimeSpan.FromSeconds(f.Seconds))).ToList(),
+            640, 80);
+        using var decoded = Decoder.DecodeStatic(sheet);
+        Assert.Equal(640, AlmeLio.YUVTools.Processing.RealSize(decoded).Width);
+        File.Delete(cam.Folder + name);
+    }
+
+    [Fact]
+    public async Task CutOfARecording()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "media-cut-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+        Directory.CreateDirectory(dir);
+        try
+        {
+            Record(new MediaWriter("Generic", "test"), dir + "clip.mp4", 100);
+            string cut = await FFMPEGParser.CutVideo(dir, "clip.mp4", 1, 2);
+            Assert.Equal("clip_cut.mp4", cut);
+            Assert.InRange(FFmpegFileAnalyzer.TryGetDuration(dir + cut).Seconds, 1.8, 2.3);
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public unsafe void JpegOfAFrameDecodesToTheFrame()
+    {
+        using var frame = Frame(0);
+        byte[] jpeg = Encoder.EncodeStatic(frame, new Size(160, 120));
+        Assert.Equal("image/jpeg", Decoder.GetBrowserMimeType(jpeg));
+
+        var decoder = DecoderPool.Pool.Get();
+        try
+        {
+            using var back = decoder.DecodeSingleImage(jpeg);
+            Assert.Equal(new Size(160, 120), AlmeLio.YUVTools.Processing.RealSize(back));
+            var p = (byte*)back.DataPointer;
+            // The square (x 0..31, y 44..75 at half size) stays bright and the rest stays dark.
+            Assert.InRange(p[60 * 160 + 16], 200, 240);
+            Assert.InRange(p[20 * 160 + 120], 45, 75);
+        }
+        finally
+        {
+            DecoderPool.Pool.Return(decoder);
+        }
+    }
+
+    [Fact]
+    public async Task TalkPacketIsSentToTheCameraAsMuLawRtp()
+    {
+        using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        listener.Client.ReceiveTimeout = 5000;
+        var cam = await AddCamera();
+        var settings = cam.CameraObject.settings;
+        settings.audiomodel = "RTP";
+        settings.rtpaddress = "127.0.0.1:" + ((IPEndPoint)listener.Client.LocalEndPoint!).Port;
+        settings.rtpcodec = "pcmu";
+        settings.talkgain = 10;
+
+        using var source = new AudioInStream { RecordingFormat = new WaveFormat(8000, 16, 1), PacketSize = 320 };
+        using var target = TalkHelper.GetTalkTarget(cam, source);
+        Assert.NotNull(target);
+        target.Start();
+
+        var samples = new short[160];
+        var pcm = new byte[320];
+        for (int s = 0; s < samples.Length; s++)
+        {
+            samples[s] = (short)(Math.Sin(s * 2 * Math.PI * 440 / 8000) * 12000);
+            pcm[s * 2] = (byte)samples[s];
+            pcm[s * 2 + 1] = (byte)(samples[s] >> 8);
+        }
+        source.AddSamples(pcm);
+
+        var from = new IPEndPoint(IPAddress.Any, 0);
+        byte[] packet = listener.Receive(ref from);
+        Assert.Equal(12 + 160, packet.Length);
+        Assert.Equal(2, packet[0] >> 6);
+        Assert.Equal(0, packet[1] & 0x7F);
+        for (int s = 0; s < samples.Length; s++)
+            Assert.Equal(MuLawEncoder.LinearToMuLawSample(samples[s]), packet[12 + s]);
+    }
+}
