@@ -41,7 +41,7 @@ namespace AlmeLio.Compositors
                 ViewConfiguration = new JsonObject();
             }
 
-            layoutCalculator = new LayoutCalculator(jsonConfig, Size, Statics.GetControls());
+            layoutCalculator = new LayoutCalculator(jsonConfig, Size, Statics.Controls);
             layoutCalculator.ControlChanged += LayoutCalculator_ControlChanged;
             layoutCalculator.GridChanged += LayoutCalculator_GridChanged;
             DistinctControls = layoutCalculator.ControlList;
