@@ -4,14 +4,15 @@
 # FFmpeg 5.1 only, so the source comes from trixie (a deb-src line for trixie only, no binary
 # packages from it). Skipped when the folder already holds the libraries.
 # The program finds them in its output folder under ffmpeg-v7/workspace/lib, one of the paths of its
-# FFmpeg search list (the projects copy them there when they build).
+# FFmpeg search list (the projects copy them there when they build), and the ffmpeg program, which
+# it runs for cuts, snapshots and conversions, in ffmpeg-v7/workspace/bin beside it.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 root="$PWD"
 prefix="$root/.native/ffmpeg"
 version="7:7.1.5-0+deb13u1"
 
-if ls "$prefix"/lib/libavcodec.so.61 >/dev/null 2>&1; then
+if ls "$prefix"/lib/libavcodec.so.61 "$prefix"/bin/ffmpeg >/dev/null 2>&1; then
   exit 0
 fi
 
@@ -38,7 +39,7 @@ cd ffmpeg-7.1*/
 decoders=h264,hevc,mjpeg,mpeg4,h263,vp8,vp9,av1,png,gif,webp,bmp,rawvideo,aac,aac_latm,mp3,mp3float,mp2,opus,vorbis,flac,pcm_s16le,pcm_s16be,pcm_u8,pcm_f32le,pcm_alaw,pcm_mulaw,adpcm_g726,adpcm_g726le,g722,g723_1,g729
 encoders=libx264,mjpeg,png,gif,rawvideo,aac,opus,pcm_s16le,pcm_s16be,pcm_alaw,pcm_mulaw,adpcm_g726,adpcm_g726le,g722
 
-./configure --prefix="$prefix" --enable-shared --disable-static --disable-programs --disable-doc \
+./configure --prefix="$prefix" --enable-shared --disable-static --disable-programs --enable-ffmpeg --disable-doc \
   --enable-gpl --enable-libx264 --disable-autodetect --enable-pthreads --enable-zlib \
   --disable-decoders --enable-decoder="$decoders" \
   --disable-encoders --enable-encoder="$encoders" >"$work/build.log" 2>&1 \
@@ -46,5 +47,6 @@ encoders=libx264,mjpeg,png,gif,rawvideo,aac,opus,pcm_s16le,pcm_s16be,pcm_alaw,pc
   || { tail -n 40 "$work/build.log"; exit 1; }
 # Each library finds the others beside it, wherever the folder is copied.
 for f in "$prefix"/lib/lib*.so.*.*.*; do patchelf --set-rpath '$ORIGIN' "$f"; done
+patchelf --set-rpath '$ORIGIN/../lib' "$prefix"/bin/ffmpeg
 cd "$root" && rm -rf "$work"
-ls "$prefix"/lib/libavcodec.so.61 >/dev/null
+ls "$prefix"/lib/libavcodec.so.61 "$prefix"/bin/ffmpeg >/dev/null
