@@ -70,7 +70,7 @@ namespace AlmeLio.Mcp
                         // cancellation is turned into an error result below.
                         CallToolResult result = await next(ctx, ct).ConfigureAwait(false);
                         // Guarded so the message is only built when it will be logged.
-                        if (Logger.LogLevel >= Logger.LOG_LEVEL.DEBUG)
+                        if (Logger.LogLevel >= Enums.LogLevels.Debug)
                             Logger.LogDebug($"MCP tool {tool}({DescribeArgs(ctx.Params?.Arguments)}) -> {DescribeResult(result)} in {sw.ElapsedMilliseconds} ms");
                         return result;
                     }
@@ -144,7 +144,7 @@ namespace AlmeLio.Mcp
                 }
 
                 // Guarded because describing the request means reading and rebuffering its body.
-                if (Logger.LogLevel >= Logger.LOG_LEVEL.DEBUG)
+                if (Logger.LogLevel >= Enums.LogLevels.Debug)
                 {
                     string what = await DescribeRequestAsync(ctx).ConfigureAwait(false);
                     Logger.LogDebug("MCP: " + what + " from " + ip + (isLocal ? "" : " (remote)"));
