@@ -1,0 +1,1042 @@
+using AlmeLio.Enums;
+using AlmeLio.Objects;
+using AlmeLio.Server.WebRTC;
+using AlmeLio.Utilities;
+using ConfigurationData;
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace AlmeLio
+{
+    /// <summary>
+    /// The product-wide state the other Statics files read: paths and platform, the loaded
+    /// configuration and objects, the licence and its perks, shutdown, and small shared helpers.
+    /// </summary>
+    public static partial class Statics
+    {
+        #region paths and platform
+
+        /// <summary>Directory separator as a string, for path concatenation.</summary>
+        public static readonly string DS = Path.DirectorySeparatorChar.ToString();
+
+        /// <summary>The separator of the other platform, so names holding either can be refused.</summary>
+        public static readonly string DSA = Path.DirectorySeparatorChar == '/' ? "\\" : "/";
+
+        public static readonly string NL = Environment.NewLine;
+
+        /// <summary>The folder the program runs from, ending in a separator.</summary>
+        public static string AppPath
+        {
+            get
+            {
+                string p = AppContext.BaseDirectory;
+                return p.EndsWith(DS, StringComparison.Ordinal) ? p : p + DS;
+            }
+        }
+
+        /// <summary>The program folder outside any build output layout (the same folder when installed).</summary>
+        public static string AppPathNonDebug => AppPath;
+
+        /// <summary>The program folder, where the native libraries of an install sit.</summary>
+        public static string ExePath => AppPath;
+
+        /// <summary>The folder FFmpeg's libraries are looked up in and unpacked to.</summary>
+        public static string DllPath => AppPath;
+
+        /// <summary>
+        /// The data folder: configuration (XML), logs, web root and media below it. It is the
+        /// Media folder beside the program (the Media/XML folder of the config messages).
+        /// </summary>
+        public static string AppDataPath => AppPath + "Media" + DS;
+
+        /// <summary>The web server's root folder (set at start-up).</summary>
+        public static string ServerRoot { get; set; } = "";
+
+        public static readonly string bashPath = "/bin/bash";
+
+        public static bool IsWindows => OperatingSystem.IsWindows();
+        public static bool IsLinux => OperatingSystem.IsLinux();
+        public static bool IsOSX => OperatingSystem.IsMacOS();
+        public static bool IsARM => RuntimeInformation.ProcessArchitecture is Architecture.Arm or Architecture.Arm64;
+
+        /// <summary>Set by the program's start from the operating system and architecture.</summary>
+        public static Platforms Platform { get; set; }
+
+        /// <summary>Set by the program's start from DOTNET_RUNNING_IN_CONTAINER.</summary>
+        public static bool IsDocker { get; set; }
+
+        /// <summary>True when the program writes to a real terminal.</summary>
+        public static bool UserInteractive { get; set; }
+
+        private static string _productVersion;
+
+        /// <summary>The program's version ("a.b.c.d"); the start sets it from the program's assembly.</summary>
+        public static string ProductVersion
+        {
+            get => _productVersion ??= typeof(Statics).Assembly.GetName().Version?.ToString() ?? "0.0.0.0";
+            set => _productVersion = value;
+        }
+
+        /// <summary>The version as stored in the config and objects files (the digits of ProductVersion).</summary>
+        public static int ProductVersionNumeric => Convert.ToInt32(ProductVersion.Replace(".", ""), CultureInfo.InvariantCulture);
+
+        /// <summary>The machine's culture name before the threads were set to the invariant culture.</summary>
+        public static string SystemCultureName { get; set; } = CultureInfo.CurrentCulture.Name;
+
+        /// <summary>The culture of the configured CultureCode (SetCulture).</summary>
+        public static CultureInfo Culture { get; set; } = CultureInfo.CurrentCulture;
+
+        /// <summary>False when hardware encoding is off for this run (safe mode after a failed start).</summary>
+        public static bool GPUAvailable { get; set; } = true;
+
+        /// <summary>False when VA-API may not be used (safe mode, or it failed to load).</summary>
+        public static bool LibVAAvailable { get; set; } = true;
+
+        #endregion
+
+        #region configuration state
+
+        private static ConfigurationData.configuration _conf;
+        private static readonly Lock _lock = new Lock();
+        private static readonly Lock _configIoLock = new Lock();
+        private static long _configSaveSeq;
+        private static long _configWrittenSeq;
+        private const int ConfigIoTimeoutMs = 10000;
+
+        /// <summary>Exit code when a config file cannot be read, so a service manager restarts the program.</summary>
+        public const int ExitCodeConfigUnreadable = 3;
+
+        private static readonly UTF8Encoding Utf8NoBom = new UTF8Encoding(false);
+
+        private const string IdentityFileName = "license.json";
+        private static IdentityFile _identity;
+        private static readonly Lock _identityLock = new Lock();
+        private static bool _identityUsable = true;
+
+        /// <summary>Unique IDs known to be shared between installs (copied images); they are replaced.</summary>
+        private static readonly HashSet<string> BlockUniqueIDList = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>The TURN port range below which a warning is logged.</summary>
+        private const int AudioLevelHistory = 100;
+
+        /// <summary>True once the configuration has been loaded (Conf) in this run.</summary>
+        public static bool GotConf { get; private set; }
+
+        public static bool SaveConfigRequested { get; set; }
+        public static bool SaveFacesRequested { get; set; }
+        public static bool SaveFeedbackRequested { get; set; }
+
+        private static int _lastProfile = -1;
+
+        /// <summary>The index of the profile applied last (saved with the configuration).</summary>
+        public static int LastProfile
+        {
+            get => _lastProfile;
+            set
+            {
+                _lastProfile = value;
+                Conf.LastProfileID = value;
+            }
+        }
+
+        /// <summary>
+        /// Leaves the licence and account identifier out of config.json while license.json holds them.
+        /// </summary>
+        private static readonly IJsonTypeInfoResolver StripIdentityResolver = new DefaultJsonTypeInfoResolver
+        {
+            Modifiers =
+            {
+                ti =>
+                {
+                    if (ti.Type != typeof(ConfigurationData.configuration))
+                        return;
+                    foreach (var p in ti.Properties)
+                    {
+                        if (p.Name == nameof(ConfigurationData.configuration.License) || p.Name == nameof(ConfigurationData.configuration.UserIdent))
+                            p.ShouldSerialize = (_, _) => false;
+                    }
+                }
+            }
+        };
+
+        /// <summary>
+        /// True when the path lies on a mount of its own (a volume) rather than on the
+        /// container's root file system.
+        /// </summary>
+        private static bool IsPathOnPersistentMount(string path)
+        {
+            try
+            {
+                string full = Path.GetFullPath(path).TrimEnd('/');
+                if (!File.Exists("/proc/self/mountinfo"))
+                    return true;
+                foreach (string line in File.ReadLines("/proc/self/mountinfo"))
+                {
+                    // fields: id parent major:minor root mountpoint ...
+                    string[] f = line.Split(' ');
+                    if (f.Length < 5)
+                        continue;
+                    string mp = f[4].Replace("\\040", " ").TrimEnd('/');
+                    if (mp.Length == 0)
+                        continue;
+                    if (full == mp || full.StartsWith(mp + "/", StringComparison.Ordinal))
+                        return true;
+                }
+                return false;
+            }
+            catch
+            {
+                return true;
+            }
+        }
+
+        #endregion
+
+        #region objects state
+
+        private static int _loadingObjects;
+        private static List<objectsCamera> _cameras = new List<objectsCamera>();
+        private static List<objectsMicrophone> _microphones = new List<objectsMicrophone>();
+        private static List<objectsActionsEntry> _actions = new List<objectsActionsEntry>();
+        private static List<objectsScheduleEntry> _schedule = new List<objectsScheduleEntry>();
+        private static List<objectsUserSettingsEntry> _userSettings = new List<objectsUserSettingsEntry>();
+        private static List<objectsLocationsEntry> _locations = new List<objectsLocationsEntry>();
+        private static List<objectsAlertGroupsEntry> _alertGroups = new List<objectsAlertGroupsEntry>();
+        private static List<objectsProfilesProfile> _profiles = new List<objectsProfilesProfile>();
+        private static List<layoutsLayout> _layoutConfig;
+        private static DetectionFeedback _feedbackdb;
+        private static Faces _faces;
+        private static DateTime _saveObjectsTarget = DateTime.MinValue;
+
+        /// <summary>The next free display order while objects load.</summary>
+        public static int MaxOrderIndex;
+
+        public static List<objectsCamera> Cameras => _cameras;
+        public static List<objectsMicrophone> Microphones => _microphones;
+        public static List<objectsActionsEntry> Actions => _actions;
+        public static List<objectsScheduleEntry> Schedule => _schedule;
+        public static List<objectsLocationsEntry> Locations => _locations;
+        public static List<objectsAlertGroupsEntry> AlertGroups => _alertGroups;
+        public static List<objectsProfilesProfile> Profiles => _profiles;
+
+        /// <summary>The layouts of layouts.json, loaded on first use.</summary>
+        public static List<layoutsLayout> LayoutConfigs
+        {
+            get
+            {
+                if (_layoutConfig == null)
+                {
+                    LoadLayouts();
+                    _layoutConfig ??= new List<layoutsLayout>();
+                }
+                return _layoutConfig;
+            }
+        }
+
+        /// <summary>The face database (XML/FaceDB.json), loaded on first use.</summary>
+        public static Faces Faces
+        {
+            get
+            {
+                if (_faces == null)
+                {
+                    try
+                    {
+                        _faces = DataConverter.Conversions.ConvertToFaces(AppDataPath);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.LogException(ex, null, "Faces", logToFile: false);
+                    }
+                    _faces ??= new Faces();
+                    _faces.faces ??= new List<Face>();
+                }
+                return _faces;
+            }
+        }
+
+        /// <summary>The running devices (cameras and microphones).</summary>
+        public static List<IAgentControl> Controls { get; private set; } = new List<IAgentControl>();
+
+        /// <summary>A copy of the device list, safe to enumerate while devices are added.</summary>
+        public static List<IAgentControl> GetControls()
+        {
+            return Controls.ToList();
+        }
+
+        /// <summary>
+        /// Puts the devices built from a (re)load in place of the running ones; the old ones are
+        /// stopped and released.
+        /// </summary>
+        private static void ReplaceControls(List<IAgentControl> controls)
+        {
+            var old = Controls;
+            Controls = controls;
+            foreach (var c in old)
+            {
+                if (controls.Contains(c))
+                    continue;
+                try
+                {
+                    c.Dispose();
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogException(ex, c, nameof(ReplaceControls));
+                }
+            }
+        }
+
+        /// <summary>Set when the device list changed; the main timer then tells the web clients.</summary>
+        public static bool SendObjectsUpdatedNotification { get; set; }
+
+        /// <summary>Marks the objects changed: they are saved shortly and the clients are told.</summary>
+        public static void SetObjectsUpdated()
+        {
+            SendObjectsUpdatedNotification = true;
+            SaveObjectsSchedule();
+        }
+
+        /// <summary>The user settings (views, plans, filters, key map) of a user; created when missing.</summary>
+        public static objectsUserSettingsEntry UserSettings(string userident)
+        {
+            userident ??= "";
+            lock (_userSettings)
+            {
+                var us = _userSettings.FirstOrDefault(p => p.userident == userident);
+                if (us == null)
+                {
+                    // a new user starts from the shared ("") settings
+                    var shared = _userSettings.FirstOrDefault(p => p.userident == "");
+                    us = new objectsUserSettingsEntry { userident = userident };
+                    if (shared != null)
+                    {
+                        us.Views = shared.Views;
+                        us.Plans = shared.Plans;
+                        us.Filters = shared.Filters;
+                        us.KeyMap = shared.KeyMap;
+                    }
+                    _userSettings.Add(us);
+                }
+                return us;
+            }
+        }
+
+        /// <summary>
+        /// Writes the objects (devices, actions, schedule, locations, alert groups, profiles,
+        /// user settings) to XML/objects.json. With reset the web clients are told to reload them.
+        /// </summary>
+        public static void SaveObjects(bool reset)
+        {
+            _saveObjectsTarget = DateTime.MinValue;
+            var objs = new objects
+            {
+                Version = ProductVersionNumeric,
+                cameras = _cameras.ToList(),
+                microphones = _microphones.ToList(),
+                actions = new objectsActions { entries = _actions.ToList() },
+                schedule = new objectsSchedule { entries = _schedule.ToList() },
+                locations = new objectsLocations { entries = _locations.ToList() },
+                alertGroups = new objectsAlertGroups { entries = _alertGroups.ToList() },
+                profiles = new objectsProfiles { entries = _profiles.ToList() },
+                UserSettings = new objectsUserSettings { entries = _userSettings.ToList() }
+            };
+            string path = AppDataPath + "XML" + DS;
+            try
+            {
+                Directory.CreateDirectory(path);
+                string json = Json.Serialize(objs);
+                BackupFile(path, "objects.json");
+                SaveFileWithPermissions(path, "objects.json", json);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(ex, null, nameof(SaveObjects));
+            }
+            if (reset)
+                SendObjectsUpdatedNotification = true;
+        }
+
+        #endregion
+
+        #region licence
+
+        private static bool _licenseChecked;
+        private static string _licenseCheckedToken;
+        private static string _licenseInfo = "";
+
+        /// <summary>True when a signed licence bound to this install has been verified (or the account service confirmed one).</summary>
+        public static bool LicenseValid { get; set; }
+
+        /// <summary>True while the account service confirms a subscription.</summary>
+        public static bool Subscribed { get; set; }
+
+        public static bool Expired { get; set; }
+        public static bool Rebrand { get; set; }
+        public static string AccountName { get; set; } = "";
+        public static string EmailAddress { get; set; } = "";
+        public static string MobileNumber { get; set; } = "";
+
+        /// <summary>True without a valid licence: the licensed features (AI, users, large streams) stay off.</summary>
+        public static bool Restricted => !LicenseValid;
+
+        /// <summary>True when no paid licence is in force.</summary>
+        public static bool FreeLicense => Restricted;
+
+        /// <summary>The stream size the licence allows ("HD", "2K", "4K"); empty without one.</summary>
+        public static string MaxRes { get; private set; } = "";
+
+        /// <summary>The licence allows user accounts (local, LDAP, OAuth2).</summary>
+        public static bool Users { get; private set; }
+
+        /// <summary>The licence has no end date.</summary>
+        public static bool HasPerpetualLicense { get; private set; }
+
+        /// <summary>How many users the licence allows (0 without one).</summary>
+        public static int MaxUsers { get; private set; }
+
+        /// <summary>The identifier the server authenticates to the account service with.</summary>
+        public static string Identifier => Conf.UserIdent ?? "";
+
+        /// <summary>Clears what the licence granted.</summary>
+        public static void ResetPerks()
+        {
+            LicenseValid = false;
+            MaxRes = "";
+            Users = false;
+            HasPerpetualLicense = false;
+            MaxUsers = 0;
+        }
+
+        /// <summary>Makes the next GetLicense verify the licence again.</summary>
+        public static void ResetLicenseValidCheck()
+        {
+            _licenseChecked = false;
+            _licenseCheckedToken = null;
+        }
+
+        /// <summary>
+        /// Verifies the configured licence (a signed token bound to this install's UniqueID) and
+        /// sets the perks it grants. Returns a short HTML description; failure is true when a
+        /// licence is set but does not verify.
+        /// </summary>
+        public static string GetLicense(string lc, out bool failure)
+        {
+            failure = false;
+            string token = (Conf.License ?? "").Trim();
+            if (_licenseChecked && _licenseCheckedToken == token)
+            {
+                failure = token.Length > 0 && !LicenseValid;
+                return _licenseInfo;
+            }
+
+            ResetPerks();
+            _licenseChecked = true;
+            _licenseCheckedToken = token;
+            if (token.Length == 0)
+            {
+                _licenseInfo = WebUtility.HtmlEncode("No license");
+                return _licenseInfo;
+            }
+
+            if (!SignedLicense.TryVerify(token, Conf.UniqueID, out string json, out string reason))
+            {
+                failure = true;
+                Logger.LogError("License not accepted: " + reason, null, false, nameof(GetLicense));
+                _licenseInfo = WebUtility.HtmlEncode("License not accepted: " + reason);
+                return _licenseInfo;
+            }
+
+            string name = "";
+            long exp = 0;
+            try
+            {
+                using var doc = JsonDocument.Parse(json);
+                var root = doc.RootElement;
+                MaxRes = ReadString(root, "maxres");
+                name = ReadString(root, "name");
+                Users = !root.TryGetProperty("users", out var u) || u.ValueKind != JsonValueKind.False;
+                MaxUsers = root.TryGetProperty("maxusers", out var mu) && mu.TryGetInt32(out int n) ? n : 0;
+                if (root.TryGetProperty("exp", out var e) && e.ValueKind == JsonValueKind.Number)
+                    e.TryGetInt64(out exp);
+                HasPerpetualLicense = exp == 0;
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(ex, null, nameof(GetLicense));
+            }
+            LicenseValid = true;
+            Logger.LogSystem("License verified" + (name.Length > 0 ? ": " + name : ""), nameof(GetLicense));
+
+            var sb = new StringBuilder();
+            sb.Append(WebUtility.HtmlEncode(name.Length > 0 ? name : "License"));
+            if (MaxRes.Length > 0)
+                sb.Append("<br/>").Append(WebUtility.HtmlEncode("Max resolution: " + MaxRes));
+            sb.Append("<br/>").Append(WebUtility.HtmlEncode(exp > 0
+                ? "Expires: " + DateTimeOffset.FromUnixTimeSeconds(exp).UtcDateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
+                : "Perpetual"));
+            _licenseInfo = sb.ToString();
+            return _licenseInfo;
+        }
+
+        private static string ReadString(JsonElement root, string name)
+        {
+            return root.TryGetProperty(name, out var el) && el.ValueKind == JsonValueKind.String ? el.GetString() ?? "" : "";
+        }
+
+        #endregion
+
+        #region arming
+
+        private static DateTime _armTarget = DateTime.MinValue;
+
+        /// <summary>When a delayed arm takes effect (UTC); MinValue when none is pending.</summary>
+        public static DateTime ArmTarget
+        {
+            get => _armTarget;
+            set => _armTarget = value;
+        }
+
+        /// <summary>Pending arm/disarm changes (delayed commands).</summary>
+        public static List<ArmTargetConfig> ArmTargetConfigs { get; } = new List<ArmTargetConfig>();
+
+        /// <summary>
+        /// The server's armed state (configuration Armed). Arming waits ArmDelay seconds, during
+        /// which it reads false and the clients count down.
+        /// </summary>
+        public static bool Armed
+        {
+            get => Conf.Armed && (_armTarget == DateTime.MinValue || _armTarget <= DateTime.UtcNow);
+            set
+            {
+                bool was = Conf.Armed;
+                if (value && !was && Conf.ArmDelay > 0)
+                    _armTarget = DateTime.UtcNow.AddSeconds(Conf.ArmDelay);
+                else if (!value)
+                    _armTarget = DateTime.MinValue;
+                Conf.Armed = value;
+                SaveConfig();
+                if (was != value)
+                {
+                    try
+                    {
+                        RTCServer.SendToAll(value ? "armed" : "disarmed", "");
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.LogException(ex, null, nameof(Armed));
+                    }
+                }
+            }
+        }
+
+        /// <summary>Every access group named on any device.</summary>
+        public static List<string> Groups
+        {
+            get
+            {
+                var groups = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                foreach (var c in _cameras)
+                    AddGroups(groups, c.settings?.accessgroups);
+                foreach (var m in _microphones)
+                    AddGroups(groups, m.settings?.accessgroups);
+                return groups.ToList();
+            }
+        }
+
+        private static void AddGroups(HashSet<string> groups, string list)
+        {
+            if (string.IsNullOrEmpty(list))
+                return;
+            foreach (var g in list.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                groups.Add(g);
+        }
+
+        /// <summary>Switches the alerts of the devices in any of the groups (comma list) on or off.</summary>
+        public static void ArmGroups(string groups, bool arm)
+        {
+            var wanted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            AddGroups(wanted, groups);
+            if (wanted.Count == 0)
+                return;
+            foreach (var c in Controls)
+            {
+                string ag = c is Camera cam ? cam.CameraObject.settings.accessgroups : (c as Microphone)?.MicrophoneObject.settings.accessgroups;
+                var own = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                AddGroups(own, ag);
+                if (own.Overlaps(wanted))
+                    c.Alerts = arm;
+            }
+            SetObjectsUpdated();
+        }
+
+        #endregion
+
+        #region shutdown
+
+        /// <summary>True from the start of shutdown; long loops stop early.</summary>
+        public static bool ShuttingDown { get; private set; }
+
+        /// <summary>Tells the host (Callbacks.Shutdown) that shutdown happened, so it can stop or relaunch.</summary>
+        public static void FireShutdownCallback(ShutdownReason reason)
+        {
+            try
+            {
+                Callbacks.Shutdown?.Invoke(null, new Callbacks.ShutDownEventArgs(reason));
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(ex, null, nameof(FireShutdownCallback));
+            }
+        }
+
+        /// <summary>
+        /// Stops every device, saves what is pending and flushes the log, then fires the shutdown
+        /// callback. Each step's failure is logged and the next step still runs.
+        /// </summary>
+        public static async Task DoShutDown(ShutdownReason reason)
+        {
+            ShuttingDown = true;
+            Logger.LogSystem("Shutting down (" + reason + ")", nameof(DoShutDown));
+
+            foreach (var c in Controls.ToList())
+            {
+                try
+                {
+                    c.Dispose();
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogException(ex, c, nameof(DoShutDown));
+                }
+            }
+
+            try
+            {
+                await RealTime.RTMPLiveStreamManager.StopStream("all").ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(ex, null, nameof(DoShutDown));
+            }
+
+            try
+            {
+                StorageMonitor.Instance.Close();
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(ex, null, nameof(DoShutDown));
+            }
+
+            try
+            {
+                if (GotConf)
+                    SaveConfig(false);
+                if (_saveObjectsTarget != DateTime.MinValue)
+                    SaveObjects(false);
+                if (SaveFacesRequested)
+                    SaveFaces(false);
+                if (SaveFeedbackRequested)
+                    SaveFeedback(false);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(ex, null, nameof(DoShutDown));
+            }
+
+            try
+            {
+                await Logger.DumpToDisk("log").ConfigureAwait(false);
+            }
+            catch
+            {
+                // nothing left to tell
+            }
+
+            FireShutdownCallback(reason);
+        }
+
+        #endregion
+
+        #region accounts
+
+        /// <summary>
+        /// Removes the local logins (users and the old single login), so the server can be
+        /// reached again without a password.
+        /// </summary>
+        public static void ResetLogins()
+        {
+            Conf.Users = new List<configurationUser>();
+            Conf.LocalUsername = "";
+            Conf.LocalPassword = "";
+            Conf.APIPassword = false;
+            SaveConfig(false);
+        }
+
+        /// <summary>
+        /// Makes sure there is an administrator once a licence is set: when there are no users
+        /// yet, the old single login (if any) becomes the first one.
+        /// </summary>
+        public static void CreateDefaultAccount()
+        {
+            Conf.Users ??= new List<configurationUser>();
+            if (Conf.Users.Count > 0 || string.IsNullOrEmpty(Conf.LocalUsername))
+                return;
+            Conf.Users.Add(new configurationUser
+            {
+                ident = Guid.NewGuid().ToString(),
+                username = Conf.LocalUsername,
+                password = EncDec.EncryptData(Conf.LocalPassword, Conf.UniqueID),
+                isAdmin = true,
+                uniqueID = Conf.UniqueID
+            });
+            Conf.LocalUsername = Conf.LocalPassword = "";
+            SaveConfig(false);
+        }
+
+        #endregion
+
+        #region TURN
+
+        /// <summary>
+        /// The address the TURN server announces: the configured TurnServerAddress, else this
+        /// machine's first non-loopback IPv4 address.
+        /// </summary>
+        public static async Task<string> GetTURNServerIP()
+        {
+            if (!string.IsNullOrWhiteSpace(Conf.TurnServerAddress))
+                return Conf.TurnServerAddress.Trim();
+            try
+            {
+                var addresses = await Dns.GetHostAddressesAsync(Dns.GetHostName()).ConfigureAwait(false);
+                var ip = addresses.FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+                if (ip != null)
+                    return ip.ToString();
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(ex, null, nameof(GetTURNServerIP));
+            }
+            return IPAddress.Loopback.ToString();
+        }
+
+        #endregion
+
+        #region small shared helpers
+
+        /// <summary>
+        /// The value of a query parameter of a command string ("cmd?x=1&amp;y=2"), URL-decoded;
+        /// def when it is missing.
+        /// </summary>
+        public static string GetVar(this string fullcmd, string name, string def = "")
+        {
+            if (string.IsNullOrEmpty(fullcmd) || string.IsNullOrEmpty(name))
+                return def;
+            int q = fullcmd.IndexOf('?');
+            string query = q > -1 ? fullcmd.Substring(q + 1) : fullcmd;
+            foreach (string part in query.Split('&'))
+            {
+                int eq = part.IndexOf('=');
+                string key = eq > -1 ? part.Substring(0, eq) : part;
+                if (string.Equals(WebUtility.UrlDecode(key), name, StringComparison.OrdinalIgnoreCase))
+                    return eq > -1 ? WebUtility.UrlDecode(part.Substring(eq + 1)) : "";
+            }
+            return def;
+        }
+
+        /// <summary>A colour from "#rrggbb", "r,g,b" or a colour name; black when it cannot be read.</summary>
+        public static Color FromHtml(string color)
+        {
+            if (string.IsNullOrWhiteSpace(color))
+                return Color.Black;
+            color = color.Trim();
+            try
+            {
+                if (color.Contains(','))
+                {
+                    var p = color.Split(',').Select(s => int.Parse(s.Trim(), CultureInfo.InvariantCulture)).ToArray();
+                    return p.Length == 4 ? Color.FromArgb(p[3], p[0], p[1], p[2]) : Color.FromArgb(p[0], p[1], p[2]);
+                }
+                return ColorTranslator.FromHtml(color);
+            }
+            catch
+            {
+                return Color.Black;
+            }
+        }
+
+        /// <summary>A byte count for display ("1.5 GB").</summary>
+        public static string BytesToString(long byteCount)
+        {
+            string[] suf = { "B", "KB", "MB", "GB", "TB", "PB" };
+            if (byteCount == 0)
+                return "0 " + suf[0];
+            long bytes = Math.Abs(byteCount);
+            int place = Math.Min(suf.Length - 1, (int)Math.Floor(Math.Log(bytes, 1024)));
+            double num = Math.Round(bytes / Math.Pow(1024, place), 1);
+            return (Math.Sign(byteCount) * num).ToString(CultureInfo.InvariantCulture) + " " + suf[place];
+        }
+
+        /// <summary>A time of day for display, in the configured culture.</summary>
+        public static string FormatTime(DateTime time)
+        {
+            return time.ToString("t", Culture);
+        }
+
+        /// <summary>Gzip of the UTF-8 text, base64 encoded.</summary>
+        public static string Compress(string text)
+        {
+            return Convert.ToBase64String(CompressBytes(text));
+        }
+
+        /// <summary>Gzip of the UTF-8 text.</summary>
+        public static byte[] CompressBytes(string text)
+        {
+            byte[] raw = Encoding.UTF8.GetBytes(text ?? "");
+            using var ms = new MemoryStream();
+            using (var gz = new GZipStream(ms, CompressionLevel.Fastest, true))
+                gz.Write(raw, 0, raw.Length);
+            return ms.ToArray();
+        }
+
+        /// <summary>A copy of an object through JSON.</summary>
+        public static T DeepClone<T>(T obj)
+        {
+            if (obj == null)
+                return default;
+            return JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(obj));
+        }
+
+        /// <summary>Adds a tag to a comma separated tag list (no repeats, case ignored).</summary>
+        public static string MergeTags(string tags, string tag)
+        {
+            var list = (tags ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+            foreach (var t in (tag ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            {
+                if (!list.Contains(t, StringComparer.OrdinalIgnoreCase))
+                    list.Add(t);
+            }
+            return string.Join(",", list);
+        }
+
+        /// <summary>Removes a tag from a comma separated tag list.</summary>
+        public static string UnTag(string tags, string tag)
+        {
+            var remove = (tag ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var list = (tags ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Where(t => !remove.Contains(t, StringComparer.OrdinalIgnoreCase));
+            return string.Join(",", list);
+        }
+
+        /// <summary>The value of name in a "name=value,name=value" settings string; "" when missing.</summary>
+        public static string NV(string settings, string name)
+        {
+            if (string.IsNullOrEmpty(settings))
+                return "";
+            foreach (var pair in settings.Split(','))
+            {
+                int eq = pair.IndexOf('=');
+                if (eq > 0 && string.Equals(pair.Substring(0, eq).Trim(), name, StringComparison.OrdinalIgnoreCase))
+                    return pair.Substring(eq + 1).Trim();
+            }
+            return "";
+        }
+
+        /// <summary>Sets name=value in a "name=value,name=value" settings string.</summary>
+        public static string NVSet(string settings, string name, string value)
+        {
+            var pairs = (settings ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)
+                .Where(p => !string.Equals(p.Split('=')[0].Trim(), name, StringComparison.OrdinalIgnoreCase))
+                .ToList();
+            pairs.Add(name + "=" + value);
+            return string.Join(",", pairs);
+        }
+
+        /// <summary>A URL with its user name and password (and an extra secret) replaced by "***".</summary>
+        public static string MaskCredentials(string url, string secret = null)
+        {
+            if (string.IsNullOrEmpty(url))
+                return url ?? "";
+            string masked = url;
+            int scheme = masked.IndexOf("://", StringComparison.Ordinal);
+            int at = masked.LastIndexOf('@');
+            if (scheme > -1 && at > scheme)
+                masked = masked.Substring(0, scheme + 3) + "***" + masked.Substring(at);
+            if (!string.IsNullOrEmpty(secret))
+                masked = masked.Replace(secret, "***");
+            return masked;
+        }
+
+        /// <summary>Source input as typed by a user: trimmed, without surrounding quotes and line breaks.</summary>
+        public static string CleanSourceInput(string input)
+        {
+            if (string.IsNullOrEmpty(input))
+                return input ?? "";
+            return input.Replace("\r", "").Replace("\n", "").Trim().Trim('"', '\'').Trim();
+        }
+
+        /// <summary>The user name and password written into a URL ("scheme://user:pass@host"), decoded.</summary>
+        public static bool GetLoginInfo(string url, out string login, out string password)
+        {
+            login = password = "";
+            if (string.IsNullOrEmpty(url) || !Uri.TryCreate(url.Trim(), UriKind.Absolute, out var uri) || string.IsNullOrEmpty(uri.UserInfo))
+                return false;
+            string[] up = uri.UserInfo.Split(':', 2);
+            login = Uri.UnescapeDataString(up[0]);
+            password = up.Length > 1 ? Uri.UnescapeDataString(up[1]) : "";
+            return true;
+        }
+
+        /// <summary>
+        /// The largest centred rectangle of the target's aspect ratio inside a w x h frame (the
+        /// crop that fills the target without bars).
+        /// </summary>
+        public static Rectangle CalculateMaxInnerRectangle(int width, int height, int targetWidth, int targetHeight)
+        {
+            if (width <= 0 || height <= 0 || targetWidth <= 0 || targetHeight <= 0)
+                return Rectangle.Empty;
+            double target = (double)targetWidth / targetHeight;
+            int w = width, h = height;
+            if ((double)width / height > target)
+                w = (int)Math.Round(height * target);
+            else
+                h = (int)Math.Round(width / target);
+            w -= w % 2;
+            h -= h % 2;
+            return new Rectangle((width - w) / 2, (height - h) / 2, w, h);
+        }
+
+        /// <summary>
+        /// Where a frame of frameSize goes inside the container for a fit type, scaled by zoom
+        /// (1 = fitted) around the container's centre.
+        /// </summary>
+        public static Rectangle FitRect(Rectangle container, Size frameSize, FitType fit, double zoom = 1)
+        {
+            if (frameSize.Width <= 0 || frameSize.Height <= 0 || container.Width <= 0 || container.Height <= 0)
+                return container;
+            double w, h;
+            switch (fit)
+            {
+                case FitType.Stretch:
+                case FitType.Fill:
+                    w = container.Width;
+                    h = container.Height;
+                    break;
+                case FitType.NativeCenter:
+                    w = Math.Min(frameSize.Width, container.Width);
+                    h = Math.Min(frameSize.Height, container.Height);
+                    break;
+                default:
+                    double s = Math.Min((double)container.Width / frameSize.Width, (double)container.Height / frameSize.Height);
+                    w = frameSize.Width * s;
+                    h = frameSize.Height * s;
+                    break;
+            }
+            if (zoom > 1)
+            {
+                w *= zoom;
+                h *= zoom;
+            }
+            int iw = (int)Math.Round(w), ih = (int)Math.Round(h);
+            return new Rectangle(container.X + (container.Width - iw) / 2, container.Y + (container.Height - ih) / 2, iw, ih);
+        }
+
+        /// <summary>The most a camera can be zoomed in.</summary>
+        public const double ZFactorMax = 10;
+
+        /// <summary>The longest pre-record buffer allowed, in seconds.</summary>
+        public const int MaxBufferLimitSeconds = 60;
+
+        /// <summary>The timestamp tokens a formatter may hold.</summary>
+        public static readonly string[] FormatterKeys = { "{FPS}", "{RES}", "{NAME}", "{LEVEL}", "{REC}", "{CPU}", "{MEMORY}", "{SPACE}" };
+
+        /// <summary>File extensions of the recordings the program writes.</summary>
+        public static readonly HashSet<string> AgentVideoExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { ".mp4", ".mkv", ".avi", ".webm", ".mp3", ".wav", ".m4a" };
+
+        /// <summary>The background colour of composed streams.</summary>
+        public static Color DefaultBackground => FromHtml(Conf.VideoBackground);
+
+        /// <summary>Characters not allowed in file names on any platform.</summary>
+        public static readonly char[] InvalidFileNameChars = Path.GetInvalidFileNameChars().Union(new[] { '<', '>', ':', '"', '/', '\\', '|', '?', '*' }).ToArray();
+
+        /// <summary>The folder separator of media paths ("/" for web paths).</summary>
+        public static string GetFolderSep(bool physical)
+        {
+            return physical ? DS : "/";
+        }
+
+        /// <summary>The RTMP output sizes offered.</summary>
+        public static readonly List<Resolution> RTMPSizes = new List<Resolution>
+        {
+            new Resolution("240p", 426, 240, 400),
+            new Resolution("360p", 640, 360, 800),
+            new Resolution("480p", 854, 480, 1200),
+            new Resolution("720p", 1280, 720, 2500),
+            new Resolution("1080p", 1920, 1080, 4500),
+            new Resolution("1440p", 2560, 1440, 9000),
+            new Resolution("4K", 3840, 2160, 20000)
+        };
+
+        /// <summary>The RTMP size of a name; 480p when unknown.</summary>
+        public static Resolution RTMPSize(string name)
+        {
+            return RTMPSizes.FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase))
+                   ?? RTMPSizes.First(r => r.Name == "480p");
+        }
+
+        /// <summary>The x264 CRF for an RTMP quality setting (1 worst - 10 best).</summary>
+        public static int RTMPQuality(int quality)
+        {
+            quality = Math.Clamp(quality <= 0 ? 5 : quality, 1, 10);
+            return 38 - quality * 2;
+        }
+
+        /// <summary>Creates an empty camera object of the source type with the next free id.</summary>
+        public static objectsCamera NewCamera(DeviceTypesVideo sourceType)
+        {
+            var cam = new objectsCamera();
+            cam.id = NextCameraId;
+            cam.settings.sourceindex = (int)sourceType;
+            cam.directory = RandomDirectory();
+            cam.name = "Camera " + cam.id;
+            return cam;
+        }
+
+        /// <summary>Creates an empty microphone object of the source type with the next free id.</summary>
+        public static objectsMicrophone NewMicrophone(DeviceTypesAudio sourceType)
+        {
+            var mic = new objectsMicrophone();
+            mic.id = NextMicrophoneId;
+            mic.settings.sourceindex = (int)sourceType;
+            mic.directory = RandomDirectory();
+            mic.name = "Microphone " + mic.id;
+            return mic;
+        }
+
+        private static string RandomDirectory()
+        {
+            const string chars = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
+            string d;
+            do
+            {
+                d = new string(Enumerable.Range(0, 5).Select(_ => chars[Random.Shared.Next(chars.Length)]).ToArray());
+            } while (_cameras.Any(c => c.directory == d) || _microphones.Any(m => m.directory == d));
+            return d;
+        }
+
+        #endregion
+    }
+}
