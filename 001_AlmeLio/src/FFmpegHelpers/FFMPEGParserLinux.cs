@@ -2,7 +2,7 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using AlmeLio.Utilities;
-using AlmeLio.Utilities.DeviceList;
+using static AlmeLio.Utilities.DeviceList;
 
 namespace AlmeLio.FFmpegHelpers;
 

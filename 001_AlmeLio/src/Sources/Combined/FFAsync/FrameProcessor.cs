@@ -13,7 +13,7 @@ using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
-using static AgentDVR.Defaults;
+using static AlmeLio.Utilities.Defaults;
 
 namespace AlmeLio.Sources.Combined.FFAsync;
 
