@@ -407,6 +407,15 @@ namespace AlmeLio
         /// <summary>How many users the licence allows (0 without one).</summary>
         public static int MaxUsers { get; private set; }
 
+        /// <summary>The licence includes analytics.</summary>
+        public static bool Analytics { get; private set; }
+
+        /// <summary>The licence includes RTMP streaming.</summary>
+        public static bool RTMP { get; private set; }
+
+        /// <summary>The licence does not include the remote connection through the account service.</summary>
+        public static bool NoRemoteConnection { get; private set; }
+
         /// <summary>The identifier the server authenticates to the account service with.</summary>
         public static string Identifier => Conf.UserIdent ?? "";
 
@@ -418,6 +427,9 @@ namespace AlmeLio
             Users = false;
             HasPerpetualLicense = false;
             MaxUsers = 0;
+            Analytics = false;
+            RTMP = false;
+            NoRemoteConnection = false;
         }
 
         /// <summary>Makes the next GetLicense verify the licence again.</summary>
@@ -469,6 +481,9 @@ namespace AlmeLio
                 name = ReadString(root, "name");
                 Users = !root.TryGetProperty("users", out var u) || u.ValueKind != JsonValueKind.False;
                 MaxUsers = root.TryGetProperty("maxusers", out var mu) && mu.TryGetInt32(out int n) ? n : 0;
+                Analytics = !root.TryGetProperty("analytics", out var an) || an.ValueKind != JsonValueKind.False;
+                RTMP = !root.TryGetProperty("rtmp", out var rt) || rt.ValueKind != JsonValueKind.False;
+                NoRemoteConnection = root.TryGetProperty("noremote", out var nr) && nr.ValueKind == JsonValueKind.True;
                 if (root.TryGetProperty("exp", out var e) && e.ValueKind == JsonValueKind.Number)
                     e.TryGetInt64(out exp);
                 HasPerpetualLicense = exp == 0;
@@ -981,20 +996,20 @@ namespace AlmeLio
         /// <summary>The RTMP output sizes offered.</summary>
         public static readonly List<Resolution> RTMPSizes = new List<Resolution>
         {
-            new Resolution("240p", 426, 240, 400),
-            new Resolution("360p", 640, 360, 800),
-            new Resolution("480p", 854, 480, 1200),
-            new Resolution("720p", 1280, 720, 2500),
-            new Resolution("1080p", 1920, 1080, 4500),
-            new Resolution("1440p", 2560, 1440, 9000),
-            new Resolution("4K", 3840, 2160, 20000)
+            new Resolution("426x240", 426, 240, 400),
+            new Resolution("640x360", 640, 360, 800),
+            new Resolution("854x480", 854, 480, 1200),
+            new Resolution("1280x720", 1280, 720, 2500),
+            new Resolution("1920x1080", 1920, 1080, 4500),
+            new Resolution("2560x1440", 2560, 1440, 9000),
+            new Resolution("3840x2160", 3840, 2160, 20000)
         };
 
-        /// <summary>The RTMP size of a name; 480p when unknown.</summary>
+        /// <summary>The RTMP size of a name ("854x480"); 854x480 when unknown.</summary>
         public static Resolution RTMPSize(string name)
         {
             return RTMPSizes.FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase))
-                   ?? RTMPSizes.First(r => r.Name == "480p");
+                   ?? RTMPSizes.First(r => r.Name == "854x480");
         }
 
         /// <summary>The x264 CRF for an RTMP quality setting (1 worst - 10 best).</summary>
@@ -1004,37 +1019,377 @@ namespace AlmeLio
             return 38 - quality * 2;
         }
 
-        /// <summary>Creates an empty camera object of the source type with the next free id.</summary>
-        public static objectsCamera NewCamera(DeviceTypesVideo sourceType)
-        {
-            var cam = new objectsCamera();
-            cam.id = NextCameraId;
-            cam.settings.sourceindex = (int)sourceType;
-            cam.directory = RandomDirectory();
-            cam.name = "Camera " + cam.id;
-            return cam;
-        }
+        #endregion
 
-        /// <summary>Creates an empty microphone object of the source type with the next free id.</summary>
-        public static objectsMicrophone NewMicrophone(DeviceTypesAudio sourceType)
-        {
-            var mic = new objectsMicrophone();
-            mic.id = NextMicrophoneId;
-            mic.settings.sourceindex = (int)sourceType;
-            mic.directory = RandomDirectory();
-            mic.name = "Microphone " + mic.id;
-            return mic;
-        }
+        #region media, devices and environment
 
-        private static string RandomDirectory()
+        /// <summary>The audio format streamed to clients and mixed (8 kHz, 16 bit, mono).</summary>
+        public static readonly NAudio.Wave.WaveFormat OutFormat = new NAudio.Wave.WaveFormat(8000, 16, 1);
+
+        /// <summary>The pixel format of frames handed to the encoders.</summary>
+        public const global::FFmpeg.AutoGen.AVPixelFormat AgentPixelFormat = global::FFmpeg.AutoGen.AVPixelFormat.AV_PIX_FMT_YUV420P;
+
+        /// <summary>The frame rate of live streams to the clients (StreamFPS setting).</summary>
+        public static int StreamFPS => Conf.StreamFPS > 0 ? Conf.StreamFPS : 15;
+
+        /// <summary>True while the sampled CPU use is 90% or more.</summary>
+        public static bool HighCpu => Stats.CpuP >= 90;
+
+        /// <summary>The encoder methods offered for GPU encoding (set when FFmpeg starts).</summary>
+        public static readonly List<string> EncoderPlatforms = new List<string>();
+
+        /// <summary>The hardware decoders FFmpeg offers here, by name.</summary>
+        public static readonly Dictionary<string, global::FFmpeg.AutoGen.AVHWDeviceType> HWDecoders = new Dictionary<string, global::FFmpeg.AutoGen.AVHWDeviceType>();
+
+        /// <summary>Rockchip's hardware device type when this FFmpeg has it.</summary>
+        public static global::FFmpeg.AutoGen.AVHWDeviceType AV_HWDEVICE_TYPE_RKMPP { get; set; } = global::FFmpeg.AutoGen.AVHWDeviceType.AV_HWDEVICE_TYPE_NONE;
+
+        /// <summary>The hardware H.264 encoder found at start; empty when there is none.</summary>
+        public static string DefaultH264Encoder { get; set; } = "";
+
+        /// <summary>True while the local capture devices are being listed.</summary>
+        public static bool LoadingDevices { get; set; }
+
+        /// <summary>The screens of this machine (desktop capture).</summary>
+        public static readonly List<ScreenInfo> Screens = new List<ScreenInfo>();
+
+        /// <summary>NDI state: whether the NDI library started, and its error when it did not.</summary>
+        public static bool NDISupported { get; set; }
+        public static string NDIError { get; set; } = "";
+        public static string NDIGroups => Conf.NDIGroups ?? "";
+        public static string NDIExtraIPs => Conf.NDIExtraIPs ?? "";
+
+        /// <summary>The configured ONVIF event phrases that count as detections, one per line.</summary>
+        public static List<string> ONVIFDetectors => (Conf.ONVIFDetectors ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+
+        /// <summary>Set when SDL's audio started; local sound and talk playback need it.</summary>
+        public static bool SDLInited { get; set; }
+
+        public static bool CanTalkLocal => SDLInited;
+
+        /// <summary>The sound outputs of this machine (through SDL).</summary>
+        public static List<string> AudioOutDevices
         {
-            const string chars = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
-            string d;
-            do
+            get
             {
-                d = new string(Enumerable.Range(0, 5).Select(_ => chars[Random.Shared.Next(chars.Length)]).ToArray());
-            } while (_cameras.Any(c => c.directory == d) || _microphones.Any(m => m.directory == d));
-            return d;
+                var list = new List<string>();
+                if (!SDLInited)
+                    return list;
+                try
+                {
+                    int n = SDL2.SDL.SDL_GetNumAudioDevices(0);
+                    for (int i = 0; i < n; i++)
+                    {
+                        string name = SDL2.SDL.SDL_GetAudioDeviceName(i, 0);
+                        if (!string.IsNullOrEmpty(name))
+                            list.Add(name);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogException(ex, null, nameof(AudioOutDevices));
+                }
+                return list;
+            }
+        }
+
+        public static bool SOAPAuth { get; set; }
+        public static bool P2P { get; set; }
+
+        /// <summary>Plugins (AI assemblies) are loaded when present.</summary>
+        public static bool CanUsePlugins => true;
+
+        /// <summary>The plugin an install is waiting to finish on restart.</summary>
+        public static string InstallPluginName { get; set; } = "";
+
+        /// <summary>When the account service connection is pinged next.</summary>
+        public static DateTime NextPingTarget { get; set; } = DateTime.MinValue;
+
+        /// <summary>The newest version known (the running one until an update check says otherwise).</summary>
+        public static string LatestVersion { get; set; } = ProductVersion;
+
+        /// <summary>The push notification channels offered.</summary>
+        public static readonly List<string> PushChannels = new List<string> { "Alert", "Info" };
+
+        /// <summary>The source types for which a new working address may be offered to the shared camera list.</summary>
+        public static readonly HashSet<DeviceTypesVideo> PromptAddSources = new HashSet<DeviceTypesVideo> { DeviceTypesVideo.RTSP, DeviceTypesVideo.MPEG, DeviceTypesVideo.HLS };
+
+        /// <summary>The tuning presets (configuration Tuning).</summary>
+        public static class TuningProfile
+        {
+            public const int Performance = TuningRecommender.Performance;
+            public const int Capacity = TuningRecommender.Capacity;
+            public const int Balanced = TuningRecommender.Balanced;
+            /// <summary>Small devices get the Capacity preset.</summary>
+            public const int LowPower = TuningRecommender.Capacity;
+        }
+
+        /// <summary>The default hardware decoder of this platform.</summary>
+        public static string GetPlatformDefaultDecoder()
+        {
+            if (IsWindows)
+                return "d3d11va";
+            if (IsOSX)
+                return "videotoolbox";
+            return "vaapi";
+        }
+
+        /// <summary>The default hardware decode device of this platform ("" lets FFmpeg choose).</summary>
+        public static string GetPlatformDefaultDevice()
+        {
+            return IsLinux && File.Exists("/dev/dri/renderD128") ? "/dev/dri/renderD128" : "";
+        }
+
+        /// <summary>The source type number for a source name of the camera list ("FFMPEG", "ONVIF", ...).</summary>
+        public static int GetSourceType(string source)
+        {
+            if (Enum.TryParse<DeviceTypesVideo>(source?.Trim(), true, out var t))
+                return (int)t;
+            return (int)DeviceTypesVideo.MPEG;
+        }
+
+        /// <summary>A specific culture name for a language code ("de" gives "de-DE"); en-US when unknown.</summary>
+        public static string FullLanguageCode(string lang)
+        {
+            try
+            {
+                var c = CultureInfo.GetCultureInfo(string.IsNullOrWhiteSpace(lang) ? "en" : lang.Trim());
+                return c.IsNeutralCulture ? CultureInfo.CreateSpecificCulture(c.Name).Name : c.Name;
+            }
+            catch (CultureNotFoundException)
+            {
+                return "en-US";
+            }
+        }
+
+        #endregion
+
+        #region objects helpers
+
+        /// <summary>A full motion zone map (every cell of the 64x48 grid on).</summary>
+        public static readonly string OneMap = new string('1', 3072);
+
+        /// <summary>An empty zone map (no cell on).</summary>
+        public static readonly string ZeroMap = new string('0', 3072);
+
+        /// <summary>The shortest interval, in seconds, between motion notifications and timelapse saves.</summary>
+        public const int MinMotionNotificationIntervalSeconds = 10;
+
+        public const string DefaultVLCOptionsCamera = ":network-caching=1000";
+        public const string DefaultVLCOptionsMicrophone = ":network-caching=1000";
+
+        /// <summary>An action parameter as stored now: never null; older files kept markup escaped.</summary>
+        private static string NormaliseParam(string value, bool upgrade)
+        {
+            value ??= "";
+            return upgrade ? WebUtility.HtmlDecode(value) : value;
+        }
+
+        /// <summary>Older layouts become views marked as layouts.</summary>
+        private static string UpgradeLayouts(string layouts)
+        {
+            try
+            {
+                var arr = System.Text.Json.Nodes.JsonNode.Parse(layouts) as System.Text.Json.Nodes.JsonArray;
+                if (arr == null)
+                    return "[]";
+                foreach (var n in arr)
+                {
+                    if (n is System.Text.Json.Nodes.JsonObject o)
+                        o["isLayout"] = true;
+                }
+                return arr.ToJsonString();
+            }
+            catch (JsonException)
+            {
+                return "[]";
+            }
+        }
+
+        /// <summary>Older views are kept when they are a JSON list, else dropped.</summary>
+        private static string UpgradeViews(string views, objects objs)
+        {
+            try
+            {
+                return System.Text.Json.Nodes.JsonNode.Parse(views ?? "") is System.Text.Json.Nodes.JsonArray ? views : "[]";
+            }
+            catch (JsonException)
+            {
+                return "[]";
+            }
+        }
+
+        /// <summary>True when the schedule already has an entry doing the same thing at the same time.</summary>
+        public static bool ScheduleExists(objectsScheduleEntry e)
+        {
+            return _schedule.Any(p => p.objecttypeid == e.objecttypeid && p.objectid == e.objectid && p.time == e.time &&
+                                     p.typeid == e.typeid && p.daysofweek == e.daysofweek && p.parameter == e.parameter);
+        }
+
+        /// <summary>Stores one kind of user setting (views, plans, filters, key map) for a user.</summary>
+        public static void UserSettingsUpdate(string userident, string json, UserSettingsType type)
+        {
+            var us = UserSettings(userident);
+            switch (type)
+            {
+                case UserSettingsType.Views:
+                    us.Views = json;
+                    break;
+                case UserSettingsType.Plans:
+                    us.Plans = json;
+                    break;
+                case UserSettingsType.Filters:
+                    us.Filters = json;
+                    break;
+                case UserSettingsType.KeyMap:
+                    us.KeyMap = json;
+                    break;
+            }
+            SaveObjectsSchedule();
+        }
+
+        /// <summary>Applies the profile named in the configuration when it differs from the one applied last.</summary>
+        public static void UpdateProfile()
+        {
+            if (!GotConf || _loadingObjects != 0)
+                return;
+            int want = Conf.LastProfileID;
+            if (want != _lastProfile && want > -1 && want < _profiles.Count)
+                ApplyProfile(want);
+        }
+
+        /// <summary>Starts the RTMP streams set to stream on load.</summary>
+        public static async Task InitRTMPStreams()
+        {
+            foreach (var svr in Conf.RTMPServers ?? new List<configurationRTMPServer>())
+            {
+                if (!svr.StreamOnLoad || string.IsNullOrEmpty(svr.URL) || string.IsNullOrEmpty(svr.ActiveConfig))
+                    continue;
+                try
+                {
+                    await RealTime.RTMPLiveStreamManager.AddStream(new RealTime.RtmpLiveStream(RTMPSize(svr.Resolution), svr.ActiveConfig, svr), svr).ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogException(ex, null, nameof(InitRTMPStreams));
+                }
+            }
+        }
+
+        /// <summary>Runs a user command file given in a command string ("...executecmd&amp;id=N").</summary>
+        public static Task ExecuteUserCommand(string command)
+        {
+            if (!int.TryParse(GetVar(command, "id", "-1"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int id))
+                id = -1;
+            return Helper.ExecuteCommand(id);
+        }
+
+        #endregion
+
+        #region storage
+
+        /// <summary>True for a Windows network path (\\server\share).</summary>
+        public static bool IsNetworkPathWindows(string path)
+        {
+            return IsWindows && !string.IsNullOrEmpty(path) && path.StartsWith(@"\\", StringComparison.Ordinal);
+        }
+
+        /// <summary>Connects a media folder on a Windows network share with its credentials.</summary>
+        public static void CreateNetworkShare(configurationDirectory dir)
+        {
+            if (dir == null || !IsNetworkPathWindows(dir.Entry) || string.IsNullOrEmpty(dir.Username))
+                return;
+            string share = ShareRoot(dir.Entry);
+            string pass = EncDec.DecryptData(dir.Password, Conf.UniqueID) ?? dir.Password ?? "";
+            RunNet("use \"" + share + "\" /user:\"" + dir.Username + "\" \"" + pass + "\" /persistent:no");
+        }
+
+        /// <summary>Disconnects a media folder's Windows network share.</summary>
+        public static void DeleteNetworkShare(configurationDirectory dir)
+        {
+            if (dir == null || !IsNetworkPathWindows(dir.Entry))
+                return;
+            RunNet("use \"" + ShareRoot(dir.Entry) + "\" /delete /y");
+        }
+
+        private static string ShareRoot(string path)
+        {
+            var parts = path.TrimStart('\\').Split('\\', StringSplitOptions.RemoveEmptyEntries);
+            return parts.Length >= 2 ? @"\\" + parts[0] + @"\" + parts[1] : path;
+        }
+
+        private static void RunNet(string args)
+        {
+            try
+            {
+                using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("net", args) { UseShellExecute = false, CreateNoWindow = true });
+                p?.WaitForExit(20000);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(ex, null, "NetworkShare");
+            }
+        }
+
+        /// <summary>
+        /// The fixed folder of an archive path template: the folders before the first {token}
+        /// ("" when the template starts with a token).
+        /// </summary>
+        public static string ArchiveCleanRoot(string template)
+        {
+            if (string.IsNullOrWhiteSpace(template))
+                return "";
+            int brace = template.IndexOf('{');
+            string root = brace < 0 ? template : template.Substring(0, brace);
+            int sep = Math.Max(root.LastIndexOf('/'), root.LastIndexOf('\\'));
+            if (brace >= 0)
+                root = sep < 0 ? "" : root.Substring(0, sep + 1);
+            return root.Trim();
+        }
+
+        /// <summary>
+        /// True when a storage folder can be used: an absolute path (tokens allowed when
+        /// allowTemplate) whose fixed part exists or can be created.
+        /// </summary>
+        public static bool ValidateStorageDir(string path, bool allowTemplate)
+        {
+            if (string.IsNullOrWhiteSpace(path))
+                return true;
+            string root = allowTemplate ? ArchiveCleanRoot(path) : path;
+            if (root.Length == 0 || !Path.IsPathRooted(root) || (!allowTemplate && path.Contains('{')))
+                return false;
+            try
+            {
+                Directory.CreateDirectory(root);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Logger.LogWarning("Storage folder " + root + " is not usable: " + ex.Message, null, nameof(ValidateStorageDir));
+                return false;
+            }
+        }
+
+        #endregion
+
+        #region summary icons
+
+        /// <summary>An on/off icon for the summary page.</summary>
+        public static string EnabledDisabledIcon(bool enabled, bool showOff, string lc)
+        {
+            if (enabled)
+                return "<i class=\"fas fa-check-circle text-success me-1\" title=\"" + WebUtility.HtmlEncode(LocRm.GetString("enabled", lc, "Enabled")) + "\"></i>";
+            return showOff ? "<i class=\"fas fa-times-circle text-secondary me-1\" title=\"" + WebUtility.HtmlEncode(LocRm.GetString("disabled", lc, "Disabled")) + "\"></i>" : "";
+        }
+
+        /// <summary>The storage management icon: managed by the device, by its folder, or not at all.</summary>
+        public static string StorageStatusIcon(bool deviceManaged, bool folderManaged, string lc)
+        {
+            if (deviceManaged)
+                return EnabledDisabledIcon(true, true, lc);
+            if (folderManaged)
+                return "<i class=\"fas fa-folder text-success me-1\" title=\"" + WebUtility.HtmlEncode(LocRm.GetString("managedbydirectory", lc, "Managed by storage folder")) + "\"></i>";
+            return EnabledDisabledIcon(false, true, lc);
         }
 
         #endregion
