@@ -270,12 +270,6 @@ namespace AlmeLio
         /// <summary>The running devices (cameras and microphones).</summary>
         public static List<IAgentControl> Controls { get; private set; } = new List<IAgentControl>();
 
-        /// <summary>A copy of the device list, safe to enumerate while devices are added.</summary>
-        public static List<IAgentControl> GetControls()
-        {
-            return Controls.ToList();
-        }
-
         /// <summary>
         /// Puts the devices built from a (re)load in place of the running ones; the old ones are
         /// stopped and released.
@@ -987,12 +981,6 @@ namespace AlmeLio
         /// <summary>Characters not allowed in file names on any platform.</summary>
         public static readonly char[] InvalidFileNameChars = Path.GetInvalidFileNameChars().Union(new[] { '<', '>', ':', '"', '/', '\\', '|', '?', '*' }).ToArray();
 
-        /// <summary>The folder separator of media paths ("/" for web paths).</summary>
-        public static string GetFolderSep(bool physical)
-        {
-            return physical ? DS : "/";
-        }
-
         /// <summary>The RTMP output sizes offered.</summary>
         public static readonly List<Resolution> RTMPSizes = new List<Resolution>
         {
@@ -1390,6 +1378,271 @@ namespace AlmeLio
             if (folderManaged)
                 return "<i class=\"fas fa-folder text-success me-1\" title=\"" + WebUtility.HtmlEncode(LocRm.GetString("managedbydirectory", lc, "Managed by storage folder")) + "\"></i>";
             return EnabledDisabledIcon(false, true, lc);
+        }
+
+        #endregion
+
+        #region camera lists
+
+        private static List<ManufacturersManufacturer> _sources;
+        private static List<PTZSettingsCamera> _ptzs;
+        private static devices _networkDevices;
+
+        /// <summary>The camera makes and their stream addresses (the embedded sources list).</summary>
+        public static List<ManufacturersManufacturer> Sources
+        {
+            get
+            {
+                if (_sources == null)
+                {
+                    List<ManufacturersManufacturer> list = null;
+                    try
+                    {
+                        string json = Helper.GetResourceText("sources.json");
+                        if (json != null)
+                            list = Json.Deserialize<Manufacturers>(json)?.Manufacturer;
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.LogException(ex, null, nameof(Sources));
+                    }
+                    _sources = list ?? new List<ManufacturersManufacturer>();
+                }
+                return _sources;
+            }
+        }
+
+        /// <summary>The PTZ command sets by camera make (the embedded PTZ list).</summary>
+        public static List<PTZSettingsCamera> PTZs
+        {
+            get
+            {
+                if (_ptzs == null)
+                {
+                    List<PTZSettingsCamera> list = null;
+                    try
+                    {
+                        string json = Helper.GetResourceText("PTZ.json");
+                        if (json != null)
+                            list = Json.Deserialize<PTZSettings>(json)?.Camera;
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.LogException(ex, null, nameof(PTZs));
+                    }
+                    _ptzs = list ?? new List<PTZSettingsCamera>();
+                }
+                return _ptzs;
+            }
+        }
+
+        /// <summary>Every make and model pair of the sources list.</summary>
+        public static List<MakeModel> MakeModelsList => Sources
+            .SelectMany(m => (m.url ?? new List<ManufacturersManufacturerUrl>()).Select(u => new MakeModel(m.name ?? "", u.version ?? "")))
+            .GroupBy(mm => mm.Text).Select(g => g.First()).ToList();
+
+        /// <summary>The makes of the sources list.</summary>
+        public static List<string> MakesList => Sources.Select(m => m.name ?? "").Where(n => n.Length > 0).Distinct().OrderBy(n => n).ToList();
+
+        /// <summary>The models the sources list has for a make.</summary>
+        public static List<string> ModelsList(string make)
+        {
+            var m = Sources.FirstOrDefault(p => string.Equals(p.name, make, StringComparison.OrdinalIgnoreCase));
+            return (m?.url ?? new List<ManufacturersManufacturerUrl>()).Select(u => u.version ?? "").Where(v => v.Length > 0).Distinct().OrderBy(v => v).ToList();
+        }
+
+        /// <summary>The network devices of the last scan (XML/NetworkDeviceList.json).</summary>
+        public static devices NetworkDeviceList
+        {
+            get
+            {
+                if (_networkDevices == null)
+                {
+                    try
+                    {
+                        _networkDevices = DataConverter.Conversions.ConvertToNetworkDevices(AppDataPath);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.LogException(ex, null, nameof(NetworkDeviceList));
+                    }
+                    _networkDevices ??= new devices();
+                    _networkDevices.device ??= new List<device>();
+                }
+                return _networkDevices;
+            }
+            set => _networkDevices = value;
+        }
+
+        #endregion
+
+        #region form merges
+
+        // The forms carry "PLACEHOLDER" (quoted) where a list goes; it is replaced by a JSON array.
+        private static string MergeList(string json, string placeholder, IEnumerable<string> items)
+        {
+            if (json == null)
+                return null;
+            return json.Replace("\"" + placeholder + "\"", "[" + string.Join(",", items) + "]");
+        }
+
+        private static string Option(string text, string value, bool translate = false)
+        {
+            return "{\"text\":" + JsonSerializer.Serialize(text ?? "") + ",\"value\":" + JsonSerializer.Serialize(value ?? "") + (translate ? "" : ",\"noTranslate\":true") + "}";
+        }
+
+        /// <summary>Puts a banner (template with {0} for the text) at "KEY" in a form, or nothing when hide is set.</summary>
+        public static string MergeBanner(string json, string key, string bannerTemplate, bool hide, string text)
+        {
+            if (json == null)
+                return null;
+            string banner = hide ? "" : string.Format(CultureInfo.InvariantCulture, bannerTemplate ?? "{0}", text ?? "");
+            return json.Replace("\"" + key + "\"", JsonSerializer.Serialize(banner));
+        }
+
+        /// <summary>The GPUs of this machine at "GPUDEVICES".</summary>
+        public static string MergeGPUDevices(string json)
+        {
+            var gpus = GpuDetector.Detect();
+            return MergeList(json, "GPUDEVICES", gpus.Select((g, i) => Option(g.Name, i.ToString(CultureInfo.InvariantCulture))));
+        }
+
+        /// <summary>The video encoders FFmpeg offers at "GPUENCODERS" (with a default entry first when asked; only hardware ones when asked).</summary>
+        public static string MergeGPUEncoders(string json, string lc, bool withDefault, bool hardwareOnly)
+        {
+            var items = new List<string>();
+            if (withDefault)
+                items.Add(Option(LocRm.GetString("default", lc, "Default"), ""));
+            items.AddRange(EncoderInfo.EncoderList.Where(e => !hardwareOnly || !string.IsNullOrEmpty(e.HWName)).Select(e => Option(e.FullName, e.FullName)));
+            return MergeList(json, "GPUENCODERS", items);
+        }
+
+        /// <summary>The hardware decoders at "GPUDECODERS", after a none entry.</summary>
+        public static string MergeGPUDecoders(string json, string lc)
+        {
+            var items = new List<string> { Option(LocRm.GetString("none", lc, "None"), "") };
+            items.AddRange(HWDecoders.Keys.OrderBy(k => k).Select(k => Option(k, k)));
+            return MergeList(json, "GPUDECODERS", items);
+        }
+
+        /// <summary>The encoders live streams can use at "RTCENCODERS".</summary>
+        public static string MergeRTCEncoders(string json)
+        {
+            return MergeList(json, "RTCENCODERS", EncoderInfo.EncoderList.Select(e => Option(e.FullName, e.FullName)));
+        }
+
+        /// <summary>The interface languages at "LANGUAGES".</summary>
+        public static string MergeLanguages(string json)
+        {
+            return MergeList(json, "LANGUAGES", LocRm.AvailableLanguages.OrderBy(l => l.name).Select(l => Option(l.name, l.culturecode)));
+        }
+
+        /// <summary>The speech voices at "VOICES": only the default, as voices come with the account service.</summary>
+        public static string MergeVoices(string json)
+        {
+            return MergeList(json, "VOICES", new[] { Option("Default", "") });
+        }
+
+        /// <summary>The installed fonts at "FONTS".</summary>
+        public static string MergeFonts(string json)
+        {
+            return MergeList(json, "FONTS", FontUtilities.AvailableFonts.Select(f => Option(f, f)));
+        }
+
+        /// <summary>The profiles at "PROFILES" (value: the index).</summary>
+        public static string MergeProfiles(string json)
+        {
+            return MergeList(json, "PROFILES", _profiles.Select((p, i) => Option(p.name, i.ToString(CultureInfo.InvariantCulture))));
+        }
+
+        /// <summary>The assistant's rules at "ASSISTANTRULES".</summary>
+        public static string MergeAssistantRules(string json, string lc)
+        {
+            if (json == null)
+                return null;
+            var rules = System.Text.Json.Nodes.JsonNode.Parse(Objects.Helpers.AssistantRules.ListJson())?["rules"];
+            return json.Replace("\"ASSISTANTRULES\"", rules?.ToJsonString() ?? "[]");
+        }
+
+        /// <summary>A device's actions at "ACTIONS": ident, summary and whether each is on.</summary>
+        public static string MergeActions(string json, int ot, int oid, string lc)
+        {
+            var io = GetControl(ot, oid);
+            var items = _actions.Where(a => a.objecttypeid == ot && a.objectid == oid)
+                .Select(a => "{\"ident\":" + JsonSerializer.Serialize(a.ident) + ",\"text\":" + JsonSerializer.Serialize(Helper.ActionSummary(a, lc, io, false)) +
+                             ",\"active\":" + (a.active ? "true" : "false") + "}");
+            return MergeList(json, "ACTIONS", items);
+        }
+
+        /// <summary>The actions a device's schedule can switch or run at "SCHEDULEACTIONS" (its own and the deviceless ones).</summary>
+        public static string MergeScheduleActions(string json, int ot, int oid, string lc)
+        {
+            var io = GetControl(ot, oid);
+            var items = _actions.Where(a => (a.objecttypeid == ot && a.objectid == oid) || AlertProcessor.IsDeviceless(a))
+                .Select(a => Option(string.IsNullOrEmpty(a.name) ? Helper.ActionSummary(a, lc, io, false) : a.name, a.ident));
+            return MergeList(json, "SCHEDULEACTIONS", items);
+        }
+
+        /// <summary>A device's schedule entries at "SCHEDULE".</summary>
+        public static string MergeSchedule(string json, int ot, int oid, string lc)
+        {
+            var items = _schedule.Where(e => e.objecttypeid == ot && e.objectid == oid).Select(e => JsonSerializer.Serialize(e));
+            return MergeList(json, "SCHEDULE", items);
+        }
+
+        /// <summary>A camera's PTZ schedule entries at "PTZSCHEDULE".</summary>
+        public static string MergePTZSchedule(string json, Camera cam, string lc)
+        {
+            var entries = cam?.CameraObject.ptzschedule?.entries ?? new List<objectsCameraPtzscheduleEntry>();
+            return MergeList(json, "PTZSCHEDULE", entries.Select(e => JsonSerializer.Serialize(e)));
+        }
+
+        /// <summary>A camera's PTZ patrol steps at "PTZPATROL".</summary>
+        public static string MergePTZPatrol(string json, Camera cam, string lc)
+        {
+            var entries = cam?.CameraObject.ptzpatrol?.entries ?? new List<objectsCameraPtzpatrolEntry>();
+            return MergeList(json, "PTZPATROL", entries.Select(e => JsonSerializer.Serialize(e)));
+        }
+
+        /// <summary>A camera's PTZ commands and presets at "PTZCOMMANDS", the selected one marked.</summary>
+        public static string MergePTZCommands(string json, Camera cam, string selected = "")
+        {
+            var names = cam == null ? new List<string>() : Objects.Helpers.RuleOptions.PtzCommands(cam);
+            return MergeList(json, "PTZCOMMANDS", names.Select(n => "{\"text\":" + JsonSerializer.Serialize(n) + ",\"value\":" + JsonSerializer.Serialize(n) +
+                                                                   ",\"noTranslate\":true" + (n == selected ? ",\"selected\":true" : "") + "}"));
+        }
+
+        /// <summary>A camera's PTZ commands at "PTZCOMMANDS" for the control pad (name and command).</summary>
+        public static string MergePTZCommandsWithImages(string json, Camera cam)
+        {
+            var names = cam == null ? new List<string>() : Objects.Helpers.RuleOptions.PtzCommands(cam);
+            return MergeList(json, "PTZCOMMANDS", names.Select(n => "{\"name\":" + JsonSerializer.Serialize(n) + ",\"command\":" + JsonSerializer.Serialize(n) + "}"));
+        }
+
+        #endregion
+
+        #region restarts and resets
+
+        /// <summary>Restarts the program (after a change that needs a new process): shuts down with the Restart reason.</summary>
+        public static void RestartWatcher()
+        {
+            Logger.LogSystem("Restarting", nameof(RestartWatcher));
+            new Thread(() => Threads.ShutDown(ShutdownReason.Restart)) { IsBackground = true, Name = "Restart" }.Start();
+        }
+
+        /// <summary>Puts MJPEG size settings that are not "WxH" back to their defaults.</summary>
+        public static void ResetMJPEGSizes()
+        {
+            if (!IsSize(Conf.MaxMJPEGSize))
+                Conf.MaxMJPEGSize = "1920x1080";
+            if (!IsSize(Conf.DefaultMJPEGSize))
+                Conf.DefaultMJPEGSize = "320x240";
+        }
+
+        private static bool IsSize(string s)
+        {
+            var p = (s ?? "").Split('x');
+            return p.Length == 2 && int.TryParse(p[0], out int w) && int.TryParse(p[1], out int h) && w > 0 && h > 0;
         }
 
         #endregion
