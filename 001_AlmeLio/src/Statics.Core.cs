@@ -680,6 +680,37 @@ namespace AlmeLio
 
         #endregion
 
+        /// <summary>
+        /// Logs exceptions nothing caught: an unhandled one (and the log is written out, as the
+        /// process may end), and faults of tasks nobody awaited (marked observed).
+        /// </summary>
+        public static void SetupGlobalExceptionHandlers()
+        {
+            AppDomain.CurrentDomain.UnhandledException += (_, e) =>
+            {
+                if (e.ExceptionObject is Exception ex)
+                    Logger.LogException(ex, null, "Unhandled");
+                else
+                    Logger.LogError("Unhandled: " + e.ExceptionObject, null, false, "Unhandled");
+                if (e.IsTerminating)
+                {
+                    try
+                    {
+                        Logger.DumpToDisk("log").Wait(3000);
+                    }
+                    catch
+                    {
+                        // the process ends anyway
+                    }
+                }
+            };
+            TaskScheduler.UnobservedTaskException += (_, e) =>
+            {
+                Logger.LogException(e.Exception, null, "UnobservedTask");
+                e.SetObserved();
+            };
+        }
+
         #region accounts
 
         /// <summary>
