@@ -1006,8 +1006,8 @@ namespace AlmeLio
         /// <summary>File extensions of the recordings the program writes.</summary>
         public static readonly HashSet<string> AgentVideoExtensions = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { ".mp4", ".mkv", ".avi", ".webm", ".mp3", ".wav", ".m4a" };
 
-        /// <summary>The background colour of composed streams.</summary>
-        public static Color DefaultBackground => FromHtml(Conf.VideoBackground);
+        /// <summary>The background colour of composed streams (VideoBackground setting).</summary>
+        public static Emgu.CV.Structure.Bgr DefaultBackground => Drawing.GetBgr(Conf.VideoBackground);
 
         /// <summary>Characters not allowed in file names on any platform.</summary>
         public static readonly char[] InvalidFileNameChars = Path.GetInvalidFileNameChars().Union(new[] { '<', '>', ':', '"', '/', '\\', '|', '?', '*' }).ToArray();
