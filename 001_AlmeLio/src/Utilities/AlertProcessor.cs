@@ -146,8 +146,19 @@ namespace AlmeLio.Utilities
             }
             if (run.Count == 0)
                 return;
-            // no frame is encoded here, so the tasks send no picture
+            // the alert's picture for the tasks that send one (email, push, web call)
             byte[] jpeg = null;
+            if (processedFrame != null && !processedFrame.IsEmpty)
+            {
+                try
+                {
+                    jpeg = Imaging.Encoder.EncodeStatic(processedFrame);
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogException(ex, io, nameof(AlertTask));
+                }
+            }
             string tagText = tags;
             if (string.IsNullOrEmpty(tagText) && alertTags != null && alertTags.Count > 0)
                 tagText = string.Join(",", alertTags.Select(t => t.ToString()).Distinct());
