@@ -785,8 +785,10 @@ namespace AlmeLio
         {
             if (string.IsNullOrEmpty(fullcmd) || string.IsNullOrEmpty(name))
                 return def;
+            // the query starts after the path's "?"; a "?" inside a value (an address) is kept
             int q = fullcmd.IndexOf('?');
-            string query = q > -1 ? fullcmd.Substring(q + 1) : fullcmd;
+            int firstPair = fullcmd.IndexOfAny(new[] { '&', '=' });
+            string query = q > -1 && (firstPair < 0 || q < firstPair) ? fullcmd.Substring(q + 1) : fullcmd;
             foreach (string part in query.Split('&'))
             {
                 int eq = part.IndexOf('=');
@@ -960,8 +962,8 @@ namespace AlmeLio
         }
 
         /// <summary>
-        /// Where a frame of frameSize goes inside the container for a fit type, scaled by zoom
-        /// (1 = fitted) around the container's centre.
+        /// Where a frame of frameSize goes inside the container for a fit type; a zoom above 1
+        /// enlarges it around the container's centre up to the container's size.
         /// </summary>
         public static Rectangle FitRect(Rectangle container, Size frameSize, FitType fit, double zoom = 1)
         {
@@ -987,8 +989,9 @@ namespace AlmeLio
             }
             if (zoom > 1)
             {
-                w *= zoom;
-                h *= zoom;
+                // a zoomed picture may fill the bars around the fitted one, never beyond the container
+                w = Math.Min(w * zoom, container.Width);
+                h = Math.Min(h * zoom, container.Height);
             }
             int iw = (int)Math.Round(w), ih = (int)Math.Round(h);
             return new Rectangle(container.X + (container.Width - iw) / 2, container.Y + (container.Height - ih) / 2, iw, ih);
