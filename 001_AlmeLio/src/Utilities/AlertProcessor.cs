@@ -307,6 +307,21 @@ namespace AlmeLio.Utilities
                 case "DDT":
                     t.Detect = false;
                     break;
+                case "TP" when t is Camera photoCam:
+                    photoCam.SaveFrame(tags, false);
+                    break;
+                case "TOBJECT" when t is Camera objCam:
+                    objCam.TriggerObject();
+                    break;
+                case "TFACE" when t is Camera faceCam:
+                    faceCam.TriggerFace();
+                    break;
+                case "TLPR" when t is Camera lprCam:
+                    lprCam.TriggerLPR();
+                    break;
+                case "TASKAI" when t is Camera aiCam:
+                    aiCam.AskAI();
+                    break;
                 default:
                     if (!t.RunTask(type))
                         Logger.LogWarning("Action " + type + " is not available on this server", t, nameof(AlertTask));
