@@ -1,5 +1,6 @@
 using AlmeLio.Enums;
 using AlmeLio.Objects;
+using AlmeLio.Objects.Helpers;
 using AlmeLio.Server.WebRTC;
 using AlmeLio.Utilities;
 using ConfigurationData;
@@ -269,6 +270,12 @@ namespace AlmeLio
 
         /// <summary>The running devices (cameras and microphones).</summary>
         public static List<IAgentControl> Controls { get; private set; } = new List<IAgentControl>();
+
+        /// <summary>A copy of the device list, safe to enumerate while devices are added.</summary>
+        public static List<IAgentControl> GetControls()
+        {
+            return Controls.ToList();
+        }
 
         /// <summary>
         /// Puts the devices built from a (re)load in place of the running ones; the old ones are
@@ -1651,6 +1658,20 @@ namespace AlmeLio
         {
             var names = cam == null ? new List<string>() : Objects.Helpers.RuleOptions.PtzCommands(cam);
             return MergeList(json, "PTZCOMMANDS", names.Select(n => "{\"name\":" + JsonSerializer.Serialize(n) + ",\"command\":" + JsonSerializer.Serialize(n) + "}"));
+        }
+
+        #endregion
+
+        #region account service
+
+        /// <summary>
+        /// Nest camera streams are looked up through the vendor's account service, which this
+        /// server does not reach: the answer is an error object (as JSON text) saying so.
+        /// </summary>
+        public static Task<string> GetNestStreamUri(string url)
+        {
+            Logger.LogWarning("Nest streams need the account service, which is not available", null, nameof(GetNestStreamUri));
+            return Task.FromResult(JsonSerializer.Serialize(new { error = "Nest streams need the account service, which is not available" }));
         }
 
         #endregion

@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using AlmeLio.Objects;
+using AlmeLio.Objects.Helpers;
 using ConfigurationData;
 
 namespace AlmeLio.Utilities

@@ -11,10 +11,11 @@ using System.Threading.Tasks;
 using AlmeLio.AI;
 using AlmeLio.Objects;
 using AlmeLio.SignalR;
+using AlmeLio.Utilities;
 using ConfigurationData;
 using Emgu.CV;
 
-namespace AlmeLio.Utilities
+namespace AlmeLio.Objects.Helpers
 {
     /// <summary>
     /// Runs the actions (objects actions list) of device events: which actions apply to an event
