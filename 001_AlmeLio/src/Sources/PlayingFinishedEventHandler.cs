@@ -19,6 +19,9 @@ namespace AlmeLio.Sources
         StoppedByUser,
         DeviceLost,
         SourceError,
-        Restart
+        Restart,
+        ConnectionTimeout,
+        CorruptPacket,
+        Unknown
     }
 }
