@@ -67,6 +67,11 @@ namespace AlmeLio.Utilities
             return level != LogLevels.Quiet && _logLevel != LogLevels.Quiet && level <= _logLevel;
         }
 
+        /// <summary>
+        /// An exception as an error line (its stack trace too at Debug level). source is the
+        /// device or a name; type says where it happened; logToFile false keeps it off the log
+        /// file; conf false is passed while the configuration itself loads (nothing here reads it).
+        /// </summary>
         public static void LogException(Exception ex, object source = null, string type = "", bool logToFile = true, bool conf = true)
         {
             if (ex == null)
@@ -79,6 +84,10 @@ namespace AlmeLio.Utilities
             Write(LogLevels.Error, "Exception", source, message, type, logToFile);
         }
 
+        /// <summary>
+        /// An error line; with sendToClients the web clients are shown it too (not while the
+        /// configuration loads, conf false).
+        /// </summary>
         public static void LogError(string message, object source = null, bool sendToClients = false, string caller = "", bool conf = true)
         {
             Write(LogLevels.Error, "Error", source, message, caller, true);
