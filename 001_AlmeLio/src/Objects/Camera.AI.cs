@@ -2,6 +2,7 @@ using AlmeLio.AI;
 using AlmeLio.Analytics;
 using AlmeLio.Imaging;
 using AlmeLio.MQTT;
+using AlmeLio.Objects.Helpers;
 using AlmeLio.Server.WebRTC;
 using AlmeLio.SignalR;
 using AlmeLio.SQL;
@@ -147,7 +148,7 @@ public partial class Camera
     {
         if (frame == null || frame.IsEmpty)
             return "";
-        return Convert.ToBase64String(Encoder.EncodeStatic(frame, width));
+        return Convert.ToBase64String(Imaging.Encoder.EncodeStatic(frame, width));
     }
 
     private sealed class PendingAlert
@@ -335,7 +336,7 @@ public partial class Camera
 
             var actions = AlertProcessor.ActionList(reason, this);
             if (actions.Count > 0)
-                _ = AlertProcessor.AlertTask(actions, reason, msg, tags, aijson, this, source, filename, alertTags, -1);
+                AlertProcessor.AlertTask(actions, reason, msg, tags, aijson, this, source, filename, alertTags, -1);
 
             if (CameraObject.settings.mqttpush)
                 MQTTGateway.ProcessEvent(this, reason);
@@ -376,7 +377,7 @@ public partial class Camera
 
             var actions = AlertProcessor.ActionList(p.Reason, this);
             if (actions.Count > 0)
-                _ = AlertProcessor.AlertTask(actions, p.Reason, msg, p.Tags, p.AIJson, this, p.Source, p.Filename, p.AlertTags, alertid);
+                AlertProcessor.AlertTask(actions, p.Reason, msg, p.Tags, p.AIJson, this, p.Source, p.Filename, p.AlertTags, alertid);
 
             if (CameraObject.settings.mqttpush)
                 MQTTGateway.ProcessEvent(this, p.Reason);
@@ -406,7 +407,7 @@ public partial class Camera
                     await Task.Delay(1000).ConfigureAwait(false);
                 using var frame = await GetHighResFrame(CameraObject.openai.usesnapshoturi, null, (Enums.ResizeMode)CameraObject.openai.resizemode).ConfigureAwait(false);
                 if (!frame.IsEmpty)
-                    jpegs.Add(Encoder.EncodeStatic(frame));
+                    jpegs.Add(Imaging.Encoder.EncodeStatic(frame));
             }
             await AIAsker.Describe(jpegs).ConfigureAwait(false);
         }

@@ -39,6 +39,17 @@ public partial class Camera
     }
 
     /// <summary>
+    /// Unbinds the camera from its microphone's audio, before the pairing changes.
+    /// </summary>
+    public void DisconnectAudio()
+    {
+        var mic = _boundMicrophone;
+        _boundMicrophone = null;
+        if (mic != null)
+            mic.AudioAvailable -= MicrophoneAudioAvailable;
+    }
+
+    /// <summary>
     /// Sound from the paired microphone: buffered for recording with its level and passed on to
     /// the camera's listeners.
     /// </summary>

@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Globalization;
 using AlmeLio.AI;
+using AlmeLio.Dewarp.VirtualViewer;
 using AlmeLio.Sources;
 using AlmeLio.Sources.Combined.FFAsync;
 using AlmeLio.Utilities;
@@ -96,6 +97,36 @@ public partial class Camera
             _zPoint = value;
             CameraObject.settings.zPoint = value.X.ToString(CultureInfo.InvariantCulture) + "," + value.Y.ToString(CultureInfo.InvariantCulture);
         }
+    }
+
+    /// <summary>
+    /// Size of the frames the source delivers, before transforms; empty until the first frame.
+    /// </summary>
+    public Size NativeSize { get; private set; } = Size.Empty;
+
+    /// <summary>
+    /// Zooms the live view by z (negative zooms out), between 1 and ZFactorMax. The first zoom in
+    /// centres on the point at xpc, ypc (fractions of the view); back at 1 the centre resets. With
+    /// virtual cameras the view under the point zooms instead.
+    /// </summary>
+    public void DigitalZoom(double xpc, double ypc, double z)
+    {
+        if (UsingVirtualCamera && Transformer.DewarperHelper.Dewarper is VirtualCameraManager vcm)
+        {
+            vcm.DigitalZoom(xpc, ypc, z);
+            return;
+        }
+
+        if (ZFactor == 1 && z > 0)
+        {
+            var view = ViewRectangleAdjust(Width, Height);
+            ZPoint = new Point(view.X + Convert.ToInt32(xpc * view.Width), view.Y + Convert.ToInt32(ypc * view.Height));
+        }
+
+        ZFactor = Math.Min(Math.Max(1, ZFactor + z), Statics.ZFactorMax);
+
+        if (ZFactor == 1)
+            ZPoint = new Point(Width / 2, Height / 2);
     }
 
     /// <summary>
@@ -213,6 +244,7 @@ public partial class Camera
         try
         {
             Interlocked.Increment(ref _frameId);
+            NativeSize = frame.RealSize();
             var processed = Transformer.ProcessImagePipeline(frame, false, CameraObject.dewarp.enabled);
 
             var size = processed.RealSize();

@@ -51,7 +51,7 @@ public partial class Camera
             }
 
             var path = NewGrabPath();
-            Encoder.EncodeStaticToFile(frame, frame.RealSize(), path, sl.quality, string.IsNullOrEmpty(sl.text) ? null : sl.text);
+            Imaging.Encoder.EncodeStaticToFile(frame, frame.RealSize(), path, sl.quality, string.IsNullOrEmpty(sl.text) ? null : sl.text);
             PhotoSaved(path, tags, ftp);
             return path;
         }

@@ -1,4 +1,5 @@
 using AlmeLio.Server.WebRTC;
+using AlmeLio.Objects.Helpers;
 using AlmeLio.Sources;
 using AlmeLio.Sources.Combined;
 using AlmeLio.Sources.Combined.FFAsync;

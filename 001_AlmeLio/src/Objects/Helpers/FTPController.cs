@@ -129,7 +129,7 @@ namespace AlmeLio.Objects.Helpers
 
         private static byte[] EncodeFrame(Mat frame, int quality, string text)
         {
-            Encoder encoder = null;
+            Imaging.Encoder encoder = null;
             try
             {
                 encoder = EncoderPool.Pool.Get();
