@@ -1,6 +1,8 @@
 using System.Drawing;
 using AlmeLio;
 using AlmeLio.Enums;
+using AlmeLio.FFmpegHelpers;
+using AlmeLio.Utilities;
 using AlmeLio.Imaging;
 using AlmeLio.Objects;
 using AlmeLio.YUVTools;
@@ -18,6 +20,13 @@ namespace Tests;
 [Collection("Statics")]
 public class CameraTests
 {
+    // The program finds FFmpeg in its search paths, here the libraries copied beside the tests.
+    static CameraTests()
+    {
+        if (!FindFFmpegBase.Found)
+            FFmpegHelper.Init();
+    }
+
     // A video file of raw MJPEG (JPEG pictures back to back, which FFmpeg plays at 25 fps):
     // a white square sliding to and fro over a grey picture, or standing still.
     private static string VideoFile(bool moving)
@@ -55,6 +64,7 @@ public class CameraTests
         return cam;
     }
 
+    // Waits with the devices' housekeeping ticking, as the program's housekeeping service does.
     private static bool WaitFor(Func<bool> done, int seconds = 30)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
@@ -62,6 +72,7 @@ public class CameraTests
         {
             if (done())
                 return true;
+            HousekeepingService.Instance.TickAllAsync(CancellationToken.None).Wait();
             Thread.Sleep(100);
         }
         return done();
@@ -125,7 +136,8 @@ public class CameraTests
         try
         {
             Assert.True(WaitFor(() => cam.LastFrameVersion > 10));
-            Thread.Sleep(4000);
+            var until = DateTime.UtcNow.AddSeconds(4);
+            WaitFor(() => DateTime.UtcNow > until);
             Assert.Equal(0, cam.AlertCount);
         }
         finally
