@@ -34,7 +34,6 @@ namespace AlmeLio.Objects.Helpers
         private IRecorder _writer;
         private Task _writerTask;
         private volatile bool _rawRequested;
-        private string _pendingTags = "";
         private long _recordingStarted;
 
         public FrameBufferController(IAgentControl ctrl)
@@ -55,7 +54,7 @@ namespace AlmeLio.Objects.Helpers
         public bool Recording => _writer != null || _rawRequested;
 
         /// <summary>
-        /// Adds tags to the recording in progress, or keeps them for the next one.
+        /// Adds tags to the recording in progress; without one there is nothing to tag.
         /// </summary>
         public void SetTags(string tags)
         {
@@ -63,8 +62,6 @@ namespace AlmeLio.Objects.Helpers
             {
                 if (_writer != null)
                     Statics.MergeTags(_writer, tags);
-                else
-                    _pendingTags = Statics.MergeTags(_pendingTags, tags);
             }
         }
 
@@ -185,7 +182,7 @@ namespace AlmeLio.Objects.Helpers
             var raw = cam.RawRecordSource;
             if (cam.RecordOriginRequested != Enums.RecordingOrigin.Encode && raw != null && !RawRecordFailed)
             {
-                var wr = new WriteRequest(filename, Statics.MergeTags(tags, TakePendingTags()), openedHandler, closedHandler, updatedHandler);
+                var wr = new WriteRequest(filename, tags, openedHandler, closedHandler, updatedHandler);
                 _rawRequested = true;
                 if (raw.RequestRecord((sender, _) => RawRecordReady(sender, wr)))
                     return;
@@ -209,16 +206,6 @@ namespace AlmeLio.Objects.Helpers
                 () => writer.Open(filename, 0, 0, AVCodecID.AV_CODEC_ID_NONE, 0, codec, 0));
         }
 
-        private string TakePendingTags()
-        {
-            using (_lock.EnterScope())
-            {
-                var t = _pendingTags;
-                _pendingTags = "";
-                return t;
-            }
-        }
-
         private void StartWriter(IRecorder writer, string tags, EventHandler openedHandler, EventHandler closedHandler,
             EventHandler updatedHandler, Action open)
         {
@@ -229,7 +216,7 @@ namespace AlmeLio.Objects.Helpers
             if (updatedHandler != null)
                 writer.RecordingUpdated += updatedHandler;
             writer.RecordingClosed += WriterClosed;
-            writer.Tags = Statics.MergeTags(tags, TakePendingTags());
+            writer.Tags = tags ?? "";
 
             open();
 
