@@ -1,4 +1,3 @@
-using AlmeLio.Extensions;
 using SQLite;
 
 namespace AlmeLio.SQL

@@ -2,8 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Text.Json;
-using AlmeLio.Extensions;
-using AlmeLio.HTML;
+using System.Threading.Tasks;
 using AlmeLio.Utilities;
 using SQLite;
 
@@ -109,6 +108,14 @@ namespace AlmeLio.SQL
         public void UpdateDescription()
         {
             JSONDescription = Describe(this);
+        }
+
+        /// <summary>
+        /// Saves this row as Statics.FileAdd does, description included.
+        /// </summary>
+        public Task<int> Save()
+        {
+            return Statics.FileAdd(this);
         }
 
         public static string Describe(AgentFile f)

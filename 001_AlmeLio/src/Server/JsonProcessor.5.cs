@@ -516,7 +516,7 @@ namespace AlmeLio.Server
                             : new List<AgentFile>();
                         // Grouped per device, because each delete call is made against a single
                         // control.
-                        foreach (var grp in rows.GroupBy(e => e.Oid))
+                        foreach (var grp in rows.GroupBy(e => e.ObjectId))
                         {
                             // On shutdown the loops stop, but the summary with partial counts is
                             // still sent.
