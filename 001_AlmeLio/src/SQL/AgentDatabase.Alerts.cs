@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using AlmeLio.AI.Models;
 using AlmeLio.AI.ONNX;
 using AlmeLio.Objects;
-using AlmeLio.Server.WebRTC;
 
 namespace AlmeLio.SQL
 {
@@ -86,25 +85,9 @@ namespace AlmeLio.SQL
             return _db.ExecuteAsync("UPDATE AgentAlert SET Read = 1 WHERE ID = ?", id);
         }
 
-        /// <summary>
-        /// Marks every alert read; session is the API session that asked.
-        /// </summary>
-        public Task MarkAllAsRead(RTCSession session)
-        {
-            return _db.ExecuteAsync("UPDATE AgentAlert SET Read = 1 WHERE Read = 0");
-        }
-
         public Task DeleteAlert(int id)
         {
             return _db.DeleteAsync<AgentAlert>(id);
-        }
-
-        /// <summary>
-        /// Deletes every alert; session is the API session that asked.
-        /// </summary>
-        public Task DeleteAllAlerts(RTCSession session)
-        {
-            return _db.DeleteAllAsync<AgentAlert>();
         }
 
         /// <summary>

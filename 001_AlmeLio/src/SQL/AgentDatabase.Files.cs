@@ -106,15 +106,17 @@ namespace AlmeLio.SQL
 
         /// <summary>
         /// Recordings per local day, newest day first; dayOffsetMin is the client's offset from
-        /// UTC in minutes (600000000 ticks are one minute, 1440 minutes one day).
+        /// UTC in minutes (600000000 ticks are one minute, 1440 minutes one day). The day is
+        /// worked out in a subquery: grouping on an expression that holds a bound value does
+        /// not put equal days together.
         /// </summary>
         public Task<List<AgentFileDayCount>> GetAgentFilesDayCountsAsync(string where, object[] args, int dayOffsetMin)
         {
             var a = new List<object> { dayOffsetMin };
             a.AddRange(args);
             return _db.QueryAsync<AgentFileDayCount>(
-                "SELECT (CreatedDateTicksUTC / 600000000 + ?) / 1440 AS D, COUNT(*) AS C FROM AgentFile WHERE " + where +
-                " GROUP BY D ORDER BY D DESC", a.ToArray());
+                "SELECT D, COUNT(*) AS C FROM (SELECT (CreatedDateTicksUTC / 600000000 + ?) / 1440 AS D FROM AgentFile WHERE " + where +
+                ") GROUP BY D ORDER BY D DESC", a.ToArray());
         }
 
         public Task<List<AgentFileDeviceDayCount>> GetAgentFilesDayCountsByDeviceAsync(string where, object[] args, int dayOffsetMin)
@@ -122,8 +124,8 @@ namespace AlmeLio.SQL
             var a = new List<object> { dayOffsetMin };
             a.AddRange(args);
             return _db.QueryAsync<AgentFileDeviceDayCount>(
-                "SELECT ObjectId AS Oid, ObjectTypeId AS Ot, (CreatedDateTicksUTC / 600000000 + ?) / 1440 AS D, COUNT(*) AS C FROM AgentFile WHERE " + where +
-                " GROUP BY Oid, Ot, D ORDER BY Ot, Oid, D DESC", a.ToArray());
+                "SELECT Oid, Ot, D, COUNT(*) AS C FROM (SELECT ObjectId AS Oid, ObjectTypeId AS Ot, (CreatedDateTicksUTC / 600000000 + ?) / 1440 AS D FROM AgentFile WHERE " + where +
+                ") GROUP BY Oid, Ot, D ORDER BY Ot, Oid, D DESC", a.ToArray());
         }
 
         /// <summary>
