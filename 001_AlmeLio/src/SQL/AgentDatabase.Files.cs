@@ -94,8 +94,9 @@ namespace AlmeLio.SQL
         public Task<List<AgentFile>> GetAgentFilesWindowAsync(string where, object[] args, int limit, int offset, bool asc)
         {
             var a = new List<object>(args) { limit, offset };
+            string order = asc ? "ASC" : "DESC";
             return _db.QueryAsync<AgentFile>(
-                "SELECT * FROM AgentFile WHERE " + where + " ORDER BY CreatedDateTicksUTC " + (asc ? "ASC" : "DESC") + ", ID LIMIT ? OFFSET ?",
+                "SELECT * FROM AgentFile WHERE " + where + " ORDER BY CreatedDateTicksUTC " + order + ", ID " + order + " LIMIT ? OFFSET ?",
                 a.ToArray());
         }
 
