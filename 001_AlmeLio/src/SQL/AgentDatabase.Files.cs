@@ -198,7 +198,7 @@ namespace AlmeLio.SQL
                 foreach (var id in deleteIds)
                 {
                     try { c.Delete<AgentFile>(id); }
-                    catch (Exception ex) { failed++; Logger.LogException(ex, "FlushFileOps"); }
+                    catch (Exception ex) { failed++; Logger.LogException(ex, null, "FlushFileOps"); }
                 }
                 foreach (var (id, loc) in archived)
                 {
@@ -211,7 +211,7 @@ namespace AlmeLio.SQL
                         f.UpdateDescription();
                         c.Update(f);
                     }
-                    catch (Exception ex) { failed++; Logger.LogException(ex, "FlushFileOps"); }
+                    catch (Exception ex) { failed++; Logger.LogException(ex, null, "FlushFileOps"); }
                 }
                 foreach (var (objectId, fileName) in imageTags)
                     c.Execute("DELETE FROM ImageTag WHERE ObjectID = ? AND Name = ?", objectId, fileName);
