@@ -89,35 +89,12 @@ namespace AlmeLio
             return af;
         }
 
-        private static List<string> SplitTags(string tags)
-        {
-            return (tags ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
-        }
-
         /// <summary>
-        /// The tags with those in add appended, each tag once.
+        /// Adds tags to the file a recorder is writing.
         /// </summary>
-        public static string MergeTags(string tags, string add)
-        {
-            var list = SplitTags(tags);
-            foreach (var t in SplitTags(add))
-                if (!list.Contains(t, StringComparer.OrdinalIgnoreCase))
-                    list.Add(t);
-            return string.Join(",", list);
-        }
-
         public static void MergeTags(IRecorder rec, string add)
         {
             rec.Tags = MergeTags(rec.Tags, add);
-        }
-
-        /// <summary>
-        /// The tags without those in remove.
-        /// </summary>
-        public static string UnTag(string tags, string remove)
-        {
-            var drop = SplitTags(remove);
-            return string.Join(",", SplitTags(tags).Where(t => !drop.Contains(t, StringComparer.OrdinalIgnoreCase)));
         }
 
         // The recording's tag timeline (TagJSON) with the tags added at the given second.
@@ -127,7 +104,7 @@ namespace AlmeLio
             if (!string.IsNullOrEmpty(tagJson) && JsonNode.Parse(tagJson) is JsonArray stored)
                 foreach (var n in stored)
                     list.Add(new Tag(n["t"]?.ToString() ?? "", (int?)n["s"] ?? 0));
-            foreach (var t in SplitTags(tags))
+            foreach (var t in (tags ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                 list.Add(new Tag(t, seconds));
             return Tag.JSON(list);
         }
