@@ -10,7 +10,6 @@ using AlmeLio.Utilities;
 using AlmeLio.Objects;
 using System.Text;
 using System.Text.Json;
-using AlmeLio.Sip;
 using System.Text.Json.Nodes;
 using System.Drawing;
 using AlmeLio.FFmpegHelpers;
@@ -20,7 +19,7 @@ namespace AlmeLio.Server;
 
 public static partial class JsonProcessor
 {
-    private static async Task<CommandResult> ProcessCore(string command, string fullcmd, string data, AgentSession session, int oid, IAgentObject io, string lc)
+    private static async Task<CommandResult> LoadMedia(string command, int oid, int ot, string lc, string fullcmd, string data, WebRTC.RTCSession session, IAgentControl io)
     {
         var plg = new ProcessLoopGlobals() { oid = oid, io = io };
 

@@ -1,10 +1,8 @@
-global using Ai;
 global using AlmeLio;
 global using AlmeLio.MQTT;
 global using AlmeLio.Server;
 global using AlmeLio.Server.WebRTC;
 global using AlmeLio.SQL;
-global using Enums;
 global using System.Text;
 global using System.Text.Encodings.Web;
 global using System.Text.Json;
@@ -12,7 +10,6 @@ global using System.Text.Json.Nodes;
 global using System.Threading.Tasks;
 global using System.Web;
 using AlmeLio.Cloud;
-using AlmeLio.Database;
 using AlmeLio.FFmpegHelpers;
 using AlmeLio.MQTT;
 using AlmeLio.Objects;
@@ -20,7 +17,7 @@ using AlmeLio.Objects.Helpers;
 using AlmeLio.SignalR;
 using AlmeLio.SQL;
 using AlmeLio.Utilities;
-using Enums;
+using AlmeLio.Enums;
 using MimeKit;
 using System;
 using System.Collections.Generic;
@@ -28,7 +25,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using static AlmeLio.AgentServer;
 
 namespace AlmeLio.Server
 {
@@ -42,7 +38,7 @@ namespace AlmeLio.Server
 		/// <param name="fullcmd">URL encode command string - Should contain all command variables</param>
 		/// <param name="data">POST data sent with command</param>
 		/// <param name="session">RTC session, used to check for local access</param>
-		public static async ValueTask<CommandResult> Process(string lc, string command, string fullcmd, string data, RTCSession session)
+		private static async Task<CommandResult> LoadServer(string command, int oid, int ot, string lc, string fullcmd, string data, RTCSession session, IAgentControl io)
 		{
 			string response = "";
 			bool updateconfig = false, updateobjects = false;
