@@ -6,7 +6,9 @@ using Xunit;
 
 namespace Tests;
 
-// One class, so the tests that swap AgentDatabase.Database and the repair flag run one at a time.
+// The tests swap AgentDatabase.Database and the repair flag, so they run apart from the other
+// tests on the program's statics.
+[Collection("Statics")]
 public class AgentDatabaseTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("agentdb").FullName;
