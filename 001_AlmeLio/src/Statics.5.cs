@@ -5,6 +5,7 @@ using AlmeLio.Analyzers;
 using AlmeLio.Enums;
 using AlmeLio.Objects;
 using AlmeLio.Objects.Helpers;
+using AlmeLio.PTZController;
 using AlmeLio.Utilities;
 using System;
 using System.Collections.Generic;

@@ -90,6 +90,7 @@ namespace AlmeLio
                 AlmeLio.Objects.Helpers.AssistantRules.TickQuiet();
 
                 AlmeLio.Objects.Helpers.ServerScheduler.Tick();
+                AlmeLio.PTZController.PTZHub.Tick();
 
                 // arming countdown
                 if (Statics.ArmTarget > DateTime.MinValue)

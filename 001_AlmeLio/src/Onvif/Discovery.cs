@@ -257,8 +257,6 @@ namespace AlmeLio.Onvif
             if (_mdns != null) return;
             try
             {
-                // Don't answer other queriers' questions with unicast
-                MulticastService.EnableUnicastAnswers = false;
                 _mdns = new MulticastService { UseIpv6 = false };
                 _mdnsDiscovery = new ServiceDiscovery(_mdns);
                 _mdnsDiscovery.ServiceInstanceDiscovered += (s, e) =>

@@ -551,8 +551,8 @@ namespace AlmeLio.Server
                 {
                     // A full sweep runs only when the last one is over five minutes old.
                     bool fullSweep = Onvif.Discovery.FullSweepDue(TimeSpan.FromMinutes(5));
-                    // forceSweep mirrors hook triggers so a cold NDI cache is actually probed.
-                    await Onvif.Discovery.Discover(timeoutSeconds: 5, quiet: true, forceSweep: fullSweep).ConfigureAwait(false);
+                    // fullSweep mirrors hook triggers so a cold NDI cache is actually probed.
+                    await Onvif.Discovery.Discover(5, false, fullSweep).ConfigureAwait(false);
                     // The probe must come after discovery and before notifying. Only confirmed NDI
                     // sources are listed, so a new source appears in the same pass that found it.
                     RefreshNdiStreaming();
@@ -573,10 +573,10 @@ namespace AlmeLio.Server
                 {
                     try
                     {
-                        // forceSweep: a hook is only a hint trigger. When the NDI cache is cold
+                        // fullSweep: a hook is only a hint trigger. When the NDI cache is cold
                         // after startup it must actually find sources.
                         bool fullSweep = Onvif.Discovery.FullSweepDue(TimeSpan.FromMinutes(5));
-                        await Onvif.Discovery.Discover(timeoutSeconds: 5, quiet: true, forceSweep: fullSweep).ConfigureAwait(false);
+                        await Onvif.Discovery.Discover(5, false, fullSweep).ConfigureAwait(false);
                         RefreshNdiStreaming(); // probe newly-found NDI sources so their video is confirmed
                         NotifyNewDevices();
                     }
