@@ -192,6 +192,70 @@ public class TrackedObject
         return zonemap[index] == '0';
     }
 
+    /// <summary>
+    /// Follows the object into the next motion frame. The object is marked for removal when the
+    /// tracker has lost it for longer than the tracking timeout, when it has not moved for longer
+    /// than the movement timeout, or when its centre is in a masked part of the zone map. Every
+    /// update interval a move from the last reported point raises MotionUpdated and extends the
+    /// heat map line.
+    /// </summary>
+    public void Update(Mat frame, string zonemap)
+    {
+        if (_disposed || Remove)
+            return;
+        var now = DateTime.UtcNow;
+        // A tracker only follows frames of the size it was initialised with.
+        if (frame.Size != _frameSize)
+        {
+            Remove = true;
+            return;
+        }
+
+        Rectangle rect;
+        bool found = isMosse ? _trackerMosse.Update(frame, out rect) : _trackerCSRT.Update(frame, out rect);
+        if (!found || rect.Width <= 0 || rect.Height <= 0)
+        {
+            if ((now - _lastTracked).TotalMilliseconds > _trackingTimeout)
+                Remove = true;
+            return;
+        }
+        _lastTracked = now;
+        LastArea = rect;
+        Area = rect.Width * rect.Height;
+
+        var centre = new Point(rect.X + rect.Width / 2, rect.Y + rect.Height / 2);
+        if (InMask(centre, _frameSize, zonemap))
+        {
+            Remove = true;
+            return;
+        }
+        MaxDistance = Math.Max(MaxDistance, (int)Distance(_start, centre));
+        if (pReference.X < 0)
+            pReference = centre;
+
+        if (Age >= _nextMotionUpdate)
+        {
+            _nextMotionUpdate = Age + _updateInterval;
+            int moved = (int)Distance(pReference, centre);
+            if (moved > 0)
+            {
+                _lastMoved = now;
+                int angle = (int)Math.Round(Math.Atan2(centre.Y - pReference.Y, centre.X - pReference.X) * 180 / Math.PI);
+                HeatMapLine.Points.Add(centre);
+                if (HeatMapLine.Points.Count > TrackerBase.MaxHeatMapPoints)
+                    HeatMapLine.Points.RemoveAt(0);
+                var from = pReference;
+                pReference = centre;
+                MotionUpdated?.Invoke(this, new MotionUpdatedEventArgs(moved, angle, from, centre));
+            }
+        }
+
+        if ((now - _lastMoved).TotalMilliseconds > _movementTimeout)
+            Remove = true;
+    }
+
+    private static double Distance(Point a, Point b) => Math.Sqrt(Math.Pow(a.X - b.X, 2) + Math.Pow(a.Y - b.Y, 2));
+
     public void UpdateSpeed(double speed)
     {
         Speed = speed;
