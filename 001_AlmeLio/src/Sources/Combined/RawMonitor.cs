@@ -17,6 +17,7 @@ using AlmeLio.Onvif;
 using System.Net;
 using System.Linq;
 using AlmeLio.Sources.Video;
+using AlmeLio.Sources.Combined.FFAsync;
 using AlmeLio.Dewarp;
 
 namespace AlmeLio.Sources.Combined
@@ -26,7 +27,7 @@ namespace AlmeLio.Sources.Combined
     /// and decodes video only when a frame consumer or codec parameters need it. Stop and Restart
     /// only raise _abort; the interrupt callback and the read loop act on it.
     /// </summary>
-    internal class RawMonitor : VideoBase, IMediaProvider, IRawRecordSupport
+    internal partial class RawMonitor : VideoBase, IMediaProvider, IRawRecordSupport
     {
         public event EventHandler RecordRequestCallback;
 
@@ -526,7 +527,7 @@ namespace AlmeLio.Sources.Combined
                                             if (_camera.CameraObject.dewarp.applymain)
                                                 mat = _dewarper.Process(mat);
 
-                                            FrameProcessor.EnqueueFrame(mat, _camera.NewRawFrame, AdjustedFrameRate, displayFrame: true);
+                                            FrameProcessor.EnqueueFrame(mat, _camera.NewRawFrame, AdjustedFrameRate, displayFrame: true, sender: _camera);
                                         }
                                         _lastVideoFrame = DateTime.UtcNow;
                                         ffmpeg.av_frame_unref(srcFrame);
