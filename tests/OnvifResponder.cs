@@ -37,6 +37,9 @@ internal sealed class OnvifResponder : IDisposable
     /// <summary>How far the clock the device reports is from the real one; tokens are checked against the real one.</summary>
     public TimeSpan ReportedClockOffset { get; set; }
 
+    /// <summary>Answers GetServices with a fault, as older devices do, leaving GetCapabilities.</summary>
+    public bool WithoutGetServices { get; set; }
+
     public ConcurrentQueue<XElement> Requests { get; } = new();
     public int RejectedTokens;
     public float Brightness = 40, Contrast = 50;
@@ -128,6 +131,13 @@ internal sealed class OnvifResponder : IDisposable
                 return;
             }
             Requests.Enqueue(request);
+            if (WithoutGetServices && request.Name.LocalName == "GetServices")
+            {
+                await Reply(ctx, new XElement(S + "Fault",
+                    new XElement(S + "Code", new XElement(S + "Value", "s:Receiver"), new XElement(S + "Subcode", new XElement(S + "Value", "ter:ActionNotSupported"))),
+                    new XElement(S + "Reason", new XElement(S + "Text", "GetServices is not supported"))), 500, new XAttribute(XNamespace.Xmlns + "ter", Ter.NamespaceName));
+                return;
+            }
             answer = new XElement(request.Name.Namespace + (request.Name.LocalName + "Response"), await Content(request, ctx.Request.Url!.AbsolutePath));
             await Reply(ctx, answer, 200);
         }
@@ -181,6 +191,9 @@ internal sealed class OnvifResponder : IDisposable
             case "GetServices":
                 return new[] { ("ver10/device/wsdl", "device_service"), ("ver10/media/wsdl", "media"), ("ver20/ptz/wsdl", "ptz"), ("ver20/imaging/wsdl", "imaging"), ("ver10/events/wsdl", "events") }
                     .Select(s => new XElement(Tds + "Service", new XElement(Tds + "Namespace", "http://www.onvif.org/" + s.Item1), new XElement(Tds + "XAddr", Service(s.Item2))));
+            case "GetCapabilities":
+                return new XElement(ns + "Capabilities", new[] { ("Media", "media"), ("PTZ", "ptz"), ("Imaging", "imaging"), ("Events", "events") }
+                    .Select(c => T(c.Item1, T("XAddr", Service(c.Item2)))));
             case "GetDeviceInformation":
                 return new[] { new XElement(Tds + "Manufacturer", "TestCam"), new XElement(Tds + "Model", "T100") };
             case "GetProfiles":

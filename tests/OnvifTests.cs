@@ -118,6 +118,25 @@ public class OnvifTests
         }
     }
 
+    // A device without GetServices gives its service addresses through GetCapabilities.
+    [Fact]
+    public async Task DeviceWithoutGetServicesConnectsThroughItsCapabilities()
+    {
+        using var device = new OnvifResponder { WithoutGetServices = true };
+        var onvif = new ONVIFDevice(device.DeviceUrl, OnvifResponder.User, OnvifResponder.Password);
+        try
+        {
+            Assert.True(await onvif.SelectProfile(1, false));
+            Assert.Equal("sub", onvif.Profile.token);
+            Assert.Single(device.Received("GetCapabilities"));
+            Assert.Single(device.Received("GetConfigurations"));
+        }
+        finally
+        {
+            onvif.Close();
+        }
+    }
+
     [Fact]
     public async Task OnvifPtzMovesAndGoesToAPreset()
     {

@@ -277,7 +277,9 @@ namespace AlmeLio.Onvif
         {
             Profile = profile;
             await OnvifImaging.Populate().ConfigureAwait(false);
-            await OnvifPTZ.PopulatePresets().ConfigureAwait(false);
+            // Presets are kept in a camera's token map; a device probed without a camera has none.
+            if (_camera != null)
+                await OnvifPTZ.PopulatePresets().ConfigureAwait(false);
         }
 
         /// <summary>
@@ -300,7 +302,7 @@ namespace AlmeLio.Onvif
                         services[ns] = addr;
                 }
             }
-            catch (SoapFaultException ex)
+            catch (Exception ex) when (ex is SoapFaultException or System.Net.Http.HttpRequestException)
             {
                 Logger.LogMessage("ONVIF GetServices not supported, using GetCapabilities: " + ex.Message, _camera);
                 var r = await soap.CallAsync(DeviceNs + "/GetCapabilities",
