@@ -1,6 +1,7 @@
 using AlmeLio.Server;
 using AlmeLio.Server.WebRTC;
 using AlmeLio.Utilities;
+using Microsoft.Extensions.Logging;
 using System;
 using System.Linq;
 using System.ServiceModel;
@@ -197,7 +198,7 @@ namespace AlmeLio
 
             var loggerFactory = Microsoft.Extensions.Logging.LoggerFactory.Create(builder =>
             {
-                Microsoft.Extensions.Logging.LoggingBuilderExtensions.SetMinimumLevel(builder, Microsoft.Extensions.Logging.LogLevel.Trace);
+                builder.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Trace);
             });
 
             LoggerService.OnLogMessage += (logLevel, message) =>

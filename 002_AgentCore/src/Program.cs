@@ -226,7 +226,7 @@ namespace AgentCore
                         AlmeLio.Statics.Conf.UserIdent = "";
                         AlmeLio.Statics.Conf.LocalUsername = AlmeLio.Statics.Conf.LocalPassword = "";
                         AlmeLio.Statics.Conf.APIPassword = false;
-                        AlmeLio.Statics.SaveConfig();
+                        AlmeLio.Statics.SaveConfig(false);
                         Logger.LogSystem("account settings reset", "ProcessCommandLine");
                         EndConfigEdit(windows);
                         return 0;
@@ -251,7 +251,7 @@ namespace AgentCore
                         // Surrounding whitespace and quote characters are removed, so a value
                         // pasted with quotes is stored as it stands inside them.
                         AlmeLio.Statics.Conf.License = args[i + 1].Trim().Trim('"');
-                        AlmeLio.Statics.SaveConfig();
+                        AlmeLio.Statics.SaveConfig(false);
                         bool licenseFlag = false;
                         AlmeLio.Statics.GetLicense("en", out licenseFlag);
                         AlmeLio.Statics.CreateDefaultAccount();
