@@ -215,7 +215,7 @@ namespace AlmeLio
 
             Logger.LogSystem("Init FFmpeg", "StartUp");
             FFmpegHelper.Init();
-            DeviceDiscovery.Init();
+            GpuDetector.Detect();
 
             Logger.LogSystem("Init Languages", "StartUp");
 

@@ -336,28 +336,10 @@ namespace AlmeLio.LocalServer
             context.Response.AppendHeader("Set-Cookie", SessionCookie + "=" + token + "; Path=/; HttpOnly; SameSite=Lax" + (context.Request.IsSecureConnection ? "; Secure" : ""));
         }
 
-        /// <summary>
-        /// The access mask of a user, as sessions carry it: null for an admin, else the user's
-        /// groups and rights as JSON.
-        /// </summary>
-        public static string AccessMask(configurationUser user)
-        {
-            if (user == null || user.isAdmin)
-                return null;
-            return JsonSerializer.Serialize(new { user.groups, user.readOnly, user.PTZ, user.ownViews, user.downloads, user.controls, user.content, user.audio, user.talk });
-        }
+        /// <summary>The access mask of a user as sessions carry it: null for an admin, else the user's access groups.</summary>
+        public static string AccessMask(configurationUser user) => user == null || user.isAdmin ? null : user.groups ?? "";
 
-        /// <summary>
-        /// Whether the user may use the device: admins and users without groups use all, others a
-        /// device sharing a group. No device is there to refuse when io is null.
-        /// </summary>
-        private static bool CanAccess(configurationUser user, IAgentControl io)
-        {
-            if (io == null || user == null || user.isAdmin || string.IsNullOrWhiteSpace(user.groups))
-                return true;
-            var groups = user.groups.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            return (io.AccessGroups ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Any(g => groups.Contains(g, StringComparer.OrdinalIgnoreCase));
-        }
+        private static bool CanAccess(configurationUser user, IAgentControl io) => io == null || RTCServer.CanAccess(AccessMask(user), io);
 
         /// <summary>
         /// Runs first: CORS for the allowed origins, the sign-in and sign-out routes, then
@@ -517,8 +499,10 @@ namespace AlmeLio.LocalServer
 
         /// <summary>
         /// POST /command.jpg: cmd (the command with its arguments, "getobject&amp;oid=1"), oid, ot,
-        /// data (the posted JSON of a save) and lc in the form body; further form values are
-        /// arguments of the command. The reply is the command's JSON.
+        /// data (the posted JSON of a save), lc and sessionID (the caller's WebRTC session) in the
+        /// form body; further form values are arguments of the command. The command runs with the
+        /// caller's session, which a signed-in user who is not an admin must name. The reply is
+        /// the command's JSON.
         /// </summary>
         private static async Task Command(HttpContext ctx, configurationUser user)
         {
@@ -531,16 +515,18 @@ namespace AlmeLio.LocalServer
             string fullcmd = form["cmd"].ToString().Trim();
             int cut = fullcmd.IndexOf('&');
             string cmd = cut >= 0 ? fullcmd.Substring(0, cut) : fullcmd;
-            foreach (var kv in form.Where(kv => kv.Key is not ("cmd" or "oid" or "ot" or "data" or "lc")))
+            foreach (var kv in form.Where(kv => kv.Key is not ("cmd" or "data" or "lc" or "sessionID")))
                 fullcmd += "&" + Uri.EscapeDataString(kv.Key) + "=" + Uri.EscapeDataString(kv.Value.ToString());
             int.TryParse(form["oid"], NumberStyles.Integer, CultureInfo.InvariantCulture, out int oid);
             int.TryParse(form["ot"], NumberStyles.Integer, CultureInfo.InvariantCulture, out int ot);
-            if (oid > 0 && !CanAccess(user, Statics.GetControl(ot, oid)))
+            RTCSession session = Guid.TryParse(form["sessionID"], out Guid id)
+                ? RTCServer.Sessions.FirstOrDefault(s => s.SessionID == id && (user == null || s.Username == user.username)) : null;
+            if ((AccessMask(user) != null && session == null) || (oid > 0 && !CanAccess(user, Statics.GetControl(ot, oid))))
             {
                 await Reply(ctx, "{\"error\":\"Access denied\"}", 403).ConfigureAwait(false);
                 return;
             }
-            string json = await JsonProcessor.LoadJson(oid, ot, form["lc"], cmd, fullcmd, form["data"], null).ConfigureAwait(false);
+            string json = await JsonProcessor.LoadJson(oid, ot, form["lc"], cmd, fullcmd, form["data"], session).ConfigureAwait(false);
             await Reply(ctx, json).ConfigureAwait(false);
         }
 
@@ -632,8 +618,9 @@ namespace AlmeLio.LocalServer
 
         /// <summary>
         /// POST /rtc: WebRTC signalling of a browser on this server, the messages the relay
-        /// carries for remote ones ("offer" with sessionID, IceConfig, desc.sdp, maxH264Profile;
-        /// "onicecandidate" with sessionID and candidate), for the signed-in user.
+        /// carries for remote ones ("offer" with sessionID, IceConfig, desc.sdp, maxH264Profile,
+        /// answered with the session's answer; "onicecandidate" with sessionID and candidate), for
+        /// the signed-in user.
         /// </summary>
         private static async Task Signal(KestrelHttpContext hctx, configurationUser user)
         {
@@ -647,9 +634,13 @@ namespace AlmeLio.LocalServer
             switch (json["command"]?.ToString())
             {
                 case "offer":
-                    RTCServer.ProcessOffer(sessionId, "local", json["IceConfig"]?.ToString(), json["desc"]?["sdp"]?.ToString(),
-                        user?.username ?? "local", ip, AccessMask(user), json["maxH264Profile"]?.ToString() ?? "");
-                    break;
+                    string answer = await RTCServer.ProcessOffer(sessionId, null, json["IceConfig"]?.ToString(), json["desc"]?["sdp"]?.ToString(),
+                        user?.username ?? "", ip, AccessMask(user), json["maxH264Profile"]?.ToString() ?? "").ConfigureAwait(false);
+                    if (answer == null)
+                        await Reply(hctx.Context, "{\"error\":\"The offer could not be answered\"}", 400).ConfigureAwait(false);
+                    else
+                        await Reply(hctx.Context, new JsonObject { ["type"] = "answer", ["sdp"] = answer }.ToJsonString()).ConfigureAwait(false);
+                    return;
                 case "onicecandidate":
                     var cand = json["candidate"];
                     if (cand?["sdpMLineIndex"] != null)

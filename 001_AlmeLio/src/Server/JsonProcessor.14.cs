@@ -253,7 +253,7 @@ namespace AlmeLio.Server
 					response = Statics.MergeGPUDevices(response);
 					// With fewer than two GPU devices there is nothing to choose, so the GPU
 					// selector is dropped from the page.
-					if (DeviceDiscovery.AvailableDevices.Count < 2)
+					if (GpuDetector.Detect().Count < 2)
 					{
 						response = JsonModifier.RemoveObjectByProperty(response, "id", "txtGPUDevice");
 					}
