@@ -267,8 +267,8 @@ namespace AlmeLio.LocalServer
 
         /// <summary>
         /// The account of the Basic credentials of the request: a local account whose stored
-        /// password (EncDec, keyed with the account's uniqueID) matches, else an LDAP sign-in.
-        /// Starts a session for it, so a browser keeps it without asking the directory again.
+        /// password (EncDec, keyed with the account's uniqueID) matches, else an LDAP sign-in,
+        /// which starts a session so a browser keeps it without asking the directory again.
         /// </summary>
         private async Task<configurationUser> CredentialsUser(IHttpContext context)
         {
@@ -310,8 +310,9 @@ namespace AlmeLio.LocalServer
                 Logger.LogWarning("Sign-in failed for " + username + " from " + ip, null, nameof(CredentialsUser));
                 return null;
             }
-            StartSession(context, new SignedIn(user, null, null, DateTime.UtcNow + SessionLifetime));
-            Logger.LogMessage("Signed in: " + user.username + " from " + ip);
+            if (user.isLDAP)
+                StartSession(context, new SignedIn(user, null, null, DateTime.UtcNow + SessionLifetime));
+            Logger.LogDebug("Signed in: " + user.username + " from " + ip);
             return user;
         }
 
@@ -331,6 +332,8 @@ namespace AlmeLio.LocalServer
 
         private void StartSession(IHttpContext context, SignedIn signedIn)
         {
+            foreach (var s in _sessions.Where(s => s.Value.Expires < DateTime.UtcNow))
+                _sessions.TryRemove(s.Key, out _);
             string token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
             _sessions[token] = signedIn;
             context.Response.AppendHeader("Set-Cookie", SessionCookie + "=" + token + "; Path=/; HttpOnly; SameSite=Lax" + (context.Request.IsSecureConnection ? "; Secure" : ""));
