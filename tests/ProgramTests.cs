@@ -1,0 +1,220 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>
+/// The program as the README starts it (dotnet AgentCore.dll), from a folder of its own: the
+/// program keeps its data in the Media folder beside itself, so each test gets a copy of the
+/// program folder the build puts beside the tests (the program's files copied, the libraries
+/// linked) with its own Media.
+/// </summary>
+public sealed class ProgramTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("agentcore").FullName;
+    private string XmlDir => Path.Combine(_dir, "Media", "XML");
+
+    public ProgramTests()
+    {
+        string program = Path.GetDirectoryName(typeof(AgentCore.Program).Assembly.Location)!;
+        foreach (var entry in new DirectoryInfo(program).EnumerateFileSystemInfos())
+        {
+            string target = Path.Combine(_dir, entry.Name);
+            if (entry.Name == "Media")
+                continue;
+            if (entry.Name.StartsWith("AgentCore.", StringComparison.Ordinal))
+                File.Copy(entry.FullName, target);
+            else if (entry is DirectoryInfo)
+                Directory.CreateSymbolicLink(target, entry.FullName);
+            else
+                File.CreateSymbolicLink(target, entry.FullName);
+        }
+        Directory.CreateDirectory(XmlDir);
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    /// <summary>A config.json the program starts from: nothing that reaches beyond this machine.</summary>
+    private void WriteConfig(JsonObject values)
+    {
+        values["ONVIFDiscovery"] = false;
+        values["EnableZeroConf"] = false;
+        values["EnableUpdateCheck"] = false;
+        File.WriteAllText(Path.Combine(XmlDir, "config.json"), values.ToJsonString());
+    }
+
+    private JsonNode Config() => JsonNode.Parse(File.ReadAllText(Path.Combine(XmlDir, "config.json")))!;
+
+    /// <summary>The licence and account id: license.json keeps them apart from config.json while it can.</summary>
+    private string Identity(string name)
+    {
+        string file = Path.Combine(XmlDir, "license.json");
+        string fromFile = File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file))?[name]?.ToString() : null;
+        return string.IsNullOrEmpty(fromFile) ? Config()[name]?.ToString() ?? "" : fromFile;
+    }
+
+    private Process Start(string args, string? path = null)
+    {
+        var psi = new ProcessStartInfo("dotnet", "AgentCore.dll " + args)
+        {
+            WorkingDirectory = _dir,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        if (path != null)
+            psi.Environment["PATH"] = path + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+        return Process.Start(psi)!;
+    }
+
+    private (int Exit, string Output) Run(string args, string? path = null)
+    {
+        using var p = Start(args, path);
+        var output = p.StandardOutput.ReadToEndAsync();
+        Assert.True(p.WaitForExit(60000), "the command did not finish");
+        return (p.ExitCode, output.Result);
+    }
+
+    private static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int kill(int pid, int sig);
+
+    [Fact]
+    public async Task StartsServesTheApiAndTheServerRootAndStopsOnSigterm()
+    {
+        int port = FreePort();
+        WriteConfig(new JsonObject { ["ServerPort"] = port });
+        string root = Path.Combine(_dir, "Media", "WebServerRoot");
+        Directory.CreateDirectory(root);
+        File.WriteAllText(Path.Combine(root, "hello.txt"), "served from the root");
+
+        using var p = Start("");
+        var lines = new List<string>();
+        var running = new TaskCompletionSource<string>();
+        p.OutputDataReceived += (_, e) =>
+        {
+            if (e.Data == null) return;
+            lock (lines) lines.Add(e.Data);
+            if (e.Data.Contains("Running at ")) running.TrySetResult(e.Data);
+        };
+        p.BeginOutputReadLine();
+        try
+        {
+            string line = await running.Task.WaitAsync(TimeSpan.FromSeconds(90));
+            Assert.Contains("http://localhost:" + port + "/", line);
+
+            using var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port) };
+            Assert.Equal("served from the root", await http.GetStringAsync("/hello.txt"));
+
+            var reply = await http.PostAsync("/command.jpg", new FormUrlEncodedContent(new Dictionary<string, string> { ["cmd"] = "getstatus" }));
+            Assert.Equal(HttpStatusCode.OK, reply.StatusCode);
+            var status = JsonNode.Parse(await reply.Content.ReadAsStringAsync())!;
+            Assert.NotNull(status["armed"]);
+        }
+        finally
+        {
+            kill(p.Id, 15);
+            bool exited = p.WaitForExit(30000);
+            if (!exited) p.Kill(true);
+            Assert.True(exited, "no exit after SIGTERM");
+        }
+        Assert.Equal(0, p.ExitCode);
+        lock (lines) Assert.Contains(lines, l => l.Contains("Shutting down"));
+    }
+
+    [Fact]
+    public void ShowIdPrintsTheUniqueIdOfTheConfig()
+    {
+        var (exit, output) = Run("show-id");
+        Assert.Equal(0, exit);
+        string id = Config()["UniqueID"]!.ToString();
+        Assert.False(string.IsNullOrEmpty(id));
+        Assert.Contains("Unique ID: " + id, output);
+    }
+
+    [Fact]
+    public void OpenBrowserOpensTheServerAddress()
+    {
+        WriteConfig(new JsonObject { ["ServerPort"] = 18123 });
+        string bin = Directory.CreateDirectory(Path.Combine(_dir, "fakebin")).FullName;
+        string opened = Path.Combine(_dir, "opened.txt");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" > '" + opened + "'\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        Assert.Equal(0, Run("openbrowser", bin).Exit);
+        for (int i = 0; i < 50 && !File.Exists(opened); i++)
+            Thread.Sleep(100);
+        Assert.Equal("http://localhost:18123/", File.ReadAllText(opened).Trim());
+    }
+
+    [Fact]
+    public void ResetMovesTheConfigAside()
+    {
+        WriteConfig(new JsonObject { ["ServerPort"] = 18124 });
+        Assert.Equal(0, Run("reset").Exit);
+        Assert.False(File.Exists(Path.Combine(XmlDir, "config.json")));
+        var backup = Assert.Single(Directory.GetFiles(XmlDir, "config_*.json"));
+        Assert.Equal(18124, (int)JsonNode.Parse(File.ReadAllText(backup))!["ServerPort"]!);
+    }
+
+    [Fact]
+    public void ResetAccountClearsTheAccountAndTheApiPassword()
+    {
+        WriteConfig(new JsonObject { ["APIPassword"] = true, ["UserIdent"] = "someone" });
+        Assert.Equal(0, Run("reset-account").Exit);
+        var conf = Config();
+        Assert.False((bool)conf["APIPassword"]!);
+        Assert.Equal("", Identity("UserIdent"));
+    }
+
+    [Fact]
+    public void ResetLocalLoginRemovesTheUsers()
+    {
+        WriteConfig(new JsonObject
+        {
+            ["APIPassword"] = true,
+            ["Users"] = new JsonArray(new JsonObject { ["ident"] = "1", ["username"] = "admin", ["password"] = "x", ["isAdmin"] = true })
+        });
+        Assert.Equal(0, Run("reset-local-login").Exit);
+        var conf = Config();
+        Assert.Empty(conf["Users"]!.AsArray());
+        Assert.False((bool)conf["APIPassword"]!);
+    }
+
+    [Fact]
+    public void LicenseStoresTheValueAndChecksIt()
+    {
+        var (exit, output) = Run("license \"not-a-licence\"");
+        Assert.Equal(0, exit);
+        Assert.Contains("License not accepted", output);
+        Assert.Equal("not-a-licence", Identity("License"));
+        Assert.Equal(1, Run("license").Exit);
+    }
+
+    [Theory]
+    [InlineData("install-service")]
+    [InlineData("uninstall-service")]
+    public void ServiceCommandsAreRefusedOffWindows(string command)
+    {
+        if (OperatingSystem.IsWindows())
+            return;
+        var (exit, output) = Run(command);
+        Assert.Equal(1, exit);
+        Assert.Contains("Windows-only", output);
+    }
+}
