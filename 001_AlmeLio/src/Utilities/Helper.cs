@@ -506,28 +506,14 @@ namespace AlmeLio.Utilities
         }
 
         /// <summary>
-        /// Motion levels as a compact list: runs of the same value become "value:count", so
-        /// 0,0,0,5 becomes "0:3,5".
+        /// Motion levels as the comma list that the alert data's JSON arrays and their readers
+        /// (PreviewGenerator, the cut command) hold.
         /// </summary>
         public static string CompressMotionData(int[] data)
         {
             if (data == null || data.Length == 0)
                 return "";
-            var sb = new StringBuilder();
-            int i = 0;
-            while (i < data.Length)
-            {
-                int v = data[i], n = 1;
-                while (i + n < data.Length && data[i + n] == v)
-                    n++;
-                if (sb.Length > 0)
-                    sb.Append(',');
-                sb.Append(v);
-                if (n > 1)
-                    sb.Append(':').Append(n);
-                i += n;
-            }
-            return sb.ToString();
+            return string.Join(",", data);
         }
 
         /// <summary>
