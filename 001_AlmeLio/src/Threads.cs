@@ -1,6 +1,7 @@
 using AlmeLio.Server;
 using AlmeLio.Server.WebRTC;
 using AlmeLio.Utilities;
+using Microsoft.Extensions.Logging;
 using System;
 using System.Linq;
 using System.ServiceModel;
@@ -198,7 +199,7 @@ namespace AlmeLio
 
             var loggerFactory = Microsoft.Extensions.Logging.LoggerFactory.Create(builder =>
             {
-                Microsoft.Extensions.Logging.LoggingBuilderExtensions.SetMinimumLevel(builder, Microsoft.Extensions.Logging.LogLevel.Trace);
+                builder.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Trace);
             });
 
             LoggerService.OnLogMessage += (logLevel, message) =>
@@ -215,7 +216,7 @@ namespace AlmeLio
 
             Logger.LogSystem("Init FFmpeg", "StartUp");
             FFmpegHelper.Init();
-            DeviceDiscovery.Init();
+            GpuDetector.Detect();
 
             Logger.LogSystem("Init Languages", "StartUp");
 
