@@ -217,7 +217,8 @@ namespace AlmeLio.SignalR
                                 return;
                             }
                             _connectionID = json["connectionId"].ToString();
-                        }
+                        } else
+                            _connectionID = _manager.ConnectionId;
                         Register();
                         break;
                     case "rehome":

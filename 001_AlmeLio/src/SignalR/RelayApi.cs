@@ -377,4 +377,7 @@ namespace AlmeLio.SignalR
         /// </summary>
         private static string Error(string message) => "{\"error\":" + JsonSerializer.Serialize(message) + "}";
     }
+
+    /// <summary>One command of the relay catalogue: its name, the scope tier it needs, its arguments and what it does.</summary>
+    public record ApiCommandInfo(string Cmd, string Tier, string Args, string Desc);
 }
