@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
@@ -24,7 +25,10 @@ public abstract class AgentTools
 
     protected static CallToolResult Text(string text) => new() { Content = [new TextContentBlock { Text = text }] };
 
-    protected static CallToolResult Json(JsonNode node) => Text(node?.ToJsonString() ?? "null");
+    // Results are read as text, so characters such as '&', '<' and accented letters stay as they are.
+    private static readonly JsonSerializerOptions TextOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
+    protected static CallToolResult Json(JsonNode node) => Text(node?.ToJsonString(TextOptions) ?? "null");
 
     protected static CallToolResult Fail(string message) => new() { IsError = true, Content = [new TextContentBlock { Text = message }] };
 

@@ -1,0 +1,227 @@
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json.Nodes;
+using AlmeLio;
+using AlmeLio.Cloud;
+using AlmeLio.MQTT;
+using AlmeLio.Objects;
+using AlmeLio.Server;
+using AlmeLio.Utilities;
+using ConfigurationData;
+using MQTTnet;
+using MQTTnet.Server;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>
+/// Cloud uploads, MQTT, alert e-mail and the MCP endpoint, each against a local stand-in of
+/// the server it talks to, to which the program is pointed by its own settings.
+/// </summary>
+[Collection("Statics")]
+public class IntegrationsTests
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
+
+    private static async Task<IAgentControl> AddCamera(string name)
+    {
+        var added = JsonNode.Parse(await JsonProcessor.LoadJson(0, 0, "en", "adddevice", "adddevice&ot=2&sourceTypeID=2", ""))!;
+        var io = Statics.GetControl(2, (int)added["ID"]!);
+        ((objectsCamera)io.DataObject).name = name;
+        return io;
+    }
+
+    private static string Recording(IAgentControl io, string name)
+    {
+        Directory.CreateDirectory(io.Folder);
+        string file = Path.Combine(io.Folder, name);
+        File.WriteAllBytes(file, Encoding.ASCII.GetBytes("recording " + name + " " + Guid.NewGuid()));
+        return file;
+    }
+
+    // An alert of a camera is published on its alert topic, and a command sent on the commands
+    // topic is run and answered on the responses topic.
+    [Fact]
+    public async Task CameraAlertIsPublishedAndCommandIsAnswered()
+    {
+        int port = HttpStandIn.FreePort();
+        using var broker = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder().WithDefaultEndpoint().WithDefaultEndpointPort(port).Build());
+        var subscribed = new TaskCompletionSource();
+        broker.ClientSubscribedTopicAsync += e =>
+        {
+            if (e.TopicFilter.Topic == MQTTGateway.SafeName + "/commands") subscribed.TrySetResult();
+            return Task.CompletedTask;
+        };
+        await broker.StartAsync();
+
+        using var listener = new MqttClientFactory().CreateMqttClient();
+        var received = new System.Collections.Concurrent.ConcurrentQueue<(string Topic, string Payload)>();
+        listener.ApplicationMessageReceivedAsync += e =>
+        {
+            received.Enqueue((e.ApplicationMessage.Topic, Encoding.UTF8.GetString(e.ApplicationMessage.Payload)));
+            return Task.CompletedTask;
+        };
+        await listener.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", port).Build());
+        await listener.SubscribeAsync("#");
+
+        var mqtt = Statics.Conf.MQTT;
+        var (server, p, enable) = (mqtt.Server, mqtt.Port, mqtt.Enable);
+        try
+        {
+            (mqtt.Server, mqtt.Port, mqtt.Enable) = ("127.0.0.1", port, true);
+            await MQTTGateway.Init();
+            await subscribed.Task.WaitAsync(Wait);
+
+            var io = await AddCamera("Mqtt Yard");
+            io.MQTTPush = true;
+            io.Alerts = true;
+            Assert.True(await io.DoAlert("alert"));
+            string alertTopic = MQTTGateway.SafeName + "/cameras/mqtt yard/alert";
+            Assert.True(await Until(() => received.Any(m => m.Topic == alertTopic && m.Payload == "true")));
+
+            await listener.PublishStringAsync(MQTTGateway.SafeName + "/commands", "cmd=getstatus");
+            Assert.True(await Until(() => received.Any(m => m.Topic == MQTTGateway.SafeName + "/responses" && m.Payload.Contains("\"machineid\""))));
+        }
+        finally
+        {
+            (mqtt.Server, mqtt.Port, mqtt.Enable) = (server, p, enable);
+            await MQTTGateway.Shutdown();
+            await broker.StopAsync();
+        }
+    }
+
+    // A recording queued for a camera whose cloud provider is Nextcloud is put into the remote
+    // folder and path of its settings over WebDAV, signed in with the stored account.
+    [Fact]
+    public async Task RecordingIsUploadedOverWebDav()
+    {
+        using var dav = new HttpStandIn("agent", "dav-secret");
+        var cloud = Statics.Conf.Cloud;
+        cloud.NextCloudURL = dav.Url + "remote.php/dav/files/agent/";
+        cloud.NextCloudUsername = "agent";
+        cloud.NextCloudPassword = EncDec.EncryptData("dav-secret", Statics.Conf.UniqueID);
+        cloud.NextCloudValid = "yes";
+
+        var io = await AddCamera("Porch");
+        ((objectsCamera)io.DataObject).settings.cloudprovider.provider = "nextcloud";
+        string file = Recording(io, "porch_1.mp4");
+
+        CloudGateway.Upload(io, file, "en", out bool queued);
+        Assert.True(queued);
+        var uploaded = await dav.WaitForFile("/remote.php/dav/files/agent/Agent/video/Porch/porch_1.mp4", Wait);
+        Assert.Equal(File.ReadAllBytes(file), uploaded);
+        Assert.Contains("/remote.php/dav/files/agent/Agent/video/Porch", dav.Folders);
+    }
+
+    // A recording queued for a camera whose cloud provider is S3 is stored in the bucket under
+    // the remote folder and path of its settings, on the S3-compatible endpoint configured.
+    [Fact]
+    public async Task RecordingIsUploadedToS3Endpoint()
+    {
+        using var s3 = new HttpStandIn();
+        var cloud = Statics.Conf.Cloud;
+        cloud.S3URL = s3.Url.TrimEnd('/');
+        cloud.S3 = "AKIDLOCALTEST";
+        cloud.S3SecretKey = EncDec.EncryptData("s3-secret", Statics.Conf.UniqueID);
+        cloud.S3BucketName = "recordings";
+        cloud.S3Region = "";
+        cloud.S3Valid = "yes";
+
+        var io = await AddCamera("Drive");
+        ((objectsCamera)io.DataObject).settings.cloudprovider.provider = "s3";
+        string file = Recording(io, "drive_1.mp4");
+
+        CloudGateway.Upload(io, file, "en", out bool queued);
+        Assert.True(queued);
+        var uploaded = await s3.WaitForFile("/recordings/Agent/video/Drive/drive_1.mp4", Wait);
+        Assert.Equal(File.ReadAllBytes(file), uploaded);
+    }
+
+    // An alert of a camera with an e-mail action sends the mail through the SMTP server of the
+    // settings, with the action's subject filled in for the camera.
+    [Fact]
+    public async Task AlertEmailReachesSmtpServer()
+    {
+        using var smtp = new SmtpStandIn();
+        var conf = Statics.Conf;
+        (conf.UseSMTP, conf.SMTPServer, conf.SMTPPort, conf.SMTPSSL, conf.SMTPFromAddress, conf.SMTPUsername) = (true, "127.0.0.1", smtp.Port, false, "agent@localhost", "");
+
+        var io = await AddCamera("Gate");
+        io.Alerts = true;
+        var action = new objectsActionsEntry
+        {
+            objecttypeid = 2,
+            objectid = io.ObjectID,
+            mode = "alert",
+            actionEntries = new List<objectsActionsEntryEntry> { new() { type = "E", param1 = "owner@localhost", param3 = "Alert at {NAME}" } }
+        };
+        Statics.Actions.Add(action);
+        try
+        {
+            Assert.True(await io.DoAlert("alert"));
+            var mail = await smtp.WaitForMessage(Wait);
+            Assert.NotNull(mail);
+            Assert.Equal(new List<string> { "owner@localhost" }, mail.Value.To);
+            Assert.Contains("Subject: Alert at Gate", mail.Value.Data);
+        }
+        finally
+        {
+            Statics.Actions.Remove(action);
+            conf.UseSMTP = false;
+        }
+    }
+
+    // The MCP endpoint of the web server lists its tools and runs one of them on this server.
+    [Fact]
+    public async Task McpEndpointListsAndRunsTools()
+    {
+        Statics.Conf.McpEnabled = true;
+        if (Statics.LocalServer == null)
+        {
+            Statics.Conf.ServerPort = HttpStandIn.FreePort();
+            Statics.InitServer();
+        }
+        using var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + Statics.LocalServerPort + "/") };
+
+        var list = await Rpc(http, "tools/list", new JsonObject());
+        var names = list["tools"]!.AsArray().Select(t => t!["name"]!.ToString()).ToList();
+        Assert.Contains("get_activity_summary", names);
+        Assert.Contains("create_rule", names);
+        Assert.Contains("control_api", names);
+
+        var call = await Rpc(http, "tools/call", new JsonObject { ["name"] = "list_api_commands", ["arguments"] = new JsonObject() });
+        Assert.NotEqual(true, (bool?)call["isError"]);
+        var commands = JsonNode.Parse(call["content"]![0]!["text"]!.ToString())!.AsArray();
+        Assert.Contains(commands, c => c!["cmd"]!.ToString() == "getstatus");
+    }
+
+    // A JSON-RPC request to /mcp; the answer comes as JSON or as a server-sent event.
+    private static async Task<JsonNode> Rpc(HttpClient http, string method, JsonObject parameters)
+    {
+        var request = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = method, ["params"] = parameters };
+        using var msg = new HttpRequestMessage(HttpMethod.Post, "mcp") { Content = new StringContent(request.ToJsonString(), Encoding.UTF8, "application/json") };
+        msg.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+        msg.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("text/event-stream"));
+        using var res = await http.SendAsync(msg);
+        Assert.True(res.IsSuccessStatusCode, res.StatusCode.ToString());
+        string body = await res.Content.ReadAsStringAsync();
+        string json = body.TrimStart().StartsWith("{")
+            ? body
+            : body.Split('\n').Select(l => l.Trim()).Last(l => l.StartsWith("data:")).Substring(5);
+        var reply = JsonNode.Parse(json)!;
+        Assert.Null(reply["error"]);
+        return reply["result"]!;
+    }
+
+    private static async Task<bool> Until(Func<bool> condition)
+    {
+        var until = DateTime.UtcNow + Wait;
+        while (DateTime.UtcNow < until)
+        {
+            if (condition())
+                return true;
+            await Task.Delay(100);
+        }
+        return false;
+    }
+}
