@@ -262,7 +262,7 @@ namespace AlmeLio.AI
                 if (installed)
                 {
                     await File.WriteAllTextAsync(markerPath, currentNugetVersion);
-                    _cachedResult = isNvidia ? HardwareAccelerator.NvidiaGpu : HardwareAccelerator.IntelGpu;
+                    _cachedResult = isNvidia ? HardwareAccelerator.Cuda : HardwareAccelerator.OpenVino;
                 }
                 else
                 {
@@ -282,7 +282,7 @@ namespace AlmeLio.AI
                         return _cachedResult;
                     }
                 }
-                _cachedResult = isNvidia ? HardwareAccelerator.NvidiaGpu : HardwareAccelerator.IntelGpu;
+                _cachedResult = isNvidia ? HardwareAccelerator.Cuda : HardwareAccelerator.OpenVino;
             }
 
             _isInitialized = true;

@@ -345,7 +345,7 @@ namespace AlmeLio.Analyzers{
       foreach(var m in rects){
         // Results are in motion-frame coordinates and are scaled to the camera frame for drawing.
         var r=ScaleMotionToFrame(m.rect);
-        if(blur)frame.PixelateRectangle(r);
+        if(blur)Processing.PixelateRectangle(frame,r);
         if(overlay){
           OverlayStyle.DrawRectangle(frame,r,OverlayColor,OverlayStyle.LineWidth(frame));
           // A confidence of -1 or below draws no label. The unscaled location is passed because
@@ -662,11 +662,11 @@ namespace AlmeLio.Analyzers{
     public static void DrawLine(Mat f,Point p1,Point p2,Bgr color,int thickness){
       // A thickness of zero or below draws nothing, unlike OpenCV, where -1 fills the shape.
       if(thickness<=0)return;
-      f.DrawLine(p1,p2,color,thickness);
+      Processing.DrawLine(f,p1,p2,color,thickness);
     }
     public static void DrawRectangle(Mat f,Rectangle r,Bgr color,int thickness){
       if(thickness<=0)return;
-      f.DrawRectangle(r,color,thickness);
+      Processing.DrawRectangle(f,r,color,thickness);
     }
   }
 }

@@ -385,7 +385,7 @@ namespace AlmeLio.Analyzers
                 var wire = crossing.Wire;
                 tracker.Color = OverlayStyle.Alert;
                 wire.LastTripped = DateTime.UtcNow;
-                if (!repeat) { _ = tracker.TrippedWires.Add(wire); }
+                if (!repeat) { tracker.TrippedWires.Add(wire); }
 
                 if (ModeIncludes(CountMode, crossing.Right))
                 {
@@ -397,7 +397,7 @@ namespace AlmeLio.Analyzers
                 {
                     // Only the first alerting crossing triggers the zone check; later crossings by
                     // an already alerted tracker still get counted.
-                    _ = tracker.ZoneCheckAlert(cam.detector.zonematch, cam.detector.zonemap, MotionFrameSize, cam.detector.checkCorners, true);
+                    tracker.ZoneCheckAlert(cam.detector.zonematch, cam.detector.zonemap, MotionFrameSize, cam.detector.checkCorners, true);
                 }
             }
             // Cleared only after passing the checks, so pending crossings carry over between

@@ -192,6 +192,71 @@ public class TrackedObject
         return zonemap[index] == '0';
     }
 
+    /// <summary>
+    /// Follows the object into this frame (same size and format as the first). A tracker that
+    /// has lost the object for the tracking timeout, or has not moved for the movement timeout,
+    /// is marked for removal. At most every half second the movement since the last update is
+    /// raised as MotionUpdated and added to the heat map line, unless the object stands in a
+    /// masked cell of the zone map.
+    /// </summary>
+    public void Update(Mat frame, string zonemap)
+    {
+        if (_disposed || Remove) return;
+        var now = DateTime.UtcNow;
+        bool found;
+        Rectangle rect;
+        try
+        {
+            found = isMosse ? _trackerMosse!.Update(frame, out rect) : _trackerCSRT!.Update(frame, out rect);
+        }
+        catch
+        {
+            found = false;
+            rect = Rectangle.Empty;
+        }
+        if (found)
+        {
+            rect.Intersect(new Rectangle(Point.Empty, _frameSize));
+            found = rect.Width > 0 && rect.Height > 0;
+        }
+        if (!found)
+        {
+            if ((now - _lastTracked).TotalMilliseconds > _trackingTimeout) Remove = true;
+            return;
+        }
+
+        _lastTracked = now;
+        LastArea = rect;
+        Area = rect.Width * rect.Height;
+        var centre = new Point(rect.X + rect.Width / 2, rect.Y + rect.Height / 2);
+        MaxDistance = Math.Max(MaxDistance, Distance(_start, centre));
+        if (pReference.X < 0) pReference = _start;
+
+        if (Age >= _nextMotionUpdate)
+        {
+            _nextMotionUpdate = Age + _updateInterval;
+            var pixels = Distance(pReference, centre);
+            // A move of a pixel or two is tracker jitter, not movement.
+            if (pixels > 2)
+            {
+                _lastMoved = now;
+                if (!InMask(centre, _frameSize, zonemap))
+                {
+                    var angle = (int)Math.Round(Math.Atan2(centre.Y - pReference.Y, centre.X - pReference.X) * 180 / Math.PI);
+                    HeatMapLine.Points.Add(centre);
+                    if (HeatMapLine.Points.Count > TrackerBase.MaxHeatMapPoints) HeatMapLine.Points.RemoveAt(0);
+                    MotionUpdated?.Invoke(this, new MotionUpdatedEventArgs(pixels, (angle + 360) % 360, pReference, centre));
+                }
+                pReference = centre;
+            }
+        }
+
+        if ((now - _lastMoved).TotalMilliseconds > _movementTimeout) Remove = true;
+    }
+
+    private static int Distance(Point a, Point b) =>
+        (int)Math.Round(Math.Sqrt(((double)(b.X - a.X) * (b.X - a.X)) + ((double)(b.Y - a.Y) * (b.Y - a.Y))));
+
     public void UpdateSpeed(double speed)
     {
         Speed = speed;

@@ -26,7 +26,7 @@ namespace AlmeLio.AI.FaceRecognizers
         /// Smooths face boxes across frames so detections do not flicker. It is an instance field,
         /// so each camera's recognizer keeps its own track history.
         /// </summary>
-        private PermanenceTracker<FaceResponse.Face> _faceTracker = new PermanenceTracker<FaceResponse.Face>(maxDrift: 0.2f, decaySeconds: 5.0);
+        private PermanenceTracker<FaceResponse.Face> _faceTracker = new PermanenceTracker<FaceResponse.Face>(0.2f, 5.0);
         private const int thumbWidth = 64;
         /// <summary>
         /// Anchor priors for the three-output detector are cached per model input size and rebuilt

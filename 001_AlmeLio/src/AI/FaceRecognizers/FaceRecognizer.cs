@@ -42,7 +42,7 @@ namespace AlmeLio.AI.FaceRecognizers
                 string ep = EndPoint;
                 // Calls EndPoint directly, so an empty ServerURL gives an empty URL; the resulting
                 // exception is caught below and reported through SetFailed.
-                var resp = await AIClient(_obj.aiident).PostAsync(ep, content).ConfigureAwait(false);
+                var resp = await AIBase.AIClient(_obj.aiident).PostAsync(ep, content).ConfigureAwait(false);
                 var respJson = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
                 Logger.LogDebug(respJson, _camera);
                 var detections = Json.Deserialize<FaceResponse>(respJson);
@@ -91,7 +91,7 @@ namespace AlmeLio.AI.FaceRecognizers
             if (!string.IsNullOrEmpty(APIKey))
                 content.Add(new StringContent(APIKey), "api_key");
 
-            var resp = await AIClient(_obj.aiident)
+            var resp = await AIBase.AIClient(_obj.aiident)
                 .PostAsync(_faceController.ServerURL!.CombineURL("/v1/vision/face/register"), content, ct)
                 .ConfigureAwait(false);
             var json = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -109,7 +109,7 @@ namespace AlmeLio.AI.FaceRecognizers
                 new KeyValuePair<string, string>("api_key", APIKey)
             });
 
-            var resp = await AIClient(_obj.aiident)
+            var resp = await AIBase.AIClient(_obj.aiident)
                 .PostAsync(_faceController.ServerURL!.CombineURL("/v1/vision/face/delete"), content, ct)
                 .ConfigureAwait(false);
             var json = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -122,7 +122,7 @@ namespace AlmeLio.AI.FaceRecognizers
         public override async Task<List<FaceDetail>?> ListFaces(CancellationToken ct = default)
         {
             var content = new FormUrlEncodedContent(new[] { new KeyValuePair<string, string>("api_key", APIKey) });
-            var resp = await AIClient(_obj.aiident)
+            var resp = await AIBase.AIClient(_obj.aiident)
                 .PostAsync(_faceController.ServerURL!.CombineURL("/v1/vision/face/list"), content, ct)
                 .ConfigureAwait(false);
             string json = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);

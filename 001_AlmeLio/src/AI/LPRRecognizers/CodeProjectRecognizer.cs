@@ -80,7 +80,7 @@ namespace AlmeLio.AI.LPRRecognizers
             try
             {
                 var t = EndPoint;
-                var response = await AIClient(_obj.aiident).PostAsync(t, form).ConfigureAwait(false);
+                var response = await AIBase.AIClient(_obj.aiident).PostAsync(t, form).ConfigureAwait(false);
 
                 string text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 Logger.LogDebug(text, _camera);

@@ -52,7 +52,7 @@ namespace AlmeLio.AI.ObjectRecognizers
                     // A new multipart body is built for each URL because posting consumes and
                     // disposes the content, so one request cannot be sent twice.
                     using var request = CreateRequest(jpeg);
-                    using var output = await AIClient(_obj.aiident)
+                    using var output = await AIBase.AIClient(_obj.aiident)
                         .PostAsync(_objectController.ServerURL.CombineURL(url), request)
                         .ConfigureAwait(false);
 
@@ -97,7 +97,7 @@ namespace AlmeLio.AI.ObjectRecognizers
         {
             try
             {
-                var response = await AIClient(_obj.aiident)
+                var response = await AIBase.AIClient(_obj.aiident)
                     .PostAsync(_objectController.ServerURL.CombineURL("/v1/vision/custom/list"), null)
                     .ConfigureAwait(false);
                 var jsonResponseString = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
