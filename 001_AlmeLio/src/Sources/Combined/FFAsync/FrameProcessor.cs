@@ -11,7 +11,7 @@ using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
-using static AgentDVR.Defaults;
+using static AlmeLio.Utilities.Defaults;
 
 namespace AlmeLio.Sources.Combined.FFAsync;
 
@@ -114,7 +114,7 @@ public partial class FrameProcessor : IDisposable
         // The frame is treated as full range if either the pixel format implies it (J formats) or
         // the frame's color_range says JPEG.
         isFullRange = isFullRange || frameFullRange;
-        _swsContext = Decoder.CreateScaler(_srcSize.Width, _srcSize.Height, localFormat, isFullRange, _finalSize.Width, _finalSize.Height, AVPixelFormat.AV_PIX_FMT_YUV420P, false, _scaleMode);
+        _swsContext = Imaging.Decoder.CreateScaler(_srcSize.Width, _srcSize.Height, localFormat, isFullRange, _finalSize.Width, _finalSize.Height, AVPixelFormat.AV_PIX_FMT_YUV420P, false, _scaleMode);
 
 
         //  get buffer size
