@@ -353,6 +353,11 @@ namespace AlmeLio
             Statics.InitServer();
             await Statics.InitRTMPStreams().ConfigureAwait(false);
             StorageMonitor.Instance.Init();
+            // Analytics counters, alerts and e-mailed reports start with the program, so alerts can
+            // fire from the first event and reports go out without the analytics pages being opened.
+            Analytics.AnalyticsCounters.Start(Analytics.AnalyticsStore.Instance.Enqueue);
+            Analytics.AnalyticsAlerts.Start();
+            Analytics.AnalyticsReports.Start();
             Logger.LogSystem("LogLevel: " + Logger.LogLevel.ToString(), "StartUp");
 
             SignalR.CommsFlow.Init();

@@ -652,8 +652,8 @@ namespace AlmeLio.AI
                 if (own.Count > 0)
                 {
                     foreach (var m in matched)
-                        await AlertProcessor.AlertTask(own, "askairecognised", m, m, result.JSON,
-                            _camera, null, "", null, null, false, null, GetProcessedFrame(result.Frame)).ConfigureAwait(false);
+                        AlertProcessor.AlertTask(own, "askairecognised", m, m, result.JSON,
+                            _camera, null, "", null, null, false, null, GetProcessedFrame(result.Frame));
                 }
                 return;
             }

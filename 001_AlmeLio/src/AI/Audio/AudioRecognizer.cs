@@ -200,7 +200,7 @@ namespace AlmeLio.AI.Audio
         {
             // Every early return hands back rawData untouched, so recognition never alters or
             // blocks the audio stream.
-            if (Statics.Restricted && !FileExists || Errored || Classes == null || !ModelHelper.IsDirectMLCompatible())
+            if (Statics.Restricted && !FileExists || Errored || Classes == null || (OperatingSystem.IsWindows() && !ModelHelper.IsDirectMLCompatible()))
             {
                 return rawData;
             }

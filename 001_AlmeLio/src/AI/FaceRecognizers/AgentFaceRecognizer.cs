@@ -238,11 +238,11 @@ namespace AlmeLio.AI.FaceRecognizers
                                         else
                                         {
                                             var bestLocalMatch = Statics.Faces.FindBestMatch(embedding, reader.ident);
-                                            if (bestLocalMatch.Face != null)
+                                            if (bestLocalMatch.face != null)
                                             {
-                                                faceResult.userid = bestLocalMatch.Face.Name;
+                                                faceResult.userid = bestLocalMatch.face.Name;
                                                 faceResult.unknown = false;
-                                                faceResult.confidence = bestLocalMatch.Score;
+                                                faceResult.confidence = bestLocalMatch.score;
                                             }
                                         }
                                     }
@@ -866,7 +866,7 @@ namespace AlmeLio.AI.FaceRecognizers
             if (String.IsNullOrEmpty(name.Trim()))
                 return "entername";
 
-            Decoder dec = null;
+            Imaging.Decoder dec = null;
             try
             {
                 dec = DecoderPool.Pool.Get();
