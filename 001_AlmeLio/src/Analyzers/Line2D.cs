@@ -4,51 +4,53 @@ using System.Drawing;
 namespace AlmeLio.Analyzers
 {
     /// <summary>
-    /// A trip wire: its two ends given in percent of the picture, held in pixels of the motion
-    /// frame, with the crossing counts on each side.
+    /// A trip wire from its initial to its terminal point, configured in percent of the frame and
+    /// held in pixels of the motion frame, with the crossings counted on each side.
     /// </summary>
     public class Line2D
     {
-        private readonly Point _start;
-        private readonly Point _end;
+        private readonly Point _initialPercent;
+        private readonly Point _terminalPercent;
 
-        public string Name;
-        public int LeftTripCount;
-        public int RightTripCount;
-        public DateTime LastTripped = DateTime.MinValue;
-
-        /// <summary>The start of the wire in motion frame pixels.</summary>
-        public Point InitialPoint { get; private set; }
-
-        /// <summary>The end of the wire in motion frame pixels.</summary>
-        public Point TerminalPoint { get; private set; }
-
-        public Line2D(Size frameSize, Point startPercent, Point endPercent)
+        /// <param name="frame">The motion frame the points are placed in.</param>
+        /// <param name="initial">The start of the wire, in percent of the frame.</param>
+        /// <param name="terminal">The end of the wire, in percent of the frame.</param>
+        public Line2D(Size frame, Point initial, Point terminal)
         {
-            _start = startPercent;
-            _end = endPercent;
-            Update(frameSize);
+            _initialPercent = initial;
+            _terminalPercent = terminal;
+            Update(frame);
         }
 
-        /// <summary>Places the ends in a motion frame of this size.</summary>
-        public void Update(Size frameSize)
+        public Point InitialPoint { get; private set; }
+
+        public Point TerminalPoint { get; private set; }
+
+        /// <summary>The label drawn beside the wire; null draws none.</summary>
+        public string Name { get; set; }
+
+        public int LeftTripCount { get; set; }
+
+        public int RightTripCount { get; set; }
+
+        public DateTime LastTripped { get; set; } = DateTime.MinValue;
+
+        /// <summary>Places the wire in a motion frame of another size.</summary>
+        public void Update(Size frame)
         {
-            InitialPoint = Scale(_start, frameSize);
-            TerminalPoint = Scale(_end, frameSize);
+            InitialPoint = new Point(_initialPercent.X * frame.Width / 100, _initialPercent.Y * frame.Height / 100);
+            TerminalPoint = new Point(_terminalPercent.X * frame.Width / 100, _terminalPercent.Y * frame.Height / 100);
         }
 
         /// <summary>
-        /// Which side of the wire the point is on: 1 right (the side the normal (-dy, dx) of the
-        /// wire's direction points to, where its arrow is drawn), -1 left, 0 on the wire.
+        /// The side of the wire a point is on, looking from the initial to the terminal point in
+        /// frame coordinates (y down): 1 right, -1 left, 0 on the line.
         /// </summary>
         public int Side(Point p)
         {
-            long dx = TerminalPoint.X - InitialPoint.X;
-            long dy = TerminalPoint.Y - InitialPoint.Y;
-            return Math.Sign((dx * (p.Y - InitialPoint.Y)) - (dy * (p.X - InitialPoint.X)));
+            long cross = (long)(TerminalPoint.X - InitialPoint.X) * (p.Y - InitialPoint.Y)
+                         - (long)(TerminalPoint.Y - InitialPoint.Y) * (p.X - InitialPoint.X);
+            return Math.Sign(cross);
         }
-
-        private static Point Scale(Point percent, Size frameSize) =>
-            new Point(percent.X * frameSize.Width / 100, percent.Y * frameSize.Height / 100);
     }
 }
