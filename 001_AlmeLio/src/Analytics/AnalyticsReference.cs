@@ -25,6 +25,8 @@ namespace AlmeLio.Analytics
         private const double Keep = 0.6;
         private static readonly Regex IdentPattern = new Regex("^[A-Za-z0-9_-]{1,64}$", RegexOptions.CultureInvariant);
         private static readonly ConcurrentDictionary<string, bool> _asked = new ConcurrentDictionary<string, bool>(StringComparer.Ordinal);
+        // Cameras known to have a reference, so the frame loop does not look for the file on every frame.
+        private static readonly ConcurrentDictionary<string, bool> _have = new ConcurrentDictionary<string, bool>(StringComparer.Ordinal);
 
         public static string FolderPath => Path.Combine(Statics.AppDataPath, "XML", "analytics-reference");
 
@@ -59,7 +61,15 @@ namespace AlmeLio.Analytics
         }
 
         /// <summary>True when the camera's next frame should be taken: asked for, or there is none yet.</summary>
-        public static bool Wanted(string ident) => FileOf(ident) != null && (Asked(ident) || Taken(ident) == null);
+        public static bool Wanted(string ident)
+        {
+            if (FileOf(ident) == null) return false;
+            if (Asked(ident)) return true;
+            if (_have.ContainsKey(ident)) return false;
+            if (Taken(ident) == null) return true;
+            _have[ident] = true;
+            return false;
+        }
 
         /// <summary>Takes the frame (I420 or BGR) as the camera's reference and answers the request.</summary>
         public static void Capture(string ident, Mat frame)
@@ -99,6 +109,7 @@ namespace AlmeLio.Analytics
                 Directory.CreateDirectory(FolderPath);
                 File.WriteAllBytes(file + ".tmp", Jpeg(pixels, source.Width, source.Height));
                 File.Move(file + ".tmp", file, true);
+                _have[ident] = true;
                 Unask(ident);
             }
             catch (Exception ex)

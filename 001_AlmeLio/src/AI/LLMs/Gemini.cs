@@ -79,7 +79,8 @@ namespace AlmeLio.AI.LLMs
                 for (int i = 1; i < Math.Clamp(openai.seconds, 1, 30); i++)
                 {
                     await Task.Delay(1000).ConfigureAwait(false);
-                    if (camera.GetLastFrame(next, (Enums.ResizeMode)openai.resizemode) && !next.IsEmpty)
+                    camera.GetLastFrame(next, (Enums.ResizeMode)openai.resizemode);
+                    if (!next.IsEmpty)
                     {
                         jpegs.Add(new ArraySegment<byte>(Imaging.Encoder.EncodeStatic(next)));
                     }
