@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -10,6 +11,10 @@ using AlmeLio.Utilities;
 using ConfigurationData;
 using MQTTnet;
 using MQTTnet.Server;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.SignalR;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Xunit;
 
 namespace Tests;
@@ -193,6 +198,65 @@ public class IntegrationsTests
         Assert.NotEqual(true, (bool?)call["isError"]);
         var commands = JsonNode.Parse(call["content"]![0]!["text"]!.ToString())!.AsArray();
         Assert.Contains(commands, c => c!["cmd"]!.ToString() == "getstatus");
+    }
+
+    // The relay connects to the comms server of the settings, registers with this server's id,
+    // and answers an API command the comms server passes on with an apireply carrying its id.
+    [Fact]
+    public async Task RelayRegistersAndAnswersApiCommand()
+    {
+        int port = HttpStandIn.FreePort();
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:" + port);
+        builder.Logging.ClearProviders();
+        builder.Services.AddSignalR();
+        await using var hub = builder.Build();
+        hub.MapHub<CommsHub>("/agentHub");
+        await hub.StartAsync();
+
+        string before = Statics.Conf.CommsServer;
+        try
+        {
+            Statics.Conf.CommsServer = "http://127.0.0.1:" + port + "/";
+            AlmeLio.SignalR.CommsFlow.Init();
+            var register = await CommsHub.Next("register", Wait);
+            Assert.Equal(Statics.Conf.UniqueID, register?["guid"]?.ToString());
+
+            await hub.Services.GetRequiredService<IHubContext<CommsHub>>().Clients.All.SendAsync("MessageReceived",
+                new JsonObject { ["command"] = "api", ["id"] = "r1", ["cmd"] = "getstatus", ["scope"] = "read" }.ToJsonString());
+            var reply = await CommsHub.Next("apireply", Wait);
+            Assert.Equal("r1", reply?["id"]?.ToString());
+            Assert.Contains("\"machineid\"", reply?["response"]?.ToString());
+        }
+        finally
+        {
+            Statics.Conf.CommsServer = before;
+            AlmeLio.SignalR.CommsFlow.Disconnect();
+            await hub.StopAsync();
+        }
+    }
+
+    // A local comms server: greets a connection with "register" and keeps what it is sent.
+    public sealed class CommsHub : Hub
+    {
+        private static readonly ConcurrentQueue<JsonNode> Received = new();
+
+        public override Task OnConnectedAsync() => Clients.Caller.SendAsync("MessageReceived", "{\"command\":\"register\"}");
+
+        public void ProcessJson(string json) => Received.Enqueue(JsonNode.Parse(json)!);
+
+        public static async Task<JsonNode> Next(string action, TimeSpan timeout)
+        {
+            var until = DateTime.UtcNow + timeout;
+            while (DateTime.UtcNow < until)
+            {
+                var hit = Received.FirstOrDefault(m => m["action"]?.ToString() == action);
+                if (hit != null)
+                    return hit;
+                await Task.Delay(100);
+            }
+            return null;
+        }
     }
 
     // A JSON-RPC request to /mcp; the answer comes as JSON or as a server-sent event.

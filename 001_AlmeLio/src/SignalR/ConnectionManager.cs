@@ -57,7 +57,7 @@ namespace AlmeLio.SignalR
         public bool IsConnected => _connection?.State == HubConnectionState.Connected;
 
         /// <summary>The hub connection's id, which this server's messages name as fromConnectionID.</summary>
-        public string ConnectionId => IsConnected ? _connection.ConnectionId : null;
+        public string ConnectionId => _connection?.ConnectionId;
 
         /// <summary>The monitor loop; it runs until Stop(true).</summary>
         public async Task StartAsync()
@@ -193,6 +193,8 @@ namespace AlmeLio.SignalR
 
                 using var cts = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
                 cts.CancelAfter(ConnectTimeout);
+                // set first: the comms server's first message can arrive before StartAsync returns
+                _connection = connection;
                 try
                 {
                     Logger.LogMessage("Connecting to comms server " + uri.Host + " (" + address + ")", null, "ConnectionManager");
@@ -200,6 +202,7 @@ namespace AlmeLio.SignalR
                 }
                 catch (Exception ex)
                 {
+                    _connection = null;
                     await connection.DisposeAsync().ConfigureAwait(false);
                     handler.Dispose();
                     Logger.LogWarning("Comms server connection failed: " + ex.Message, null, "ConnectionManager");
@@ -211,7 +214,6 @@ namespace AlmeLio.SignalR
                 }
 
                 LastPong = DateTime.UtcNow;
-                _connection = connection;
                 Logger.LogMessage("Connected to comms server", null, "ConnectionManager");
             }
             finally
