@@ -29,6 +29,15 @@ namespace AlmeLio
             }
         }
 
+        /// <summary>
+        /// Called when the server's port or interface changes. The local addresses are worked out
+        /// from the config each time they are read (LocalServerAddress, GetTURNServerIP), so no
+        /// cached address is left to clear.
+        /// </summary>
+        public static void ResetIPAddressCache()
+        {
+        }
+
         /// <summary>Starts the web server on Conf.ServerPort; it stops once the program has shut down.</summary>
         public static void InitServer()
         {

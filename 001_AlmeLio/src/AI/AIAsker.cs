@@ -217,7 +217,7 @@ namespace AlmeLio.AI
                     // With several stills, only the last one is attached to the alert.
                     var decodedMat = decoder.DecodeSingleImage(jpegs[jpegs.Count - 1], 0);
                     await _camera.DoAlert("aidescribereceived", "", res.JSON, res.Result, null, null, null, null,
-                        decodedMat: decodedMat).ConfigureAwait(false);
+                        processedFrame: decodedMat).ConfigureAwait(false);
                 }
                 finally
                 {
@@ -555,13 +555,13 @@ namespace AlmeLio.AI
                         // With norepeatalert, only labels absent from the previous run alert. With
                         // "car" then "car,person", only "person" alerts the second time.
                         if (!_obj.norepeatalert || !_lastLabels.Contains("," + l + ","))
-                            await _camera.DoAlert("askairecognised", l, result.JSON, l, _lastSnapshotFilename, decodedMat: GetProcessedFrame(result.Frame)).ConfigureAwait(false);
+                            await _camera.DoAlert("askairecognised", l, result.JSON, l, _lastSnapshotFilename, processedFrame: GetProcessedFrame(result.Frame)).ConfigureAwait(false);
                     }
                 }
 
                 if (AlertProcessor.ActionList("askairesult", _camera).Count > 0)
                 {
-                    await _camera.DoAlert("askairesult", "", result.JSON, "", _lastSnapshotFilename, decodedMat: GetProcessedFrame(result.Frame)).ConfigureAwait(false);
+                    await _camera.DoAlert("askairesult", "", result.JSON, "", _lastSnapshotFilename, processedFrame: GetProcessedFrame(result.Frame)).ConfigureAwait(false);
                 }
 
                 if (_camera.CameraObject.settings.mqttpush)
@@ -662,13 +662,13 @@ namespace AlmeLio.AI
             {
                 foreach (var m in matched)
                     await _camera.DoAlert("askairecognised", m, result.JSON, m, "",
-                        decodedMat: GetProcessedFrame(result.Frame)).ConfigureAwait(false);
+                        processedFrame: GetProcessedFrame(result.Frame)).ConfigureAwait(false);
             }
 
             if (AlertProcessor.ActionList("askairesult", _camera).Count > 0)
             {
                 await _camera.DoAlert("askairesult", "", result.JSON, "", "",
-                    decodedMat: GetProcessedFrame(result.Frame)).ConfigureAwait(false);
+                    processedFrame: GetProcessedFrame(result.Frame)).ConfigureAwait(false);
             }
         }
 

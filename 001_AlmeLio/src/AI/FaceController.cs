@@ -350,7 +350,7 @@ namespace AlmeLio.AI
                     // "Ann,Ann,Bob" becomes "Ann,Bob".
                     var triggerMessage = string.Join(",", recognizedFaces.Select(p => p.Text).Distinct());
 
-                    await _camera.DoAlert("facerecognized", triggerMessage, processedJson, "", filename, tags: recognizedFaces, processedFrame: GetProcessedFrame(f)).ConfigureAwait(false);
+                    await _camera.DoAlert("facerecognized", triggerMessage, processedJson, "", filename, alertTags: recognizedFaces, processedFrame: GetProcessedFrame(f)).ConfigureAwait(false);
                 }
 
                 // Push global mqtt event to configured broker only if at least one face is detected (recognized or unknown)
@@ -362,7 +362,7 @@ namespace AlmeLio.AI
                 // Fire "face not recognized" event only if we have an unknown face detected
                 if (unknownFaces.Count > 0 && AlertProcessor.ActionList("facenotrecognized", _camera).Count > 0)
                 {
-                    await _camera.DoAlert("facenotrecognized", "unknown face", processedJson, "", filename, tags: unknownFaces, processedFrame: GetProcessedFrame(f)).ConfigureAwait(false);
+                    await _camera.DoAlert("facenotrecognized", "unknown face", processedJson, "", filename, alertTags: unknownFaces, processedFrame: GetProcessedFrame(f)).ConfigureAwait(false);
                 }
             }
         }

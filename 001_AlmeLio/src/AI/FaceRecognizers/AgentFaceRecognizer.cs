@@ -740,7 +740,7 @@ namespace AlmeLio.AI.FaceRecognizers
                 Mat convert = null;
                 try
                 {
-                    byte[] jpg = enc.EncodeSingleImageToSpan(thumbMat, Processing.RealSize(thumbMat), _camera.CameraObject.savelocal.quality, "");
+                    var jpg = enc.EncodeSingleImageToSpan(thumbMat, Processing.RealSize(thumbMat), _camera.CameraObject.savelocal.quality, "");
                     return Convert.ToBase64String(jpg);
                 }
                 finally
