@@ -3,12 +3,14 @@ using AlmeLio;
 using AlmeLio.Enums;
 using AlmeLio.FFmpegHelpers;
 using AlmeLio.Utilities;
-using AlmeLio.Imaging;
+using AlmeLio.RealTime;
+using AlmeLio.SQL;
 using AlmeLio.Objects;
 using AlmeLio.YUVTools;
 using ConfigurationData;
 using Emgu.CV;
 using Emgu.CV.Structure;
+using FFmpeg.AutoGen;
 using Xunit;
 
 namespace Tests;
@@ -20,26 +22,34 @@ namespace Tests;
 [Collection("Statics")]
 public class CameraTests
 {
-    // The program finds FFmpeg in its search paths, here the libraries copied beside the tests.
+    // The program finds FFmpeg in its search paths (here the libraries copied beside the tests)
+    // and opens its file database before the devices start.
     static CameraTests()
     {
         if (!FindFFmpegBase.Found)
             FFmpegHelper.Init();
+        if (AgentDatabase.Database == null)
+        {
+            AgentDatabase.Init();
+            AgentDatabase.Database = AgentDatabase.CreateAsync(Path.Combine(Path.GetTempPath(), $"camtest-{Guid.NewGuid():N}.db3")).GetAwaiter().GetResult();
+        }
     }
 
-    // A video file of raw MJPEG (JPEG pictures back to back, which FFmpeg plays at 25 fps):
-    // a white square sliding to and fro over a grey picture, or standing still.
+    // A four-second H.264 video at 25 fps, written with the program's own writer: a white square
+    // sliding to and fro over a grey picture, or standing still.
     private static string VideoFile(bool moving)
     {
-        var path = Path.Combine(Path.GetTempPath(), $"camtest-{Guid.NewGuid():N}.mjpeg");
-        using var file = File.Create(path);
+        var path = Path.Combine(Path.GetTempPath(), $"camtest-{Guid.NewGuid():N}.mkv");
+        var writer = new MediaWriter("Generic", "CameraTests");
+        writer.Open(path, 320, 240, AVCodecID.AV_CODEC_ID_H264, 5, AVCodecID.AV_CODEC_ID_NONE, 8);
         for (int i = 0; i < 100; i++)
         {
             using var frame = Processing.CreateMat(new Size(320, 240), new Bgr(128, 128, 128));
             int x = moving ? Math.Abs(i * 8 % 400 - 200) : 100;
             Processing.FillRectangle(frame, new Rectangle(x, 60, 120, 120), new Bgr(255, 255, 255));
-            file.Write(Encoder.EncodeStatic(frame));
+            writer.WriteFrame(frame, 0, i * System.Diagnostics.Stopwatch.Frequency / 25);
         }
+        writer.Close();
         return path;
     }
 

@@ -343,6 +343,13 @@ namespace AlmeLio.Sources.Combined.FFAsync
                     // empty string.
                     ConfigureAndOpenURL((connect ?? "").Trim('\"'));
                     _timeoutMicroSeconds = originalTimeoutMicroSeconds;
+                    // A device reading a file plays it as a file: paced by its timestamps and
+                    // ending at its end.
+                    if (_config.IsFileSource)
+                    {
+                        _isFile = true;
+                        Reason = ReasonToFinishPlaying.EndOfStreamReached;
+                    }
                 }
                 return;
             }, token);
