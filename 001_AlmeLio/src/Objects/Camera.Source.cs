@@ -1,3 +1,4 @@
+using System.Globalization;
 using AlmeLio.Server.WebRTC;
 using AlmeLio.Objects.Helpers;
 using AlmeLio.Sources;
@@ -283,10 +284,13 @@ public partial class Camera
             RTCServer.SendToAll("connected", "", this);
             if (PromptAdd)
             {
-                // The offer to add the camera to the shared database is made once.
+                // The offer to add the camera to the shared database is made once, to the session
+                // that set the camera up.
                 PromptAdd = false;
                 PromptAddShown = true;
-                RTCServer.SendToAll("promptadd", "", this);
+                var session = RTCServer.Sessions.FirstOrDefault(s => s.SessionID == PromptAddSession);
+                if (session != null)
+                    RTCServer.SendEventToSession(session, "promptadd", ObjectName, ObjectID.ToString(CultureInfo.InvariantCulture));
             }
         }
 

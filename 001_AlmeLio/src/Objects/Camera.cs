@@ -537,7 +537,7 @@ public partial class Camera : AgentControlBase, IAgentControl, IDisposable, IAsy
     /// </summary>
     public bool PromptAdd { get; set; }
     public bool PromptAddShown { get; set; }
-    public object PromptAddSession { get; set; }
+    public Guid PromptAddSession { get; set; }
 
     public object Plugin
     {
