@@ -191,7 +191,7 @@ namespace AlmeLio.Objects.Helpers
             }
 
             cam.RecordOrigin = Enums.RecordingOrigin.Encode;
-            var writer = new MediaWriter(_ctrl, true) { SourceFormat = Statics.OutFormat };
+            var writer = new MediaWriter(_ctrl, true) { SourceFormat = Statics.OutFormat, HWEncoder = cam.GPUEncoder };
             StartWriter(writer, tags, openedHandler, closedHandler, updatedHandler,
                 () => writer.Open(filename, width, height, cam.EncodeCodec, Math.Max(1, cam.CameraObject.settings.maxframeraterecord), audioCodec, cam.CameraObject.recorder.quality));
         }
