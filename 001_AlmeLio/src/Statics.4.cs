@@ -16,7 +16,6 @@ using AlmeLio.Server;
 using AlmeLio.Server.WebRTC;
 using AlmeLio.SignalR;
 using AlmeLio.Utilities;
-using SharedLogic.Utilities;
 using AlmeLio.Sources.Audio;
 using System.Text.Json;
 

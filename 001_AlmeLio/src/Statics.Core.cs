@@ -244,6 +244,7 @@ namespace AlmeLio
                 }
                 return _layoutConfig;
             }
+            set => _layoutConfig = value;
         }
 
         /// <summary>The face database (XML/FaceDB.json), loaded on first use.</summary>
@@ -839,10 +840,10 @@ namespace AlmeLio
             return (Math.Sign(byteCount) * num).ToString(CultureInfo.InvariantCulture) + " " + suf[place];
         }
 
-        /// <summary>A time of day for display, in the configured culture.</summary>
-        public static string FormatTime(DateTime time)
+        /// <summary>A time of day, given in minutes after midnight, for display in the configured culture.</summary>
+        public static string FormatTime(int minutes)
         {
-            return time.ToString("t", Culture);
+            return DateTime.MinValue.AddMinutes(((minutes % 1440) + 1440) % 1440).ToString("t", Culture);
         }
 
         /// <summary>Gzip of the UTF-8 text, base64 encoded.</summary>

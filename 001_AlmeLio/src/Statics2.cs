@@ -195,7 +195,7 @@ namespace AlmeLio
                     sz = new Size(Math.Max(10, width), Math.Max(10, height));
                 }
 
-                return forceEven ? MakeEven(sz) : sz;
+                return forceEven ? Utilities.Helper.MakeEven(sz.Width, sz.Height) : sz;
             }
         }
     }

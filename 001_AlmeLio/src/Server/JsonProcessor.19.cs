@@ -427,9 +427,17 @@ namespace AlmeLio.Server
                                     {
                                         try
                                         {
-                                            var (dllOk, errorCode) = await FFmpegHandler.CheckAndDownloadLibraries();
+                                            var outcome = await FindFFmpegBase.DownloadVariantAsync(wantGpl);
+                                            var (dllOk, errorCode) = (outcome == FindFFmpegBase.VariantDownloadOutcome.Ok, outcome == FindFFmpegBase.VariantDownloadOutcome.Busy ? "ffmpegvariantbusy" : null);
                                             if (!dllOk)
                                                 WebRTC.RTCServer.SendToAll("broadcast", LocRm.GetString(errorCode ?? "ffmpegdownloadfail"));
+                                            else
+                                            {
+                                                // Downloaded: restart to apply it, as when it was already on disk.
+                                                WebRTC.RTCServer.SendToAll("broadcast", LocRm.GetString("ffmpegvariantrestart"));
+                                                await Task.Delay(2000);
+                                                Statics.RestartWatcher();
+                                            }
                                         }
                                         catch (Exception ex)
                                         {

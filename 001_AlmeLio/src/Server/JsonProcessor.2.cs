@@ -1,5 +1,4 @@
 using AlmeLio.Server.WebRTC;
-using SharedLogic.Utilities;
 using AlmeLio.Utilities;
 using System.Text.Json;
 using System.Text.Json.Nodes;

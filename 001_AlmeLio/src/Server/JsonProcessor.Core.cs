@@ -48,7 +48,7 @@ namespace AlmeLio.Server
         // Handlers that read the command's query values; tried in this order.
         private static readonly LoadHandler[] LoadHandlers =
         {
-            LoadStreaming, LoadPTZ, LoadAssistantRules, LoadRecording, LoadStorage, LoadUsers, LoadSettings,
+            LoadStreaming, LoadPTZ, LoadAssistantRules, LoadStorage, LoadUsers,
             LoadActions, LoadDevices, LoadMedia, LoadServer, LoadLive, LoadSchedules, LoadAnalytics, LoadDiscovery
         };
 

@@ -126,11 +126,18 @@ namespace AlmeLio.Utilities
                 sb.Append(" (").Append(action.tags).Append(')');
             sb.Append(": ");
             var tasks = (action.actionEntries ?? new List<objectsActionsEntryEntry>())
-                .Select(e => TaskName(e.type, lang) + (string.IsNullOrEmpty(e.param1) ? "" : " " + e.param1));
+                .Select(e => ActionSummary(e, lang, device, false));
             sb.Append(string.Join(", ", tasks));
             if (!action.active)
                 sb.Append(" [").Append(LocRm.GetString("off", lang, "off")).Append(']');
             string s = sb.ToString();
+            return html ? WebUtility.HtmlEncode(s) : s;
+        }
+
+        /// <summary>A one-line description of one task of an action: the task and its first parameter (HTML-encoded when html).</summary>
+        public static string ActionSummary(objectsActionsEntryEntry task, string lang, IAgentControl device, bool html = true)
+        {
+            string s = TaskName(task.type, lang) + (string.IsNullOrEmpty(task.param1) ? "" : " " + task.param1);
             return html ? WebUtility.HtmlEncode(s) : s;
         }
 

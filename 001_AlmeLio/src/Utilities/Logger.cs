@@ -72,7 +72,7 @@ namespace AlmeLio.Utilities
         /// device or a name; type says where it happened; logToFile false keeps it off the log
         /// file; conf false is passed while the configuration itself loads (nothing here reads it).
         /// </summary>
-        public static void LogException(Exception ex, object source = null, string type = "", bool logToFile = true, bool conf = true)
+        public static void LogException(this Exception ex, object source = null, string type = "", bool logToFile = true, bool conf = true)
         {
             if (ex == null)
                 return;

@@ -14,7 +14,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using AlmeLio;
-using AgentDVR;
 
 namespace AlmeLio.Sources.Combined.FFAsync
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using AlmeLio.Objects;
-using AgentDVR;
 
 namespace AlmeLio.Sources.Combined.FFAsync
 {
