@@ -1,6 +1,7 @@
 using AlmeLio.Server;
 using AlmeLio.Server.WebRTC;
 using AlmeLio.Utilities;
+using Microsoft.Extensions.Logging;
 using System;
 using System.Linq;
 using System.ServiceModel;
@@ -90,6 +91,7 @@ namespace AlmeLio
                 AlmeLio.Objects.Helpers.AssistantRules.TickQuiet();
 
                 AlmeLio.Objects.Helpers.ServerScheduler.Tick();
+                AlmeLio.PTZController.PTZHub.Tick();
 
                 // arming countdown
                 if (Statics.ArmTarget > DateTime.MinValue)
@@ -197,7 +199,7 @@ namespace AlmeLio
 
             var loggerFactory = Microsoft.Extensions.Logging.LoggerFactory.Create(builder =>
             {
-                Microsoft.Extensions.Logging.LoggingBuilderExtensions.SetMinimumLevel(builder, Microsoft.Extensions.Logging.LogLevel.Trace);
+                builder.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Trace);
             });
 
             LoggerService.OnLogMessage += (logLevel, message) =>
@@ -214,7 +216,7 @@ namespace AlmeLio
 
             Logger.LogSystem("Init FFmpeg", "StartUp");
             FFmpegHelper.Init();
-            DeviceDiscovery.Init();
+            GpuDetector.Detect();
 
             Logger.LogSystem("Init Languages", "StartUp");
 
