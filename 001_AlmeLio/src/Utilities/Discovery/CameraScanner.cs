@@ -70,7 +70,7 @@ namespace AlmeLio.Utilities.Discovery
                             if (pair == null || ct.IsCancellationRequested)
                                 return;
                             using (_resultsLock.EnterScope())
-                                _results.Add(new DeviceScanResult { Source = entry.Source, URL = pair.Address.ToString(), DisplayURL = pair.DisplayAddress, ID = entry.id });
+                                _results.Add(new DeviceScanResult { Source = entry.Source, URL = pair.Address.AbsoluteUri, DisplayURL = pair.DisplayAddress, ID = entry.id });
                         }).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException)
