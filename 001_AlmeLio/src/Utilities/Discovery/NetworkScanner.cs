@@ -39,6 +39,7 @@ namespace AlmeLio.Utilities.Discovery
         private const int MinPrefixLength = 22;
 
         private readonly int _parallel;
+        private readonly Lock _foundLock = new();
         private CancellationTokenSource _cts;
         private volatile bool _running;
 
@@ -98,16 +99,11 @@ namespace AlmeLio.Utilities.Discovery
             var found = new List<ConfigurationData.device>();
             var scanner = new NetworkScanner(30);
             var done = new TaskCompletionSource();
-            scanner.DeviceFound += (_, e) =>
-            {
-                lock (found)
-                    found.Add(e.Device);
-            };
+            scanner.DeviceFound += (_, e) => found.Add(e.Device);
             scanner.ScanFinished += (_, _) => done.TrySetResult();
             scanner.Scan();
             await done.Task.ConfigureAwait(false);
-            lock (found)
-                Statics.NetworkDeviceList = new ConfigurationData.devices { device = found.ToList() };
+            Statics.NetworkDeviceList = new ConfigurationData.devices { device = found };
             Logger.LogMessage($"Network scan found {found.Count} web servers", null, nameof(NetworkScanner));
         }
 
@@ -118,7 +114,10 @@ namespace AlmeLio.Utilities.Discovery
                 async (t, ct) =>
                 {
                     var device = await Probe(t.Host, t.Port, ct).ConfigureAwait(false);
-                    if (device != null)
+                    if (device == null)
+                        return;
+                    // One at a time, so handlers can add to a plain list.
+                    using (_foundLock.EnterScope())
                         DeviceFound?.Invoke(this, new DeviceFoundEventArgs(device));
                 }).ConfigureAwait(false);
         }
