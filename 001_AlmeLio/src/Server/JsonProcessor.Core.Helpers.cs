@@ -24,9 +24,9 @@ namespace AlmeLio.Server
         private static bool AnalyticsCommand(string command) =>
             command != null && (command.StartsWith("analytics", StringComparison.Ordinal) || command == "showanalytics" || command == "editanalytics");
 
-        // A number for JSON; NaN and infinity become 0.
-        private static string JsonNumber(double v) =>
-            double.IsFinite(v) ? v.ToString("0.###", CultureInfo.InvariantCulture) : "0";
+        // A number for JSON; NaN and infinity become 0, a missing value null.
+        private static string JsonNumber(double? v) =>
+            v == null ? "null" : double.IsFinite(v.Value) ? v.Value.ToString("0.###", CultureInfo.InvariantCulture) : "0";
 
         // Queues a source row for the camera, zone or line when the store does not know it yet.
         private static void AddMissingSource(ConfigurationData.objectsCamera camera, int kind, string key, int number, string name,

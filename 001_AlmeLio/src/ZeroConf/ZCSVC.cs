@@ -57,7 +57,6 @@ namespace AlmeLio.ZeroConf
 
                 try
                 {
-                    MulticastService.EnableUnicastAnswers = false;
                     // The null filter leaves interface selection to the library. IPv6 is off to
                     // match the IPv4-only address list below.
                     MDNS = new MulticastService((Func<IEnumerable<NetworkInterface>, IEnumerable<NetworkInterface>>)null) { UseIpv6 = false };
@@ -145,7 +144,7 @@ namespace AlmeLio.ZeroConf
                     // Re-checked under the lock because a Restart may have torn the service down
                     // after Ping queued this call.
                     if (_created && SD != null && SP != null)
-                        SD.Announce(SP, 2);
+                        SD.Announce(SP);
                 }
             }
             catch (Exception ex)
