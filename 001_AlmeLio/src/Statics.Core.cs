@@ -840,10 +840,10 @@ namespace AlmeLio
             return (Math.Sign(byteCount) * num).ToString(CultureInfo.InvariantCulture) + " " + suf[place];
         }
 
-        /// <summary>A time of day, given in minutes after midnight, for display in the configured culture.</summary>
-        public static string FormatTime(int minutes)
+        /// <summary>A time of day for display, in the configured culture.</summary>
+        public static string FormatTime(DateTime time)
         {
-            return DateTime.MinValue.AddMinutes(((minutes % 1440) + 1440) % 1440).ToString("t", Culture);
+            return time.ToString("t", Culture);
         }
 
         /// <summary>Gzip of the UTF-8 text, base64 encoded.</summary>
