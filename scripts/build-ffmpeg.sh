@@ -12,7 +12,7 @@ root="$PWD"
 prefix="$root/.native/ffmpeg"
 version="7:7.1.5-0+deb13u1"
 
-if ls "$prefix"/lib/libavcodec.so.61 "$prefix"/bin/ffmpeg >/dev/null 2>&1; then
+if "$prefix"/bin/ffmpeg -hide_banner -encoders 2>/dev/null | grep -q libmp3lame; then
   exit 0
 fi
 
@@ -27,7 +27,7 @@ Signed-By: /usr/share/keyrings/debian-archive-keyring.gpg
 SRC
 fi
 apt-get update -qq
-DEBIAN_FRONTEND=noninteractive apt-get install -y -qq dpkg-dev nasm pkg-config patchelf libx264-dev >/dev/null
+DEBIAN_FRONTEND=noninteractive apt-get install -y -qq dpkg-dev nasm pkg-config patchelf libx264-dev libmp3lame-dev libvorbis-dev >/dev/null
 
 work="$root/.native/build"
 rm -rf "$work" && mkdir -p "$work" && cd "$work"
@@ -37,10 +37,10 @@ cd ffmpeg-7.1*/
 # Codecs the program's sources, recorders, talk and live streams use; the rest of FFmpeg
 # (formats, protocols, parsers, filters, bitstream filters) keeps its defaults.
 decoders=h264,hevc,mjpeg,mpeg4,h263,vp8,vp9,av1,png,gif,webp,bmp,rawvideo,aac,aac_latm,mp3,mp3float,mp2,opus,vorbis,flac,pcm_s16le,pcm_s16be,pcm_u8,pcm_f32le,pcm_alaw,pcm_mulaw,adpcm_g726,adpcm_g726le,g722,g723_1,g729
-encoders=libx264,mjpeg,png,gif,rawvideo,aac,opus,pcm_s16le,pcm_s16be,pcm_alaw,pcm_mulaw,adpcm_g726,adpcm_g726le,g722
+encoders=libx264,libmp3lame,libvorbis,mjpeg,png,gif,rawvideo,aac,opus,pcm_s16le,pcm_s16be,pcm_alaw,pcm_mulaw,adpcm_g726,adpcm_g726le,g722
 
 ./configure --prefix="$prefix" --enable-shared --disable-static --disable-programs --enable-ffmpeg --disable-doc \
-  --enable-gpl --enable-libx264 --disable-autodetect --enable-pthreads --enable-zlib \
+  --enable-gpl --enable-libx264 --enable-libmp3lame --enable-libvorbis --disable-autodetect --enable-pthreads --enable-zlib \
   --disable-decoders --enable-decoder="$decoders" \
   --disable-encoders --enable-encoder="$encoders" >"$work/build.log" 2>&1 \
   && make -j"$(nproc)" >>"$work/build.log" 2>&1 && make install >>"$work/build.log" 2>&1 \
