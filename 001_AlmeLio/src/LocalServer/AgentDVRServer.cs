@@ -31,7 +31,7 @@ namespace AlmeLio.LocalServer
 {
     /// <summary>
     /// The program's web server (ASP.NET Core Kestrel) on the configured port: the JSON API
-    /// (/command.jpg, /command.cgi), the MJPEG streams, recordings, local WebRTC
+    /// (/command.jpg, /command.cgi), the MJPEG and audio streams, recordings, local WebRTC
     /// signalling, the MCP endpoint and the files of Statics.ServerRoot. Every request passes
     /// Authorised first.
     /// </summary>
@@ -474,6 +474,11 @@ namespace AlmeLio.LocalServer
                         await Signal(hctx, user).ConfigureAwait(false);
                         return;
                 }
+                if (path.StartsWith("/audio.", StringComparison.Ordinal))
+                {
+                    await Audio(hctx, user, path.Substring("/audio.".Length)).ConfigureAwait(false);
+                    return;
+                }
             }
             catch (Exception ex)
             {
@@ -572,6 +577,19 @@ namespace AlmeLio.LocalServer
             var parts = (value ?? "").Split('x');
             return parts.Length == 2 && int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int w) && int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int h)
                 ? new Size(Math.Clamp(w, 10, 3840), Math.Clamp(h, 10, 2160)) : def;
+        }
+
+        /// <summary>GET /audio.&lt;format&gt;?oid=: a microphone's live audio encoded in that format (mp3, ogg, wav, aac...).</summary>
+        private static async Task Audio(KestrelHttpContext hctx, configurationUser user, string extension)
+        {
+            int.TryParse(hctx.Request.QueryString["oid"], NumberStyles.Integer, CultureInfo.InvariantCulture, out int oid);
+            if (Statics.GetControl(1, oid) is not Microphone mic || !CanAccess(user, mic) || user?.audio == false)
+            {
+                await Reply(hctx.Context, "{\"error\":\"Microphone not found\"}", 404).ConfigureAwait(false);
+                return;
+            }
+            hctx.RegisterStreamTask(Task.Run(() => new AudioStreamer().StartFeed(mic, hctx, extension)));
+            await hctx.WhenStreamingComplete().ConfigureAwait(false);
         }
 
         /// <summary>GET /streamfile?oid=&amp;ot=&amp;fn=: a file of the device's folder (a recording, a grab), with byte ranges.</summary>

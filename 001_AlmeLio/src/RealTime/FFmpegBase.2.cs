@@ -91,6 +91,30 @@ namespace AlmeLio.RealTime
             }
         }
 
+        /// <summary>
+        /// A frame in the encoder's sample format, rate and channel layout for one codec frame of
+        /// samples (20 ms where the codec takes any frame size); with allocateBuffer its sample
+        /// buffers are allocated too.
+        /// </summary>
+        internal static AVFrame* AllocAudioFrame(AVCodecContext* codecContext, bool allocateBuffer)
+        {
+            AVFrame* frame = ffmpeg.av_frame_alloc();
+            if (frame == null)
+                throw new ApplicationException("Cannot allocate an audio frame.");
+            frame->format = (int)codecContext->sample_fmt;
+            frame->sample_rate = codecContext->sample_rate;
+            frame->nb_samples = codecContext->frame_size > 0 ? codecContext->frame_size : Math.Max(1, codecContext->sample_rate / 50);
+            int ret = ffmpeg.av_channel_layout_copy(&frame->ch_layout, &codecContext->ch_layout);
+            if (ret >= 0 && allocateBuffer)
+                ret = ffmpeg.av_frame_get_buffer(frame, 0);
+            if (ret < 0)
+            {
+                ffmpeg.av_frame_free(&frame);
+                throw new ApplicationException("Cannot allocate an audio frame (" + ret + ").");
+            }
+            return frame;
+        }
+
         private static void FreeFrame(ref AVFrame* frame)
         {
             if (frame == null)
