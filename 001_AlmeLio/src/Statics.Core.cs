@@ -244,6 +244,7 @@ namespace AlmeLio
                 }
                 return _layoutConfig;
             }
+            set => _layoutConfig = value;
         }
 
         /// <summary>The face database (XML/FaceDB.json), loaded on first use.</summary>
