@@ -2,10 +2,10 @@ using System.Drawing;
 using AlmeLio;
 using AlmeLio.Enums;
 using AlmeLio.FFmpegHelpers;
-using AlmeLio.Utilities;
+using AlmeLio.Objects;
 using AlmeLio.RealTime;
 using AlmeLio.SQL;
-using AlmeLio.Objects;
+using AlmeLio.Utilities;
 using AlmeLio.YUVTools;
 using ConfigurationData;
 using Emgu.CV;
@@ -36,7 +36,8 @@ public class CameraTests
     }
 
     // A four-second H.264 video at 25 fps, written with the program's own writer: a white square
-    // sliding to and fro over a grey picture, or standing still.
+    // sliding to and fro over a grey picture, or standing still. The writer's rate of 5 gives a
+    // keyframe every ten frames, so a packet the live reader drops costs a moment, not the file.
     private static string VideoFile(bool moving)
     {
         var path = Path.Combine(Path.GetTempPath(), $"camtest-{Guid.NewGuid():N}.mkv");
