@@ -12,15 +12,17 @@ internal static partial class GPUEncoders
     /// </summary>
     public static unsafe AVFrame* ConfigureEncoder(AVCodecContext* ctx, string hwName, out AVHWDeviceType hwType)
     {
-        // FFmpeg 7.1 has no device type of its own for Rockchip MPP: its encoder takes DRM PRIME
-        // surfaces of a DRM device.
-        hwType = hwName == "RKMPP" ? AVHWDeviceType.AV_HWDEVICE_TYPE_DRM : ffmpeg.av_hwdevice_find_type_by_name(hwName.ToLowerInvariant());
+        // Looked up by name: the Rockchip MPP device type exists only in the FFmpeg builds that
+        // carry it.
+        hwType = ffmpeg.av_hwdevice_find_type_by_name(hwName.ToLowerInvariant());
+        if (hwType == AVHWDeviceType.AV_HWDEVICE_TYPE_NONE)
+            throw new NotSupportedException(hwName + " hardware is not supported by this FFmpeg build");
+        // Rockchip MPP surfaces are DRM PRIME frames.
         AVPixelFormat surfaceFormat = hwType switch
         {
             AVHWDeviceType.AV_HWDEVICE_TYPE_QSV => AVPixelFormat.AV_PIX_FMT_QSV,
             AVHWDeviceType.AV_HWDEVICE_TYPE_VAAPI => AVPixelFormat.AV_PIX_FMT_VAAPI,
-            AVHWDeviceType.AV_HWDEVICE_TYPE_DRM => AVPixelFormat.AV_PIX_FMT_DRM_PRIME,
-            _ => throw new NotSupportedException(hwName + " hardware is not supported by this FFmpeg build"),
+            _ => AVPixelFormat.AV_PIX_FMT_DRM_PRIME,
         };
 
         AVBufferRef* device = null;

@@ -90,7 +90,7 @@ namespace AlmeLio.Utilities
         /// Only the listed private, loopback and link-local ranges are rejected. Any other address,
         /// such as 100.64.x.x, counts as public.
         /// </summary>
-        private static bool IsPublicIPAddress(IPAddress ip)
+        internal static bool IsPublicIPAddress(IPAddress ip)
         {
             byte[] bytes = ip.GetAddressBytes();
 
