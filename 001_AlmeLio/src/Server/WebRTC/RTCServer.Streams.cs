@@ -214,8 +214,7 @@ namespace AlmeLio.Server.WebRTC
                 else
                     player.Pause();
             }
-            if (session.TimeMachine != null)
-                session.TimeMachine.Paused = !playing;
+            session.TimeMachine?.SetPaused(!playing);
         }
 
         /// <summary>Goes to second seconds of the playing recording.</summary>

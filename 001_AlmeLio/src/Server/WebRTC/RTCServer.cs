@@ -261,10 +261,14 @@ namespace AlmeLio.Server.WebRTC
                 _ = CloseSession(old);
 
             string gpuEncoder = Statics.Conf.WebRTCUseGPU && Statics.GPUAvailable ? Statics.DefaultH264Encoder ?? "" : "";
-            var connection = new RTCConnection(IceServers(ice), gpuEncoder, Statics.Conf.StreamFPS, maxH264Profile,
+            var connection = new RTCConnection(IceServers(ice), gpuEncoder, Statics.StreamFPS, maxH264Profile,
                 Statics.OutFormat.SampleRate, Statics.OutFormat.Channels);
             var session = new RTCSession(id, connection);
-            connection.OnDataMessage += (channel, text) => session.LastActivity = DateTime.UtcNow;
+            connection.OnDataMessage += (channel, text) =>
+            {
+                session.LastActivity = DateTime.UtcNow;
+                _ = ProcessDataMessage(session, channel, text);
+            };
             connection.OnClosed += (s, e) =>
             {
                 if (_sessions.TryRemove(new KeyValuePair<Guid, RTCSession>(id, session)))
@@ -275,6 +279,47 @@ namespace AlmeLio.Server.WebRTC
             };
             _sessions[id] = session;
             return session;
+        }
+
+        /// <summary>
+        /// Runs a command the viewer sent on a data channel, in the form the relay takes
+        /// ({"id", "cmd": "name&amp;arg=value", "oid", "ot", "data", "lc"}), through
+        /// JsonProcessor.LoadJson with the session, and sends the reply ({"id", "response"}) back
+        /// on that channel. Text that is no such command is left alone.
+        /// </summary>
+        private static async Task ProcessDataMessage(RTCSession session, string channel, string text)
+        {
+            try
+            {
+                JsonNode d;
+                try
+                {
+                    d = JsonNode.Parse(text);
+                }
+                catch (JsonException)
+                {
+                    return;
+                }
+                string raw = (d as JsonObject)?["cmd"]?.ToString()?.Trim();
+                if (string.IsNullOrEmpty(raw))
+                    return;
+                string cmd = raw;
+                int cut = cmd.IndexOf('&');
+                if (cut >= 0)
+                    cmd = cmd.Substring(0, cut);
+                int.TryParse(d["oid"]?.ToString(), out int oid);
+                int.TryParse(d["ot"]?.ToString(), out int ot);
+                var dataNode = d["data"];
+                string data = dataNode is JsonValue value && value.TryGetValue(out string s) ? s : dataNode?.ToJsonString() ?? "";
+                string lc = d["lc"]?.ToString() ?? session.Language;
+                string response = await JsonProcessor.LoadJson(oid, ot, lc, cmd, raw, data, session).ConfigureAwait(false);
+                var reply = new JsonObject { ["id"] = d["id"]?.DeepClone(), ["response"] = JsonValue.Create(response) };
+                session.Connection.DataChannelSendText(channel, reply.ToJsonString());
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(ex, "RTCServer.ProcessDataMessage");
+            }
         }
 
         private static async Task<string> AnswerForCamera(Guid id, string ice, string sdp, int oid, string user)
