@@ -1,0 +1,182 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json.Nodes;
+using AlmeLio;
+using AlmeLio.Objects;
+using AlmeLio.Server;
+using AlmeLio.Server.WebRTC;
+using SIPSorcery.Net;
+using SIPSorceryMedia.Abstractions;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>
+/// Viewers as the program serves them over WebRTC: a viewer (a peer connection of the SIPSorcery
+/// stand-in in this process, in a browser's place) sends its offer to RTCServer and gets what the
+/// server sends it over the connection.
+/// </summary>
+[Collection("Statics")]
+public class WebRTCTests
+{
+    private sealed class Viewer
+    {
+        public readonly RTCPeerConnection Pc = new RTCPeerConnection();
+        public readonly Guid Id = Guid.NewGuid();
+        public readonly ConcurrentQueue<JsonNode> Events = new ConcurrentQueue<JsonNode>();
+        public int VideoFrames, KeyFrames;
+        public RTCSession Session => RTCServer.Sessions.FirstOrDefault(s => s.SessionID == Id);
+
+        /// <summary>Offers H.264 video, G.711 sound and the event channel, as a browser does, and takes the answer.</summary>
+        public static async Task<Viewer> Connect(string accessMask = null, string ip = "127.0.0.1")
+        {
+            var v = new Viewer();
+            v.Pc.addTrack(new MediaStreamTrack(new VideoFormat(VideoCodecsEnum.H264, 96, 90000, "packetization-mode=1;profile-level-id=42e01f"), MediaStreamStatusEnum.RecvOnly));
+            v.Pc.addTrack(new MediaStreamTrack(new AudioFormat(SDPWellKnownMediaFormatsEnum.PCMA), MediaStreamStatusEnum.RecvOnly));
+            var events = await v.Pc.createDataChannel("serverdata");
+            events.onmessage += (dc, protocol, data) => v.Events.Enqueue(JsonNode.Parse(Encoding.UTF8.GetString(data)));
+            v.Pc.OnVideoFrameReceived += (ep, ts, frame, format) =>
+            {
+                Interlocked.Increment(ref v.VideoFrames);
+                if (HasIdr(frame))
+                    Interlocked.Increment(ref v.KeyFrames);
+            };
+            var offer = v.Pc.createOffer();
+            await v.Pc.setLocalDescription(offer);
+            string answer = await RTCServer.ProcessOffer(v.Id, "", null, offer.sdp, "tester", ip, accessMask, "");
+            Assert.NotNull(answer);
+            Assert.Equal(SetDescriptionResultEnum.OK, v.Pc.setRemoteDescription(new RTCSessionDescriptionInit { type = RTCSdpType.answer, sdp = answer }));
+            return v;
+        }
+
+        public bool Got(string handler, string msg = null) =>
+            Events.Any(e => e["handler"]?.ToString() == handler && (msg == null || e["msg"]?.ToString() == msg));
+
+        // an H.264 Annex B picture holding an IDR slice (NAL type 5)
+        private static bool HasIdr(byte[] frame)
+        {
+            for (int i = 0; i + 3 < frame.Length; i++)
+                if (frame[i] == 0 && frame[i + 1] == 0 && frame[i + 2] == 1 && (frame[i + 3] & 0x1F) == 5)
+                    return true;
+            return false;
+        }
+    }
+
+    private static async Task WaitUntil(Func<bool> condition, int ms = 10000)
+    {
+        for (int waited = 0; !condition() && waited < ms; waited += 50)
+            await Task.Delay(50);
+        Assert.True(condition());
+    }
+
+    private static async Task<Camera> AddCamera(int sourceType, string source)
+    {
+        var added = JsonNode.Parse(await JsonProcessor.LoadJson(0, 0, "en", "adddevice", "adddevice&ot=2&sourceTypeID=" + sourceType, ""));
+        var cam = (Camera)Statics.GetControl(2, (int)added!["ID"]!);
+        cam.CameraObject.settings.substream = source;
+        return cam;
+    }
+
+    [Fact]
+    public async Task OfferOpensASessionUntilTheViewerLeaves()
+    {
+        var v = await Viewer.Connect(ip: "192.168.1.20");
+        var session = v.Session;
+        Assert.NotNull(session);
+        Assert.Equal("tester", session.Username);
+        Assert.True(session.isLocal);
+        Assert.Null(session.AccessMask);
+        Assert.True(session.Connection.IsNegotiatedH264);
+        Assert.Equal(RTCPeerConnectionState.connected, v.Pc.connectionState);
+
+        v.Pc.close();
+        await WaitUntil(() => v.Session == null);
+    }
+
+    [Fact]
+    public async Task UnusableOfferOpensNoSession()
+    {
+        var id = Guid.NewGuid();
+        Assert.Null(await RTCServer.ProcessOffer(id, "", null, "not a session description", "tester", "8.8.4.4", null, ""));
+        Assert.DoesNotContain(RTCServer.Sessions, s => s.SessionID == id);
+    }
+
+    [Fact]
+    public async Task EventReachesTheSessionsDataChannel()
+    {
+        var v = await Viewer.Connect();
+        RTCServer.SendToAll("broadcast", "Disk Error - Check disk space", null);
+        await WaitUntil(() => v.Got("broadcast", "Disk Error - Check disk space"));
+        v.Pc.close();
+    }
+
+    [Fact]
+    public async Task DeviceEventReachesOnlySessionsAllowedToSeeTheDevice()
+    {
+        var cam = await AddCamera(2, "/tmp/none.mp4");
+        cam.CameraObject.settings.accessgroups = "Porch";
+        var admin = await Viewer.Connect();
+        var porch = await Viewer.Connect(accessMask: "porch,yard");
+        var garage = await Viewer.Connect(accessMask: "garage");
+
+        RTCServer.SendToAll("recording", "", cam);
+        RTCServer.SendToAll("broadcast", "after");
+        await WaitUntil(() => admin.Got("broadcast", "after") && porch.Got("broadcast", "after") && garage.Got("broadcast", "after"));
+        Assert.Contains(admin.Events, e => e["handler"]?.ToString() == "recording" && (int)e["oid"]! == cam.ObjectID);
+        Assert.True(porch.Got("recording"));
+        Assert.False(garage.Got("recording"));
+
+        foreach (var v in new[] { admin, porch, garage })
+            v.Pc.close();
+    }
+
+    [Fact]
+    public async Task LiveViewOfACameraSendsH264Pictures()
+    {
+        FFmpegHelper.Init();
+        var cam = await AddCamera(2, "/tmp/none.mp4");
+        var v = await Viewer.Connect();
+        string layout = "{\"mode\":\"grid\",\"objects\":[{\"ot\":2,\"oid\":" + cam.ObjectID + ",\"position\":1}]}";
+
+        var player = await RTCServer.AddStream(v.Session, layout, 320, 240, null, false, false);
+
+        Assert.NotNull(player);
+        await WaitUntil(() => v.KeyFrames >= 1 && v.VideoFrames >= 5);
+        await WaitUntil(() => v.Session.Connection.EncoderStatistics.Width == 320);
+        v.Pc.close();
+    }
+
+    [Fact]
+    public async Task TalkPassesTheViewersAudioToTheCamerasTalkTarget()
+    {
+        using var rtp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        int port = ((IPEndPoint)rtp.Client.LocalEndPoint!).Port;
+        var cam = await AddCamera(2, "/tmp/none.mp4");
+        cam.CameraObject.settings.audiomodel = "RTP";
+        cam.CameraObject.settings.rtpaddress = "rtp://127.0.0.1:" + port;
+        var v = await Viewer.Connect();
+        var talk = await v.Pc.createDataChannel("talk");
+
+        v.Session.StartTalk("talk", cam.ObjectID, 16000);
+        var receive = rtp.ReceiveAsync();
+        // half a second of a 440 Hz tone, 16-bit mono at 16 kHz, in 20 ms messages
+        for (int m = 0; m < 25 && !receive.IsCompleted; m++)
+        {
+            var pcm = new byte[640];
+            for (int i = 0; i < 320; i++)
+                BitConverter.TryWriteBytes(pcm.AsSpan(2 * i), (short)(8000 * Math.Sin(2 * Math.PI * 440 * (m * 320 + i) / 16000.0)));
+            talk.send(pcm);
+            await Task.Delay(20);
+        }
+        var packet = await receive.WaitAsync(TimeSpan.FromSeconds(10));
+        v.Session.StopTalk();
+
+        // an RTP packet (version 2) of PCMU audio
+        Assert.Equal(2, packet.Buffer[0] >> 6);
+        Assert.Equal(0, packet.Buffer[1] & 0x7F);
+        Assert.True(packet.Buffer.Length > 12);
+        v.Pc.close();
+    }
+}
