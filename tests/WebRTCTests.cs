@@ -30,7 +30,7 @@ public class WebRTCTests
         public RTCSession Session => RTCServer.Sessions.FirstOrDefault(s => s.SessionID == Id);
 
         /// <summary>Offers H.264 video, G.711 sound and the event channel, as a browser does, and takes the answer.</summary>
-        public static async Task<Viewer> Connect(string accessMask = null, string ip = "127.0.0.1")
+        public static async Task<Viewer> Connect(string accessMask = null, string ip = "127.0.0.1", string maxH264Profile = "")
         {
             var v = new Viewer();
             v.Pc.addTrack(new MediaStreamTrack(new VideoFormat(VideoCodecsEnum.H264, 96, 90000, "packetization-mode=1;profile-level-id=42e01f"), MediaStreamStatusEnum.RecvOnly));
@@ -45,7 +45,7 @@ public class WebRTCTests
             };
             var offer = v.Pc.createOffer();
             await v.Pc.setLocalDescription(offer);
-            string answer = await RTCServer.ProcessOffer(v.Id, "", null, offer.sdp, "tester", ip, accessMask, "");
+            string answer = await RTCServer.ProcessOffer(v.Id, "", null, offer.sdp, "tester", ip, accessMask, maxH264Profile);
             Assert.NotNull(answer);
             Assert.Equal(SetDescriptionResultEnum.OK, v.Pc.setRemoteDescription(new RTCSessionDescriptionInit { type = RTCSdpType.answer, sdp = answer }));
             return v;
@@ -145,6 +145,24 @@ public class WebRTCTests
         Assert.NotNull(player);
         await WaitUntil(() => v.KeyFrames >= 1 && v.VideoFrames >= 5);
         await WaitUntil(() => v.Session.Connection.EncoderStatistics.Width == 320);
+        v.Pc.close();
+    }
+
+    [Fact]
+    public async Task ViewersH264LevelCapsTheStreamSize()
+    {
+        FFmpegHelper.Init();
+        var cam = await AddCamera(2, "/tmp/none.mp4");
+        // level 3.0 decodes frames of up to 1620 macroblocks (720x576)
+        var v = await Viewer.Connect(maxH264Profile: "42e01e");
+        string layout = "{\"objects\":[{\"ot\":2,\"oid\":" + cam.ObjectID + "}]}";
+
+        await RTCServer.AddStream(v.Session, layout, 1280, 720, null, false, false);
+
+        await WaitUntil(() => v.Session.Connection.EncoderStatistics.Width > 0);
+        var stats = v.Session.Connection.EncoderStatistics;
+        Assert.True((stats.Width + 15) / 16 * ((stats.Height + 15) / 16) <= 1620);
+        Assert.InRange(stats.Width / (double)stats.Height, 1.7, 1.85);
         v.Pc.close();
     }
 
