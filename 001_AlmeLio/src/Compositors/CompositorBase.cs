@@ -178,39 +178,6 @@ namespace AlmeLio.Compositors
             public long Timestamp;
         }
 
-        /// <summary>
-        /// A canvas of sz (made even) in backColor laid out by jsonConfig over every control; it
-        /// draws at the stream frame rate.
-        /// </summary>
-        public CompositorBase(string jsonConfig, Size sz, Bgr backColor, bool fillSpace, bool allAudio)
-            : this(null, jsonConfig, sz, backColor, fillSpace, allAudio)
-        {
-        }
-
-        /// <summary>
-        /// As above for a session's view: only the controls the session's access mask allows are
-        /// laid out, and layout changes are told to the session.
-        /// </summary>
-        public CompositorBase(RTCSession session, string jsonConfig, Size sz, Bgr backColor, bool fillSpace, bool allAudio)
-        {
-            _session = session;
-            JsonConfig = jsonConfig;
-            RequestedSize = sz;
-            Size = Helper.MakeEven(sz.Width, sz.Height);
-            FillSpace = fillSpace;
-            _allAudio = allAudio;
-            Framerate = Statics.StreamFPS;
-            SetBackColor(backColor);
-            var allowed = session == null ? Statics.Controls.ToList() : RTCServer.AllowedControls(session.AccessMask);
-            layoutCalculator = new LayoutCalculator(jsonConfig, Size, allowed);
-            layoutCalculator.ControlChanged += LayoutCalculator_ControlChanged;
-            layoutCalculator.GridChanged += LayoutCalculator_GridChanged;
-            DistinctControls = layoutCalculator.ControlList;
-            _composite = Processing.CreateMatFromMatPool(Size, backColor);
-            Resampler = new AudioResampler();
-            Mixer = new AudioMixer(this);
-        }
-
         public static Size CalculateMaxSizeWithAspectRatio(Size requestedSize, Size maxAllowedSize)
         {
             // 320x240 is returned unchanged, bypassing scaling and even-size rounding.
