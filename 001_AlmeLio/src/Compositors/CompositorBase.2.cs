@@ -16,9 +16,9 @@ namespace AlmeLio.Compositors
         }
 
         /// <summary>
-        /// Lays out the sources the configuration names (any device may appear) on a canvas of the
-        /// requested size, made even for 4:2:0, filled with the background colour. Frames go out at
-        /// the stream frame rate unless Framerate is set.
+        /// Lays out the sources the configuration names (for a session, only the devices its access
+        /// mask allows) on a canvas of the requested size, made even for 4:2:0, filled with the
+        /// background colour. Frames go out at the stream frame rate unless Framerate is set.
         /// </summary>
         protected CompositorBase(RTCSession session, string jsonConfig, Size sz, Bgr backColor, bool fillSpace, bool allAudio)
         {
@@ -41,7 +41,7 @@ namespace AlmeLio.Compositors
                 ViewConfiguration = new JsonObject();
             }
 
-            layoutCalculator = new LayoutCalculator(jsonConfig, Size, Statics.Controls);
+            layoutCalculator = new LayoutCalculator(jsonConfig, Size, session == null ? Statics.Controls : RTCServer.AllowedControls(session.AccessMask));
             layoutCalculator.ControlChanged += LayoutCalculator_ControlChanged;
             layoutCalculator.GridChanged += LayoutCalculator_GridChanged;
             DistinctControls = layoutCalculator.ControlList;
