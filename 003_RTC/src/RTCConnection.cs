@@ -58,8 +58,7 @@ namespace RTC
 
             _pc = new RTCPeerConnection(new RTCConfiguration { iceServers = iceServers ?? new List<RTCIceServer>() });
             _pc.addTrack(new MediaStreamTrack(new VideoFormat(VideoCodecsEnum.H264, H264PayloadType, 90000, H264Parameters), MediaStreamStatusEnum.SendOnly));
-            _pc.addTrack(new MediaStreamTrack(new AudioFormat(SDPWellKnownMediaFormatsEnum.PCMA), MediaStreamStatusEnum.SendOnly));
-            _pc.addTrack(new MediaStreamTrack(new AudioFormat(SDPWellKnownMediaFormatsEnum.PCMU), MediaStreamStatusEnum.SendOnly));
+            _pc.addTrack(new MediaStreamTrack(new List<AudioFormat> { new AudioFormat(SDPWellKnownMediaFormatsEnum.PCMA), new AudioFormat(SDPWellKnownMediaFormatsEnum.PCMU) }, MediaStreamStatusEnum.SendOnly));
             _pc.ondatachannel += AddChannel;
             _pc.onicecandidate += c => OnIceCandidate?.Invoke(c.sdpMid, c.sdpMLineIndex, c.candidate);
             _pc.onconnectionstatechange += ConnectionStateChanged;

@@ -107,10 +107,17 @@ namespace SIPSorcery.Net
         }
 
         public MediaStreamTrack(AudioFormat format, MediaStreamStatusEnum streamStatus = MediaStreamStatusEnum.SendRecv)
+            : this(new List<AudioFormat> { format }, streamStatus)
+        {
+        }
+
+        /// <summary>An audio track offering the formats in order of preference.</summary>
+        public MediaStreamTrack(List<AudioFormat> formats, MediaStreamStatusEnum streamStatus = MediaStreamStatusEnum.SendRecv)
         {
             Kind = SDPMediaTypesEnum.audio;
             StreamStatus = streamStatus;
-            Formats.Add(new SDPAudioVideoMediaFormat { Kind = Kind, ID = format.FormatID, Rtpmap = format.FormatName + "/" + format.ClockRate });
+            foreach (var format in formats)
+                Formats.Add(new SDPAudioVideoMediaFormat { Kind = Kind, ID = format.FormatID, Rtpmap = format.FormatName + "/" + format.ClockRate });
         }
     }
 
