@@ -26,7 +26,7 @@ namespace AlmeLio.AI.FaceRecognizers
         /// Smooths face boxes across frames so detections do not flicker. It is an instance field,
         /// so each camera's recognizer keeps its own track history.
         /// </summary>
-        private PermanenceTracker<FaceResponse.Face> _faceTracker = new PermanenceTracker<FaceResponse.Face>(maxDrift: 0.2f, decaySeconds: 5.0);
+        private PermanenceTracker<FaceResponse.Face> _faceTracker = new PermanenceTracker<FaceResponse.Face>(0.2f, 5.0);
         private const int thumbWidth = 64;
         /// <summary>
         /// Anchor priors for the three-output detector are cached per model input size and rebuilt
@@ -238,11 +238,11 @@ namespace AlmeLio.AI.FaceRecognizers
                                         else
                                         {
                                             var bestLocalMatch = Statics.Faces.FindBestMatch(embedding, reader.ident);
-                                            if (bestLocalMatch.Face != null)
+                                            if (bestLocalMatch.face != null)
                                             {
-                                                faceResult.userid = bestLocalMatch.Face.Name;
+                                                faceResult.userid = bestLocalMatch.face.Name;
                                                 faceResult.unknown = false;
-                                                faceResult.confidence = bestLocalMatch.Score;
+                                                faceResult.confidence = bestLocalMatch.score;
                                             }
                                         }
                                     }
@@ -866,7 +866,7 @@ namespace AlmeLio.AI.FaceRecognizers
             if (String.IsNullOrEmpty(name.Trim()))
                 return "entername";
 
-            Decoder dec = null;
+            Imaging.Decoder dec = null;
             try
             {
                 dec = DecoderPool.Pool.Get();
