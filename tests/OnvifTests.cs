@@ -194,7 +194,7 @@ public class OnvifTests
         for (int i = 0; i < 50; i++)
         {
             using var frame = Processing.CreateMat(new Size(320, 240), new Bgr(128, 128, 128));
-            file.Write(Encoder.EncodeStatic(frame));
+            file.Write(AlmeLio.Imaging.Encoder.EncodeStatic(frame));
         }
         return path;
     }
