@@ -19,12 +19,6 @@ namespace Tests;
 [Collection("Statics")]
 public class AudioStreamTests
 {
-    static AudioStreamTests()
-    {
-        if (!FindFFmpegBase.Found)
-            FFmpegHelper.Init();
-    }
-
     private static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);

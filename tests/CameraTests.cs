@@ -22,23 +22,10 @@ namespace Tests;
 [Collection("Statics")]
 public class CameraTests
 {
-    // The program finds FFmpeg in its search paths (here the libraries copied beside the tests)
-    // and opens its file database before the devices start.
-    static CameraTests()
-    {
-        if (!FindFFmpegBase.Found)
-            FFmpegHelper.Init();
-        if (AgentDatabase.Database == null)
-        {
-            AgentDatabase.Init();
-            AgentDatabase.Database = AgentDatabase.CreateAsync(Path.Combine(Path.GetTempPath(), $"camtest-{Guid.NewGuid():N}.db3")).GetAwaiter().GetResult();
-        }
-    }
-
     // A four-second H.264 video at 25 fps, written with the program's own writer: a white square
     // sliding to and fro over a grey picture, or standing still. The writer's rate of 5 gives a
     // keyframe every ten frames, so a packet the live reader drops costs a moment, not the file.
-    private static string VideoFile(bool moving)
+    internal static string VideoFile(bool moving)
     {
         var path = Path.Combine(Path.GetTempPath(), $"camtest-{Guid.NewGuid():N}.mkv");
         var writer = new MediaWriter("Generic", "CameraTests");

@@ -29,6 +29,7 @@ public class OnvifTests
 {
     private static readonly XNamespace Tt = "http://www.onvif.org/ver10/schema";
 
+    // Waits with the devices' housekeeping ticking, as the program's housekeeping service does.
     private static bool WaitFor(Func<bool> done, int seconds = 20)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
@@ -36,6 +37,7 @@ public class OnvifTests
         {
             if (done())
                 return true;
+            AlmeLio.Utilities.HousekeepingService.Instance.TickAllAsync(CancellationToken.None).Wait();
             Thread.Sleep(100);
         }
         return done();
@@ -186,19 +188,6 @@ public class OnvifTests
         }
     }
 
-    // A still picture, so the alert can only come from the device's motion event.
-    private static string StillVideo()
-    {
-        var path = Path.Combine(Path.GetTempPath(), $"onviftest-{Guid.NewGuid():N}.mjpeg");
-        using var file = File.Create(path);
-        for (int i = 0; i < 50; i++)
-        {
-            using var frame = Processing.CreateMat(new Size(320, 240), new Bgr(128, 128, 128));
-            file.Write(AlmeLio.Imaging.Encoder.EncodeStatic(frame));
-        }
-        return path;
-    }
-
     [Fact]
     public void MotionEventRaisesTheCameraAlert()
     {
@@ -212,7 +201,8 @@ public class OnvifTests
         var cam = OnvifCamera(device, oc =>
         {
             oc.settings.directoryIndex = media.ID;
-            oc.settings.substream = StillVideo();
+            // a still picture, so the alert can only come from the device's motion event
+            oc.settings.substream = CameraTests.VideoFile(false);
             oc.settings.loopfile = true;
             oc.detector.type = "onvif";
             oc.detector.enabled = true;
