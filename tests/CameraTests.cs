@@ -41,7 +41,7 @@ public class CameraTests
         return path;
     }
 
-    private static Camera StartCamera(bool moving, Action<objectsCamera> setup = null)
+    internal static Camera StartCamera(bool moving, Action<objectsCamera> setup = null)
     {
         var media = new configurationDirectory
         {
@@ -63,7 +63,7 @@ public class CameraTests
     }
 
     // Waits with the devices' housekeeping ticking, as the program's housekeeping service does.
-    private static bool WaitFor(Func<bool> done, int seconds = 30)
+    internal static bool WaitFor(Func<bool> done, int seconds = 30)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
         while (DateTime.UtcNow < until)
@@ -76,7 +76,7 @@ public class CameraTests
         return done();
     }
 
-    private static void Stop(Camera cam)
+    internal static void Stop(Camera cam)
     {
         cam.Disable();
         WaitFor(() => !cam.IsEnabled, 10);

@@ -1,0 +1,268 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Text;
+using System.Text.Json.Nodes;
+using AlmeLio;
+using AlmeLio.AI.ObjectRecognizers;
+using AlmeLio.AI.ONNX;
+using AlmeLio.Analytics;
+using AlmeLio.Enums;
+using AlmeLio.Objects;
+using AlmeLio.Server;
+using ConfigurationData;
+using Emgu.CV;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>
+/// The AI features of a camera reading a local video file: the program's own ONNX recognizer on
+/// a small model the test writes, the object, plate and face providers of an AI server and the
+/// ask-AI provider, both a local stand-in the settings point at, and the analytics store read
+/// back through the API.
+/// </summary>
+[Collection("Statics")]
+public class AITests
+{
+    // A camera whose AI feature runs on every frame (mode 2) and an action that calls the AI
+    // stand-in when the camera raises the given event.
+    private static Camera StartCamera(string reason, AIServerStandIn server, Action<objectsCamera> setup)
+    {
+        var cam = CameraTests.StartCamera(true, setup);
+        Statics.Actions.Add(new objectsActionsEntry
+        {
+            objecttypeid = 2,
+            objectid = cam.ObjectID,
+            mode = reason,
+            actionEntries = new List<objectsActionsEntryEntry> { new() { type = "URL", param1 = server.Url + "alert/{EVENT}?tags={TAGS}" } }
+        });
+        return cam;
+    }
+
+    private static void Stop(Camera cam)
+    {
+        Statics.Actions.RemoveAll(a => a.objecttypeid == 2 && a.objectid == cam.ObjectID);
+        CameraTests.Stop(cam);
+    }
+
+    // The ONNX recognizer a camera with object detection on "agent_ai" uses: the model named in
+    // the settings is loaded from the models folder and the camera's frame goes through it, the
+    // detection coming back in the frame's own coordinates. On a server without a licence the
+    // camera itself does not run it.
+    [Fact]
+    public async Task OnnxRecognizerRunsCameraFramesThroughTheModel()
+    {
+        var model = new configurationAIModel { name = "test", classes = "person", onnx = $"test-{Guid.NewGuid():N}.onnx" };
+        Directory.CreateDirectory(ModelHelper.ModelsPath);
+        // [x1, y1, x2, y2, confidence, class] on the 64x64 letterboxed picture
+        OnnxFile.WriteConstantModel(Path.Combine(ModelHelper.ModelsPath, model.onnx), "images", [1, 3, 64, 64], "output", [1, 1, 6], [8, 16, 32, 40, 0.9f, 0]);
+        Statics.Conf.AIModels.Add(model);
+        var cam = CameraTests.StartCamera(true, oc =>
+        {
+            oc.objectdetect.enabled = true;
+            oc.objectdetect.mode = 2;
+            oc.objectdetect.aiident = "agent_ai";
+            oc.objectdetect.modelident = model.ident;
+            oc.objectdetect.findobject = "person";
+        });
+        try
+        {
+            Assert.True(CameraTests.WaitFor(() => cam.LastFrameVersion > 0));
+            Assert.True(Statics.Restricted);
+            Assert.False(cam.ObjectController.Available);
+
+            var recognizer = Assert.IsType<AgentObjectRecognizer>(cam.ObjectController.ObjectProvider);
+            using var frame = new Mat();
+            Assert.True(cam.GetLastFrame(frame));
+            var found = Assert.Single(await recognizer.Process(default, frame));
+            Assert.Equal("person", found.label);
+            Assert.Equal((40, 40, 160, 160), (found.x_min, found.y_min, found.x_max, found.y_max));
+        }
+        finally
+        {
+            CameraTests.Stop(cam);
+            Statics.Conf.AIModels.Remove(model);
+            File.Delete(Path.Combine(ModelHelper.ModelsPath, model.onnx));
+        }
+    }
+
+    // Object detection on an AI server: each frame goes to its detection endpoint and a found
+    // object raises the camera's "objectfound" event with the object as its tag.
+    [Fact]
+    public void ObjectDetectionRaisesObjectFound()
+    {
+        using var server = new AIServerStandIn();
+        server.Answers["/v1/vision/detection"] = """{"success":true,"predictions":[{"label":"person","confidence":0.9,"x_min":100,"y_min":60,"x_max":200,"y_max":180}]}""";
+        var cam = StartCamera("objectfound", server, oc =>
+        {
+            oc.objectdetect.enabled = true;
+            oc.objectdetect.mode = 2;
+            oc.objectdetect.aiident = server.Ident;
+            oc.objectdetect.findobject = "person";
+        });
+        try
+        {
+            Assert.True(CameraTests.WaitFor(() => server.Asked("/alert/objectfound?tags=person")));
+            Assert.True(server.SentBytes("/v1/vision/detection") > 0);
+        }
+        finally
+        {
+            Stop(cam);
+        }
+    }
+
+    // Plate recognition on an AI server: a plate on the camera's plate list raises
+    // "licenseplaterecognized" with the plate as its tag.
+    [Fact]
+    public void PlateRecognitionRaisesRecognizedPlate()
+    {
+        using var server = new AIServerStandIn();
+        server.Answers["/v1/image/alpr"] = """{"success":true,"predictions":[{"label":"Plate: AB123","confidence":0.9,"x_min":100,"y_min":100,"x_max":200,"y_max":140}]}""";
+        var cam = StartCamera("licenseplaterecognized", server, oc =>
+        {
+            oc.lpr.enabled = true;
+            oc.lpr.mode = 2;
+            oc.lpr.aiident = server.Ident;
+            oc.lpr.platelist = "XY999,AB123";
+        });
+        try
+        {
+            Assert.True(CameraTests.WaitFor(() => server.Asked("/alert/licenseplaterecognized?tags=AB123")));
+            Assert.True(server.SentBytes("/v1/image/alpr") > 0);
+        }
+        finally
+        {
+            Stop(cam);
+        }
+    }
+
+    // Face recognition on an AI server: a known face raises "facerecognized" with the name as
+    // its tag.
+    [Fact]
+    public void FaceRecognitionRaisesRecognizedFace()
+    {
+        using var server = new AIServerStandIn();
+        server.Answers["/v1/vision/face/recognize"] = """{"success":true,"predictions":[{"userid":"alice","confidence":0.9,"x_min":100,"y_min":60,"x_max":200,"y_max":180}]}""";
+        var cam = StartCamera("facerecognized", server, oc =>
+        {
+            oc.face.enabled = true;
+            oc.face.mode = 2;
+            oc.face.aiident = server.Ident;
+        });
+        try
+        {
+            Assert.True(CameraTests.WaitFor(() => server.Asked("/alert/facerecognized?tags=alice")));
+            Assert.True(server.SentBytes("/v1/vision/face/recognize") > 0);
+        }
+        finally
+        {
+            Stop(cam);
+        }
+    }
+
+    // Ask AI with a local chat server: the camera's picture and prompt go to the server and a
+    // word of the answer on the camera's find list raises "askairecognised" with that word.
+    [Fact]
+    public void AskAIRaisesRecognisedWord()
+    {
+        using var server = new AIServerStandIn();
+        server.Answers["/api/chat"] = """{"message":{"role":"assistant","content":"PERSON"}}""";
+        var (url, model) = (Statics.Conf.Ollama.URL, Statics.Conf.Ollama.Model);
+        (Statics.Conf.Ollama.URL, Statics.Conf.Ollama.Model) = (server.Url + "api/chat", "test");
+        var cam = StartCamera("askairecognised", server, oc =>
+        {
+            oc.openai.enabled = true;
+            oc.openai.provider = (int)AIProvider.Ollama;
+            oc.openai.mode = (int)GeminiMode.Interval;
+            oc.openai.prompt = "If you see a person respond only with PERSON";
+            oc.openai.find = "PERSON";
+        });
+        try
+        {
+            Assert.True(CameraTests.WaitFor(() => server.Asked("/alert/askairecognised?tags=person")));
+            Assert.Contains("respond only with PERSON", server.Bodies["/api/chat"]);
+        }
+        finally
+        {
+            Stop(cam);
+            (Statics.Conf.Ollama.URL, Statics.Conf.Ollama.Model) = (url, model);
+        }
+    }
+
+    // Analytics events go through the sink into the analytics store, and the "analyticsstats"
+    // command of the API reads the counts back from it.
+    [Fact]
+    public async Task AnalyticsEventsAreCountedByTheApi()
+    {
+        static async Task<JsonNode> Stats() => JsonNode.Parse(await JsonProcessor.LoadJson(0, 0, "en", "analyticsstats", "analyticsstats", ""))!;
+        var before = await Stats();
+        Assert.True((bool)before["open"]!);
+
+        string ident = Guid.NewGuid().ToString();
+        var now = DateTime.UtcNow;
+        foreach (var id in new[] { 1L, 2L })
+            AnalyticsSink.Emit(new AnalyticsEvent { Type = AnalyticsEventType.ObjectDisappeared, TimeUtc = now, ObjectId = id, Label = "person", Seconds = 5, CameraIdent = ident, CameraName = "Yard" }, null);
+        AnalyticsSink.Emit(new AnalyticsEvent { Type = AnalyticsEventType.LineCrossed, TimeUtc = now, CrossedUtc = now, ObjectId = 1, Label = "person", LineKey = "l1", Wire = 1, Right = true, CameraIdent = ident, CameraName = "Yard" }, null);
+
+        long Added(JsonNode after, string table) => after[table]!.GetValue<long>() - before[table]!.GetValue<long>();
+        Assert.True(CameraTests.WaitFor(() =>
+        {
+            var after = Stats().GetAwaiter().GetResult();
+            return Added(after, "ObjectVisit") == 2 && Added(after, "LineCrossing") == 1;
+        }, 15));
+    }
+}
+
+/// <summary>
+/// A local AI server for the tests: an entry in the settings' AI servers pointing at a listener
+/// on 127.0.0.1 that answers each path with the JSON set for it and keeps what it was sent.
+/// </summary>
+internal sealed class AIServerStandIn : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    private readonly configurationAIServer _conf;
+    public readonly ConcurrentDictionary<string, string> Answers = new();
+    public readonly ConcurrentDictionary<string, string> Bodies = new();
+    private readonly ConcurrentQueue<string> _asked = new();
+    public string Url { get; }
+    public string Ident => _conf.ident;
+
+    public AIServerStandIn()
+    {
+        Url = "http://127.0.0.1:" + HttpStandIn.FreePort() + "/";
+        _listener.Prefixes.Add(Url);
+        _listener.Start();
+        _ = Task.Run(Serve);
+        _conf = new configurationAIServer { ident = Guid.NewGuid().ToString(), Name = "test", URL = Url };
+        Statics.Conf.AIServers.Add(_conf);
+    }
+
+    public bool Asked(string pathAndQuery) => _asked.Contains(pathAndQuery);
+
+    // The size of the last request body (the picture, the prompt) sent to the path.
+    public int SentBytes(string path) => Bodies.TryGetValue(path, out var b) ? b.Length : 0;
+
+    private async Task Serve()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext ctx;
+            try { ctx = await _listener.GetContextAsync(); }
+            catch { return; }
+            using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.Latin1))
+                Bodies[ctx.Request.Url!.AbsolutePath] = await reader.ReadToEndAsync();
+            _asked.Enqueue(ctx.Request.Url.PathAndQuery);
+            var answer = Answers.TryGetValue(ctx.Request.Url.AbsolutePath, out var a) ? a : "{}";
+            var bytes = Encoding.UTF8.GetBytes(answer);
+            ctx.Response.ContentType = "application/json";
+            await ctx.Response.OutputStream.WriteAsync(bytes);
+            ctx.Response.Close();
+        }
+    }
+
+    public void Dispose()
+    {
+        Statics.Conf.AIServers.Remove(_conf);
+        _listener.Close();
+    }
+}
