@@ -58,31 +58,6 @@ namespace AlmeLio
             return Marshal.PtrToStringAnsi((IntPtr)buffer) ?? $"Unknown error ({errorCode})";
         }
 
-        /// <summary>
-        /// Maps the deprecated full-range (J) YUV formats onto their plain form, which the scaler
-        /// wants, and reports whether the format was full range.
-        /// </summary>
-        public static AVPixelFormat NormalizePixelFormat(this AVPixelFormat format, out bool isFullRange)
-        {
-            isFullRange = true;
-            switch (format)
-            {
-                case AVPixelFormat.AV_PIX_FMT_YUVJ420P:
-                    return AVPixelFormat.AV_PIX_FMT_YUV420P;
-                case AVPixelFormat.AV_PIX_FMT_YUVJ422P:
-                    return AVPixelFormat.AV_PIX_FMT_YUV422P;
-                case AVPixelFormat.AV_PIX_FMT_YUVJ444P:
-                    return AVPixelFormat.AV_PIX_FMT_YUV444P;
-                case AVPixelFormat.AV_PIX_FMT_YUVJ440P:
-                    return AVPixelFormat.AV_PIX_FMT_YUV440P;
-                case AVPixelFormat.AV_PIX_FMT_YUVJ411P:
-                    return AVPixelFormat.AV_PIX_FMT_YUV411P;
-                default:
-                    isFullRange = false;
-                    return format;
-            }
-        }
-
         public static unsafe void UnregisterLogContext(void* ptr)
         {
             if ((nint)ptr != 0)
