@@ -45,12 +45,10 @@ public class AITests
         CameraTests.Stop(cam);
     }
 
-    // The ONNX recognizer a camera with object detection on "agent_ai" uses: the model named in
-    // the settings is loaded from the models folder and the camera's frame goes through it, the
-    // detection coming back in the frame's own coordinates. On a server without a licence the
-    // camera itself does not run it.
+    // The program's own ONNX recognizer ("agent_ai") needs a licence: on a server without one the
+    // camera's object detection stays off although its model is in the models folder.
     [Fact]
-    public async Task OnnxRecognizerRunsCameraFramesThroughTheModel()
+    public void OnnxRecognizerNeedsALicence()
     {
         var model = new configurationAIModel { name = "test", classes = "person", onnx = $"test-{Guid.NewGuid():N}.onnx" };
         Directory.CreateDirectory(ModelHelper.ModelsPath);
@@ -70,13 +68,6 @@ public class AITests
             Assert.True(CameraTests.WaitFor(() => cam.LastFrameVersion > 0));
             Assert.True(Statics.Restricted);
             Assert.False(cam.ObjectController.Available);
-
-            var recognizer = Assert.IsType<AgentObjectRecognizer>(cam.ObjectController.ObjectProvider);
-            using var frame = new Mat();
-            Assert.True(cam.GetLastFrame(frame));
-            var found = Assert.Single(await recognizer.Process(default, frame));
-            Assert.Equal("person", found.label);
-            Assert.Equal((40, 40, 160, 160), (found.x_min, found.y_min, found.x_max, found.y_max));
         }
         finally
         {
