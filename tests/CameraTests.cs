@@ -1,9 +1,14 @@
 using System.Drawing;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Text;
 using AlmeLio;
 using AlmeLio.Enums;
 using AlmeLio.FFmpegHelpers;
 using AlmeLio.Objects;
 using AlmeLio.RealTime;
+using AlmeLio.Sources.Video;
 using AlmeLio.SQL;
 using AlmeLio.Utilities;
 using AlmeLio.YUVTools;
@@ -22,20 +27,52 @@ namespace Tests;
 [Collection("Statics")]
 public class CameraTests
 {
-    // A four-second H.264 video at 25 fps, written with the program's own writer: a white square
-    // sliding to and fro over a grey picture, or standing still. The writer's rate of 5 gives a
-    // keyframe every ten frames, so a packet the live reader drops costs a moment, not the file.
-    internal static string VideoFile(bool moving)
+    // Frame i of the test videos: a white square over grey, sliding to and fro or standing
+    // still.
+    private static Mat Picture(int i, bool moving)
     {
-        var path = Path.Combine(Path.GetTempPath(), $"camtest-{Guid.NewGuid():N}.mkv");
+        var frame = Processing.CreateMat(new Size(320, 240), new Bgr(128, 128, 128));
+        int x = moving ? Math.Abs(i * 8 % 400 - 200) : 100;
+        Processing.FillRectangle(frame, new Rectangle(x, 60, 120, 120), new Bgr(255, 255, 255));
+        return frame;
+    }
+
+    // Frame i of a counting video: a white bar three pixels further right each frame.
+    private static Mat Counting(int i)
+    {
+        var frame = Processing.CreateMat(new Size(320, 240), new Bgr(128, 128, 128));
+        Processing.FillRectangle(frame, new Rectangle(i * 3, 60, 20, 120), new Bgr(255, 255, 255));
+        return frame;
+    }
+
+    // The number of a counting video's frame, read back from where its bar stands.
+    private static int FrameNumber(Mat frame)
+    {
+        var row = new byte[320];
+        Marshal.Copy(frame.DataPointer + 120 * frame.Step, row, 0, row.Length);
+        return (int)Math.Round(Array.FindIndex(row, y => y > 190) / 3.0);
+    }
+
+    internal static string VideoFile(bool moving) => VideoFile(i => Picture(i, moving), false);
+
+    // A four-second video of 100 frames at 25 fps: H.264 written with the program's own writer,
+    // whose rate of 50 gives one keyframe for the whole file (so the file reader must lose no
+    // packet), or raw MJPEG, JPEG frames one after another with no timestamps (its reader takes
+    // them at its usual 25 fps).
+    private static string VideoFile(Func<int, Mat> picture, bool mjpeg)
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"camtest-{Guid.NewGuid():N}" + (mjpeg ? ".mjpeg" : ".mkv"));
+        using var file = mjpeg ? File.Create(path) : null;
         var writer = new MediaWriter("Generic", "CameraTests");
-        writer.Open(path, 320, 240, AVCodecID.AV_CODEC_ID_H264, 5, AVCodecID.AV_CODEC_ID_NONE, 8);
+        if (!mjpeg)
+            writer.Open(path, 320, 240, AVCodecID.AV_CODEC_ID_H264, 50, AVCodecID.AV_CODEC_ID_NONE, 8);
         for (int i = 0; i < 100; i++)
         {
-            using var frame = Processing.CreateMat(new Size(320, 240), new Bgr(128, 128, 128));
-            int x = moving ? Math.Abs(i * 8 % 400 - 200) : 100;
-            Processing.FillRectangle(frame, new Rectangle(x, 60, 120, 120), new Bgr(255, 255, 255));
-            writer.WriteFrame(frame, 0, i * System.Diagnostics.Stopwatch.Frequency / 25);
+            using var frame = picture(i);
+            if (mjpeg)
+                file.Write(AlmeLio.Imaging.Encoder.EncodeStatic(frame));
+            else
+                writer.WriteFrame(frame, 0, i * System.Diagnostics.Stopwatch.Frequency / 25);
         }
         writer.Close();
         return path;
@@ -94,6 +131,91 @@ public class CameraTests
             using var frame = new Mat();
             Assert.True(cam.GetLastFrame(frame));
             Assert.Equal(new Size(320, 240), frame.RealSize());
+            Assert.Equal((320, 240), (cam.Width, cam.Height));
+        }
+        finally
+        {
+            Stop(cam);
+        }
+    }
+
+    // Played once (no loop), a file gives every one of its frames in turn at its own rate, up
+    // to its last, and the camera stops at its end.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void PlaysAFileOnceAtItsOwnRate(bool mjpeg)
+    {
+        var shown = new List<(int number, long time)>();
+        var cam = StartCamera(true, oc =>
+        {
+            oc.settings.substream = VideoFile(Counting, mjpeg);
+            oc.settings.loopfile = false;
+            oc.settings.maxframerate = 50;
+        });
+        IVideoSource source = null;
+        try
+        {
+            Assert.True(WaitFor(() =>
+            {
+                if (source == null && cam.Source != null)
+                {
+                    source = cam.Source;
+                    source.NewFrame += (_, e) => shown.Add((FrameNumber(e.Frame), System.Diagnostics.Stopwatch.GetTimestamp()));
+                }
+                return shown.Count > 0 && !cam.IsEnabled;
+            }));
+            // From the first frame seen once the test had hold of the source.
+            int first = shown[0].number;
+            Assert.InRange(first, 0, 10);
+            Assert.Equal(Enumerable.Range(first, 100 - first), shown.Select(f => f.number));
+            double seconds = (shown[^1].time - shown[0].time) / (double)System.Diagnostics.Stopwatch.Frequency;
+            Assert.InRange(seconds / (shown.Count - 1), 0.036, 0.05);
+        }
+        finally
+        {
+            Stop(cam);
+        }
+    }
+
+    // A camera on a local MJPEG stream (multipart JPEG over HTTP, as an IP camera serves it).
+    [Fact]
+    public void DeliversFramesFromALocalMjpegStream()
+    {
+        var port = new TcpListener(IPAddress.Loopback, 0);
+        port.Start();
+        int p = ((IPEndPoint)port.LocalEndpoint).Port;
+        port.Stop();
+        using var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{p}/");
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            var ctx = await server.GetContextAsync();
+            ctx.Response.ContentType = "multipart/x-mixed-replace; boundary=frame";
+            try
+            {
+                for (int i = 0; ; i++)
+                {
+                    using var frame = Picture(i, true);
+                    var jpeg = AlmeLio.Imaging.Encoder.EncodeStatic(frame);
+                    await ctx.Response.OutputStream.WriteAsync(Encoding.ASCII.GetBytes($"--frame\r\nContent-Type: image/jpeg\r\nContent-Length: {jpeg.Length}\r\n\r\n"));
+                    await ctx.Response.OutputStream.WriteAsync(jpeg);
+                    await ctx.Response.OutputStream.WriteAsync(Encoding.ASCII.GetBytes("\r\n"));
+                    await Task.Delay(40);
+                }
+            }
+            catch (Exception ex) when (ex is HttpListenerException or IOException or ObjectDisposedException)
+            {
+            }
+        });
+
+        var cam = Statics.NewCamera(DeviceTypesVideo.MJPEG);
+        cam.CameraObject.settings.substream = $"http://127.0.0.1:{p}/video.mjpg";
+        cam.Enable();
+        try
+        {
+            Assert.True(WaitFor(() => cam.LastFrameVersion > 10));
             Assert.Equal((320, 240), (cam.Width, cam.Height));
         }
         finally

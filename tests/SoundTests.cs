@@ -1,12 +1,15 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using AlmeLio;
+using AlmeLio.Enums;
 using AlmeLio.Objects;
 using AlmeLio.Server;
 using AlmeLio.Sources;
 using AlmeLio.Sources.Audio;
 using AlmeLio.Sources.Audio.streams;
+using AlmeLio.Utilities;
 using NAudio.Utils;
 using NAudio.Wave;
 using Xunit;
@@ -69,6 +72,46 @@ public class SoundTests
         Assert.Equal(11025, seen!.SampleRate);
         Assert.Equal((int)(11025 * 0.5) * 2, bytes);
         Assert.False(stream.IsRunning);
+    }
+
+    // A microphone on a WAV file plays it once at its own rate, in the program's audio format,
+    // and stops at its end.
+    [Fact]
+    public async Task MicrophonePlaysAWavFile()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "mic-" + Guid.NewGuid().ToString("N") + ".wav");
+        File.WriteAllBytes(file, Wav(new WaveFormat(16000, 16, 1), 2));
+        var mic = Statics.NewMicrophone(DeviceTypesAudio.File);
+        mic.MicrophoneObject.settings.sourcename = file;
+        int bytes = 0;
+        long first = 0, last = 0;
+        mic.NewFrameHandler += (_, e) =>
+        {
+            last = Stopwatch.GetTimestamp();
+            if (bytes == 0)
+                first = last;
+            bytes += e.BytesRecorded;
+        };
+        try
+        {
+            mic.Enable();
+            for (int i = 0; i < 100 && (bytes == 0 || mic.IsEnabled); i++)
+            {
+                await HousekeepingService.Instance.TickAllAsync(CancellationToken.None);
+                await Task.Delay(100);
+            }
+            Assert.False(mic.IsEnabled);
+            // Two seconds at 8 kHz, 16-bit mono, all but the resampler's few samples.
+            Assert.InRange(bytes, 31000, 32000);
+            Assert.InRange((last - first) / (double)Stopwatch.Frequency, 1.7, 3);
+        }
+        finally
+        {
+            mic.Disable();
+            Statics.Controls.Remove(mic);
+            mic.Dispose();
+            File.Delete(file);
+        }
     }
 
     [Fact]

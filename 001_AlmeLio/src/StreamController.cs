@@ -531,8 +531,9 @@ public class StreamController
             // Read packets until end of stream, cancellation or a pending seek.
             while (!token.IsCancellationRequested && !sourceToken.IsCancellationRequested && !_endOfStreamReached && _pendingSeekTargetSeconds < 0)
             {
-                // Re-check the queue fill before every read.
-                while (_videoPacketQueue.Count >= VIDEO_BUFFER_CAPACITY && !token.IsCancellationRequested)
+                // Re-check the queue fill before every read (a file's audio queue too, so its end
+                // sentinel finds room).
+                while ((_videoPacketQueue.Count >= VIDEO_BUFFER_CAPACITY || _mediaSource._isFile && _audioPacketQueue.Count >= AUDIO_BUFFER_CAPACITY) && !token.IsCancellationRequested)
                 {
                     await Task.Delay(10, token).ConfigureAwait(false);
                 }
@@ -552,10 +553,11 @@ public class StreamController
 
                 try
                 {
-                    // No packet: end of stream or read error — emit the EOF sentinel.
+                    // No packet: end of stream or read error — emit the EOF sentinel. A file
+                    // keeps its attempt: the consumers play out what is queued and report EOF.
                     if (packetIntPtr == IntPtr.Zero)
                     {
-                        if (!sourceToken.IsCancellationRequested)
+                        if (!sourceToken.IsCancellationRequested && !_mediaSource._isFile)
                         {
                             sourceToken.Cancel();
                         }
@@ -603,12 +605,14 @@ public class StreamController
                             Interlocked.Exchange(ref RecordRequestCallback, null)?.Invoke(this, EventArgs.Empty);
                     }
 
+                    // A file waits for room and drops nothing: it plays at its own pace.
+                    int wait = _mediaSource._isFile ? Timeout.Infinite : 0;
                     if (ptr.isVideo)
                     {
                         // A zero timeout means never block. The check above leaves room, but a
                         // consumer-side race can still fill the queue, so overflow is counted and
                         // the packet freed.
-                        if (!_videoPacketQueue.TryAdd(ptr, 0, token))
+                        if (!_videoPacketQueue.TryAdd(ptr, wait, token))
                         {
                             LogVideoPressure(true);
                             FreePacket(ref ptr);
@@ -618,12 +622,17 @@ public class StreamController
                     {
                         // Audio overflow is dropped silently and is not counted in the pressure
                         // telemetry.
-                        if (!_audioPacketQueue.TryAdd(ptr, 0, token))
+                        if (!_audioPacketQueue.TryAdd(ptr, wait, token))
                         {
                             FreePacket(ref ptr);
                         }
                     }
                     
+                }
+                catch (OperationCanceledException)
+                {
+                    FreePacket(ref ptr);
+                    throw;
                 }
                 catch (InvalidOperationException) // Fired on queue.close()
                 {

@@ -123,15 +123,15 @@ public partial class Camera
     }
 
     /// <summary>
-    /// Picks the source for the configured source type: image URLs for JPEG and MJPEG, the NDI
-    /// reader for NDI, and the FFmpeg source for network streams, files and local devices.
+    /// Picks the source for the configured source type: image URLs for JPEG, the NDI reader for
+    /// NDI, and the FFmpeg source for MJPEG and other network streams, files and local devices
+    /// (ImageStream reads one whole image per request, which a multipart MJPEG stream never ends).
     /// </summary>
     private IVideoSource CreateSource()
     {
         switch (SourceType)
         {
             case Enums.DeviceTypesVideo.JPEG:
-            case Enums.DeviceTypesVideo.MJPEG:
                 return new ImageStream(this);
             case Enums.DeviceTypesVideo.NDI:
                 return new NDIStream(this);

@@ -53,7 +53,9 @@ namespace AlmeLio.Sources.Combined.FFAsync
                 double maxBitrate = 0;
                 if (_config.Camera != null)
                     maxBitrate = _config.IsHDSource ? _config.Camera.CameraObject.settings.maxbitrateraw : _config.Camera.CameraObject.settings.maxbitrate;
-                options = SetStreamDictionary(options, prefix, _username, _password, _config.LowDelay, ref url, _config.IsPlayback, maxBitrate);
+                // Low delay (fflags nobuffer) would throw away the packets read while probing, and
+                // a file has no delay to save.
+                options = SetStreamDictionary(options, prefix, _username, _password, _config.LowDelay && !_config.IsFileSource, ref url, _config.IsPlayback, maxBitrate);
             }
 
             bool rtsp = prefix is "rtsp" or "rtsps";
@@ -143,7 +145,9 @@ namespace AlmeLio.Sources.Combined.FFAsync
                 if (AudioStream == null)
                     _audioStreamIndex = -1;
             }
-            NeedVideoStreamInfo = VideoStream != null;
+            // Only a picture size the probe left unknown is taken from the first decoded frame
+            // (which is then not shown: a file's only keyframe would be lost).
+            NeedVideoStreamInfo = VideoStream != null && VideoStream->codecpar->width <= 0;
             NeedAudioStreamInfo = AudioStream != null;
             _lastPacketTimestamp = Stopwatch.GetTimestamp();
         }
