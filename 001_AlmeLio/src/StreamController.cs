@@ -509,9 +509,11 @@ public class StreamController
             }
 
             // After EOF the loop idles at 10 ms instead of exiting, so a later seek can resume
-            // reading from the same source.
+            // reading from the same source. Only playback seeks: a device's file ends here.
             if (_endOfStreamReached)
             {
+                if (!_config.IsPlayback)
+                    break;
                 await Task.Delay(10, token).ConfigureAwait(false);
                 continue;
             }
@@ -971,7 +973,8 @@ public class StreamController
                                         }
                                         // This reports EOF as soon as the drain stops returning
                                         // frames, whether it ended normally or with an error.
-                                        StateChanged?.Invoke(_config.Id, StreamState.EOF, "Playback finished.");
+                                        if (_config.IsPlayback)
+                                            StateChanged?.Invoke(_config.Id, StreamState.EOF, "Playback finished.");
                                         break;
                                     }
                                     try
@@ -988,6 +991,9 @@ public class StreamController
                                     }
                                 }
                             }
+                            // A device's file ends with its attempt, which reports EOF once.
+                            if (!_config.IsPlayback)
+                                break;
                             continue;
                         }
 
@@ -1267,8 +1273,12 @@ public class StreamController
                                         await HandleDecodedVideoFrame(_mediaSource.VideoStreamTimeBase, framePtr, token).ConfigureAwait(false);
                                     }
 
-                                    StateChanged?.Invoke(_config.Id, StreamState.EOF, "Playback finished.");
+                                    if (_config.IsPlayback)
+                                        StateChanged?.Invoke(_config.Id, StreamState.EOF, "Playback finished.");
                                 }
+                                // A device's file ends with its attempt, which reports EOF once.
+                                if (!_config.IsPlayback)
+                                    break;
                                 continue;
                             }
 
