@@ -3,10 +3,19 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Drawing;
 using AlmeLio;
+using AlmeLio.Enums;
+using AlmeLio.FFmpegHelpers;
 using AlmeLio.Objects;
+using AlmeLio.RealTime;
 using AlmeLio.Server;
 using AlmeLio.Server.WebRTC;
+using AlmeLio.SQL;
+using AlmeLio.Utilities;
+using AlmeLio.YUVTools;
+using Emgu.CV.Structure;
+using FFmpeg.AutoGen;
 using SIPSorcery.Net;
 using SIPSorceryMedia.Abstractions;
 using Xunit;
@@ -21,12 +30,26 @@ namespace Tests;
 [Collection("Statics")]
 public class WebRTCTests
 {
+    // The program finds FFmpeg in its search paths (here the libraries copied beside the tests)
+    // and opens its file database before the devices start.
+    static WebRTCTests()
+    {
+        if (!FindFFmpegBase.Found)
+            FFmpegHelper.Init();
+        if (AgentDatabase.Database == null)
+        {
+            AgentDatabase.Init();
+            AgentDatabase.Database = AgentDatabase.CreateAsync(Path.Combine(Path.GetTempPath(), $"rtctest-{Guid.NewGuid():N}.db3")).GetAwaiter().GetResult();
+        }
+    }
+
     private sealed class Viewer
     {
         public readonly RTCPeerConnection Pc = new RTCPeerConnection();
         public readonly Guid Id = Guid.NewGuid();
         public readonly ConcurrentQueue<JsonNode> Events = new ConcurrentQueue<JsonNode>();
         public int VideoFrames, KeyFrames;
+        public readonly List<byte[]> Pictures = new List<byte[]>();
         public RTCSession Session => RTCServer.Sessions.FirstOrDefault(s => s.SessionID == Id);
 
         /// <summary>Offers H.264 video, G.711 sound and the event channel, as a browser does, and takes the answer.</summary>
@@ -40,6 +63,8 @@ public class WebRTCTests
             v.Pc.OnVideoFrameReceived += (ep, ts, frame, format) =>
             {
                 Interlocked.Increment(ref v.VideoFrames);
+                lock (v.Pictures)
+                    v.Pictures.Add(frame);
                 if (HasIdr(frame))
                     Interlocked.Increment(ref v.KeyFrames);
             };
@@ -64,10 +89,16 @@ public class WebRTCTests
         }
     }
 
-    private static async Task WaitUntil(Func<bool> condition, int ms = 10000)
+    // With housekeeping, the devices' housekeeping ticks meanwhile, as the program's
+    // housekeeping service does (it starts the cameras that are set enabled).
+    private static async Task WaitUntil(Func<bool> condition, int ms = 10000, bool housekeeping = false)
     {
-        for (int waited = 0; !condition() && waited < ms; waited += 50)
-            await Task.Delay(50);
+        for (int waited = 0; !condition() && waited < ms; waited += 100)
+        {
+            if (housekeeping)
+                await HousekeepingService.Instance.TickAllAsync(CancellationToken.None);
+            await Task.Delay(100);
+        }
         Assert.True(condition());
     }
 
@@ -132,26 +163,99 @@ public class WebRTCTests
             v.Pc.close();
     }
 
-    [Fact]
-    public async Task LiveViewOfACameraSendsH264Pictures()
+    // A camera playing a video file (grey with a white square moving) of the program's own
+    // writer, four seconds long, over and over.
+    private static Camera PlayingCamera()
     {
-        FFmpegHelper.Init();
-        var cam = await AddCamera(2, "/tmp/none.mp4");
-        var v = await Viewer.Connect();
-        string layout = "{\"mode\":\"grid\",\"objects\":[{\"ot\":2,\"oid\":" + cam.ObjectID + ",\"position\":1}]}";
+        var path = Path.Combine(Path.GetTempPath(), $"rtctest-{Guid.NewGuid():N}.mkv");
+        var writer = new MediaWriter("Generic", "WebRTCTests");
+        writer.Open(path, 320, 240, AVCodecID.AV_CODEC_ID_H264, 5, AVCodecID.AV_CODEC_ID_NONE, 8);
+        for (int i = 0; i < 100; i++)
+        {
+            using var frame = Processing.CreateMat(new Size(320, 240), new Bgr(150, 150, 150));
+            Processing.FillRectangle(frame, new Rectangle(Math.Abs(i * 8 % 400 - 200), 60, 120, 120), new Bgr(255, 255, 255));
+            writer.WriteFrame(frame, 0, i * System.Diagnostics.Stopwatch.Frequency / 25);
+        }
+        writer.Close();
+        var media = new ConfigurationData.configurationDirectory
+        {
+            ID = Statics.Conf.MediaDirectories.Max(d => d.ID) + 1,
+            Entry = Path.Combine(Path.GetTempPath(), $"rtctest-{Guid.NewGuid():N}") + Path.DirectorySeparatorChar
+        };
+        Statics.Conf.MediaDirectories.Add(media);
+        var cam = Statics.NewCamera(DeviceTypesVideo.File);
+        cam.CameraObject.settings.directoryIndex = media.ID;
+        cam.CameraObject.settings.substream = path;
+        cam.CameraObject.settings.loopfile = true;
+        cam.Enable();
+        return cam;
+    }
 
-        var player = await RTCServer.AddStream(v.Session, layout, 320, 240, null, false, false);
+    // Mean brightness (luma) of the last picture the viewer decodes from the H.264 it got.
+    private static unsafe double MeanLuma(List<byte[]> pictures)
+    {
+        var codec = ffmpeg.avcodec_find_decoder(AVCodecID.AV_CODEC_ID_H264);
+        var ctx = ffmpeg.avcodec_alloc_context3(codec);
+        ffmpeg.avcodec_open2(ctx, codec, null);
+        var packet = ffmpeg.av_packet_alloc();
+        var frame = ffmpeg.av_frame_alloc();
+        double mean = -1;
+        lock (pictures)
+        {
+            foreach (var p in pictures)
+            {
+                fixed (byte* data = p)
+                {
+                    packet->data = data;
+                    packet->size = p.Length;
+                    ffmpeg.avcodec_send_packet(ctx, packet);
+                }
+                while (ffmpeg.avcodec_receive_frame(ctx, frame) == 0)
+                {
+                    long sum = 0;
+                    for (int y = 0; y < frame->height; y++)
+                        for (int x = 0; x < frame->width; x++)
+                            sum += frame->data[0][y * frame->linesize[0] + x];
+                    mean = sum / (double)(frame->width * frame->height);
+                }
+            }
+        }
+        ffmpeg.av_frame_free(&frame);
+        packet->data = null;
+        ffmpeg.av_packet_free(&packet);
+        ffmpeg.avcodec_free_context(&ctx);
+        return mean;
+    }
 
-        Assert.NotNull(player);
-        await WaitUntil(() => v.KeyFrames >= 1 && v.VideoFrames >= 5);
-        await WaitUntil(() => v.Session.Connection.EncoderStatistics.Width == 320);
-        v.Pc.close();
+    [Fact]
+    public async Task LiveViewOfACameraSendsItsPictureAsH264()
+    {
+        var cam = PlayingCamera();
+        try
+        {
+            var v = await Viewer.Connect();
+            string layout = "{\"mode\":\"grid\",\"objects\":[{\"ot\":2,\"oid\":" + cam.ObjectID + ",\"position\":1}]}";
+
+            var player = await RTCServer.AddStream(v.Session, layout, 320, 240, null, false, false);
+
+            Assert.NotNull(player);
+            await WaitUntil(() => v.KeyFrames >= 1 && v.VideoFrames >= 5);
+            // the camera's grey picture fills the view, not the dark background of the session
+            await WaitUntil(() => MeanLuma(v.Pictures) > 100, 20000, housekeeping: true);
+            await WaitUntil(() => v.Session.Connection.EncoderStatistics.Width == 320);
+            v.Pc.close();
+        }
+        finally
+        {
+            cam.Disable();
+            Statics.Controls.Remove(cam);
+            cam.Dispose();
+        }
     }
 
     [Fact]
     public async Task ViewersH264LevelCapsTheStreamSize()
     {
-        FFmpegHelper.Init();
         var cam = await AddCamera(2, "/tmp/none.mp4");
         // level 3.0 decodes frames of up to 1620 macroblocks (720x576)
         var v = await Viewer.Connect(maxH264Profile: "42e01e");
