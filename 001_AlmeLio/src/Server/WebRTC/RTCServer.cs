@@ -155,6 +155,8 @@ namespace AlmeLio.Server.WebRTC
                 session.User = new RTCSession.UserInfo { UserName = user ?? "" };
                 session.AccessMask = accessMask;
                 session.isLocal = IsLocalAddress(ip);
+                if (!string.IsNullOrEmpty(from))
+                    session.Connection.OnIceCandidate += (mid, mline, candidate) => SendCandidate(id, from, mid, mline, candidate);
 
                 string answer = await session.Connection.ProcessOffer(sdp).ConfigureAwait(false);
                 if (answer == null)
@@ -164,7 +166,6 @@ namespace AlmeLio.Server.WebRTC
                 }
                 if (!string.IsNullOrEmpty(from))
                 {
-                    session.Connection.OnIceCandidate += (mid, mline, candidate) => SendCandidate(id, from, mid, mline, candidate);
                     await CommsFlow.Send(new JsonObject
                     {
                         ["action"] = JsonValue.Create("answer"),
