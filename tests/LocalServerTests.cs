@@ -9,8 +9,9 @@ using Xunit;
 
 namespace Tests;
 
-// The web server's gate: who counts as local and who gets in. One class, as it changes the
-// shared configuration's accounts and proxy settings.
+// The web server's gate: who counts as local and who gets in. In the shared collection, as it
+// changes the shared configuration's accounts and proxy settings.
+[Collection("Statics")]
 public class LocalServerTests : IDisposable
 {
     private readonly List<configurationUser> _users = Statics.Conf.Users;
