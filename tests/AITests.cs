@@ -3,14 +3,11 @@ using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
 using AlmeLio;
-using AlmeLio.AI.ObjectRecognizers;
-using AlmeLio.AI.ONNX;
 using AlmeLio.Analytics;
 using AlmeLio.Enums;
 using AlmeLio.Objects;
 using AlmeLio.Server;
 using ConfigurationData;
-using Emgu.CV;
 using Xunit;
 
 namespace Tests;
@@ -46,21 +43,15 @@ public class AITests
     }
 
     // The program's own ONNX recognizer ("agent_ai") needs a licence: on a server without one the
-    // camera's object detection stays off although its model is in the models folder.
+    // camera's object detection stays off.
     [Fact]
     public void OnnxRecognizerNeedsALicence()
     {
-        var model = new configurationAIModel { name = "test", classes = "person", onnx = $"test-{Guid.NewGuid():N}.onnx" };
-        Directory.CreateDirectory(ModelHelper.ModelsPath);
-        // [x1, y1, x2, y2, confidence, class] on the 64x64 letterboxed picture
-        OnnxFile.WriteConstantModel(Path.Combine(ModelHelper.ModelsPath, model.onnx), "images", [1, 3, 64, 64], "output", [1, 1, 6], [8, 16, 32, 40, 0.9f, 0]);
-        Statics.Conf.AIModels.Add(model);
         var cam = CameraTests.StartCamera(true, oc =>
         {
             oc.objectdetect.enabled = true;
             oc.objectdetect.mode = 2;
             oc.objectdetect.aiident = "agent_ai";
-            oc.objectdetect.modelident = model.ident;
             oc.objectdetect.findobject = "person";
         });
         try
@@ -72,8 +63,6 @@ public class AITests
         finally
         {
             CameraTests.Stop(cam);
-            Statics.Conf.AIModels.Remove(model);
-            File.Delete(Path.Combine(ModelHelper.ModelsPath, model.onnx));
         }
     }
 

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using AlmeLio;
 using AlmeLio.Enums;
 using AlmeLio.FFmpegHelpers;
@@ -19,15 +18,6 @@ namespace Tests;
 [Collection("Statics")]
 public class AudioStreamTests
 {
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     // A WAV stream of a 440 Hz tone at 16 kHz, sent in real time (100 ms every 100 ms) until the
     // reader leaves.
     private static async Task ServeTone(HttpListener source)
@@ -61,7 +51,7 @@ public class AudioStreamTests
     [Fact]
     public async Task MicrophoneAudioIsServedAsTheChosenFormat()
     {
-        int sourcePort = FreePort(), port = FreePort();
+        int sourcePort = HttpStandIn.FreePort(), port = HttpStandIn.FreePort();
         using var source = new HttpListener();
         source.Prefixes.Add($"http://127.0.0.1:{sourcePort}/");
         source.Start();

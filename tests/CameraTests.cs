@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Net;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using AlmeLio;
@@ -182,10 +181,7 @@ public class CameraTests
     [Fact]
     public void DeliversFramesFromALocalMjpegStream()
     {
-        var port = new TcpListener(IPAddress.Loopback, 0);
-        port.Start();
-        int p = ((IPEndPoint)port.LocalEndpoint).Port;
-        port.Stop();
+        int p = HttpStandIn.FreePort();
         using var server = new HttpListener();
         server.Prefixes.Add($"http://127.0.0.1:{p}/");
         server.Start();

@@ -14,19 +14,10 @@ namespace Tests;
 /// </summary>
 public class DiscoveryTests
 {
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     [Fact]
     public async Task CameraScanFindsTheCamerasSnapshotAddress()
     {
-        int port = FreePort();
+        int port = HttpStandIn.FreePort();
         using var camera = new HttpListener();
         camera.Prefixes.Add($"http://127.0.0.1:{port}/");
         camera.Start();

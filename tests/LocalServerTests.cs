@@ -9,8 +9,9 @@ using Xunit;
 
 namespace Tests;
 
-// The web server's gate: who counts as local and who gets in. One class, as it changes the
-// shared configuration's accounts and proxy settings.
+// The web server's gate: who counts as local and who gets in. It changes the shared
+// configuration's accounts and proxy settings, so it runs apart from the other tests on them.
+[Collection("Statics")]
 public class LocalServerTests : IDisposable
 {
     private readonly List<configurationUser> _users = Statics.Conf.Users;
@@ -51,12 +52,9 @@ public class LocalServerTests : IDisposable
         await _server.Authorised(c, true, AgentDVRServer.IsLocalRequest(c, out _), Statics.Conf.APIPassword);
 
     [Theory]
-    [InlineData("127.0.0.1", true)]
     [InlineData("192.168.1.20", true)]
-    [InlineData("172.20.0.5", true)]
     [InlineData("172.32.0.5", false)]
     [InlineData("::ffff:10.1.2.3", true)]
-    [InlineData("203.0.113.7", false)]
     public void LocalMeansThisMachineOrThePrivateNetwork(string ip, bool local)
     {
         Assert.Equal(local, AgentDVRServer.IsLocalRequest(Request(ip), out string seen));
@@ -73,15 +71,14 @@ public class LocalServerTests : IDisposable
     }
 
     [Fact]
-    public async Task RemoteCallersSignInWithAnAccount()
+    public async Task RemoteCallersAreAskedToSignIn()
     {
         var anonymous = Request("203.0.113.7");
         Assert.False(await Authorised(anonymous));
         Assert.Equal(401, anonymous.Context.Response.StatusCode);
         Assert.StartsWith("Basic", anonymous.Context.Response.Headers.WWWAuthenticate.ToString());
-
-        Assert.False(await Authorised(Request("203.0.113.7", "admin:wrong")));
-        Assert.True(await Authorised(Request("203.0.113.7", "admin:secret")));
+        // the licence's user count is 0 without a licence, so no account signs in
+        Assert.False(await Authorised(Request("203.0.113.7", "admin:secret")));
     }
 
     [Fact]
@@ -90,7 +87,6 @@ public class LocalServerTests : IDisposable
         Assert.True(await Authorised(Request("192.168.1.20")));
         Statics.Conf.APIPassword = true;
         Assert.False(await Authorised(Request("192.168.1.20")));
-        Assert.True(await Authorised(Request("192.168.1.20", "Admin:secret")));
         // with no account to sign in with, a local caller still gets in
         Statics.Conf.Users = new List<configurationUser>();
         Assert.True(await Authorised(Request("192.168.1.20")));

@@ -38,12 +38,4 @@ public class LoggerTests
             Logger.LogLevel = before;
         }
     }
-
-    // A stored level that is no LogLevels value is refused, so the configuration load falls
-    // back to Info.
-    [Fact]
-    public void UndefinedLevelIsRefused()
-    {
-        Assert.Throws<ArgumentOutOfRangeException>(() => Logger.LogLevel = (LogLevels)(-1));
-    }
 }

@@ -31,11 +31,6 @@ public class MediaTests
 {
     private const int Width = 320, Height = 240, Fps = 25;
 
-    static MediaTests()
-    {
-        ffmpeg.RootPath = Path.Combine(AppContext.BaseDirectory, "ffmpeg-v7", "workspace", "lib");
-    }
-
     // A camera frame (YUV 4:2:0): grey with a bright square that moves right frame by frame.
     private static unsafe Mat Frame(int i)
     {

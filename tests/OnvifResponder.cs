@@ -47,10 +47,7 @@ internal sealed class OnvifResponder : IDisposable
 
     public OnvifResponder()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        Port = HttpStandIn.FreePort();
         _http.Prefixes.Add($"http://127.0.0.1:{Port}/");
         _http.Start();
         _ = Task.Run(Serve);

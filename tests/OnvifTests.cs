@@ -29,20 +29,6 @@ public class OnvifTests
 {
     private static readonly XNamespace Tt = "http://www.onvif.org/ver10/schema";
 
-    // Waits with the devices' housekeeping ticking, as the program's housekeeping service does.
-    private static bool WaitFor(Func<bool> done, int seconds = 20)
-    {
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (DateTime.UtcNow < until)
-        {
-            if (done())
-                return true;
-            AlmeLio.Utilities.HousekeepingService.Instance.TickAllAsync(CancellationToken.None).Wait();
-            Thread.Sleep(100);
-        }
-        return done();
-    }
-
     // A camera of the responder, as the ONVIF set-up leaves it: its device address and login,
     // ONVIF PTZ.
     private static Camera OnvifCamera(OnvifResponder device, Action<objectsCamera> setup = null)
@@ -62,7 +48,7 @@ public class OnvifTests
         if (cam.IsEnabled)
         {
             cam.Disable();
-            WaitFor(() => !cam.IsEnabled, 10);
+            CameraTests.WaitFor(() => !cam.IsEnabled, 10);
         }
         Statics.Controls.Remove(cam);
         cam.Dispose();
@@ -154,7 +140,7 @@ public class OnvifTests
 
             Assert.Contains(cam.PTZ.PTZCommands, c => c.Name == "Front door");
             cam.PTZ.Command("Front door");
-            Assert.True(WaitFor(() => device.Received("GotoPreset").Any(r => r.Elements().Any(e => e.Name.LocalName == "PresetToken" && e.Value == "2"))));
+            Assert.True(CameraTests.WaitFor(() => device.Received("GotoPreset").Any(r => r.Elements().Any(e => e.Name.LocalName == "PresetToken" && e.Value == "2"))));
             Assert.Equal("Front door", cam.PTZ.ActivePreset);
         }
         finally
@@ -212,10 +198,10 @@ public class OnvifTests
         try
         {
             cam.Enable();
-            Assert.True(WaitFor(() => device.Received("PullMessages").Any(), 30));
+            Assert.True(CameraTests.WaitFor(() => device.Received("PullMessages").Any(), 30));
             Assert.Equal(0, cam.AlertCount);
             device.QueueMotion(true);
-            Assert.True(WaitFor(() => cam.AlertCount > 0, 30));
+            Assert.True(CameraTests.WaitFor(() => cam.AlertCount > 0, 30));
         }
         finally
         {

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -82,22 +81,13 @@ public sealed class ProgramTests : IDisposable
         return (p.ExitCode, output.Result);
     }
 
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     [DllImport("libc", SetLastError = true)]
     private static extern int kill(int pid, int sig);
 
     [Fact]
     public async Task StartsServesTheApiAndTheServerRootAndStopsOnSigterm()
     {
-        int port = FreePort();
+        int port = HttpStandIn.FreePort();
         WriteConfig(new JsonObject { ["ServerPort"] = port });
         string root = Path.Combine(_dir, "Media", "WebServerRoot");
         Directory.CreateDirectory(root);

@@ -50,14 +50,15 @@ public class RTCConnectionTests
             lock (Pictures)
                 return Pictures.Count(HasIdr);
         }
+    }
 
-        private static bool HasIdr(byte[] frame)
-        {
-            for (int i = 0; i + 3 < frame.Length; i++)
-                if (frame[i] == 0 && frame[i + 1] == 0 && frame[i + 2] == 1 && (frame[i + 3] & 0x1F) == 5)
-                    return true;
-            return false;
-        }
+    // an H.264 Annex B picture holding an IDR slice (NAL type 5)
+    internal static bool HasIdr(byte[] frame)
+    {
+        for (int i = 0; i + 3 < frame.Length; i++)
+            if (frame[i] == 0 && frame[i + 1] == 0 && frame[i + 2] == 1 && (frame[i + 3] & 0x1F) == 5)
+                return true;
+        return false;
     }
 
     // A YUV420P picture as the live view hands it over: the three planes in one buffer.

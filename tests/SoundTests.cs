@@ -45,10 +45,7 @@ public class SoundTests
     {
         var format = new WaveFormat(11025, 16, 1);
         byte[] wav = Wav(format, 0.5);
-        var port = new TcpListener(IPAddress.Loopback, 0);
-        port.Start();
-        int p = ((IPEndPoint)port.LocalEndpoint).Port;
-        port.Stop();
+        int p = HttpStandIn.FreePort();
         using var server = new HttpListener();
         server.Prefixes.Add($"http://127.0.0.1:{p}/");
         server.Start();

@@ -6,12 +6,10 @@ using System.Text.Json.Nodes;
 using System.Drawing;
 using AlmeLio;
 using AlmeLio.Enums;
-using AlmeLio.FFmpegHelpers;
 using AlmeLio.Objects;
 using AlmeLio.RealTime;
 using AlmeLio.Server;
 using AlmeLio.Server.WebRTC;
-using AlmeLio.SQL;
 using AlmeLio.Utilities;
 using AlmeLio.YUVTools;
 using Emgu.CV.Structure;
@@ -30,19 +28,6 @@ namespace Tests;
 [Collection("Statics")]
 public class WebRTCTests
 {
-    // The program finds FFmpeg in its search paths (here the libraries copied beside the tests)
-    // and opens its file database before the devices start.
-    static WebRTCTests()
-    {
-        if (!FindFFmpegBase.Found)
-            FFmpegHelper.Init();
-        if (AgentDatabase.Database == null)
-        {
-            AgentDatabase.Init();
-            AgentDatabase.Database = AgentDatabase.CreateAsync(Path.Combine(Path.GetTempPath(), $"rtctest-{Guid.NewGuid():N}.db3")).GetAwaiter().GetResult();
-        }
-    }
-
     private sealed class Viewer
     {
         public readonly RTCPeerConnection Pc = new RTCPeerConnection();
@@ -65,7 +50,7 @@ public class WebRTCTests
                 Interlocked.Increment(ref v.VideoFrames);
                 lock (v.Pictures)
                     v.Pictures.Add(frame);
-                if (HasIdr(frame))
+                if (RTCConnectionTests.HasIdr(frame))
                     Interlocked.Increment(ref v.KeyFrames);
             };
             var offer = v.Pc.createOffer();
@@ -78,15 +63,6 @@ public class WebRTCTests
 
         public bool Got(string handler, string msg = null) =>
             Events.Any(e => e["handler"]?.ToString() == handler && (msg == null || e["msg"]?.ToString() == msg));
-
-        // an H.264 Annex B picture holding an IDR slice (NAL type 5)
-        private static bool HasIdr(byte[] frame)
-        {
-            for (int i = 0; i + 3 < frame.Length; i++)
-                if (frame[i] == 0 && frame[i + 1] == 0 && frame[i + 2] == 1 && (frame[i + 3] & 0x1F) == 5)
-                    return true;
-            return false;
-        }
     }
 
     // With housekeeping, the devices' housekeeping ticks meanwhile, as the program's

@@ -196,9 +196,7 @@ namespace AlmeLio.LocalServer
             ip = addr.ToString();
             if (addr.AddressFamily == AddressFamily.InterNetworkV6)
                 return IPAddress.IsLoopback(addr) || addr.IsIPv6LinkLocal || addr.IsIPv6SiteLocal || addr.IsIPv6UniqueLocal;
-            // loopback and the private and link-local ranges
-            byte[] b = addr.GetAddressBytes();
-            return b[0] == 127 || b[0] == 10 || (b[0] == 172 && (b[1] & 0xF0) == 16) || (b[0] == 192 && b[1] == 168) || (b[0] == 169 && b[1] == 254);
+            return !PublicIPFinder.IsPublicIPAddress(addr);
         }
 
         private static bool IsTrustedProxy(IPAddress addr)
@@ -291,8 +289,8 @@ namespace AlmeLio.LocalServer
             }
 
             IsLocalRequest(context, out string ip);
-            // Accounts past the licence's user count are not signed in; the first (admin) one always is.
-            configurationUser user = (Statics.Conf.Users ?? new List<configurationUser>()).Take(Math.Max(1, Statics.MaxUsers))
+            // Accounts past the licence's user count are not signed in.
+            configurationUser user = (Statics.Conf.Users ?? new List<configurationUser>()).Take(Statics.MaxUsers)
                 .FirstOrDefault(u => !u.isLDAP && !u.isOAUTH && u.username.Equals(username, StringComparison.OrdinalIgnoreCase) && PasswordMatches(u, password));
             if (user == null && Statics.Conf.LDAP?.Enable == true)
             {

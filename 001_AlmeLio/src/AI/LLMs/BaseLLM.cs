@@ -208,7 +208,7 @@ namespace AlmeLio.AI.LLMs
         protected abstract AIResult ParseResponse(string jsonString, Mat frame);
 
         private static readonly Dictionary<string, HttpClient> _clients = new Dictionary<string, HttpClient>();
-        private static readonly Dictionary<string, string> _lastApiKeys = new Dictionary<string, string>();
-        private static readonly System.Threading.Lock _clientLock = new();
+        internal static readonly Dictionary<string, string> _lastApiKeys = new Dictionary<string, string>();
+        internal static readonly System.Threading.Lock _clientLock = new();
     }
 }

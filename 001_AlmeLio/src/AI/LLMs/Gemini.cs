@@ -16,9 +16,6 @@ namespace AlmeLio.AI.LLMs
     /// </summary>
     internal class Gemini : BaseLLM
     {
-        private static HttpClient _client;
-        private static readonly object _clientLock = new object();
-
         public override string Name => "Gemini";
 
         /// <summary>
@@ -35,22 +32,8 @@ namespace AlmeLio.AI.LLMs
         /// </summary>
         public static void Reset()
         {
-            lock (_clientLock)
-            {
-                _client?.Dispose();
-                _client = null;
-            }
-        }
-
-        /// <summary>
-        /// One client for every Gemini request, kept until <see cref="Reset"/>.
-        /// </summary>
-        protected override HttpClient GetHttpClient()
-        {
-            lock (_clientLock)
-            {
-                return _client ??= CreateHttpClient();
-            }
+            using var scope = _clientLock.EnterScope();
+            _lastApiKeys.Remove(nameof(Gemini));
         }
 
         protected override HttpClient CreateHttpClient()

@@ -1,3 +1,4 @@
+using AlmeLio.Utilities.Discovery;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,7 +31,7 @@ namespace AlmeLio.Onvif
         {
             if (address.AddressFamily != AddressFamily.InterNetwork || IPAddress.IsLoopback(address))
                 return;
-            uint a = ToUInt(address);
+            uint a = NetworkScanner.ToUInt(address);
             using (_lock.EnterScope())
             {
                 _answeredHosts.Add(a);
@@ -57,7 +58,7 @@ namespace AlmeLio.Onvif
                 {
                     if (ua.Address.AddressFamily != AddressFamily.InterNetwork)
                         continue;
-                    uint a = ToUInt(ua.Address);
+                    uint a = NetworkScanner.ToUInt(ua.Address);
                     own.Add(a);
                     (tunnel ? nets : multicastNets).Add(a & 0xFFFFFF00);
                 }
@@ -75,14 +76,14 @@ namespace AlmeLio.Onvif
                         for (uint host = 1; host < 255 && result.Count < max; host++)
                         {
                             if (!own.Contains(net | host))
-                                result.Add(FromUInt(net | host));
+                                result.Add(NetworkScanner.FromUInt(net | host));
                         }
                     }
                 }
                 else
                 {
                     foreach (uint a in _answeredHosts.Where(h => nets.Contains(h & 0xFFFFFF00)).OrderBy(h => h).Take(max))
-                        result.Add(FromUInt(a));
+                        result.Add(NetworkScanner.FromUInt(a));
                 }
             }
             return result;
@@ -97,7 +98,7 @@ namespace AlmeLio.Onvif
         {
             using (_lock.EnterScope())
             {
-                foreach (var subnet in candidates.GroupBy(c => ToUInt(c) & 0xFFFFFF00))
+                foreach (var subnet in candidates.GroupBy(c => NetworkScanner.ToUInt(c) & 0xFFFFFF00))
                 {
                     bool any = false;
                     foreach (var c in subnet)
@@ -105,7 +106,7 @@ namespace AlmeLio.Onvif
                         if (answered.Contains(c.ToString()))
                             any = true;
                         else
-                            _answeredHosts.Remove(ToUInt(c));
+                            _answeredHosts.Remove(NetworkScanner.ToUInt(c));
                     }
                     // A light probe covers only a few hosts of a subnet, so only a full sweep
                     // (all 254 hosts) can show a subnet silent.
@@ -118,14 +119,5 @@ namespace AlmeLio.Onvif
                 }
             }
         }
-
-        private static uint ToUInt(IPAddress a)
-        {
-            var b = a.GetAddressBytes();
-            return ((uint)b[0] << 24) | ((uint)b[1] << 16) | ((uint)b[2] << 8) | b[3];
-        }
-
-        private static IPAddress FromUInt(uint a) =>
-            new IPAddress(new[] { (byte)(a >> 24), (byte)(a >> 16), (byte)(a >> 8), (byte)a });
     }
 }

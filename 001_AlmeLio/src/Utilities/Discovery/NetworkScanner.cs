@@ -206,13 +206,13 @@ namespace AlmeLio.Utilities.Discovery
             return new ConfigurationData.device { hostname = hostname, ipaddress = host.ToString(), port = port, webserver = server };
         }
 
-        private static uint ToUInt(IPAddress address)
+        internal static uint ToUInt(IPAddress address)
         {
             byte[] b = address.GetAddressBytes();
             return (uint)(b[0] << 24 | b[1] << 16 | b[2] << 8 | b[3]);
         }
 
-        private static IPAddress FromUInt(uint a)
+        internal static IPAddress FromUInt(uint a)
         {
             return new IPAddress(new[] { (byte)(a >> 24), (byte)(a >> 16), (byte)(a >> 8), (byte)a });
         }
