@@ -6,7 +6,6 @@ using AlmeLio;
 using AlmeLio.Cloud;
 using AlmeLio.MQTT;
 using AlmeLio.Objects;
-using AlmeLio.Server;
 using AlmeLio.Utilities;
 using ConfigurationData;
 using MQTTnet;
@@ -31,10 +30,9 @@ public class IntegrationsTests
 
     private static async Task<IAgentControl> AddCamera(string name)
     {
-        var added = JsonNode.Parse(await JsonProcessor.LoadJson(0, 0, "en", "adddevice", "adddevice&ot=2&sourceTypeID=2", ""))!;
-        var io = Statics.GetControl(2, (int)added["ID"]!);
-        ((objectsCamera)io.DataObject).name = name;
-        return io;
+        var cam = await JsonProcessorTests.AddCamera();
+        cam.CameraObject.name = name;
+        return cam;
     }
 
     private static string Recording(IAgentControl io, string name)

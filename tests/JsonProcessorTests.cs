@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using AlmeLio;
+using AlmeLio.Objects;
 using AlmeLio.Server;
 using Xunit;
 
@@ -25,18 +26,19 @@ public class JsonProcessorTests
         return new JsonObject { ["ident"] = ident, ["sections"] = new JsonArray(new JsonObject { ["items"] = list }) }.ToJsonString();
     }
 
-    private static async Task<int> AddCamera()
+    // A camera added as the add-device form adds one (source type 2).
+    internal static async Task<Camera> AddCamera()
     {
         var added = await Run("adddevice", "&ot=2&sourceTypeID=2");
         Assert.Equal("editsource", added["actionResult"]!.ToString());
         Assert.Equal(2, (int)added["typeID"]!);
-        return (int)added["ID"]!;
+        return (Camera)Statics.GetControl(2, (int)added["ID"]!);
     }
 
     [Fact]
     public async Task AddedCameraIsInTheObjectList()
     {
-        int id = await AddCamera();
+        int id = (await AddCamera()).ObjectID;
         var list = (await Run("loadobjects")).AsArray();
         Assert.Contains(list, o => (int)o!["typeID"]! == 2 && (int)o["id"]! == id);
     }
@@ -44,7 +46,7 @@ public class JsonProcessorTests
     [Fact]
     public async Task CameraSettingsFormSavesIntoItsConfiguration()
     {
-        int id = await AddCamera();
+        int id = (await AddCamera()).ObjectID;
         var saved = await Run("editcamera", data: Form(id.ToString(), ("name", "Porch"), ("settings.substream", "/tmp/porch.mp4"), ("recorder.filename", "porch")), oid: id, ot: 2);
         Assert.Equal("ok", saved["actionResult"]!.ToString());
         var config = await Run("getobject", $"&ot=2&oid={id}", oid: id, ot: 2);
@@ -55,7 +57,7 @@ public class JsonProcessorTests
     [Fact]
     public async Task CameraWithoutASourceIsNotSaved()
     {
-        int id = await AddCamera();
+        int id = (await AddCamera()).ObjectID;
         var saved = await Run("editcamera", data: Form(id.ToString(), ("settings.substream", ""), ("recorder.filename", "x")), oid: id, ot: 2);
         Assert.NotNull(saved["error"]);
     }
@@ -71,7 +73,7 @@ public class JsonProcessorTests
     [Fact]
     public async Task NewScheduleEntryIsStored()
     {
-        int id = await AddCamera();
+        int id = (await AddCamera()).ObjectID;
         int before = Statics.Schedule.Count(s => s.objectid == id && s.objecttypeid == 2);
         await Run("editschedule", data: Form("new", ("time", 480), ("daysofweek", "1,2,3")), oid: id, ot: 2);
         var entries = Statics.Schedule.Where(s => s.objectid == id && s.objecttypeid == 2).ToList();

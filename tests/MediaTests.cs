@@ -2,13 +2,10 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Net;
 using System.Net.Sockets;
-using System.Text.Json.Nodes;
 using AlmeLio;
 using AlmeLio.FFmpegHelpers;
 using AlmeLio.Imaging;
-using AlmeLio.Objects;
 using AlmeLio.RealTime;
-using AlmeLio.Server;
 using AlmeLio.Sources.Audio.streams;
 using AlmeLio.SQL;
 using AlmeLio.Talk;
@@ -70,13 +67,6 @@ public class MediaTests
 
     private static string TempFile(string ext) => Path.Combine(Path.GetTempPath(), "media-" + Guid.NewGuid().ToString("N") + ext);
 
-    private static async Task<Camera> AddCamera()
-    {
-        string reply = await JsonProcessor.LoadJson(0, 0, "en", "adddevice", "adddevice&ot=2&sourceTypeID=2", "");
-        int id = (int)JsonNode.Parse(reply)!["ID"]!;
-        return (Camera)Statics.GetControl(2, id);
-    }
-
     [Fact]
     public unsafe void RecordingReadsBackWithItsStreamsAndDuration()
     {
@@ -122,7 +112,7 @@ public class MediaTests
     [Fact]
     public async Task ContactSheetOfARecording()
     {
-        var cam = await AddCamera();
+        var cam = await JsonProcessorTests.AddCamera();
         Directory.CreateDirectory(cam.Folder);
         string name = "sheet-" + Guid.NewGuid().ToString("N") + ".mp4";
         var writer = Record(new MediaWriter(cam, true), cam.Folder + name, 75);
@@ -195,7 +185,7 @@ public class MediaTests
     {
         using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         listener.Client.ReceiveTimeout = 5000;
-        var cam = await AddCamera();
+        var cam = await JsonProcessorTests.AddCamera();
         var settings = cam.CameraObject.settings;
         settings.audiomodel = "RTP";
         settings.rtpaddress = "127.0.0.1:" + ((IPEndPoint)listener.Client.LocalEndPoint!).Port;

@@ -1,11 +1,8 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Text.Json.Nodes;
 using AlmeLio;
 using AlmeLio.Enums;
-using AlmeLio.Objects;
-using AlmeLio.Server;
 using AlmeLio.Sources;
 using AlmeLio.Sources.Audio;
 using AlmeLio.Sources.Audio.streams;
@@ -116,8 +113,7 @@ public class SoundTests
     {
         using var speaker = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         speaker.Client.ReceiveTimeout = 1500;
-        string reply = await JsonProcessor.LoadJson(0, 0, "en", "adddevice", "adddevice&ot=2&sourceTypeID=2", "");
-        var cam = (Camera)Statics.GetControl(2, (int)JsonNode.Parse(reply)!["ID"]!);
+        var cam = await JsonProcessorTests.AddCamera();
         var settings = cam.CameraObject.settings;
         settings.audiomodel = "RTP";
         settings.rtpaddress = "127.0.0.1:" + ((IPEndPoint)speaker.Client.LocalEndPoint!).Port;

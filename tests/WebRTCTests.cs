@@ -3,16 +3,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Drawing;
 using AlmeLio;
-using AlmeLio.Enums;
 using AlmeLio.Objects;
-using AlmeLio.RealTime;
-using AlmeLio.Server;
 using AlmeLio.Server.WebRTC;
 using AlmeLio.Utilities;
-using AlmeLio.YUVTools;
-using Emgu.CV.Structure;
 using FFmpeg.AutoGen;
 using SIPSorcery.Net;
 using SIPSorceryMedia.Abstractions;
@@ -78,11 +72,10 @@ public class WebRTCTests
         Assert.True(condition());
     }
 
-    private static async Task<Camera> AddCamera(int sourceType, string source)
+    private static async Task<Camera> AddCamera()
     {
-        var added = JsonNode.Parse(await JsonProcessor.LoadJson(0, 0, "en", "adddevice", "adddevice&ot=2&sourceTypeID=" + sourceType, ""));
-        var cam = (Camera)Statics.GetControl(2, (int)added!["ID"]!);
-        cam.CameraObject.settings.substream = source;
+        var cam = await JsonProcessorTests.AddCamera();
+        cam.CameraObject.settings.substream = "/tmp/none.mp4";
         return cam;
     }
 
@@ -122,7 +115,7 @@ public class WebRTCTests
     [Fact]
     public async Task DeviceEventReachesOnlySessionsAllowedToSeeTheDevice()
     {
-        var cam = await AddCamera(2, "/tmp/none.mp4");
+        var cam = await AddCamera();
         cam.CameraObject.settings.accessgroups = "Porch";
         var admin = await Viewer.Connect();
         var porch = await Viewer.Connect(accessMask: "porch,yard");
@@ -137,34 +130,6 @@ public class WebRTCTests
 
         foreach (var v in new[] { admin, porch, garage })
             v.Pc.close();
-    }
-
-    // A camera playing a video file (grey with a white square moving) of the program's own
-    // writer, four seconds long, over and over.
-    private static Camera PlayingCamera()
-    {
-        var path = Path.Combine(Path.GetTempPath(), $"rtctest-{Guid.NewGuid():N}.mkv");
-        var writer = new MediaWriter("Generic", "WebRTCTests");
-        writer.Open(path, 320, 240, AVCodecID.AV_CODEC_ID_H264, 5, AVCodecID.AV_CODEC_ID_NONE, 8);
-        for (int i = 0; i < 100; i++)
-        {
-            using var frame = Processing.CreateMat(new Size(320, 240), new Bgr(150, 150, 150));
-            Processing.FillRectangle(frame, new Rectangle(Math.Abs(i * 8 % 400 - 200), 60, 120, 120), new Bgr(255, 255, 255));
-            writer.WriteFrame(frame, 0, i * System.Diagnostics.Stopwatch.Frequency / 25);
-        }
-        writer.Close();
-        var media = new ConfigurationData.configurationDirectory
-        {
-            ID = Statics.Conf.MediaDirectories.Max(d => d.ID) + 1,
-            Entry = Path.Combine(Path.GetTempPath(), $"rtctest-{Guid.NewGuid():N}") + Path.DirectorySeparatorChar
-        };
-        Statics.Conf.MediaDirectories.Add(media);
-        var cam = Statics.NewCamera(DeviceTypesVideo.File);
-        cam.CameraObject.settings.directoryIndex = media.ID;
-        cam.CameraObject.settings.substream = path;
-        cam.CameraObject.settings.loopfile = true;
-        cam.Enable();
-        return cam;
     }
 
     // Mean brightness (luma) of the last picture the viewer decodes from the H.264 it got.
@@ -206,7 +171,7 @@ public class WebRTCTests
     [Fact]
     public async Task LiveViewOfACameraSendsItsPictureAsH264()
     {
-        var cam = PlayingCamera();
+        var cam = CameraTests.StartCamera(true);
         try
         {
             var v = await Viewer.Connect();
@@ -223,16 +188,14 @@ public class WebRTCTests
         }
         finally
         {
-            cam.Disable();
-            Statics.Controls.Remove(cam);
-            cam.Dispose();
+            CameraTests.Stop(cam);
         }
     }
 
     [Fact]
     public async Task ViewersH264LevelCapsTheStreamSize()
     {
-        var cam = await AddCamera(2, "/tmp/none.mp4");
+        var cam = await AddCamera();
         // level 3.0 decodes frames of up to 1620 macroblocks (720x576)
         var v = await Viewer.Connect(maxH264Profile: "42e01e");
         string layout = "{\"objects\":[{\"ot\":2,\"oid\":" + cam.ObjectID + "}]}";
@@ -251,7 +214,7 @@ public class WebRTCTests
     {
         using var rtp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         int port = ((IPEndPoint)rtp.Client.LocalEndPoint!).Port;
-        var cam = await AddCamera(2, "/tmp/none.mp4");
+        var cam = await AddCamera();
         cam.CameraObject.settings.audiomodel = "RTP";
         cam.CameraObject.settings.rtpaddress = "rtp://127.0.0.1:" + port;
         var v = await Viewer.Connect();

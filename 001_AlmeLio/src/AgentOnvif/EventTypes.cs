@@ -23,29 +23,22 @@ public class ReferenceParametersType
     public XmlElement[] Any { get; set; }
 }
 
-/// <summary>A topic such as tns1:RuleEngine/CellMotionDetector/Motion, with its dialect.</summary>
+/// <summary>A topic such as tns1:RuleEngine/CellMotionDetector/Motion.</summary>
 [XmlType(Namespace = "http://docs.oasis-open.org/wsn/b-2")]
 public class TopicExpressionType
 {
     [XmlText]
     [XmlAnyElement]
     public XmlNode[] Any { get; set; }
-
-    [XmlAttribute(DataType = "anyURI")]
-    public string Dialect { get; set; }
 }
 
 /// <summary>The filter of a pull-point subscription; none is set, so every event is pulled.</summary>
 [XmlType(Namespace = "http://docs.oasis-open.org/wsn/b-2")]
 public class FilterType
 {
-    [XmlAnyElement]
-    public XmlElement[] Any { get; set; }
 }
 
 [XmlType(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/events/wsdl")]
 public class CreatePullPointSubscriptionSubscriptionPolicy
 {
-    [XmlAnyElement]
-    public XmlElement[] Any { get; set; }
 }

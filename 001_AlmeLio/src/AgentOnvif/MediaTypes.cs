@@ -14,8 +14,6 @@ public class Profile
     [XmlAttribute]
     public string token { get; set; }
 
-    public string Name { get; set; }
-
     public VideoSourceConfiguration VideoSourceConfiguration { get; set; }
 
     public VideoEncoderConfiguration VideoEncoderConfiguration { get; set; }
@@ -24,9 +22,6 @@ public class Profile
 [XmlType(Namespace = "http://www.onvif.org/ver10/schema")]
 public class VideoSourceConfiguration
 {
-    [XmlAttribute]
-    public string token { get; set; }
-
     public string SourceToken { get; set; }
 }
 
@@ -34,9 +29,6 @@ public class VideoSourceConfiguration
 [XmlType(Namespace = "http://www.onvif.org/ver10/schema")]
 public class VideoEncoderConfiguration
 {
-    [XmlAttribute]
-    public string token { get; set; }
-
     public VideoResolution Resolution { get; set; }
 }
 
@@ -48,13 +40,10 @@ public class VideoResolution
     public int Height { get; set; }
 }
 
+/// <summary>An audio decoder configuration; that the device lists one is all that is read.</summary>
 [XmlType(Namespace = "http://www.onvif.org/ver10/schema")]
 public class AudioDecoderConfiguration
 {
-    [XmlAttribute]
-    public string token { get; set; }
-
-    public string Name { get; set; }
 }
 
 /// <summary>The stream asked for in GetStreamUri (Media ver10), in schema order.</summary>
@@ -103,8 +92,6 @@ public class MediaProfile
 {
     [XmlAttribute]
     public string token { get; set; }
-
-    public string Name { get; set; }
 
     public ConfigurationSet Configurations { get; set; }
 }

@@ -11,10 +11,6 @@ public class PTZConfiguration
     [XmlAttribute]
     public string token { get; set; }
 
-    public string Name { get; set; }
-
-    public string NodeToken { get; set; }
-
     /// <summary>An xs:duration such as "PT5S", kept as text.</summary>
     public string DefaultPTZTimeout { get; set; }
 }
@@ -72,9 +68,6 @@ public class FloatRange
 [XmlType(Namespace = "http://www.onvif.org/ver10/schema")]
 public class PTZNode
 {
-    [XmlAttribute]
-    public string token { get; set; }
-
     [XmlElement("AuxiliaryCommands")]
     public string[] AuxiliaryCommands { get; set; }
 }
