@@ -9,8 +9,8 @@ using Xunit;
 
 namespace Tests;
 
-// The web server's gate: who counts as local and who gets in. It changes the shared
-// configuration's accounts and proxy settings, so it runs apart from the other tests on them.
+// The web server's gate: who counts as local and who gets in. In the shared collection, as it
+// changes the shared configuration's accounts and proxy settings.
 [Collection("Statics")]
 public class LocalServerTests : IDisposable
 {
