@@ -106,18 +106,6 @@ internal sealed class HttpStandIn : IDisposable
         return b.Length;
     }
 
-    public async Task<byte[]> WaitForFile(string path, TimeSpan timeout)
-    {
-        var until = DateTime.UtcNow + timeout;
-        while (DateTime.UtcNow < until)
-        {
-            if (Files.TryGetValue(path, out var data))
-                return data;
-            await Task.Delay(100);
-        }
-        return null;
-    }
-
     public static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
@@ -195,18 +183,6 @@ internal sealed class SmtpStandIn : IDisposable
                     await writer.WriteLineAsync("250 OK");
             }
         }
-    }
-
-    public async Task<(List<string> To, string Data)?> WaitForMessage(TimeSpan timeout)
-    {
-        var until = DateTime.UtcNow + timeout;
-        while (DateTime.UtcNow < until)
-        {
-            if (Messages.TryDequeue(out var m))
-                return m;
-            await Task.Delay(100);
-        }
-        return null;
     }
 
     public void Dispose() => _listener.Stop();

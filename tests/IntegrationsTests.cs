@@ -112,8 +112,9 @@ public class IntegrationsTests
 
         CloudGateway.Upload(io, file, "en", out bool queued);
         Assert.True(queued);
-        var uploaded = await dav.WaitForFile("/remote.php/dav/files/agent/Agent/video/Porch/porch_1.mp4", Wait);
-        Assert.Equal(File.ReadAllBytes(file), uploaded);
+        string remote = "/remote.php/dav/files/agent/Agent/video/Porch/porch_1.mp4";
+        Assert.True(await Until(() => dav.Files.ContainsKey(remote)));
+        Assert.Equal(File.ReadAllBytes(file), dav.Files[remote]);
         Assert.Contains("/remote.php/dav/files/agent/Agent/video/Porch", dav.Folders);
     }
 
@@ -137,8 +138,9 @@ public class IntegrationsTests
 
         CloudGateway.Upload(io, file, "en", out bool queued);
         Assert.True(queued);
-        var uploaded = await s3.WaitForFile("/recordings/Agent/video/Drive/drive_1.mp4", Wait);
-        Assert.Equal(File.ReadAllBytes(file), uploaded);
+        string remote = "/recordings/Agent/video/Drive/drive_1.mp4";
+        Assert.True(await Until(() => s3.Files.ContainsKey(remote)));
+        Assert.Equal(File.ReadAllBytes(file), s3.Files[remote]);
     }
 
     // An alert of a camera with an e-mail action sends the mail through the SMTP server of the
@@ -163,10 +165,10 @@ public class IntegrationsTests
         try
         {
             Assert.True(await io.DoAlert("alert"));
-            var mail = await smtp.WaitForMessage(Wait);
-            Assert.NotNull(mail);
-            Assert.Equal(new List<string> { "owner@localhost" }, mail.Value.To);
-            Assert.Contains("Subject: Alert at Gate", mail.Value.Data);
+            Assert.True(await Until(() => !smtp.Messages.IsEmpty));
+            var mail = Assert.Single(smtp.Messages);
+            Assert.Equal(new List<string> { "owner@localhost" }, mail.To);
+            Assert.Contains("Subject: Alert at Gate", mail.Data);
         }
         finally
         {
