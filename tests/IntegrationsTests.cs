@@ -6,7 +6,6 @@ using AlmeLio;
 using AlmeLio.Cloud;
 using AlmeLio.MQTT;
 using AlmeLio.Objects;
-using AlmeLio.Server;
 using AlmeLio.Utilities;
 using ConfigurationData;
 using MQTTnet;
@@ -31,10 +30,9 @@ public class IntegrationsTests
 
     private static async Task<IAgentControl> AddCamera(string name)
     {
-        var added = JsonNode.Parse(await JsonProcessor.LoadJson(0, 0, "en", "adddevice", "adddevice&ot=2&sourceTypeID=2", ""))!;
-        var io = Statics.GetControl(2, (int)added["ID"]!);
-        ((objectsCamera)io.DataObject).name = name;
-        return io;
+        var cam = await JsonProcessorTests.AddCamera();
+        cam.CameraObject.name = name;
+        return cam;
     }
 
     private static string Recording(IAgentControl io, string name)
@@ -114,8 +112,9 @@ public class IntegrationsTests
 
         CloudGateway.Upload(io, file, "en", out bool queued);
         Assert.True(queued);
-        var uploaded = await dav.WaitForFile("/remote.php/dav/files/agent/Agent/video/Porch/porch_1.mp4", Wait);
-        Assert.Equal(File.ReadAllBytes(file), uploaded);
+        string remote = "/remote.php/dav/files/agent/Agent/video/Porch/porch_1.mp4";
+        Assert.True(await Until(() => dav.Files.ContainsKey(remote)));
+        Assert.Equal(File.ReadAllBytes(file), dav.Files[remote]);
         Assert.Contains("/remote.php/dav/files/agent/Agent/video/Porch", dav.Folders);
     }
 
@@ -139,8 +138,9 @@ public class IntegrationsTests
 
         CloudGateway.Upload(io, file, "en", out bool queued);
         Assert.True(queued);
-        var uploaded = await s3.WaitForFile("/recordings/Agent/video/Drive/drive_1.mp4", Wait);
-        Assert.Equal(File.ReadAllBytes(file), uploaded);
+        string remote = "/recordings/Agent/video/Drive/drive_1.mp4";
+        Assert.True(await Until(() => s3.Files.ContainsKey(remote)));
+        Assert.Equal(File.ReadAllBytes(file), s3.Files[remote]);
     }
 
     // An alert of a camera with an e-mail action sends the mail through the SMTP server of the
@@ -165,10 +165,10 @@ public class IntegrationsTests
         try
         {
             Assert.True(await io.DoAlert("alert"));
-            var mail = await smtp.WaitForMessage(Wait);
-            Assert.NotNull(mail);
-            Assert.Equal(new List<string> { "owner@localhost" }, mail.Value.To);
-            Assert.Contains("Subject: Alert at Gate", mail.Value.Data);
+            Assert.True(await Until(() => !smtp.Messages.IsEmpty));
+            var mail = Assert.Single(smtp.Messages);
+            Assert.Equal(new List<string> { "owner@localhost" }, mail.To);
+            Assert.Contains("Subject: Alert at Gate", mail.Data);
         }
         finally
         {
