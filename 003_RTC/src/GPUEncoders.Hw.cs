@@ -12,12 +12,11 @@ internal static partial class GPUEncoders
     /// </summary>
     public static unsafe AVFrame* ConfigureEncoder(AVCodecContext* ctx, string hwName, out AVHWDeviceType hwType)
     {
-        // Looked up by name: the Rockchip MPP device type exists only in the FFmpeg builds that
-        // carry it.
+        // Looked up by name: the RKMPP device type exists only in the FFmpeg builds that carry it.
         hwType = ffmpeg.av_hwdevice_find_type_by_name(hwName.ToLowerInvariant());
         if (hwType == AVHWDeviceType.AV_HWDEVICE_TYPE_NONE)
             throw new NotSupportedException(hwName + " hardware is not supported by this FFmpeg build");
-        // Rockchip MPP surfaces are DRM PRIME frames.
+        // RKMPP surfaces are DRM PRIME frames.
         AVPixelFormat surfaceFormat = hwType switch
         {
             AVHWDeviceType.AV_HWDEVICE_TYPE_QSV => AVPixelFormat.AV_PIX_FMT_QSV,

@@ -1,5 +1,6 @@
 using System;
 using System.Buffers.Binary;
+using NAudio.Codecs;
 using SIPSorceryMedia.Abstractions;
 
 namespace RTC
@@ -71,49 +72,8 @@ namespace RTC
             var payload = new byte[SamplesPerPacket];
             bool alaw = _audioFormat == (int)SDPWellKnownMediaFormatsEnum.PCMA;
             for (int i = 0; i < SamplesPerPacket; i++)
-                payload[i] = alaw ? LinearToALaw(_packetSamples[i]) : LinearToMuLaw(_packetSamples[i]);
+                payload[i] = alaw ? ALawEncoder.LinearToALawSample(_packetSamples[i]) : MuLawEncoder.LinearToMuLawSample(_packetSamples[i]);
             _pc.SendAudio(SamplesPerPacket, payload);
-        }
-
-        /// <summary>ITU-T G.711 A-law of one 16-bit sample.</summary>
-        private static byte LinearToALaw(short sample)
-        {
-            int pcm = sample >> 3; // 13-bit magnitude range
-            int mask;
-            if (pcm >= 0)
-                mask = 0xD5;
-            else
-            {
-                mask = 0x55;
-                pcm = -pcm - 1;
-            }
-            int segment = 0;
-            for (int limit = 0x1F; segment < 8 && pcm > limit; limit = (limit << 1) | 1)
-                segment++;
-            if (segment >= 8)
-                return (byte)(0x7F ^ mask);
-            int value = segment << 4;
-            value |= segment < 2 ? (pcm >> 1) & 0x0F : (pcm >> segment) & 0x0F;
-            return (byte)(value ^ mask);
-        }
-
-        /// <summary>ITU-T G.711 mu-law of one 16-bit sample.</summary>
-        private static byte LinearToMuLaw(short sample)
-        {
-            const int bias = 0x84;
-            int pcm = sample;
-            int mask = 0xFF;
-            if (pcm < 0)
-            {
-                pcm = -pcm;
-                mask = 0x7F;
-            }
-            pcm = Math.Min(pcm, 32635) + bias;
-            int segment = 0;
-            for (int v = pcm >> 7; v > 1 && segment < 7; v >>= 1)
-                segment++;
-            int value = (segment << 4) | ((pcm >> (segment + 3)) & 0x0F);
-            return (byte)(value ^ mask);
         }
     }
 }

@@ -5,7 +5,7 @@ using System.Text;
 
 namespace CoreOSC
 {
-    /// <summary>An OSC address pattern such as "/OBSBOT/WebCam/General/SetZoom".</summary>
+    /// <summary>An OSC address pattern such as "/device/zoom".</summary>
     public readonly struct Address
     {
         public Address(string value)
@@ -14,8 +14,6 @@ namespace CoreOSC
         }
 
         public string Value { get; }
-
-        public override string ToString() => Value;
     }
 
     public class OscMessage
@@ -31,10 +29,9 @@ namespace CoreOSC
         public IEnumerable<object> Arguments { get; }
 
         /// <summary>
-        /// The message as sent on the wire: the address and the type tag string (',' and one tag
+        /// The message as sent on the wire: the address and the type tag string (',' and one 'i'
         /// per argument), each zero-terminated and padded to a multiple of 4 bytes, then the
-        /// arguments: 'i' int32 and 'f' float32 big-endian, 's' a padded string, 'b' a blob (int32
-        /// size, bytes, padding).
+        /// arguments as big-endian int32 (the only type the callers send).
         /// </summary>
         internal byte[] ToBytes()
         {
@@ -48,22 +45,8 @@ namespace CoreOSC
                         tags.Append('i');
                         AddInt(data, i);
                         break;
-                    case float f:
-                        tags.Append('f');
-                        AddInt(data, BitConverter.SingleToInt32Bits(f));
-                        break;
-                    case string s:
-                        tags.Append('s');
-                        AddString(data, s);
-                        break;
-                    case byte[] b:
-                        tags.Append('b');
-                        AddInt(data, b.Length);
-                        data.AddRange(b);
-                        Pad(data);
-                        break;
                     default:
-                        throw new ArgumentException("OSC 1.0 has no type for an argument of type " + (arg?.GetType().Name ?? "null"));
+                        throw new ArgumentException("Only int32 arguments are sent, not " + (arg?.GetType().Name ?? "null"));
                 }
             }
 

@@ -5,7 +5,6 @@ namespace Emgu.CV.CvEnum
     /// <summary>Element depth of a Mat (CV_8U ...).</summary>
     public enum DepthType
     {
-        Default = -1,
         Cv8U = 0,
         Cv32F = 5,
         Cv64F = 6
@@ -85,11 +84,5 @@ namespace Emgu.CV.CvEnum
     public enum Warp
     {
         Default = 0
-    }
-
-    /// <summary>cv::LineTypes.</summary>
-    public enum LineType
-    {
-        EightConnected = 8
     }
 }

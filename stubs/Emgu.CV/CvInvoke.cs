@@ -40,38 +40,36 @@ namespace Emgu.CV
             Cv2.Flip(s, d, (OpenCvSharp.FlipMode)flipType);
         }
 
-        public static void Add(IInputArray src1, IInputArray src2, IOutputArray dst, IInputArray mask = null, DepthType dtype = DepthType.Default)
+        public static void Add(IInputArray src1, IInputArray src2, IOutputArray dst)
         {
             using var s1 = src1.GetInputArray();
             using var s2 = src2.GetInputArray();
             using var d = dst.GetOutputArray();
-            using var m = mask?.GetInputArray();
-            Cv2.Add(s1, s2, d, m, (int)dtype);
+            Cv2.Add(s1, s2, d);
         }
 
-        public static void Subtract(IInputArray src1, IInputArray src2, IOutputArray dst, IInputArray mask = null, DepthType dtype = DepthType.Default)
+        public static void Subtract(IInputArray src1, IInputArray src2, IOutputArray dst)
         {
             using var s1 = src1.GetInputArray();
             using var s2 = src2.GetInputArray();
             using var d = dst.GetOutputArray();
-            using var m = mask?.GetInputArray();
-            Cv2.Subtract(s1, s2, d, m, (int)dtype);
+            Cv2.Subtract(s1, s2, d);
         }
 
-        public static void Multiply(IInputArray src1, IInputArray src2, IOutputArray dst, double scale = 1, DepthType dtype = DepthType.Default)
+        public static void Multiply(IInputArray src1, IInputArray src2, IOutputArray dst)
         {
             using var s1 = src1.GetInputArray();
             using var s2 = src2.GetInputArray();
             using var d = dst.GetOutputArray();
-            Cv2.Multiply(s1, s2, d, scale, (int)dtype);
+            Cv2.Multiply(s1, s2, d);
         }
 
-        public static void Divide(IInputArray src1, IInputArray src2, IOutputArray dst, double scale = 1, DepthType dtype = DepthType.Default)
+        public static void Divide(IInputArray src1, IInputArray src2, IOutputArray dst)
         {
             using var s1 = src1.GetInputArray();
             using var s2 = src2.GetInputArray();
             using var d = dst.GetOutputArray();
-            Cv2.Divide(s1, s2, d, scale, dtype == DepthType.Default ? null : (int)dtype);
+            Cv2.Divide(s1, s2, d);
         }
 
         public static void BitwiseAnd(IInputArray src1, IInputArray src2, IOutputArray dst, IInputArray mask = null)
@@ -171,10 +169,10 @@ namespace Emgu.CV
         public static Rectangle BoundingRectangle(VectorOfPoint points) => Cv2.BoundingRect(points.Points).ToDrawing();
 
         /// <summary>Draws a rectangle; a negative thickness fills it.</summary>
-        public static void Rectangle(IInputOutputArray img, Rectangle rect, MCvScalar color, int thickness = 1, LineType lineType = LineType.EightConnected, int shift = 0)
+        public static void Rectangle(IInputOutputArray img, Rectangle rect, MCvScalar color, int thickness = 1)
         {
             using var d = img.GetInputOutputArray();
-            Cv2.Rectangle(d, rect.ToCv(), color.ToScalar(), thickness, (OpenCvSharp.LineTypes)lineType, shift);
+            Cv2.Rectangle(d, rect.ToCv(), color.ToScalar(), thickness);
         }
 
         public static Mat GetStructuringElement(MorphShapes shape, Size ksize, Point anchor)

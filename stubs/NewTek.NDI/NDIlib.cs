@@ -1,8 +1,6 @@
 // Stand-in for the NDI SDK's .NET wrapper (namespace NewTek; not served here): a plain stand-in for
 // the device SDK. There is no NDI runtime behind it: initialize() answers false, so the program runs
 // with NDI off; no receiver can be created and no frame arrives.
-using System.Runtime.InteropServices;
-
 namespace NewTek
 {
     public static partial class NDIlib
@@ -50,19 +48,16 @@ namespace NewTek
             public int line_stride_in_bytes;
         }
 
-        /// <summary>Planar 32-bit float audio: one block of no_samples floats per channel.</summary>
         public struct audio_frame_v2_t
         {
             public int sample_rate;
             public int no_channels;
             public int no_samples;
             public IntPtr p_data;
-            public int channel_stride_in_bytes;
         }
 
         public struct audio_frame_interleaved_16s_t
         {
-            /// <summary>dB by which 16-bit full scale lies above the float reference level 1.0.</summary>
             public int reference_level;
             public IntPtr p_data;
         }
@@ -123,25 +118,9 @@ namespace NewTek
 
         public static bool recv_recording_stop(IntPtr recv) => false;
 
-        /// <summary>
-        /// Converts planar float audio to interleaved 16-bit samples at dst.p_data, full scale lying
-        /// dst.reference_level dB above the float reference 1.0.
-        /// </summary>
-        public static unsafe void util_audio_to_interleaved_16s_v2(ref audio_frame_v2_t src, ref audio_frame_interleaved_16s_t dst)
+        /// <summary>Never reached: no audio frame arrives without the runtime.</summary>
+        public static void util_audio_to_interleaved_16s_v2(ref audio_frame_v2_t src, ref audio_frame_interleaved_16s_t dst)
         {
-            if (src.p_data == IntPtr.Zero || dst.p_data == IntPtr.Zero)
-                return;
-            float scale = 32767f / MathF.Pow(10f, dst.reference_level / 20f);
-            int stride = src.channel_stride_in_bytes > 0 ? src.channel_stride_in_bytes : src.no_samples * sizeof(float);
-            var output = (short*)dst.p_data;
-            for (int s = 0; s < src.no_samples; s++)
-            {
-                for (int c = 0; c < src.no_channels; c++)
-                {
-                    float v = ((float*)((byte*)src.p_data + c * stride))[s] * scale;
-                    output[s * src.no_channels + c] = (short)Math.Clamp(MathF.Round(v), short.MinValue, short.MaxValue);
-                }
-            }
         }
     }
 }

@@ -12,7 +12,6 @@ namespace Rtsp.Messages
     /// <summary>Interleaved binary data ('$', channel, 16-bit length, payload).</summary>
     public class RtspData : RtspChunk
     {
-        public int Channel { get; set; }
     }
 
     public abstract class RtspMessage : RtspChunk

@@ -142,7 +142,7 @@ namespace Rtsp
                         input.ReadExactly(head);
                         var data = new byte[BinaryPrimitives.ReadUInt16BigEndian(head.AsSpan(1))];
                         input.ReadExactly(data);
-                        DataReceived?.Invoke(this, new RtspChunkEventArgs(new RtspData { Channel = head[0], Data = data }));
+                        DataReceived?.Invoke(this, new RtspChunkEventArgs(new RtspData { Data = data }));
                         continue;
                     }
                     if (first == '\r' || first == '\n')

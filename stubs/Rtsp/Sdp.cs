@@ -35,14 +35,11 @@ namespace Rtsp.Sdp
 
     public class Media
     {
+        /// <summary>The media types the talk client tells apart; any other is unknown.</summary>
         public enum MediaTypes
         {
             unknown,
             audio,
-            video,
-            text,
-            application,
-            message,
         }
 
         public MediaTypes MediaType { get; set; }

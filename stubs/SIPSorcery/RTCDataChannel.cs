@@ -31,7 +31,6 @@ namespace SIPSorcery.Net
         public RTCDataChannelState readyState { get; private set; } = RTCDataChannelState.connecting;
 
         public event OnDataChannelMessageDelegate onmessage;
-        public event Action onopen;
         public event Action onclose;
 
         internal RTCDataChannel(string label)
@@ -66,7 +65,6 @@ namespace SIPSorcery.Net
                 return;
             _remote = remote;
             readyState = RTCDataChannelState.open;
-            onopen?.Invoke();
         }
 
         private void Deliver(DataChannelPayloadProtocols protocol, byte[] data)

@@ -12,7 +12,6 @@ namespace SIPSorcery.Net
 
     public class TWCCPacketStatus
     {
-        public ushort SequenceNumber { get; set; }
         public TWCCPacketStatusType Status { get; set; }
 
         /// <summary>Receive delta in microseconds; null for a packet that was not received.</summary>

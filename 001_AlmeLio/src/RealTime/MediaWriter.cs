@@ -537,16 +537,9 @@ namespace AlmeLio.RealTime
             _swrContext = swr;
             Throw("SWR_INIT", ffmpeg.swr_init(swr));
 
-            // Encoders that take any frame size (PCM) get 20 ms frames.
-            _audioFrameSize = c->frame_size > 0 ? c->frame_size : Math.Max(1, c->sample_rate / 50);
+            _audioFrame = AllocAudioFrame(c, true);
+            _audioFrameSize = _audioFrame->nb_samples;
             _fifo = ffmpeg.av_audio_fifo_alloc(c->sample_fmt, c->ch_layout.nb_channels, _audioFrameSize * 4);
-
-            _audioFrame = ffmpeg.av_frame_alloc();
-            _audioFrame->format = (int)c->sample_fmt;
-            _audioFrame->sample_rate = c->sample_rate;
-            _audioFrame->nb_samples = _audioFrameSize;
-            Throw("CHANNEL_LAYOUT", ffmpeg.av_channel_layout_copy(&_audioFrame->ch_layout, &c->ch_layout));
-            Throw("FRAME_BUFFER", ffmpeg.av_frame_get_buffer(_audioFrame, 0));
         }
     }
 }

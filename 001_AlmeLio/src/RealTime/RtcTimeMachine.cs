@@ -204,10 +204,7 @@ public class RtcTimeMachine : Compositor, IRTCTimeMachine
    private async Task ProcessAll(long ticks)
    {
       foreach (var config in _configs)
-      {
-         if (!config.Finished)
-            await config.ProcessNext(ticks).ConfigureAwait(false);
-      }
+         await config.ProcessNext(ticks).ConfigureAwait(false);
    }
 
    /// <summary>A tick is skipped while the last one still runs, so the recordings are read in order.</summary>

@@ -44,11 +44,7 @@ namespace AlmeLio.Sources
             _throttler = new FrameThrottler(TargetFrameRate);
         }
 
-        protected VideoBase(string name) : this(name, name)
-        {
-        }
-
-        protected VideoBase(string name, string classType) : base(name, classType)
+        protected VideoBase(string name) : base(name, name)
         {
             rtspModes = ["tcp", "udp"];
             _throttler = new FrameThrottler(TargetFrameRate);

@@ -4,7 +4,7 @@ using System.Buffers.Binary;
 namespace AlmeLio.Talk;
 
 /// <summary>
-/// IMA (DVI) ADPCM encoder for mono 16-bit PCM in the block layout the Reolink talk stream
+/// IMA (DVI) ADPCM encoder for mono 16-bit PCM in the block layout TalkReolink's talk stream
 /// uses: a 4-byte header (first sample as little-endian int16, step index, zero) followed by
 /// 4-bit codes, two per byte, low nibble first. The step index carries over from block to block.
 /// </summary>

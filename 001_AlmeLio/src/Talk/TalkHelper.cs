@@ -6,8 +6,8 @@ namespace AlmeLio.Talk
 {
     /// <summary>
     /// Picks the talk target for a camera from its audio model setting. The model names the
-    /// Talk class (HikVision for TalkHikVision, ONVIF for the ONVIF back channel and so on);
-    /// None, an empty model and models without a class give no target.
+    /// Talk class without its "Talk" prefix (any case, spaces and dashes ignored); None, an
+    /// empty model and models without a class give no target.
     /// </summary>
     public static class TalkHelper
     {

@@ -177,13 +177,8 @@ internal unsafe class TalkOnvif : TalkBase
         if (ffmpeg.avcodec_open2(_codecContext, codec, null) < 0)
             throw new ApplicationException("ONVIF talk: could not open encoder for " + codecId);
 
-        _samplesPerFrame = _codecContext->frame_size > 0 ? _codecContext->frame_size : sampleRate / 50;
-        _frame = ffmpeg.av_frame_alloc();
-        _frame->format = (int)_codecContext->sample_fmt;
-        _frame->sample_rate = sampleRate;
-        _frame->nb_samples = _samplesPerFrame;
-        ffmpeg.av_channel_layout_copy(&_frame->ch_layout, &_codecContext->ch_layout);
-        ffmpeg.av_frame_get_buffer(_frame, 0);
+        _frame = RealTime.FFmpegBase.AllocAudioFrame(_codecContext, true);
+        _samplesPerFrame = _frame->nb_samples;
         _packet = ffmpeg.av_packet_alloc();
 
         SwrContext* swr = null;

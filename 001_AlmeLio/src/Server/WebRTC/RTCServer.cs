@@ -152,7 +152,6 @@ namespace AlmeLio.Server.WebRTC
             {
                 var session = NewSession(id, ice, maxH264Profile);
                 session.Username = user ?? "";
-                session.User = new RTCSession.UserInfo { UserName = user ?? "" };
                 session.AccessMask = accessMask;
                 session.isLocal = IsLocalAddress(ip);
                 if (!string.IsNullOrEmpty(from))
@@ -191,8 +190,8 @@ namespace AlmeLio.Server.WebRTC
         }
 
         /// <summary>
-        /// Answers an Alexa offer: the session shows the camera named by the endpoint id, and the
-        /// answer is written into the prepared reply (dOut) and sent to the comms server.
+        /// Answers a voice assistant's offer: the session shows the camera named by the endpoint id,
+        /// and the answer is written into the prepared reply (dOut) and sent to the comms server.
         /// </summary>
         public static async Task ProcessAlexa(Guid id, string ice, string sdp, JsonObject dOut)
         {
@@ -203,10 +202,10 @@ namespace AlmeLio.Server.WebRTC
                 string digits = new string(endpointId.Reverse().TakeWhile(char.IsDigit).Reverse().ToArray());
                 if (!int.TryParse(digits, out int oid))
                 {
-                    Logger.LogError("Alexa: no camera in endpoint " + endpointId);
+                    Logger.LogError("Voice assistant: no camera in endpoint " + endpointId);
                     return;
                 }
-                string answer = await AnswerForCamera(id, ice, sdp, oid, "Alexa").ConfigureAwait(false);
+                string answer = await AnswerForCamera(id, ice, sdp, oid, "Voice assistant").ConfigureAwait(false);
                 if (answer == null)
                     return;
                 evt["payload"]["answer"]["value"] = JsonValue.Create(answer);
@@ -218,12 +217,12 @@ namespace AlmeLio.Server.WebRTC
             }
         }
 
-        /// <summary>Answers a Google Home offer for camera oid and sends the answer to the comms server.</summary>
+        /// <summary>Answers a smart display's offer for camera oid and sends the answer to the comms server.</summary>
         public static async Task ProcessGoogleHome(Guid id, int oid, string ice, string sdp)
         {
             try
             {
-                string answer = await AnswerForCamera(id, ice, sdp, oid, "Google Home").ConfigureAwait(false);
+                string answer = await AnswerForCamera(id, ice, sdp, oid, "Smart display").ConfigureAwait(false);
                 if (answer == null)
                     return;
                 await CommsFlow.Send(new JsonObject
@@ -333,7 +332,6 @@ namespace AlmeLio.Server.WebRTC
             }
             var session = NewSession(id, ice, "");
             session.Username = user;
-            session.User = new RTCSession.UserInfo { UserName = user };
             string answer = await session.Connection.ProcessOffer(sdp).ConfigureAwait(false);
             if (answer == null)
             {

@@ -13,14 +13,6 @@ namespace AlmeLio.Server.WebRTC
     {
         public delegate void BinaryMessageEventHandler(string channel, ReadOnlySpan<byte> data);
 
-        /// <summary>
-        /// The signed-in user of a session; an empty user name means no sign-in.
-        /// </summary>
-        public class UserInfo
-        {
-            public string UserName = "";
-        }
-
         private Talker? _talker;
         private string _talkChannel = "";
         private int _talkOid = -1;
@@ -42,8 +34,6 @@ namespace AlmeLio.Server.WebRTC
         /// Comma list of the access groups the viewer may see; null for an admin, who sees all.
         /// </summary>
         public string? AccessMask { get; set; }
-
-        public UserInfo User { get; set; } = new UserInfo();
 
         public string Username { get; set; } = "";
 
