@@ -144,8 +144,6 @@ namespace SIPSorcery.Net
         private uint _videoTimestamp, _audioTimestamp;
         private static readonly IPEndPoint _endPoint = new IPEndPoint(IPAddress.Loopback, 9);
 
-        public RTCConfiguration Configuration { get; }
-
         public RTCPeerConnectionState connectionState { get; private set; } = RTCPeerConnectionState.@new;
 
         public event Action<RTCPeerConnectionState> onconnectionstatechange;
@@ -160,9 +158,9 @@ namespace SIPSorcery.Net
         /// <summary>Never raised: no RTCP runs here.</summary>
         public event Action<IPEndPoint, SDPMediaTypesEnum, RTCPCompoundPacket> OnReceiveReport;
 
+        /// <summary>The configuration's ICE servers go unused: no ICE agent runs here.</summary>
         public RTCPeerConnection(RTCConfiguration configuration = null)
         {
-            Configuration = configuration;
             _byUfrag[_ufrag] = this;
         }
 
