@@ -394,9 +394,6 @@ namespace AlmeLio
         /// <summary>True without a valid licence: the licensed features (AI, users, large streams) stay off.</summary>
         public static bool Restricted => !LicenseValid;
 
-        /// <summary>True when no paid licence is in force.</summary>
-        public static bool FreeLicense => Restricted;
-
         /// <summary>The stream size the licence allows ("HD", "2K", "4K"); empty without one.</summary>
         public static string MaxRes { get; private set; } = "";
 
@@ -590,9 +587,8 @@ namespace AlmeLio
                 return;
             foreach (var c in Controls)
             {
-                string ag = c is Camera cam ? cam.CameraObject.settings.accessgroups : (c as Microphone)?.MicrophoneObject.settings.accessgroups;
                 var own = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                AddGroups(own, ag);
+                AddGroups(own, c.AccessGroups);
                 if (own.Overlaps(wanted))
                     c.Alerts = arm;
             }

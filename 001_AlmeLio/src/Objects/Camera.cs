@@ -23,7 +23,6 @@ namespace AlmeLio.Objects;
 /// </summary>
 public partial class Camera : AgentControlBase, IAgentControl, IDisposable, IAsyncTickable
 {
-    public static Supports[] SupportedPluginTypes = [Supports.Video];
     public ConfigurationData.objectsCamera CameraObject;
 
     public Camera(ConfigurationData.objectsCamera c)
@@ -189,12 +188,6 @@ public partial class Camera : AgentControlBase, IAgentControl, IDisposable, IAsy
     {
         get => CameraObject.settings.mqttpush;
         set => CameraObject.settings.mqttpush = value;
-    }
-
-    public bool GeoFenceEvents
-    {
-        get => CameraObject.settings.geofenceevents;
-        set => CameraObject.settings.geofenceevents = value;
     }
 
     /// <summary>

@@ -1315,7 +1315,7 @@ namespace AlmeLio.Onvif
         /// Parses an optional Digest parameter from a header. Handles quoted and unquoted values (e.g. <c>qop=auth</c>).
         /// Returns null if the parameter is absent.
         /// </summary>
-        private static string? GrabHeaderVarOptional(string varName, string header)
+        internal static string? GrabHeaderVarOptional(string varName, string header)
         {
             // Only the first occurrence is checked. If it sits inside a longer token such as
             // "other-qop=", the result is null even when a real "qop=" appears later.

@@ -171,7 +171,8 @@ namespace AlmeLio.Server
         private static IntPtr _cmNotifyHandle;
         private static int _notifying;
         private static int _addingDiscovered;
-        private static readonly string[] _virtualDeviceNameHints = { "virtual", "obs", "snap camera", "manycam", "xsplit", "droidcam", "splitcam", "nvidia broadcast" };
+        // Words in the names of software cameras ("dummy video device" is the loopback module's default name).
+        private static readonly string[] _virtualDeviceNameHints = { "virtual", "dummy video device" };
         private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, byte> _loggedVirtualDevices = new();
 
         private static readonly object _grabLock = new();

@@ -471,11 +471,7 @@ namespace AlmeLio.Utilities
 
         public static byte[] Gzip(string text)
         {
-            byte[] raw = Encoding.UTF8.GetBytes(text ?? "");
-            using var ms = new MemoryStream();
-            using (var gz = new GZipStream(ms, CompressionLevel.Optimal, true))
-                gz.Write(raw, 0, raw.Length);
-            return ms.ToArray();
+            return Statics.CompressBytes(text);
         }
 
         public static string Gunzip(byte[] data)
@@ -494,15 +490,10 @@ namespace AlmeLio.Utilities
             return Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(input ?? "")));
         }
 
-        /// <summary>The value of name="value" (or name=value) in an authentication header's parameters; "" when missing.</summary>
+        /// <summary>The value of name="value" (or name=value) in an authentication header's parameters; null when missing.</summary>
         public static string GrabHeaderVar(string name, string header)
         {
-            if (string.IsNullOrEmpty(header))
-                return "";
-            var m = System.Text.RegularExpressions.Regex.Match(header, @"(?:^|[\s,])" + System.Text.RegularExpressions.Regex.Escape(name) + @"\s*=\s*(?:""([^""]*)""|([^,\s]*))", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            if (!m.Success)
-                return "";
-            return m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
+            return string.IsNullOrEmpty(header) ? null : AlmeLio.Onvif.RTSPTalkClient.GrabHeaderVarOptional(name, header);
         }
 
         /// <summary>

@@ -19,8 +19,6 @@ namespace AlmeLio.Objects.Helpers
         /// </summary>
         private const int DefaultSunrise = 6 * 60, DefaultSunset = 18 * 60;
 
-        private static readonly TimeSpan MaxCatchUp = TimeSpan.FromDays(2);
-
         private readonly IAgentControl _ctrl;
         private int _lastMinute = -1;
         private int _sunDay = -1;
@@ -106,7 +104,7 @@ namespace AlmeLio.Objects.Helpers
                 if (now.DayOfYear != _sunDay)
                     UpdateSunRiseSchedule();
 
-                foreach (var en in Schedule.Where(s => s.active && s.time == minute && Runs(s, now)))
+                foreach (var en in Schedule.Where(s => s.active && s.time == minute && ServerScheduler.Runs(s, now)))
                     Apply(en, true);
             }
             catch (Exception ex)
@@ -118,7 +116,7 @@ namespace AlmeLio.Objects.Helpers
 
         /// <summary>
         /// Brings the device to the state its schedule gives it now, from today's entries up to
-        /// this minute. True when an entry switched the device on or off.
+        /// this minute. False, as no entry switches the device itself on or off.
         /// </summary>
         public Task<bool> ApplySchedule()
         {
@@ -131,13 +129,12 @@ namespace AlmeLio.Objects.Helpers
         /// </summary>
         public Task<bool> ApplySchedule(DateTime? sinceUtc)
         {
-            var switched = false;
             try
             {
                 UpdateSunRiseSchedule();
                 var now = DateTime.Now;
                 var bounded = sinceUtc.HasValue && sinceUtc.Value > DateTime.MinValue &&
-                              now.ToUniversalTime() - sinceUtc.Value < MaxCatchUp;
+                              now.ToUniversalTime() - sinceUtc.Value < ServerScheduler.MaxCatchUp;
                 var since = bounded ? sinceUtc.Value.ToLocalTime() : now.Date;
 
                 var due = new List<(DateTime at, objectsScheduleEntry en)>();
@@ -145,7 +142,7 @@ namespace AlmeLio.Objects.Helpers
                 {
                     for (var day = since.Date; day <= now.Date; day = day.AddDays(1))
                     {
-                        if (!Runs(en, day))
+                        if (!ServerScheduler.Runs(en, day))
                             continue;
                         var at = day.AddMinutes(en.time);
                         if ((bounded ? at > since : at >= since) && at <= now)
@@ -154,7 +151,7 @@ namespace AlmeLio.Objects.Helpers
                 }
 
                 foreach (var d in due.OrderBy(d => d.at))
-                    switched |= Apply(d.en, bounded);
+                    Apply(d.en, bounded);
 
                 _lastMinute = now.Hour * 60 + now.Minute;
             }
@@ -162,49 +159,25 @@ namespace AlmeLio.Objects.Helpers
             {
                 Logger.LogException(ex, _ctrl, "ApplySchedule", false);
             }
-            return Task.FromResult(switched);
-        }
-
-        private static bool Runs(objectsScheduleEntry en, DateTime day)
-        {
-            // A set date makes a one-off entry that ignores daysofweek.
-            if (en.date > DateTime.MinValue)
-                return en.date.Date == day.Date;
-            var days = (en.daysofweek ?? "").Split(',');
-            return days.Contains(((int)day.DayOfWeek).ToString(CultureInfo.InvariantCulture));
+            return Task.FromResult(false);
         }
 
         /// <summary>
-        /// Performs one entry for the device: it switches its action on or off, or runs it.
-        /// runActions is false when only states are being restored. Returns true when the entry
-        /// switched the device itself on or off, which no action entry does.
+        /// Performs one entry for the device: the server schedule switches its action on or off;
+        /// a run entry runs it on the device. runActions is false when only states are being
+        /// restored.
         /// </summary>
-        private bool Apply(objectsScheduleEntry en, bool runActions)
+        private void Apply(objectsScheduleEntry en, bool runActions)
         {
             var preset = Statics.Actions.FirstOrDefault(p => p.ident == en.parameter);
             // An entry whose parameter names no action does nothing.
             if (preset == null)
-                return false;
-            switch ((ScheduleActionTypes)en.typeid)
-            {
-                case ScheduleActionTypes.EnableAction:
-                    preset.active = true;
-                    // A per-window action starts the new window with a fresh run count.
-                    if (preset.perwindow)
-                        preset.runcount = 0;
-                    break;
-                case ScheduleActionTypes.DisableAction:
-                    preset.active = false;
-                    break;
-                case ScheduleActionTypes.RunAction:
-                case ScheduleActionTypes.RunSubRoutine:
-                case ScheduleActionTypes.RunSubRoutineBlocking:
-                    if (runActions)
-                        AlertProcessor.AlertTask(new List<objectsActionsEntry> { preset }, "", "", "", "", _ctrl, null, null, null, null);
-                    break;
-            }
+                return;
+            ServerScheduler.Apply(en, false);
+            if (runActions && (ScheduleActionTypes)en.typeid is ScheduleActionTypes.RunAction
+                    or ScheduleActionTypes.RunSubRoutine or ScheduleActionTypes.RunSubRoutineBlocking)
+                AlertProcessor.AlertTask(new List<objectsActionsEntry> { preset }, "", "", "", "", _ctrl, null, null, null, null);
             Statics.SaveObjectsSchedule();
-            return false;
         }
 
         /// <summary>

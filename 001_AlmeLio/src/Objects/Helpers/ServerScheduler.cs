@@ -17,7 +17,7 @@ namespace AlmeLio.Objects.Helpers
     {
         private static int _lastMinute = -1;
         private static int _sunDay = -1;
-        private static readonly TimeSpan MaxCatchUp = TimeSpan.FromDays(2);
+        internal static readonly TimeSpan MaxCatchUp = TimeSpan.FromDays(2);
 
         /// <summary>
         /// The deviceless schedule entries: objecttypeid=0 (none) and objectid=0.
@@ -30,7 +30,7 @@ namespace AlmeLio.Objects.Helpers
                 .ToList();
         }
 
-        private static bool Runs(objectsScheduleEntry en, DateTime day)
+        internal static bool Runs(objectsScheduleEntry en, DateTime day)
         {
             // A set date makes a one-off entry that ignores daysofweek.
             if (en.date > DateTime.MinValue)
@@ -193,7 +193,7 @@ namespace AlmeLio.Objects.Helpers
         /// Performs an entry's action when it fires: profile on/off, or runs
         /// its server action. Device-bound behaviour stays with each UI.
         /// </summary>
-        private static void Apply(objectsScheduleEntry en, bool runActions)
+        internal static void Apply(objectsScheduleEntry en, bool runActions)
         {
             var preset = Statics.Actions.FirstOrDefault(p => p.ident == en.parameter);
             // An entry whose parameter names no action does nothing.

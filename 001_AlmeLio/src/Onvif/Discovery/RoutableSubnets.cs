@@ -119,13 +119,13 @@ namespace AlmeLio.Onvif
             }
         }
 
-        private static uint ToUInt(IPAddress a)
+        internal static uint ToUInt(IPAddress a)
         {
             var b = a.GetAddressBytes();
             return ((uint)b[0] << 24) | ((uint)b[1] << 16) | ((uint)b[2] << 8) | b[3];
         }
 
-        private static IPAddress FromUInt(uint a) =>
+        internal static IPAddress FromUInt(uint a) =>
             new IPAddress(new[] { (byte)(a >> 24), (byte)(a >> 16), (byte)(a >> 8), (byte)a });
     }
 }

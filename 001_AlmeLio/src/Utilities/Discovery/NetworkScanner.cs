@@ -7,6 +7,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using AlmeLio.Onvif;
 
 namespace AlmeLio.Utilities.Discovery
 {
@@ -138,7 +139,7 @@ namespace AlmeLio.Utilities.Discovery
                 {
                     if (ua.Address.AddressFamily != AddressFamily.InterNetwork)
                         continue;
-                    uint own = ToUInt(ua.Address);
+                    uint own = RoutableSubnets.ToUInt(ua.Address);
                     if (nic.NetworkInterfaceType == NetworkInterfaceType.Loopback)
                     {
                         if (seen.Add(own))
@@ -152,7 +153,7 @@ namespace AlmeLio.Utilities.Discovery
                     for (uint a = network + 1; a < broadcast; a++)
                     {
                         if (seen.Add(a))
-                            hosts.Add(FromUInt(a));
+                            hosts.Add(RoutableSubnets.FromUInt(a));
                     }
                 }
             }
@@ -204,17 +205,6 @@ namespace AlmeLio.Utilities.Discovery
             }
 
             return new ConfigurationData.device { hostname = hostname, ipaddress = host.ToString(), port = port, webserver = server };
-        }
-
-        private static uint ToUInt(IPAddress address)
-        {
-            byte[] b = address.GetAddressBytes();
-            return (uint)(b[0] << 24 | b[1] << 16 | b[2] << 8 | b[3]);
-        }
-
-        private static IPAddress FromUInt(uint a)
-        {
-            return new IPAddress(new[] { (byte)(a >> 24), (byte)(a >> 16), (byte)(a >> 8), (byte)a });
         }
     }
 }
