@@ -128,13 +128,10 @@ namespace AlmeLio.Server
         /// </summary>
         private static string GetCommandOptionList(string template)
         {
-            var folder = Statics.AppDataPath + "Commands";
-            if (!Directory.Exists(folder))
-                return "";
-            var files = new DirectoryInfo(folder).GetFiles().OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase).ToList();
+            var files = Utilities.Helper.CommandFriendlyOptions();
             var sb = new StringBuilder();
             for (int i = 0; i < files.Count; i++)
-                sb.Append(string.Format(template, i.ToString(CultureInfo.InvariantCulture), JsonSerializer.Serialize(Path.GetFileNameWithoutExtension(files[i].Name))));
+                sb.Append(string.Format(template, i.ToString(CultureInfo.InvariantCulture), JsonSerializer.Serialize(Path.GetFileNameWithoutExtension(files[i]))));
             return sb.ToString().Trim(',');
         }
 
@@ -158,18 +155,7 @@ namespace AlmeLio.Server
         }
 
         // A byte count for people: 1536 gives "1.5 KB".
-        private static string FormatBytes(this long bytes)
-        {
-            string[] units = { "B", "KB", "MB", "GB", "TB", "PB" };
-            double v = bytes;
-            int u = 0;
-            while (Math.Abs(v) >= 1024 && u < units.Length - 1)
-            {
-                v /= 1024;
-                u++;
-            }
-            return v.ToString(u == 0 ? "0" : "0.#", CultureInfo.InvariantCulture) + " " + units[u];
-        }
+        private static string FormatBytes(this long bytes) => Statics.BytesToString(bytes);
 
         #endregion
     }

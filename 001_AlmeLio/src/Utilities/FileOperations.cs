@@ -9,19 +9,11 @@ namespace AlmeLio.Utilities
     /// </summary>
     public static class FileOperations
     {
-        /// <summary>Makes a written file readable and writable by its owner and group (not on Windows).</summary>
+        /// <summary>Makes a written file readable and writable by its owner (not on Windows).</summary>
         public static void SetFilePermissions(string path)
         {
-            if (OperatingSystem.IsWindows() || string.IsNullOrEmpty(path) || !File.Exists(path))
-                return;
-            try
-            {
-                File.SetUnixFileMode(path, File.GetUnixFileMode(path) | UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.GroupWrite);
-            }
-            catch (Exception ex)
-            {
-                Logger.LogException(ex, null, nameof(SetFilePermissions));
-            }
+            if (!string.IsNullOrEmpty(path))
+                FilePermissions.Set(Path.GetDirectoryName(path), Path.GetFileName(path), FilePermissionsType.ReadWrite);
         }
 
         /// <summary>Makes a folder readable, writable and listable by its owner and group (not on Windows).</summary>

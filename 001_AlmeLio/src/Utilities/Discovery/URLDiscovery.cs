@@ -192,37 +192,17 @@ namespace AlmeLio.Utilities.Discovery
             if (challenge.StartsWith("Basic", StringComparison.OrdinalIgnoreCase))
                 return "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(username + ":" + password));
 
-            string realm = ChallengeValue(challenge, "realm");
-            string nonce = ChallengeValue(challenge, "nonce");
-            string ha1 = Md5($"{username}:{realm}:{password}");
-            string ha2 = Md5($"DESCRIBE:{requestUri}");
+            string realm = Helper.GrabHeaderVar("realm", challenge);
+            string nonce = Helper.GrabHeaderVar("nonce", challenge);
+            string ha1 = Helper.CalculateMd5Hash($"{username}:{realm}:{password}");
+            string ha2 = Helper.CalculateMd5Hash($"DESCRIBE:{requestUri}");
             string digest = $"Digest username=\"{username}\", realm=\"{realm}\", nonce=\"{nonce}\", uri=\"{requestUri}\"";
-            if (ChallengeValue(challenge, "qop").Contains("auth", StringComparison.OrdinalIgnoreCase))
+            if ((Helper.GrabHeaderVar("qop", challenge) ?? "").Contains("auth", StringComparison.OrdinalIgnoreCase))
             {
                 string cnonce = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8));
-                return digest + $", response=\"{Md5($"{ha1}:{nonce}:00000001:{cnonce}:auth:{ha2}")}\", qop=auth, nc=00000001, cnonce=\"{cnonce}\"";
+                return digest + $", response=\"{Helper.CalculateMd5Hash($"{ha1}:{nonce}:00000001:{cnonce}:auth:{ha2}")}\", qop=auth, nc=00000001, cnonce=\"{cnonce}\"";
             }
-            return digest + $", response=\"{Md5($"{ha1}:{nonce}:{ha2}")}\"";
-        }
-
-        private static string ChallengeValue(string challenge, string name)
-        {
-            int i = challenge.IndexOf(name + "=", StringComparison.OrdinalIgnoreCase);
-            if (i < 0)
-                return "";
-            i += name.Length + 1;
-            if (i < challenge.Length && challenge[i] == '"')
-            {
-                int close = challenge.IndexOf('"', i + 1);
-                return close > i ? challenge.Substring(i + 1, close - i - 1) : challenge.Substring(i + 1);
-            }
-            int comma = challenge.IndexOf(',', i);
-            return (comma > i ? challenge.Substring(i, comma - i) : challenge.Substring(i)).Trim();
-        }
-
-        private static string Md5(string text)
-        {
-            return Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(text)));
+            return digest + $", response=\"{Helper.CalculateMd5Hash($"{ha1}:{nonce}:{ha2}")}\"";
         }
 
         public void Dispose()
