@@ -1,4 +1,3 @@
-using AlmeLio.Utilities.Discovery;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,7 +30,7 @@ namespace AlmeLio.Onvif
         {
             if (address.AddressFamily != AddressFamily.InterNetwork || IPAddress.IsLoopback(address))
                 return;
-            uint a = NetworkScanner.ToUInt(address);
+            uint a = ToUInt(address);
             using (_lock.EnterScope())
             {
                 _answeredHosts.Add(a);
@@ -58,7 +57,7 @@ namespace AlmeLio.Onvif
                 {
                     if (ua.Address.AddressFamily != AddressFamily.InterNetwork)
                         continue;
-                    uint a = NetworkScanner.ToUInt(ua.Address);
+                    uint a = ToUInt(ua.Address);
                     own.Add(a);
                     (tunnel ? nets : multicastNets).Add(a & 0xFFFFFF00);
                 }
@@ -76,14 +75,14 @@ namespace AlmeLio.Onvif
                         for (uint host = 1; host < 255 && result.Count < max; host++)
                         {
                             if (!own.Contains(net | host))
-                                result.Add(NetworkScanner.FromUInt(net | host));
+                                result.Add(FromUInt(net | host));
                         }
                     }
                 }
                 else
                 {
                     foreach (uint a in _answeredHosts.Where(h => nets.Contains(h & 0xFFFFFF00)).OrderBy(h => h).Take(max))
-                        result.Add(NetworkScanner.FromUInt(a));
+                        result.Add(FromUInt(a));
                 }
             }
             return result;
@@ -98,7 +97,7 @@ namespace AlmeLio.Onvif
         {
             using (_lock.EnterScope())
             {
-                foreach (var subnet in candidates.GroupBy(c => NetworkScanner.ToUInt(c) & 0xFFFFFF00))
+                foreach (var subnet in candidates.GroupBy(c => ToUInt(c) & 0xFFFFFF00))
                 {
                     bool any = false;
                     foreach (var c in subnet)
@@ -106,7 +105,7 @@ namespace AlmeLio.Onvif
                         if (answered.Contains(c.ToString()))
                             any = true;
                         else
-                            _answeredHosts.Remove(NetworkScanner.ToUInt(c));
+                            _answeredHosts.Remove(ToUInt(c));
                     }
                     // A light probe covers only a few hosts of a subnet, so only a full sweep
                     // (all 254 hosts) can show a subnet silent.
@@ -119,5 +118,14 @@ namespace AlmeLio.Onvif
                 }
             }
         }
+
+        internal static uint ToUInt(IPAddress a)
+        {
+            var b = a.GetAddressBytes();
+            return ((uint)b[0] << 24) | ((uint)b[1] << 16) | ((uint)b[2] << 8) | b[3];
+        }
+
+        internal static IPAddress FromUInt(uint a) =>
+            new IPAddress(new[] { (byte)(a >> 24), (byte)(a >> 16), (byte)(a >> 8), (byte)a });
     }
 }
