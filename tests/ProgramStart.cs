@@ -3,6 +3,10 @@ using AlmeLio.FFmpegHelpers;
 using AlmeLio.SQL;
 using Xunit;
 
+// The program's statics (its configuration, FFmpeg, the database) are loaded once per process, so
+// the test classes run one after another rather than racing to load them.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests;
 
 /// <summary>
