@@ -5,6 +5,7 @@ using System.Text;
 using AlmeLio;
 using AlmeLio.Enums;
 using AlmeLio.FFmpegHelpers;
+using AlmeLio.LocalServer;
 using AlmeLio.Objects;
 using AlmeLio.RealTime;
 using AlmeLio.Sources.Video;
@@ -216,6 +217,39 @@ public class CameraTests
         }
         finally
         {
+            Stop(cam);
+        }
+    }
+
+    // The web server's MJPEG stream of a camera, at the camera's own size: its grey picture
+    // fills the frame from edge to edge.
+    [Fact]
+    public async Task MjpegStreamFillsItsFrameAtTheCamerasProportions()
+    {
+        int port = HttpStandIn.FreePort();
+        var server = new AgentDVRServer();
+        var cam = StartCamera(false);
+        try
+        {
+            Assert.True(WaitFor(() => cam.LastFrameVersion > 0));
+            server.Start(port);
+            using var http = new HttpClient();
+            using var body = await http.GetStreamAsync($"http://127.0.0.1:{port}/video.mjpg?oid={cam.ObjectID}");
+            var head = new List<byte>();
+            while (!Encoding.ASCII.GetString(head.ToArray()).EndsWith("\r\n\r\n"))
+                head.Add((byte)body.ReadByte());
+            var jpeg = new byte[int.Parse(Encoding.ASCII.GetString(head.ToArray()).Split("Content-length: ")[1].Trim())];
+            await body.ReadExactlyAsync(jpeg);
+
+            using var frame = AlmeLio.Imaging.Decoder.DecodeStatic(jpeg);
+            Assert.Equal(new Size(320, 240), frame.RealSize());
+            var row = new byte[320];
+            Marshal.Copy(frame.DataPointer + 30 * frame.Step, row, 0, row.Length);
+            Assert.All(new[] { row[2], row[160], row[317] }, y => Assert.InRange(y, 110, 150));
+        }
+        finally
+        {
+            server.Stop();
             Stop(cam);
         }
     }

@@ -6,15 +6,19 @@ using System.Text;
 namespace Tests;
 
 // Local stand-ins for the servers the integrations talk to, which are not on this machine: an
-// HTTP server answering WebDAV (MKCOL, PUT) and S3 (PUT object) requests, and an SMTP listener.
+// HTTP server answering WebDAV (MKCOL, PUT), S3 (PUT object) and camera (GET) requests, and an SMTP listener.
 
-/// <summary>Keeps what is PUT to it by path; MKCOL makes a folder. Basic sign-in when a user is given.</summary>
+/// <summary>
+/// Keeps what is PUT to it by path and gives it back to a GET; MKCOL makes a folder. Basic sign-in
+/// when a user is given. Every request's path and query is kept in Requests.
+/// </summary>
 internal sealed class HttpStandIn : IDisposable
 {
     private readonly HttpListener _listener = new();
     private readonly string _user, _password;
     public readonly ConcurrentDictionary<string, byte[]> Files = new();
     public readonly ConcurrentBag<string> Folders = new();
+    public readonly ConcurrentQueue<string> Requests = new();
     public int Port { get; }
     public string Url => "http://127.0.0.1:" + Port + "/";
 
@@ -54,8 +58,12 @@ internal sealed class HttpStandIn : IDisposable
             }
         }
         string path = Uri.UnescapeDataString(ctx.Request.Url!.AbsolutePath);
+        Requests.Enqueue(ctx.Request.RawUrl);
         switch (ctx.Request.HttpMethod)
         {
+            case "GET" when Files.TryGetValue(path, out byte[] file):
+                await ctx.Response.OutputStream.WriteAsync(file);
+                break;
             case "MKCOL":
                 Folders.Add(path.TrimEnd('/'));
                 ctx.Response.StatusCode = 201;

@@ -113,6 +113,32 @@ public class JsonProcessorTests
     }
 
     [Fact]
+    public async Task GenericMakeIsListedWithItsAddresses()
+    {
+        Assert.Contains("Generic", (await Run("loadmakes", "&search=gen"))["makes"]!.AsArray().Select(m => m!.ToString()));
+        var models = (await Run("loadmodels", "&make=Generic&search="))["models"]!.AsArray().Select(m => m!.ToString());
+        Assert.Equal(new[] { "JPEG", "MJPEG", "RTSP" }, models);
+    }
+
+    // A camera web server on this machine that serves a JPEG at the generic MJPEG and snapshot
+    // addresses: the scan finds both, each with its source type.
+    [Fact]
+    public async Task ScanFindsTheGenericAddressesACameraServes()
+    {
+        using var camera = new HttpStandIn();
+        camera.Files["/video.mjpg"] = camera.Files["/snapshot.jpg"] = [0xFF, 0xD8, 0xFF, 0xD9];
+        await Run("scandevice", "&url=" + Uri.EscapeDataString(camera.Url) + "&makemodel=Generic:MJPEG");
+        JsonNode scan = null;
+        for (int i = 0; i < 100 && scan?["finished"]?.GetValue<bool>() != true; i++)
+        {
+            await Task.Delay(100);
+            scan = await Run("getscandeviceresults");
+        }
+        var found = scan!["results"]!.AsArray().Select(r => (r!["type"]!.ToString(), r["URL"]!.ToString())).OrderBy(r => r.Item1);
+        Assert.Equal(new[] { ("JPEG", camera.Url + "snapshot.jpg"), ("MJPEG", camera.Url + "video.mjpg") }, found);
+    }
+
+    [Fact]
     public async Task UnknownCommandIsReportedAsNotFound()
     {
         string reply = await JsonProcessor.LoadJson(0, 0, "en", "nosuchcommand", "nosuchcommand", "");

@@ -240,6 +240,29 @@ public class OnvifTests
         }
     }
 
+    // The generic HTTP PTZ entry: a move and its stop are sent to the camera's web server.
+    [Fact]
+    public async Task HttpMoveAndStopReachTheCamerasWebServer()
+    {
+        using var web = new HttpStandIn();
+        web.Files["/ptz.cgi"] = [];
+        var cam = Statics.NewCamera(DeviceTypesVideo.MJPEG);
+        cam.CameraObject.settings.substream = web.Url + "video.mjpg";
+        cam.CameraObject.settings.ptzport = web.Port;
+        cam.CameraObject.ptzprovider = (int)PTZ.PTZProvider.InternalDB;
+        cam.CameraObject.ptz = Statics.PTZs.Single(p => p.Makes.Any(m => m.Name == "Generic")).id;
+        try
+        {
+            await cam.PTZ.Move(PtzCommand.Left, true, 1);
+            await cam.PTZ.Move(PtzCommand.Stop, true, 1);
+            Assert.Equal(new[] { "/ptz.cgi?move=left", "/ptz.cgi?move=stop" }, web.Requests);
+        }
+        finally
+        {
+            Remove(cam);
+        }
+    }
+
     // An OSC 1.0 message: the address and type tags, zero-terminated and padded to 4 bytes, then
     // big-endian int32 arguments.
     private static (string address, int[] args) ReadOsc(byte[] packet)

@@ -146,7 +146,7 @@ namespace AlmeLio.RealTime
                             {
                                 try
                                 {
-                                    var rect5 = Statics.CalculateMaxInnerRectangle(frame.Size.Width, frame.Size.Height, rectf.Width, rectf.Height);
+                                    var rect5 = Statics.CalculateMaxInnerRectangle(frame.RealSize().Width, frame.RealSize().Height, rectf.Width, rectf.Height);
 
                                     if (!rect5.IsEmpty)
                                     {
@@ -159,7 +159,7 @@ namespace AlmeLio.RealTime
                             }
                             else
                             {
-                                var displayRect = Statics.FitRect(rectf, frame.Size, fitType);
+                                var displayRect = Statics.FitRect(rectf, frame.RealSize(), fitType);
                                 try
                                 {
                                     YuvResizer.ResizeInto(frame, bmpFinal, displayRect, null, 100);

@@ -111,7 +111,7 @@ namespace AlmeLio.RealTime
                             {
                                 if (fitType == FitType.Zoom)
                                 {
-                                    var rect5 = Statics.CalculateMaxInnerRectangle(frameBuffer.Width, frameBuffer.Height, rectf.Width, rectf.Height);
+                                    var rect5 = Statics.CalculateMaxInnerRectangle(frameBuffer.RealSize().Width, frameBuffer.RealSize().Height, rectf.Width, rectf.Height);
                                     if (!rect5.IsEmpty)
                                     {
                                         YuvResizer.ResizeRegionInto(frameBuffer, rect5, bmpFinal, rectf);
@@ -119,7 +119,7 @@ namespace AlmeLio.RealTime
                                 }
                                 else
                                 {
-                                    var rect4 = Statics.FitRect(rectf, frameBuffer.Size, fitType);
+                                    var rect4 = Statics.FitRect(rectf, frameBuffer.RealSize(), fitType);
                                     YuvResizer.ResizeInto(frameBuffer, bmpFinal, rect4, null);
                                 }
                             }
