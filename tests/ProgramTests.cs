@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
+using NAudio.Wave;
 using Xunit;
 
 namespace Tests;
@@ -68,6 +69,8 @@ public sealed class ProgramTests : IDisposable
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
+        // No sound reaches a device: SDL plays to its dummy driver.
+        psi.Environment["SDL_AUDIODRIVER"] = "dummy";
         if (path != null)
             psi.Environment["PATH"] = path + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
         return Process.Start(psi)!;
@@ -125,6 +128,92 @@ public sealed class ProgramTests : IDisposable
         }
         Assert.Equal(0, p.ExitCode);
         lock (lines) Assert.Contains(lines, l => l.Contains("Shutting down"));
+    }
+
+    /// <summary>Starts the program serving on a free port; its output lines are collected.</summary>
+    private async Task<(Process P, List<string> Lines, HttpClient Http)> Serve()
+    {
+        int port = HttpStandIn.FreePort();
+        WriteConfig(new JsonObject { ["ServerPort"] = port });
+        var p = Start("");
+        var lines = new List<string>();
+        var running = new TaskCompletionSource();
+        p.OutputDataReceived += (_, e) =>
+        {
+            if (e.Data == null) return;
+            lock (lines) lines.Add(e.Data);
+            if (e.Data.Contains("Running at ")) running.TrySetResult();
+        };
+        p.BeginOutputReadLine();
+        await running.Task.WaitAsync(TimeSpan.FromSeconds(90));
+        return (p, lines, new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port) });
+    }
+
+    private static async Task<JsonNode> Command(HttpClient http, Dictionary<string, string> form)
+    {
+        var reply = await http.PostAsync("/command.jpg", new FormUrlEncodedContent(form));
+        return JsonNode.Parse(await reply.Content.ReadAsStringAsync())!;
+    }
+
+    private static void Stop(Process p)
+    {
+        kill(p.Id, 15);
+        if (!p.WaitForExit(30000)) p.Kill(true);
+        p.Dispose();
+    }
+
+    // The figures come from the main timer's usage stats: CPU 0-100, memory as /proc/meminfo
+    // gives it, the media drive's use as df counts it.
+    [Fact]
+    public async Task SystemStatsAnswerThisMachinesFigures()
+    {
+        var (p, _, http) = await Serve();
+        try
+        {
+            JsonNode stats = null!;
+            for (int i = 0; i < 60 && (stats == null || (int)stats["cpup"]! < 0); i++, await Task.Delay(500))
+                stats = await Command(http, new() { ["cmd"] = "getsystemstats" });
+            Assert.InRange((int)stats["cpup"]!, 0, 100);
+
+            var mem = File.ReadLines("/proc/meminfo").Select(l => l.Split(':')).ToDictionary(l => l[0], l => double.Parse(l[1].Trim().Split(' ')[0]));
+            double ramp = 100 * (1 - mem["MemAvailable"] / mem["MemTotal"]);
+            Assert.InRange((int)stats["ramp"]!, ramp - 5, ramp + 5);
+
+            var df = Process.Start(new ProcessStartInfo("df", "-P " + _dir) { RedirectStandardOutput = true })!;
+            int use = int.Parse(df.StandardOutput.ReadToEnd().Split('\n')[1].Split(' ', StringSplitOptions.RemoveEmptyEntries)[4].TrimEnd('%'));
+            Assert.InRange((int)stats["diskp"]!, use - 2, use + 2);
+            Assert.NotEmpty(stats["disks"]!.AsArray());
+        }
+        finally
+        {
+            Stop(p);
+        }
+    }
+
+    // An action "S" on a camera, made through the API, plays its sound file through SDL.
+    [Fact]
+    public async Task SoundActionPlaysTheFileThroughSdl()
+    {
+        Directory.CreateDirectory(Path.Combine(_dir, "Media", "sounds"));
+        File.WriteAllBytes(Path.Combine(_dir, "Media", "sounds", "tone.wav"), SoundTests.Wav(new WaveFormat(16000, 16, 1), 0.5));
+        var (p, lines, http) = await Serve();
+        try
+        {
+            string cam = (await Command(http, new() { ["cmd"] = "adddevice", ["ot"] = "2", ["sourceTypeID"] = "2" }))["ID"]!.ToString();
+            string action = (await Command(http, new() { ["cmd"] = "editaction", ["ot"] = "2", ["oid"] = cam, ["ident"] = "new", ["id"] = "S" }))["ident"]!.ToString();
+            var items = new JsonArray(new JsonObject { ["bindto"] = "type", ["value"] = "S" }, new JsonObject { ["bindto"] = "param1", ["value"] = "tone.wav" });
+            var task = new JsonObject { ["ident"] = action, ["ind"] = -1, ["sections"] = new JsonArray(new JsonObject { ["items"] = items }) };
+            await Command(http, new() { ["cmd"] = "savetask", ["ot"] = "2", ["oid"] = cam, ["data"] = task.ToJsonString() });
+            Assert.Equal("ok", (await Command(http, new() { ["cmd"] = "actionrun", ["id"] = action }))["status"]!.ToString());
+
+            for (int i = 0; i < 50; i++, await Task.Delay(200))
+                lock (lines) if (lines.Any(l => l.Contains("Played tone.wav"))) break;
+            lock (lines) Assert.Contains(lines, l => l.Contains("Played tone.wav"));
+        }
+        finally
+        {
+            Stop(p);
+        }
     }
 
     [Fact]

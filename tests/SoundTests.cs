@@ -21,7 +21,7 @@ namespace Tests;
 public class SoundTests
 {
     // A WAV file of a 440 Hz tone.
-    private static byte[] Wav(WaveFormat format, double seconds)
+    internal static byte[] Wav(WaveFormat format, double seconds)
     {
         var ms = new MemoryStream();
         using (var writer = new WaveFileWriter(new IgnoreDisposeStream(ms), format))

@@ -19,7 +19,8 @@ namespace AlmeLio.Sources.Audio
     /// </summary>
     public static class AudioSynth
     {
-        private static readonly WaveFormat Format = new WaveFormat(8000, 16, 1);
+        /// <summary>The PCM format sounds are decoded to.</summary>
+        public static readonly WaveFormat Format = new WaveFormat(8000, 16, 1);
         private const int PacketMs = 100;
 
         /// <summary>Plays WAV data through the camera.</summary>
@@ -31,9 +32,15 @@ namespace AlmeLio.Sources.Audio
         /// <summary>Plays a sound file (WAV, MP3, OGG) through the camera.</summary>
         public static void Play(string file, Camera camera)
         {
-            _ = Task.Run(() => PlayPcm(() => file.EndsWith(".wav", StringComparison.OrdinalIgnoreCase)
+            _ = Task.Run(() => PlayPcm(() => Decode(file), camera, Path.GetFileName(file)));
+        }
+
+        /// <summary>A sound file (WAV, MP3, OGG) decoded to PCM in <see cref="Format"/>.</summary>
+        public static byte[] Decode(string file)
+        {
+            return file.EndsWith(".wav", StringComparison.OrdinalIgnoreCase)
                 ? DecodeWav(new WaveFileReader(file))
-                : DecodeFile(file), camera, Path.GetFileName(file)));
+                : DecodeFile(file);
         }
 
         private static async Task PlayPcm(Func<byte[]> decode, Camera camera, string name)
