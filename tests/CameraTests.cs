@@ -58,7 +58,7 @@ public class CameraTests
     // whose rate of 50 gives one keyframe for the whole file (so the file reader must lose no
     // packet), or raw MJPEG, JPEG frames one after another with no timestamps (its reader takes
     // them at its usual 25 fps).
-    private static string VideoFile(Func<int, Mat> picture, bool mjpeg)
+    internal static string VideoFile(Func<int, Mat> picture, bool mjpeg)
     {
         var path = Path.Combine(Path.GetTempPath(), $"camtest-{Guid.NewGuid():N}" + (mjpeg ? ".mjpeg" : ".mkv"));
         using var file = mjpeg ? File.Create(path) : null;

@@ -1,5 +1,7 @@
 using System.Drawing;
 using AlmeLio.Analyzers;
+using AlmeLio.Enums;
+using AlmeLio.PTZController;
 using AlmeLio.Sources;
 using AlmeLio.Utilities;
 using AlmeLio.YUVTools;
@@ -9,12 +11,18 @@ namespace AlmeLio.Objects;
 
 /// <summary>
 /// Motion analysis: the analyzer the detector type selects, its calibration period, detection
-/// areas and the motion level.
+/// areas, the motion level and PTZ tracking of the motion.
 /// </summary>
 public partial class Camera
 {
+    // A motion centre within a tenth of the picture's width (height) of its middle is centred.
+    private const float TrackCentred = 0.2f;
     private readonly System.Threading.Lock _analyzerLock = new();
     private DateTime _calibrateUntil = DateTime.MinValue;
+    private PtzCommand _trackCommand = PtzCommand.Stop;
+    private DateTime _trackStarted;
+    // The last motion seen while tracking; MinValue when none since the camera went home.
+    private DateTime _trackMotion = DateTime.MinValue;
 
     public IAnalyzer Analyzer { get; private set; }
 
@@ -150,10 +158,66 @@ public partial class Camera
 
         analyzer.UpdateConfig(frame.RealSize());
         analyzer.Process(frame);
+        Track(analyzer.Regions, frame.RealSize());
 
         var level = AnalyzerLevelPercent;
         (Source as IRawRecordSupport)?.SetMotionLevel(level);
         (_rawMonitor as IRawRecordSupport)?.SetMotionLevel(level);
         return level;
+    }
+
+    /// <summary>
+    /// PTZ tracking, with autotrack on and a PTZ provider set: moves the camera toward the centre
+    /// of the motion regions while it is off centre (the other way with autotrack reverse), each
+    /// move for at most ptzmaxtrackdelay ms, and stops it when centred or still. With autohome on
+    /// it then runs the home command once ptzautohomedelay seconds pass without motion.
+    /// </summary>
+    private void Track(List<Rectangle> regions, Size frameSize)
+    {
+        var s = CameraObject.settings;
+        if (!s.ptzautotrack || CameraObject.ptzprovider == (int)PTZ.PTZProvider.None)
+            return;
+        var now = DateTime.UtcNow;
+        var command = PtzCommand.Stop;
+        if (regions?.Count > 0)
+        {
+            _trackMotion = now;
+            // Nothing fixes a meaning for ptzautotrackmode, so both axes are followed whatever it
+            // holds. x runs from -1 (left edge) to 1 (right), y from -1 (bottom) to 1 (top).
+            var area = regions.Aggregate(Rectangle.Union);
+            float x = (area.X + area.Width / 2f) * 2 / frameSize.Width - 1;
+            float y = 1 - (area.Y + area.Height / 2f) * 2 / frameSize.Height;
+            if (s.ptzautotrackreverse)
+                (x, y) = (-x, -y);
+            command = (Math.Abs(x) < TrackCentred ? 0 : Math.Sign(x), Math.Abs(y) < TrackCentred ? 0 : Math.Sign(y)) switch
+            {
+                (-1, 0) => PtzCommand.Left,
+                (-1, 1) => PtzCommand.UpLeft,
+                (1, 0) => PtzCommand.Right,
+                (1, 1) => PtzCommand.UpRight,
+                (0, 1) => PtzCommand.Up,
+                (0, -1) => PtzCommand.Down,
+                (-1, -1) => PtzCommand.DownLeft,
+                (1, -1) => PtzCommand.DownRight,
+                _ => PtzCommand.Stop
+            };
+        }
+
+        // A move that has run ptzmaxtrackdelay ms is stopped; the next frame may start another.
+        if (command != PtzCommand.Stop && command == _trackCommand && (now - _trackStarted).TotalMilliseconds >= s.ptzmaxtrackdelay)
+            command = PtzCommand.Stop;
+        if (command != _trackCommand)
+        {
+            _trackCommand = command;
+            _trackStarted = now;
+            _ = PTZ.Move(command, false, 1);
+        }
+
+        if (s.ptzautohome && _trackMotion != DateTime.MinValue && (now - _trackMotion).TotalSeconds >= s.ptzautohomedelay)
+        {
+            _trackMotion = DateTime.MinValue;
+            if (!string.IsNullOrEmpty(s.ptzautohomecommand))
+                PTZ.Command(s.ptzautohomecommand, false);
+        }
     }
 }

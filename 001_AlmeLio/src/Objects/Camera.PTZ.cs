@@ -57,6 +57,8 @@ public partial class Camera
         {
             try
             {
+                // Closes the provider's socket or serial port.
+                _ptz?.Reset();
                 _onvifDevice?.Close();
             }
             catch (Exception ex)

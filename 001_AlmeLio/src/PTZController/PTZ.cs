@@ -14,9 +14,9 @@ namespace AlmeLio.PTZController
 {
     /// <summary>
     /// A camera's PTZ control. It sends moves, commands and preset changes to the provider the
-    /// camera's ptzprovider names (ONVIF, the HTTP command list of its make, VISCA over TCP or OSC
-    /// over UDP; any other value keeps presets as saved digital zoom positions) and runs the
-    /// camera's PTZ schedule and patrol (through <see cref="PTZHub"/>).
+    /// camera's ptzprovider names (ONVIF, the HTTP command list of its make, VISCA over TCP, OSC
+    /// over UDP or Pelco-D over a serial port; any other value keeps presets as saved digital zoom
+    /// positions) and runs the camera's PTZ schedule and patrol (through <see cref="PTZHub"/>).
     /// </summary>
     public class PTZ
     {
@@ -28,7 +28,9 @@ namespace AlmeLio.PTZController
             /// <summary>The HTTP command list of the camera's make (Statics.PTZs).</summary>
             InternalDB = -9,
             VISCA = -10,
-            OSC = -11
+            OSC = -11,
+            /// <summary>Pelco-D over the serial port of settings.pelco.</summary>
+            Pelco = -12
         }
 
         private readonly Camera _camera;
@@ -55,8 +57,8 @@ namespace AlmeLio.PTZController
         private PTZProvider ProviderType => (PTZProvider)_camera.CameraObject.ptzprovider;
 
         /// <summary>
-        /// The provider object for VISCA, OSC and the HTTP list, made on first use and made anew
-        /// when the camera's provider changes; null for ONVIF and none.
+        /// The provider object for VISCA, OSC, Pelco and the HTTP list, made on first use and made
+        /// anew when the camera's provider changes; null for ONVIF and none.
         /// </summary>
         private IPTZProvider Provider
         {
@@ -73,6 +75,7 @@ namespace AlmeLio.PTZController
                     {
                         PTZProvider.VISCA => new VISCAProvider(_camera),
                         PTZProvider.OSC => new ObsbotOSCProvider(_camera),
+                        PTZProvider.Pelco => new PelcoProvider(_camera),
                         PTZProvider.InternalDB => new HTTPProvider(_camera),
                         _ => null
                     };
@@ -287,8 +290,9 @@ namespace AlmeLio.PTZController
 
         /// <summary>
         /// Saves the current position as a preset and gives its token, or "" when the camera
-        /// refuses. On ONVIF and VISCA the camera stores it; otherwise it is a saved digital zoom
-        /// position under <paramref name="token"/> (a new one when empty).
+        /// refuses. On ONVIF, VISCA and Pelco with supportspresets the camera stores it; otherwise
+        /// it is a saved digital zoom position under <paramref name="token"/> (a new one when
+        /// empty).
         /// </summary>
         public async Task<string> AddPreset(string name, string token)
         {
@@ -302,6 +306,8 @@ namespace AlmeLio.PTZController
                     case PTZProvider.VISCA:
                         await ((VISCAProvider)Provider).AddPreset(name).ConfigureAwait(false);
                         return _camera.TokenHelper.GetTokens().LastOrDefault(t => t.Name == name)?.Token ?? "";
+                    case PTZProvider.Pelco when _camera.CameraObject.settings.pelco.supportspresets:
+                        return ((PelcoProvider)Provider).AddPreset(name);
                     default:
                         if (string.IsNullOrEmpty(token))
                             token = Guid.NewGuid().ToString("N");
@@ -327,6 +333,8 @@ namespace AlmeLio.PTZController
                     return device != null && await device.OnvifPTZ.PTZDeletePreset(token).ConfigureAwait(false);
                 case PTZProvider.VISCA:
                     return ((VISCAProvider)Provider).DeletePreset(token);
+                case PTZProvider.Pelco when _camera.CameraObject.settings.pelco.supportspresets:
+                    return ((PelcoProvider)Provider).DeletePreset(token);
                 default:
                     _camera.TokenHelper.DeleteNameToken(token);
                     return true;
