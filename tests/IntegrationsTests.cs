@@ -1,11 +1,15 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using AlmeLio;
 using AlmeLio.Cloud;
+using AlmeLio.Imaging;
 using AlmeLio.MQTT;
 using AlmeLio.Objects;
+using AlmeLio.Server;
 using AlmeLio.Utilities;
 using ConfigurationData;
 using MQTTnet;
@@ -20,8 +24,8 @@ using Xunit;
 namespace Tests;
 
 /// <summary>
-/// Cloud uploads, MQTT, alert e-mail and the MCP endpoint, each against a local stand-in of
-/// the server it talks to, to which the program is pointed by its own settings.
+/// Cloud and FTP uploads, MQTT, alert e-mail and the MCP endpoint, each against a local stand-in
+/// of the server it talks to, to which the program is pointed by its own settings.
 /// </summary>
 [Collection("Statics")]
 public class IntegrationsTests
@@ -141,6 +145,39 @@ public class IntegrationsTests
         string remote = "/recordings/Agent/video/Drive/drive_1.mp4";
         Assert.True(await Until(() => s3.Files.ContainsKey(remote)));
         Assert.Equal(File.ReadAllBytes(file), s3.Files[remote]);
+    }
+
+    // The FTP test of a server puts the placeholder picture there, and uploadftp sends each
+    // recording named to the camera's recordings server, on a local FTP server.
+    [Fact]
+    public async Task FtpTestAndRecordingUploadReachTheServer()
+    {
+        string root = Directory.CreateTempSubdirectory("ftp-").FullName;
+        int port = HttpStandIn.FreePort();
+        using var ftpd = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-m pyftpdlib -i 127.0.0.1 -p {port} -w -d {root}") { RedirectStandardError = true })!;
+        var server = new configurationServer { ident = Guid.NewGuid().ToString(), server = "127.0.0.1", port = port, username = "anonymous" };
+        Statics.Conf.FTPServers.Add(server);
+        try
+        {
+            Assert.True(await Until(() => { try { using var c = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } }));
+            var test = JsonNode.Parse(await JsonProcessor.LoadJson(0, 0, "en", "testftp", "testftp&ident=" + server.ident, ""))!;
+            Assert.Equal("OK", test["message"]!.ToString());
+            Assert.Equal(ImageHelpers.GetBytes("cam_removed.jpg"), File.ReadAllBytes(Path.Combine(root, "agent_test.jpg")));
+
+            var io = await AddCamera("Shed");
+            ((objectsCamera)io.DataObject).ftp.identrecordings = server.ident;
+            string[] files = { Recording(io, "shed_1.mp4"), Recording(io, "shed_2.mp4") };
+            var data = new JsonObject { ["files"] = new JsonArray(files.Select(f => (JsonNode)new JsonObject { ["name"] = Path.GetFileName(f) }).ToArray()) };
+            var upload = JsonNode.Parse(await JsonProcessor.LoadJson(io.ObjectID, 2, "en", "uploadftp", "uploadftp", data.ToJsonString()))!;
+            Assert.True((bool)upload["success"]!, upload.ToJsonString());
+            foreach (var f in files)
+                Assert.Equal(File.ReadAllBytes(f), File.ReadAllBytes(Path.Combine(root, Path.GetFileName(f))));
+        }
+        finally
+        {
+            Statics.Conf.FTPServers.Remove(server);
+            ftpd.Kill();
+        }
     }
 
     // An alert of a camera with an e-mail action sends the mail through the SMTP server of the

@@ -1,8 +1,11 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using AlmeLio;
 using AlmeLio.Enums;
+using AlmeLio.Objects;
+using AlmeLio.Server;
 using AlmeLio.Sources;
 using AlmeLio.Sources.Audio;
 using AlmeLio.Sources.Audio.streams;
@@ -98,6 +101,44 @@ public class SoundTests
             // Two seconds at 8 kHz, 16-bit mono, all but the resampler's few samples.
             Assert.InRange(bytes, 31000, 32000);
             Assert.InRange((last - first) / (double)Stopwatch.Frequency, 1.7, 3);
+        }
+        finally
+        {
+            mic.Disable();
+            Statics.Controls.Remove(mic);
+            mic.Dispose();
+            File.Delete(file);
+        }
+    }
+
+    // A microphone added to record on sound, with an inactivity time of 3 s, keeps its recording
+    // of a WAV file of a tone: the audio frames written are counted, and the new recorder's
+    // maximum time lets it run until the file ends.
+    [Fact]
+    public async Task MicrophoneKeepsItsRecordingOfSound()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "mic-" + Guid.NewGuid().ToString("N") + ".wav");
+        File.WriteAllBytes(file, Wav(new WaveFormat(16000, 16, 1), 4));
+        var added = JsonNode.Parse(await JsonProcessor.LoadJson(0, 0, "en", "adddevice", "adddevice&ot=1&sourceTypeID=2&record=1", ""))!;
+        var mic = (Microphone)Statics.GetControl(1, (int)added["ID"]!);
+        mic.MicrophoneObject.settings.sourcename = file;
+        mic.MicrophoneObject.recorder.inactiverecord = 3;
+        try
+        {
+            // It records while the file plays, and stops at the file's end.
+            mic.Enable();
+            bool recorded = false;
+            for (int i = 0; i < 150 && (!recorded || mic.IsEnabled || mic.Recording); i++)
+            {
+                await HousekeepingService.Instance.TickAllAsync(CancellationToken.None);
+                await Task.Delay(100);
+                recorded |= mic.Recording;
+            }
+            await Task.Delay(1000);
+            var window = JsonNode.Parse(await JsonProcessor.LoadJson(0, 0, "en", "files-window", "files-window", $"{{\"objects\":[{{\"oid\":{mic.ObjectID},\"ot\":1}}]}}"))!;
+            var recording = Assert.Single(window["items"]!.AsArray())!;
+            Assert.InRange((int)recording["d"]!, 2, 5);
+            Assert.True(File.Exists(Path.Combine(mic.Folder, recording["fn"]!.ToString())));
         }
         finally
         {

@@ -165,6 +165,7 @@ namespace AlmeLio
             om.directory = NewDirectory();
             om.settings.sourceindex = (int)type;
             om.settings.active = false;
+            om.recorder.maxrecordtime = 900;
             Microphones.Add(om);
             var mic = new Microphone(om);
             Controls.Add(mic);

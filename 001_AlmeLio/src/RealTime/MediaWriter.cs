@@ -264,6 +264,7 @@ namespace AlmeLio.RealTime
                         _audioFrame->pts = _audioSamples;
                         _audioSamples += _audioFrameSize;
                         EncodeAndWrite(_audioCodecContext, _audioStream, _audioFrame);
+                        FramesWritten++;
                     }
                     AddLevel(false, level);
                 }

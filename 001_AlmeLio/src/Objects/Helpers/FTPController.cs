@@ -212,6 +212,7 @@ namespace AlmeLio.Objects.Helpers
         private string SendNow(ConfigurationData.configurationServer server, string remote, string sourcePath, string lc, out bool ok)
         {
             ok = false;
+            lc ??= Statics.Conf.Language;
             if (server == null)
                 return LocRm.GetString("ftpnotconfigured", lc);
             ok = _uploader.Send(server, remote, null, sourcePath).GetAwaiter().GetResult();
