@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using AlmeLio;
 using AlmeLio.Objects;
 using AlmeLio.Server;
+using AlmeLio.SQL;
 using Xunit;
 
 namespace Tests;
@@ -110,6 +111,45 @@ public class JsonProcessorTests
         var saved = await Run("edituser", data: Form("new", ("username", name), ("password", "secret1"), (null, "secret1"), ("groups", ""), ("isAdmin", true)));
         Assert.Equal("reloadUsers", saved["actionResult"]!.ToString());
         Assert.Contains(Statics.Conf.Users, u => u.username == name);
+    }
+
+    [Fact]
+    public async Task FilesOpLocksAndUnlocksEveryFileOfTheWindow()
+    {
+        var cams = new[] { await AddCamera(), await AddCamera() };
+        foreach (var cam in new[] { cams[0], cams[1], cams[1] })
+            await Statics.FileAdd(Statics.GenerateAgentFile(cam, new FileInfo(Path.GetTempFileName())));
+        var window = new JsonObject
+        {
+            ["objects"] = new JsonArray(cams.Select(c => (JsonNode)new JsonObject { ["oid"] = c.ObjectID, ["ot"] = 2 }).ToArray()),
+            ["winToMs"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 1000
+        };
+        async Task<int[]> Locks() => (await Run("files-window", data: window.ToJsonString()))["items"]!.AsArray().Select(i => (int)i!["l"]!).ToArray();
+
+        foreach (var (op, locked) in new[] { ("lock", 1), ("unlock", 0) })
+        {
+            window["op"] = op;
+            Assert.Equal(3, (int)(await Run("files-op", data: window.ToJsonString()))["total"]!);
+            for (int i = 0; i < 50 && (await Locks()).Any(l => l != locked); i++)
+                await Task.Delay(100);
+            Assert.Equal([locked, locked, locked], await Locks());
+        }
+    }
+
+    [Fact]
+    public async Task EditedInvestigationCommentIsListed()
+    {
+        var af = Statics.GenerateAgentFile(await AddCamera(), new FileInfo(Path.GetTempFileName()));
+        await Statics.FileAdd(af);
+        var inv = new Investigations { Name = "Case", Date = DateTime.UtcNow, Open = true };
+        inv.AddFileLink(new FileLink { ID = af.ID, Comment = "first look", Ident = "link1" });
+        await AgentDatabase.Database.SaveInvestigationAsync(inv);
+
+        var edited = await Run("editinvestigationmedia", data: new JsonObject { ["id"] = inv.ID, ["ident"] = "link1", ["text"] = "at the gate" }.ToJsonString());
+        Assert.Null(edited["error"]);
+        string form = (await Run("editinvestigation", "&ident=" + inv.ID)).ToJsonString();
+        Assert.Contains("at the gate", form);
+        Assert.DoesNotContain("first look", form);
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
+using System.Xml.Linq;
 using Xunit;
 
 namespace Tests;
@@ -84,6 +85,42 @@ public sealed class ProgramTests : IDisposable
     [DllImport("libc", SetLastError = true)]
     private static extern int kill(int pid, int sig);
 
+    /// <summary>The program started and serving on the port (from the config it starts with).</summary>
+    private async Task<Process> Serve()
+    {
+        var p = Start("");
+        var running = new TaskCompletionSource();
+        p.OutputDataReceived += (_, e) => { if (e.Data?.Contains("Running at ") == true) running.TrySetResult(); };
+        p.BeginOutputReadLine();
+        await running.Task.WaitAsync(TimeSpan.FromSeconds(90));
+        return p;
+    }
+
+    private static async Task<string> Post(int port, string cmd, string data = "", int ot = 0, int oid = 0)
+    {
+        using var http = new HttpClient();
+        var form = new Dictionary<string, string> { ["cmd"] = cmd, ["data"] = data, ["ot"] = ot.ToString(), ["oid"] = oid.ToString() };
+        var reply = await http.PostAsync("http://127.0.0.1:" + port + "/command.jpg", new FormUrlEncodedContent(form));
+        return await reply.Content.ReadAsStringAsync();
+    }
+
+    // An element of the older XML objects file: values as attributes, sections as elements, a
+    // list as a wrapper holding one element per item.
+    private static XElement ObjectsXml(string name, JsonObject o)
+    {
+        var e = new XElement(name);
+        foreach (var (key, value) in o)
+        {
+            if (value is JsonObject section)
+                e.Add(ObjectsXml(key, section));
+            else if (value is JsonArray list && (key == "entries" || list.FirstOrDefault() is JsonObject))
+                e.Add(new XElement(key, list.Select(i => ObjectsXml(key == "cameras" ? "camera" : key == "microphones" ? "microphone" : name == "profiles" ? "profile" : "entry", i!.AsObject()))));
+            else if (value is JsonValue)
+                e.Add(new XAttribute(key, value.ToString()));
+        }
+        return e;
+    }
+
     [Fact]
     public async Task StartsServesTheApiAndTheServerRootAndStopsOnSigterm()
     {
@@ -125,6 +162,64 @@ public sealed class ProgramTests : IDisposable
         }
         Assert.Equal(0, p.ExitCode);
         lock (lines) Assert.Contains(lines, l => l.Contains("Shutting down"));
+    }
+
+    [Fact]
+    public async Task ASettingSavedThroughTheApiReachesConfigJsonWhileRunning()
+    {
+        int port = HttpStandIn.FreePort();
+        WriteConfig(new JsonObject { ["ServerPort"] = port });
+        using var p = await Serve();
+        try
+        {
+            string form = new JsonObject { ["ident"] = "new", ["sections"] = new JsonArray(new JsonObject { ["items"] = new JsonArray(
+                new JsonObject { ["bindto"] = "Name", ["value"] = "Local AI" }, new JsonObject { ["bindto"] = "URL", ["value"] = "127.0.0.1:5000" }) }) }.ToJsonString();
+            Assert.Contains("reloadAIServers", await Post(port, "editaiserver", form));
+            for (int i = 0; i < 50 && !File.ReadAllText(Path.Combine(XmlDir, "config.json")).Contains("http://127.0.0.1:5000/"); i++)
+                await Task.Delay(100);
+            Assert.Equal("Local AI", Config()["AIServers"]!.AsArray().Single()!["Name"]!.ToString());
+        }
+        finally
+        {
+            p.Kill(true);
+        }
+    }
+
+    [Fact]
+    public async Task AnOlderXmlConfigAndObjectsFileLoadWithTheirValues()
+    {
+        int port = HttpStandIn.FreePort();
+        File.WriteAllText(Path.Combine(XmlDir, "config.xml"), new XElement("configuration",
+            new XElement("ServerPort", port), new XElement("ONVIFDiscovery", "false"), new XElement("EnableZeroConf", "false"),
+            new XElement("EnableUpdateCheck", "false"), new XElement("UniqueID", "old-server-id"), new XElement("MachineName", "Old server")).ToString());
+        using var p = await Serve();
+        try
+        {
+            Assert.Contains("\"machinename\":\"Old server\"", await Post(port, "getstatus"));
+            Assert.Equal(("old-server-id", false), (Config()["UniqueID"]!.ToString(), (bool)Config()["ONVIFDiscovery"]!));
+
+            // Two cameras and a microphone as the program keeps them, written the older way and posted.
+            foreach (int ot in new[] { 2, 2, 1 })
+                await Post(port, "adddevice&sourceTypeID=2", ot: ot);
+            string file = Path.Combine(XmlDir, "objects.json");
+            for (int i = 0; i < 50 && !(File.Exists(file) && File.ReadAllText(file).Contains("Microphone 1")); i++)
+                await Task.Delay(100);
+            var objects = JsonNode.Parse(File.ReadAllText(file))!.AsObject();
+            objects["cameras"]![1]!["name"] = "Garden";
+            objects["cameras"]![1]!["flipx"] = true;
+            objects["cameras"]![1]!["width"] = 640;
+            string upload = new JsonObject { ["filename"] = "objects.xml", ["xml"] = ObjectsXml("objects", objects).ToString() }.ToJsonString();
+            Assert.Contains("ok", await Post(port, "setobjectsxml", upload));
+
+            var list = JsonNode.Parse(await Post(port, "loadobjects"))!.AsArray();
+            Assert.Equal(["Camera 1", "Garden", "Microphone 1"], list.Select(o => o!["name"]!.ToString()).Order());
+            var garden = JsonNode.Parse(await Post(port, "getobject", ot: 2, oid: 2))!;
+            Assert.Equal((true, 640), ((bool)garden["flipx"]!, (int)garden["width"]!));
+        }
+        finally
+        {
+            p.Kill(true);
+        }
     }
 
     [Fact]

@@ -146,17 +146,17 @@ namespace AlmeLio
 
                 if (Statics.SaveConfigRequested)
                 {
-                    Statics.SaveConfig();
+                    Statics.SaveConfig(request: false);
                 }
 
                 if (Statics.SaveFacesRequested)
                 {
-                    Statics.SaveFaces();
+                    Statics.SaveFaces(request: false);
                 }
 
                 if (Statics.SaveFeedbackRequested)
                 {
-                    Statics.SaveFeedback();
+                    Statics.SaveFeedback(request: false);
                 }
             }
             catch (Exception ex)

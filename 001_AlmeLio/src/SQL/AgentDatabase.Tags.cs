@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
 
 namespace AlmeLio.SQL
@@ -93,10 +94,14 @@ namespace AlmeLio.SQL
         }
 
         /// <summary>
-        /// Inserts a new investigation (ID 0) or updates the stored one.
+        /// Inserts a new investigation (ID 0) or updates the stored one. Its cached file and photo
+        /// lists, which a caller may have edited in place (a comment), are written back into their
+        /// JSON columns first.
         /// </summary>
         public Task SaveInvestigationAsync(Investigations investigation)
         {
+            investigation.FileIDsJson = JsonSerializer.Serialize(investigation.FileIDs);
+            investigation.PhotosJson = JsonSerializer.Serialize(investigation.Photos);
             return investigation.ID == 0 ? _db.InsertAsync(investigation) : _db.UpdateAsync(investigation);
         }
 

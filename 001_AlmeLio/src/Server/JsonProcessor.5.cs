@@ -354,11 +354,21 @@ namespace AlmeLio.Server
                     {
                         int removed = 0, archived = 0, failed = 0, processed = 0, lastPc = 0;
                         const int chunkSize = 2500;
-                        // Rows are only loaded for delete and archive. For lock and unlock the
-                        // list is empty and the loop does nothing.
-                        var rows = op == "delete" || op == "archive"
-                            ? await AgentDatabase.Database.GetAgentFilesWindowAsync(where, argsArr, total, 0, true).ConfigureAwait(false)
-                            : new List<AgentFile>();
+                        var rows = await AgentDatabase.Database.GetAgentFilesWindowAsync(where, argsArr, total, 0, true).ConfigureAwait(false);
+                        // Lock and unlock set the flag on each row, as the single lock and unlock
+                        // commands do, and report completion the same way.
+                        if (op == "lock" || op == "unlock")
+                        {
+                            foreach (var f in rows)
+                            {
+                                if (Statics.ShuttingDown) break;
+                                f.Locked = op == "lock";
+                                await Statics.FileAdd(f).ConfigureAwait(false);
+                                processed++;
+                            }
+                            RTCServer.SendToAll("filesopcomplete", (op == "lock" ? "Locked " : "Unlocked ") + processed + " files", null);
+                            return;
+                        }
                         // Grouped per device, because each delete call is made against a single
                         // control.
                         foreach (var grp in rows.GroupBy(e => e.ObjectId))
