@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
+using System.Xml.Linq;
 using NAudio.Wave;
 using Xunit;
 
@@ -87,6 +88,31 @@ public sealed class ProgramTests : IDisposable
     [DllImport("libc", SetLastError = true)]
     private static extern int kill(int pid, int sig);
 
+    private static async Task<string> Post(int port, string cmd, string data = "", int ot = 0, int oid = 0)
+    {
+        using var http = new HttpClient();
+        var form = new Dictionary<string, string> { ["cmd"] = cmd, ["data"] = data, ["ot"] = ot.ToString(), ["oid"] = oid.ToString() };
+        var reply = await http.PostAsync("http://127.0.0.1:" + port + "/command.jpg", new FormUrlEncodedContent(form));
+        return await reply.Content.ReadAsStringAsync();
+    }
+
+    // An element of the older XML objects file: values as attributes, sections as elements, a
+    // list as a wrapper holding one element per item.
+    private static XElement ObjectsXml(string name, JsonObject o)
+    {
+        var e = new XElement(name);
+        foreach (var (key, value) in o)
+        {
+            if (value is JsonObject section)
+                e.Add(ObjectsXml(key, section));
+            else if (value is JsonArray list && (key == "entries" || list.FirstOrDefault() is JsonObject))
+                e.Add(new XElement(key, list.Select(i => ObjectsXml(key == "cameras" ? "camera" : key == "microphones" ? "microphone" : name == "profiles" ? "profile" : "entry", i!.AsObject()))));
+            else if (value is JsonValue)
+                e.Add(new XAttribute(key, value.ToString()));
+        }
+        return e;
+    }
+
     [Fact]
     public async Task StartsServesTheApiAndTheServerRootAndStopsOnSigterm()
     {
@@ -130,11 +156,9 @@ public sealed class ProgramTests : IDisposable
         lock (lines) Assert.Contains(lines, l => l.Contains("Shutting down"));
     }
 
-    /// <summary>Starts the program serving on a free port; its output lines are collected.</summary>
-    private async Task<(Process P, List<string> Lines, HttpClient Http)> Serve()
+    /// <summary>The program started and serving on the port of the config it starts with; its output lines are collected.</summary>
+    private async Task<(Process P, List<string> Lines)> Serve()
     {
-        int port = HttpStandIn.FreePort();
-        WriteConfig(new JsonObject { ["ServerPort"] = port });
         var p = Start("");
         var lines = new List<string>();
         var running = new TaskCompletionSource();
@@ -146,13 +170,7 @@ public sealed class ProgramTests : IDisposable
         };
         p.BeginOutputReadLine();
         await running.Task.WaitAsync(TimeSpan.FromSeconds(90));
-        return (p, lines, new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port) });
-    }
-
-    private static async Task<JsonNode> Command(HttpClient http, Dictionary<string, string> form)
-    {
-        var reply = await http.PostAsync("/command.jpg", new FormUrlEncodedContent(form));
-        return JsonNode.Parse(await reply.Content.ReadAsStringAsync())!;
+        return (p, lines);
     }
 
     private static void Stop(Process p)
@@ -167,12 +185,14 @@ public sealed class ProgramTests : IDisposable
     [Fact]
     public async Task SystemStatsAnswerThisMachinesFigures()
     {
-        var (p, _, http) = await Serve();
+        int port = HttpStandIn.FreePort();
+        WriteConfig(new JsonObject { ["ServerPort"] = port });
+        var (p, _) = await Serve();
         try
         {
             JsonNode stats = null!;
             for (int i = 0; i < 60 && (stats == null || (int)stats["cpup"]! < 0); i++, await Task.Delay(500))
-                stats = await Command(http, new() { ["cmd"] = "getsystemstats" });
+                stats = JsonNode.Parse(await Post(port, "getsystemstats"))!;
             Assert.InRange((int)stats["cpup"]!, 0, 100);
 
             var mem = File.ReadLines("/proc/meminfo").Select(l => l.Split(':')).ToDictionary(l => l[0], l => double.Parse(l[1].Trim().Split(' ')[0]));
@@ -196,19 +216,79 @@ public sealed class ProgramTests : IDisposable
     {
         Directory.CreateDirectory(Path.Combine(_dir, "Media", "sounds"));
         File.WriteAllBytes(Path.Combine(_dir, "Media", "sounds", "tone.wav"), SoundTests.Wav(new WaveFormat(16000, 16, 1), 0.5));
-        var (p, lines, http) = await Serve();
+        int port = HttpStandIn.FreePort();
+        WriteConfig(new JsonObject { ["ServerPort"] = port });
+        var (p, lines) = await Serve();
         try
         {
-            string cam = (await Command(http, new() { ["cmd"] = "adddevice", ["ot"] = "2", ["sourceTypeID"] = "2" }))["ID"]!.ToString();
-            string action = (await Command(http, new() { ["cmd"] = "editaction", ["ot"] = "2", ["oid"] = cam, ["ident"] = "new", ["id"] = "S" }))["ident"]!.ToString();
+            int cam = (int)JsonNode.Parse(await Post(port, "adddevice&sourceTypeID=2", ot: 2))!["ID"]!;
+            string action = JsonNode.Parse(await Post(port, "editaction&ident=new&id=S", ot: 2, oid: cam))!["ident"]!.ToString();
             var items = new JsonArray(new JsonObject { ["bindto"] = "type", ["value"] = "S" }, new JsonObject { ["bindto"] = "param1", ["value"] = "tone.wav" });
             var task = new JsonObject { ["ident"] = action, ["ind"] = -1, ["sections"] = new JsonArray(new JsonObject { ["items"] = items }) };
-            await Command(http, new() { ["cmd"] = "savetask", ["ot"] = "2", ["oid"] = cam, ["data"] = task.ToJsonString() });
-            Assert.Equal("ok", (await Command(http, new() { ["cmd"] = "actionrun", ["id"] = action }))["status"]!.ToString());
+            await Post(port, "savetask", task.ToJsonString(), ot: 2, oid: cam);
+            Assert.Equal("ok", JsonNode.Parse(await Post(port, "actionrun&id=" + action))!["status"]!.ToString());
 
             for (int i = 0; i < 50; i++, await Task.Delay(200))
                 lock (lines) if (lines.Any(l => l.Contains("Played tone.wav"))) break;
             lock (lines) Assert.Contains(lines, l => l.Contains("Played tone.wav"));
+        }
+        finally
+        {
+            Stop(p);
+        }
+    }
+
+    [Fact]
+    public async Task ASettingSavedThroughTheApiReachesConfigJsonWhileRunning()
+    {
+        int port = HttpStandIn.FreePort();
+        WriteConfig(new JsonObject { ["ServerPort"] = port });
+        var (p, _) = await Serve();
+        try
+        {
+            string form = new JsonObject { ["ident"] = "new", ["sections"] = new JsonArray(new JsonObject { ["items"] = new JsonArray(
+                new JsonObject { ["bindto"] = "Name", ["value"] = "Local AI" }, new JsonObject { ["bindto"] = "URL", ["value"] = "127.0.0.1:5000" }) }) }.ToJsonString();
+            Assert.Contains("reloadAIServers", await Post(port, "editaiserver", form));
+            for (int i = 0; i < 50 && !File.ReadAllText(Path.Combine(XmlDir, "config.json")).Contains("http://127.0.0.1:5000/"); i++)
+                await Task.Delay(100);
+            Assert.Equal("Local AI", Config()["AIServers"]!.AsArray().Single()!["Name"]!.ToString());
+        }
+        finally
+        {
+            Stop(p);
+        }
+    }
+
+    [Fact]
+    public async Task AnOlderXmlConfigAndObjectsFileLoadWithTheirValues()
+    {
+        int port = HttpStandIn.FreePort();
+        File.WriteAllText(Path.Combine(XmlDir, "config.xml"), new XElement("configuration",
+            new XElement("ServerPort", port), new XElement("ONVIFDiscovery", "false"), new XElement("EnableZeroConf", "false"),
+            new XElement("EnableUpdateCheck", "false"), new XElement("UniqueID", "old-server-id"), new XElement("MachineName", "Old server")).ToString());
+        var (p, _) = await Serve();
+        try
+        {
+            Assert.Contains("\"machinename\":\"Old server\"", await Post(port, "getstatus"));
+            Assert.Equal(("old-server-id", false), (Config()["UniqueID"]!.ToString(), (bool)Config()["ONVIFDiscovery"]!));
+
+            // Two cameras and a microphone as the program keeps them, written the older way and posted.
+            foreach (int ot in new[] { 2, 2, 1 })
+                await Post(port, "adddevice&sourceTypeID=2", ot: ot);
+            string file = Path.Combine(XmlDir, "objects.json");
+            for (int i = 0; i < 50 && !(File.Exists(file) && File.ReadAllText(file).Contains("Microphone 1")); i++)
+                await Task.Delay(100);
+            var objects = JsonNode.Parse(File.ReadAllText(file))!.AsObject();
+            objects["cameras"]![1]!["name"] = "Garden";
+            objects["cameras"]![1]!["flipx"] = true;
+            objects["cameras"]![1]!["width"] = 640;
+            string upload = new JsonObject { ["filename"] = "objects.xml", ["xml"] = ObjectsXml("objects", objects).ToString() }.ToJsonString();
+            Assert.Contains("ok", await Post(port, "setobjectsxml", upload));
+
+            var list = JsonNode.Parse(await Post(port, "loadobjects"))!.AsArray();
+            Assert.Equal(["Camera 1", "Garden", "Microphone 1"], list.Select(o => o!["name"]!.ToString()).Order());
+            var garden = JsonNode.Parse(await Post(port, "getobject", ot: 2, oid: 2))!;
+            Assert.Equal((true, 640), ((bool)garden["flipx"]!, (int)garden["width"]!));
         }
         finally
         {
