@@ -122,20 +122,11 @@ public sealed class ProgramTests : IDisposable
         Directory.CreateDirectory(root);
         File.WriteAllText(Path.Combine(root, "hello.txt"), "served from the root");
 
-        using var p = Start("");
-        var lines = new List<string>();
-        var running = new TaskCompletionSource<string>();
-        p.OutputDataReceived += (_, e) =>
-        {
-            if (e.Data == null) return;
-            lock (lines) lines.Add(e.Data);
-            if (e.Data.Contains("Running at ")) running.TrySetResult(e.Data);
-        };
-        p.BeginOutputReadLine();
+        var (p, lines) = await Serve();
+        using var _ = p;
         try
         {
-            string line = await running.Task.WaitAsync(TimeSpan.FromSeconds(90));
-            Assert.Contains("http://localhost:" + port + "/", line);
+            lock (lines) Assert.Contains("http://localhost:" + port + "/", lines.Single(l => l.Contains("Running at ")));
 
             using var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port) };
             Assert.Equal("served from the root", await http.GetStringAsync("/hello.txt"));

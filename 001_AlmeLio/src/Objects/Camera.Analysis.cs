@@ -189,18 +189,7 @@ public partial class Camera
             float y = 1 - (area.Y + area.Height / 2f) * 2 / frameSize.Height;
             if (s.ptzautotrackreverse)
                 (x, y) = (-x, -y);
-            command = (Math.Abs(x) < TrackCentred ? 0 : Math.Sign(x), Math.Abs(y) < TrackCentred ? 0 : Math.Sign(y)) switch
-            {
-                (-1, 0) => PtzCommand.Left,
-                (-1, 1) => PtzCommand.UpLeft,
-                (1, 0) => PtzCommand.Right,
-                (1, 1) => PtzCommand.UpRight,
-                (0, 1) => PtzCommand.Up,
-                (0, -1) => PtzCommand.Down,
-                (-1, -1) => PtzCommand.DownLeft,
-                (1, -1) => PtzCommand.DownRight,
-                _ => PtzCommand.Stop
-            };
+            command = PTZ.Direction(Math.Abs(x) < TrackCentred ? 0 : Math.Sign(x), Math.Abs(y) < TrackCentred ? 0 : Math.Sign(y));
         }
 
         // A move that has run ptzmaxtrackdelay ms is stopped; the next frame may start another.

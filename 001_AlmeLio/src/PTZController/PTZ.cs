@@ -184,18 +184,25 @@ namespace AlmeLio.PTZController
             for (int turns = ((s.ptzspin / 90) % 4 + 4) % 4; turns > 0; turns--)
                 (x, y) = (-y, x);
 
-            return (x, y) switch
-            {
-                (-1, 0) => PtzCommand.Left,
-                (-1, 1) => PtzCommand.UpLeft,
-                (1, 0) => PtzCommand.Right,
-                (1, 1) => PtzCommand.UpRight,
-                (0, 1) => PtzCommand.Up,
-                (0, -1) => PtzCommand.Down,
-                (-1, -1) => PtzCommand.DownLeft,
-                _ => PtzCommand.DownRight
-            };
+            return Direction(x, y);
         }
+
+        /// <summary>
+        /// The move toward a direction: x -1 (left), 0 or 1 (right), y -1 (down), 0 or 1 (up);
+        /// (0, 0) stops.
+        /// </summary>
+        internal static PtzCommand Direction(int x, int y) => (x, y) switch
+        {
+            (-1, 0) => PtzCommand.Left,
+            (-1, 1) => PtzCommand.UpLeft,
+            (1, 0) => PtzCommand.Right,
+            (1, 1) => PtzCommand.UpRight,
+            (0, 1) => PtzCommand.Up,
+            (0, -1) => PtzCommand.Down,
+            (-1, -1) => PtzCommand.DownLeft,
+            (1, -1) => PtzCommand.DownRight,
+            _ => PtzCommand.Stop
+        };
 
         /// <summary>
         /// An ONVIF move in the space the device offers: a velocity in the continuous space, or a

@@ -78,8 +78,7 @@ namespace AlmeLio.PTZController.Providers
         /// </summary>
         public string AddPreset(string name)
         {
-            var used = _camera.TokenHelper.GetTokens().Select(t => t.Token).ToHashSet();
-            int preset = Enumerable.Range(1, 255).FirstOrDefault(i => !used.Contains(i.ToString(CultureInfo.InvariantCulture)));
+            int preset = GetAvailablePresetNumber();
             if (preset == 0)
                 return "";
             Send(0, 0x03, 0, (byte)preset);

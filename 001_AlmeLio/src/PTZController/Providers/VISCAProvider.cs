@@ -397,30 +397,6 @@ namespace AlmeLio.PTZController.Providers
             }
         }
 
-        private int GetAvailablePresetNumber()
-        {
-            // Check existing presets and return the first available number (1-255)
-            var savedTokens = _camera.TokenHelper.GetTokens();
-            var usedNumbers = new HashSet<int>();
-
-            foreach (var token in savedTokens)
-            {
-                // Tokens that are not integers are skipped and never block a number.
-                if (int.TryParse(token.Token, out int presetNum))
-                    usedNumbers.Add(presetNum);
-            }
-
-            // Returns the lowest free number, so deleted presets are reused; for example with 1, 2
-            // and 4 used it returns 3.
-            for (int i = 1; i <= 255; i++)
-            {
-                if (!usedNumbers.Contains(i))
-                    return i;
-            }
-
-            return 0; // No available presets
-        }
-
         // Additional VISCA-specific methods
 
         public async Task SetFocusMode(bool autoFocus)
