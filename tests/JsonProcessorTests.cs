@@ -163,6 +163,35 @@ public class JsonProcessorTests
     }
 
     [Fact]
+    public async Task FilesOpDeletesTheFilesOfCamerasAndMicrophones()
+    {
+        var mic = Statics.GetControl(1, (int)(await Run("adddevice", "&ot=1&sourceTypeID=2"))["ID"]!);
+        var devices = new[] { await AddCamera(), mic };
+        var files = new List<string>();
+        foreach (var io in devices)
+        {
+            Directory.CreateDirectory(io.Folder);
+            files.Add(Path.Combine(io.Folder, "rec" + io.ObjectTypeID + ".mp4"));
+            File.WriteAllBytes(files[^1], [1]);
+            await Statics.FileAdd(Statics.GenerateAgentFile(io, new FileInfo(files[^1])));
+        }
+        var window = new JsonObject
+        {
+            ["objects"] = new JsonArray(devices.Select(d => (JsonNode)new JsonObject { ["oid"] = d.ObjectID, ["ot"] = d.ObjectTypeID }).ToArray()),
+            ["winToMs"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 1000
+        };
+        async Task<int> Listed() => (await Run("files-window", data: window.ToJsonString()))["items"]!.AsArray().Count;
+        Assert.Equal(2, await Listed());
+
+        window["op"] = "delete";
+        Assert.Equal(2, (int)(await Run("files-op", data: window.ToJsonString()))["total"]!);
+        for (int i = 0; i < 50 && (files.Any(File.Exists) || await Listed() > 0); i++)
+            await Task.Delay(100);
+        Assert.DoesNotContain(files, File.Exists);
+        Assert.Equal(0, await Listed());
+    }
+
+    [Fact]
     public async Task EditedInvestigationCommentIsListed()
     {
         var af = Statics.GenerateAgentFile(await AddCamera(), new FileInfo(Path.GetTempFileName()));

@@ -371,12 +371,12 @@ namespace AlmeLio.Server
                         }
                         // Grouped per device, because each delete call is made against a single
                         // control.
-                        foreach (var grp in rows.GroupBy(e => e.ObjectId))
+                        foreach (var grp in rows.GroupBy(e => (e.ObjectTypeId, e.ObjectId)))
                         {
                             // On shutdown the loops stop, but the summary with partial counts is
                             // still sent.
                             if (Statics.ShuttingDown) break;
-                            var ctrl = Statics.GetControl(2, grp.Key);
+                            var ctrl = Statics.GetControl(grp.Key.ObjectTypeId, grp.Key.ObjectId);
                             if (ctrl == null) continue;
                             // Devices that cannot archive are skipped. Their files are counted in
                             // neither archived nor failed.
