@@ -180,17 +180,24 @@ public class MediaTests
         }
     }
 
-    [Fact]
-    public async Task TalkPacketIsSentToTheCameraAsMuLawRtp()
+    // A camera whose speaker takes µ-law RTP, sent to the given local socket.
+    internal static async Task<AlmeLio.Objects.Camera> RtpCamera(UdpClient listener)
     {
-        using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        listener.Client.ReceiveTimeout = 5000;
         var cam = await JsonProcessorTests.AddCamera();
         var settings = cam.CameraObject.settings;
         settings.audiomodel = "RTP";
         settings.rtpaddress = "127.0.0.1:" + ((IPEndPoint)listener.Client.LocalEndPoint!).Port;
         settings.rtpcodec = "pcmu";
         settings.talkgain = 10;
+        return cam;
+    }
+
+    [Fact]
+    public async Task TalkPacketIsSentToTheCameraAsMuLawRtp()
+    {
+        using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        listener.Client.ReceiveTimeout = 5000;
+        var cam = await RtpCamera(listener);
 
         using var source = new AudioInStream { RecordingFormat = new WaveFormat(8000, 16, 1), PacketSize = 320 };
         using var target = TalkHelper.GetTalkTarget(cam, source);

@@ -45,19 +45,10 @@ public class SoundTests
     {
         var format = new WaveFormat(11025, 16, 1);
         byte[] wav = Wav(format, 0.5);
-        int p = HttpStandIn.FreePort();
-        using var server = new HttpListener();
-        server.Prefixes.Add($"http://127.0.0.1:{p}/");
-        server.Start();
-        _ = Task.Run(async () =>
-        {
-            var ctx = await server.GetContextAsync();
-            ctx.Response.ContentType = "audio/wav";
-            await ctx.Response.OutputStream.WriteAsync(wav);
-            ctx.Response.Close();
-        });
+        using var server = new HttpStandIn();
+        server.Files["/audio.wav"] = wav;
 
-        using var stream = new WavStream($"http://127.0.0.1:{p}/audio.wav", true) { RecordingFormat = new WaveFormat(8000, 16, 1) };
+        using var stream = new WavStream(server.Url + "audio.wav", true) { RecordingFormat = new WaveFormat(8000, 16, 1) };
         int bytes = 0;
         WaveFormat? seen = null;
         var finished = new TaskCompletionSource<ReasonToFinishPlaying>();
@@ -69,6 +60,14 @@ public class SoundTests
         Assert.Equal(11025, seen!.SampleRate);
         Assert.Equal((int)(11025 * 0.5) * 2, bytes);
         Assert.False(stream.IsRunning);
+    }
+
+    private static void Remove(Microphone mic, string file)
+    {
+        mic.Disable();
+        Statics.Controls.Remove(mic);
+        mic.Dispose();
+        File.Delete(file);
     }
 
     // A microphone on a WAV file plays it once at its own rate, in the program's audio format,
@@ -104,10 +103,7 @@ public class SoundTests
         }
         finally
         {
-            mic.Disable();
-            Statics.Controls.Remove(mic);
-            mic.Dispose();
-            File.Delete(file);
+            Remove(mic, file);
         }
     }
 
@@ -142,10 +138,7 @@ public class SoundTests
         }
         finally
         {
-            mic.Disable();
-            Statics.Controls.Remove(mic);
-            mic.Dispose();
-            File.Delete(file);
+            Remove(mic, file);
         }
     }
 
@@ -154,12 +147,7 @@ public class SoundTests
     {
         using var speaker = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         speaker.Client.ReceiveTimeout = 1500;
-        var cam = await JsonProcessorTests.AddCamera();
-        var settings = cam.CameraObject.settings;
-        settings.audiomodel = "RTP";
-        settings.rtpaddress = "127.0.0.1:" + ((IPEndPoint)speaker.Client.LocalEndPoint!).Port;
-        settings.rtpcodec = "pcmu";
-        settings.talkgain = 10;
+        var cam = await MediaTests.RtpCamera(speaker);
         string file = Path.Combine(Path.GetTempPath(), "chime-" + Guid.NewGuid().ToString("N") + ".wav");
         File.WriteAllBytes(file, Wav(new WaveFormat(16000, 16, 2), 0.4));
         try
