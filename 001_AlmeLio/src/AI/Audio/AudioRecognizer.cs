@@ -231,7 +231,7 @@ namespace AlmeLio.AI.Audio
                 // 1000 mono samples.
                 int inputSampleCount = rawData.Length / (channels * 2);
 
-                if (_monoSamplesBuffer == null || _monoSamplesBuffer.Length < inputSampleCount)
+                if (_monoSamplesBuffer == null || _monoSamplesBuffer.Length != inputSampleCount)
                 {
                     _monoSamplesBuffer = new float[inputSampleCount];
                 }
