@@ -5,6 +5,7 @@ namespace AlmeLio.AI
     /// <summary>
     /// Pixel bounds of one detected region, with lower-case member names for serialization.
     /// </summary>
+    [DataContract]
     public class Box
     {
         [DataMember(Name = "xmin")]
