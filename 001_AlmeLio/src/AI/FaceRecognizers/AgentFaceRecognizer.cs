@@ -86,12 +86,13 @@ namespace AlmeLio.AI.FaceRecognizers
         /// <summary>
         /// Runs one camera frame through detection and recognition, then passes the response on.
         /// The camera's own confidence setting is the gate. If Process returns null because nothing
-        /// was detected, result.FaceResponse throws.
+        /// was detected, an empty response is passed on.
         /// </summary>
         public override async Task Process(ArraySegment<byte> jpeg, Mat frame)
         {
             var result = await Process(_faceController, frame, _obj.confidence);
-            await _faceController.FinishProcessing(result.FaceResponse, "", frame).ConfigureAwait(false);
+            var response = result?.FaceResponse ?? new FaceResponse { predictions = Array.Empty<FaceResponse.Face>() };
+            await _faceController.FinishProcessing(response, "", frame).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -199,9 +200,8 @@ namespace AlmeLio.AI.FaceRecognizers
                             cookedFaces.Add(faceResult);
                             continue;
                         }
-                        // The crop is taken from squareMat, the letterboxed detector input. The
-                        // face coordinates, however, have already been mapped back to the original
-                        // frame.
+                        // The crop is taken from squareMat, the full-size colour copy of the
+                        // frame, in the same coordinates the faces were mapped back to.
                         using (Mat faceCrop = GetFaceInput(squareMat, faceResult))
                         {
                             if (faceCrop != null && !faceCrop.IsEmpty)
