@@ -38,6 +38,10 @@ namespace AlmeLio.AI.FaceRecognizers
         /// call.
         /// </summary>
         private readonly SemaphoreSlim _authLock = new SemaphoreSlim(1, 1);
+        /// <summary>
+        /// Guards changes to the shared client's default Authorization header across instances.
+        /// </summary>
+        private static readonly object HeaderLock = new object();
 
         public DoubleTakeFaceRecognizer(Camera camera, FaceController faceController) : base(camera, faceController)
         {
@@ -217,7 +221,11 @@ namespace AlmeLio.AI.FaceRecognizers
             if (string.IsNullOrWhiteSpace(dtPassword) || !string.IsNullOrEmpty(ApiToken))
             {
                 // URL token is used instead — make sure no stale Authorization header is sent.
-                cl.DefaultRequestHeaders.Remove("Authorization");
+                lock (HeaderLock)
+                {
+                    if (cl.DefaultRequestHeaders.Contains("Authorization"))
+                        cl.DefaultRequestHeaders.Remove("Authorization");
+                }
                 return;
             }
 
@@ -265,11 +273,17 @@ namespace AlmeLio.AI.FaceRecognizers
 
         private static void SetAuthHeader(HttpClient cl, string token)
         {
-            cl.DefaultRequestHeaders.Remove("Authorization");
-            // TryAddWithoutValidation sends the token exactly as returned, with no scheme prefix
-            // added. The header is removed first so the request carries one Authorization value
-            // instead of two.
-            cl.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", token);
+            lock (HeaderLock)
+            {
+                if (cl.DefaultRequestHeaders.TryGetValues("Authorization", out var current)
+                    && current.Count() == 1 && current.First() == token)
+                    return;
+                cl.DefaultRequestHeaders.Remove("Authorization");
+                // TryAddWithoutValidation sends the token exactly as returned, with no scheme prefix
+                // added. The header is removed first so the request carries one Authorization value
+                // instead of two.
+                cl.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", token);
+            }
         }
 
         private static string ExtractToken(string authJson)
