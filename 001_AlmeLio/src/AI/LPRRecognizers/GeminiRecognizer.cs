@@ -7,6 +7,7 @@ using AlmeLio.AI.LPRRecognizers.OpenAI;
 using AlmeLio.Utilities;
 using Emgu.CV;
 using Newtonsoft.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
 
@@ -177,15 +178,18 @@ namespace AlmeLio.AI.LPRRecognizers
                 var requestBody = CreateRequestBody(prompt, base64Image);
                 var json = JsonConvert.SerializeObject(requestBody);
                 
-                // Setting Timeout on an HttpClient after it has sent a request throws
-                // InvalidOperationException. Because the client is shared, that exception is
-                // caught below and the call counts as a failure.
-                Client.Timeout = GetTimeout();
-                SetCustomHeaders(Client);
-
+                // The shared client may already have sent a request, so its Timeout is left as is
+                // and the per-call timeout is applied through a cancellation token.
+                using (var cts = new CancellationTokenSource(GetTimeout()))
                 using (var httpContent = new StringContent(json, Encoding.UTF8, "application/json"))
                 {
-                    var response = await Client.PostAsync(EndPoint, httpContent).ConfigureAwait(false);
+                    Task<HttpResponseMessage> sendTask;
+                    lock (HeaderLock)
+                    {
+                        SetCustomHeaders(Client);
+                        sendTask = Client.PostAsync(EndPoint, httpContent, cts.Token);
+                    }
+                    var response = await sendTask.ConfigureAwait(false);
                     response.EnsureSuccessStatusCode();
 
                     var content = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
