@@ -10,6 +10,7 @@ using Emgu.CV;
 using Emgu.CV.Structure;
 using Newtonsoft.Json;
 using System.Net.Http.Headers;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
 
@@ -25,10 +26,11 @@ namespace AlmeLio.AI.LPRRecognizers.OpenAI
         protected AlmeLio.Objects.Camera _camera;
         protected LPR _lpr;
         /// <summary>
-        /// A single static client, so per-request settings (timeout, headers) written by one
+        /// A single static client, so default headers written by one
         /// recognizer are seen by all the others.
         /// </summary>
         private static HttpClient _client;
+        protected static readonly object HeaderLock = new object();
         
         public BaseLPR(AlmeLio.Objects.Camera camera, LPR lpr)
         {
@@ -44,7 +46,7 @@ namespace AlmeLio.AI.LPRRecognizers.OpenAI
                 // Lazy creation with no lock, so concurrent first calls may each create a client.
                 if (_client == null)
                 {
-                    _client = new HttpClient();
+                    _client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
                     _client.DefaultRequestHeaders.ConnectionClose = true;
                     _client.DefaultRequestHeaders.Add("User-Agent", "Mozilla/5.0");
                 }
@@ -178,12 +180,16 @@ namespace AlmeLio.AI.LPRRecognizers.OpenAI
                 var requestBody = CreateRequestBody(prompt, base64Image);
                 var json = JsonConvert.SerializeObject(requestBody);
                 
-                Client.Timeout = GetTimeout();
-                SetCustomHeaders(Client);
-
+                using (var cts = new CancellationTokenSource(GetTimeout()))
                 using (var httpContent = new StringContent(json, Encoding.UTF8, "application/json"))
                 {
-                    var response = await Client.PostAsync(EndPoint, httpContent).ConfigureAwait(false);
+                    Task<HttpResponseMessage> sendTask;
+                    lock (HeaderLock)
+                    {
+                        SetCustomHeaders(Client);
+                        sendTask = Client.PostAsync(EndPoint, httpContent, cts.Token);
+                    }
+                    var response = await sendTask.ConfigureAwait(false);
                     response.EnsureSuccessStatusCode();
 
                     var content = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
