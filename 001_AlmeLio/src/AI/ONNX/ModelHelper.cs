@@ -82,8 +82,8 @@ namespace AlmeLio.AI.ONNX
             if (model == null || string.IsNullOrEmpty(model.onnx)) return "ok";
             var fullPath = Path.Combine(ModelsPath, Path.GetFileName(model.onnx));
             if (File.Exists(fullPath)) return "ok";
-            // Nothing in this class ever writes to _failedDownloads or applies _downloadCooldown,
-            // so this branch depends on entries added outside the code shown here.
+            // _failedDownloads holds models whose last download failed on every URL; the entry is
+            // cleared when a later download succeeds.
             if (_failedDownloads.ContainsKey(model.onnx)) return "failed";
             return "downloading";
         }
@@ -115,6 +115,7 @@ namespace AlmeLio.AI.ONNX
                         if (File.Exists(outputPath))
                             File.Delete(outputPath);
                         File.Move(tempPath, outputPath);
+                        _failedDownloads.TryRemove(modelId, out _);
                         return;
                     }
                     catch (Exception ex)
@@ -141,6 +142,7 @@ namespace AlmeLio.AI.ONNX
 
             // This is reached only after every URL has failed all MaxDownloadRetries attempts.
             // With two URLs that is 6 attempts in total.
+            _failedDownloads[modelId] = DateTime.UtcNow;
             throw new IOException($"Model download failed for {modelId} from all URLs ({string.Join(", ", urls)})");
         }
 
@@ -749,7 +751,8 @@ namespace AlmeLio.AI.ONNX
                     {
                         // This second existence check after acquiring the lock skips the download
                         // when another caller finished it while this one was waiting.
-                        if (!File.Exists(fullPath))
+                        if (!File.Exists(fullPath) &&
+                            !(_failedDownloads.TryGetValue(model.onnx, out var failedAt) && DateTime.UtcNow - failedAt < _downloadCooldown))
                         {
                             var fn = Path.GetFileName(model.onnx);
                             // Try the primary host first; fall back to the mirror if it fails.
