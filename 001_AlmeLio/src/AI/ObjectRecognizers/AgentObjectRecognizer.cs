@@ -105,7 +105,7 @@ namespace AlmeLio.AI.ObjectRecognizers
                 var cleanDetection = detection.ToLower().Trim();
 
                 // filter out classes the model doesn't know
-                if (!_labels.Contains(cleanDetection)) continue;
+                if (!_labels.Contains(cleanDetection, StringComparer.OrdinalIgnoreCase)) continue;
 
                 // sanitize
                 if (valueListBuilder.Length > 0) valueListBuilder.Append(',');
