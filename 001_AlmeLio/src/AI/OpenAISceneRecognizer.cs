@@ -227,7 +227,7 @@ namespace AlmeLio.AI
             {
                 var sc = string.Join(",", found);
                 bool repeat = false;
-                if (_lastLabels == sc)
+                if (_lastLabels == "," + sc + ",")
                 {
                     repeat = true;
                 }
