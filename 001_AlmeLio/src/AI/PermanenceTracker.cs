@@ -50,6 +50,7 @@ namespace AlmeLio.AI
                 {
                     // Skip heavily stale tracks
                     if ((now - track.LastTrueDetection).TotalSeconds > _maxCoastSeconds) continue;
+                    if (matchedTracks.Contains(track)) continue;
 
                     float iou = CalculateIoU(item.BoundingBox, track.LastKnownGoodItem.BoundingBox);
 
