@@ -353,7 +353,7 @@ namespace AlmeLio.AI
 
                 bool samelabels = false;
 
-                if (_lastLabels == label)
+                if (_lastLabels == "," + label + ",")
                 {
                     samelabels = true;
                 }
