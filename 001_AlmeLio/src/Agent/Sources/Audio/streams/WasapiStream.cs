@@ -43,6 +43,7 @@ namespace Agent.Sources.Audio.streams
             {
                 try
                 {
+                    waveIn?.Dispose();
                     if (Source == "loopback")
                     {
                         waveIn = new WasapiLoopbackCapture();
@@ -136,6 +137,12 @@ namespace Agent.Sources.Audio.streams
         {
             if (_disposed)
                 return;
+
+            if (disposing)
+            {
+                waveIn?.Dispose();
+                waveIn = null;
+            }
 
             _disposed = true;
         }
