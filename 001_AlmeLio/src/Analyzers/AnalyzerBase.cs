@@ -125,6 +125,7 @@ namespace AlmeLio.Analyzers{
         if(_lastSize!=frameSize){  
           _lastSize=frameSize;
           SetMotionFrameSize(frameSize);
+          _lastZoneMap=null;
           _modified=true;
           Camera.SetCalibrating();
         }  
