@@ -187,7 +187,7 @@ namespace AlmeLio.Analyzers
                         }
 
                         if (token.IsCancellationRequested) return;
-                        if (line == null) break; // End of stream
+                        if (line == null) throw new EndOfStreamException("Event stream ended"); // End of stream
 
                         if (!string.IsNullOrEmpty(contentTypeHeader) && contentTypeHeader.Contains("application/xml", StringComparison.OrdinalIgnoreCase))
                         {
