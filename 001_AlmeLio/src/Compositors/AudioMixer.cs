@@ -272,10 +272,11 @@ namespace AlmeLio.Compositors
 
                 var dest = Statics.OutFormat;
 
-                // Matching rate and channels with non-float data are copied as 16-bit samples
+                // Matching rate and channels with 16-bit non-float data are copied as 16-bit samples
                 // without conversion.
                 if (format.SampleRate == dest.SampleRate &&
                     format.Channels == dest.Channels &&
+                    format.BitsPerSample == 16 &&
                     format.Encoding != WaveFormatEncoding.IeeeFloat)
                 {
                     WriteSamples(MemoryMarshal.Cast<byte, short>(raw.AsSpan(0, byteCount & ~1)));
@@ -284,6 +285,16 @@ namespace AlmeLio.Compositors
 
                 try
                 {
+                    // Other sample sizes and float data are brought to 16-bit PCM first, the only
+                    // input the converter reads.
+                    if (format.BitsPerSample != 16 || format.Encoding == WaveFormatEncoding.IeeeFloat)
+                    {
+                        var pcm16 = new RawSourceWaveStream(raw, 0, byteCount, format).ToSampleProvider().ToWaveProvider16();
+                        raw = new byte[byteCount / format.BlockAlign * format.Channels * 2];
+                        byteCount = pcm16.Read(raw);
+                        format = pcm16.WaveFormat;
+                    }
+
                     // The converter is rebuilt when the device changes format mid-stream, and the
                     // old one is closed first.
                     if (_converter == null || !SameFormat(_converterFrom!, format))
