@@ -990,6 +990,14 @@ namespace AlmeLio.Compositors
                     _maxRawCamera = camera;
 
                     // The main object must be the same camera whose NewRawFrame we subscribed to.
+                    if (_mainObject != null && !ReferenceEquals(_mainObject, camera))
+                    {
+                        _mainObject.AudioAvailable -= SourceAudioAvailable;
+                        if (_mainObject is Camera prevMain)
+                            prevMain.NewRawFrame -= MainFrameHandler;
+                    }
+                    camera.AudioAvailable -= SourceAudioAvailable;
+                    camera.AudioAvailable += SourceAudioAvailable;
                     _mainObject = camera;
                     _clear = true;
                     Logger.LogDebug($"MaxRaw: subscribed to {camera.ObjectName} (HD frames requested)", null, "SetMaxRawStream");
