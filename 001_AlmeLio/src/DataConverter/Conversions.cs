@@ -289,6 +289,7 @@ namespace AlmeLio.DataConverter
                 // Each move fails independently and is only logged, because TryMove does not
                 // overwrite by default. A missing optional file therefore does not stop the others
                 // from moving.
+                Directory.CreateDirectory(newPath);
                 TryMove(legacyPath + "config.json", newPath + "config.json");
                 TryMove(legacyPath + "objects.json", newPath + "objects.json");
                 TryMove(legacyPath + "layouts.json", newPath + "layouts.json");
