@@ -103,9 +103,8 @@ namespace AlmeLio.Dewarp.VirtualViewer
 
             float u = CenterX + r * MathF.Cos(phi);
             float v = CenterY + r * MathF.Sin(phi);
-            // The unsigned cast also rejects negative coordinates in one compare, since they wrap
-            // to large values.
-            if ((uint)u >= (uint)Width || (uint)v >= (uint)Height)
+            // Coordinates outside [0, Width) x [0, Height) are rejected, negative ones included.
+            if (!(u >= 0f && u < Width && v >= 0f && v < Height))
             {
                 pixel = default;
                 return false;
