@@ -100,9 +100,9 @@ namespace AlmeLio.Dewarp.VirtualViewer
         public void DigitalZoom(double z)
         {
             // Positive z narrows the field of view (zooms in), 7 degrees per unit, kept within 5
-            // to 180 degrees.
+            // to 179 degrees, since a perspective view cannot reach 180.
             ConfigParams.Fov -= 7f * (float)z;
-            if (ConfigParams.Fov > 180.0f) ConfigParams.Fov = 180.0f;
+            if (ConfigParams.Fov > 179.0f) ConfigParams.Fov = 179.0f;
 
             if (ConfigParams.Fov < 5.0f) ConfigParams.Fov = 5.0f;
             IsDirty = true;
