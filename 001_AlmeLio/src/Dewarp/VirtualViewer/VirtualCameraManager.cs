@@ -278,6 +278,8 @@ namespace AlmeLio.Dewarp.VirtualViewer
             var dstSz = Processing.RealSize(output);
             if (srcSz.Width <= 1 || srcSz.Height <= 1 || dstSz.Width <= 1 || dstSz.Height <= 1)
                 return;
+            if (dstSz.Width < srcSz.Width || dstSz.Height < srcSz.Height)
+                return;
 
             using var scope = _lock.EnterScope();
 
