@@ -22,9 +22,8 @@ namespace AlmeLio.FFmpeg
         public static void LoadDevices()
         {
             // Skips the scan if one is already running or the resolved ffmpeg path does not exist.
-            // When the bare "ffmpeg" PATH fallback is used, File.Exists looks in the working
-            // directory, so the scan is skipped unless that file exists there.
-            if (Statics.LoadingDevices || File.Exists(ffmpegFilename) == false)
+            // The bare "ffmpeg" PATH fallback is not checked on disk, as it is resolved from the PATH.
+            if (Statics.LoadingDevices || (ffmpegFilename != "ffmpeg" && File.Exists(ffmpegFilename) == false))
                 return;
 
             Statics.LoadingDevices = true;
