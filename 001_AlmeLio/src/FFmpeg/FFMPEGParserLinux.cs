@@ -89,9 +89,8 @@ Input #0, video4linux2,v4l2, from '/dev/video0':
                     // ffmpeg prints.
                     string lineLower = line.ToLowerInvariant();
 
-                    // Only the first "[video4linux2" line is looked at: every path inside this
-                    // block ends in break. In the sample, only the yuyv422 sizes are registered
-                    // and the mjpeg and h264 lines are never read.
+                    // Every "[video4linux2" line is looked at, and the sizes from all format lines
+                    // are added to the same config. Only an error line ends the scan.
                     if (lineLower.StartsWith("[video4linux2"))
                     {
                         Logger.LogSystem(line, "FindDevice");
@@ -124,13 +123,13 @@ Input #0, video4linux2,v4l2, from '/dev/video0':
                             DeviceList.Devices.TryAdd(moniker, deviceConfig);
                             Logger.LogSystem($"Added device {moniker} with {deviceConfig.VideoOptions.Count} video options.", "FindDevice");
                             hasValidOptions = true;
-                            break;
+                            continue;
                         }
                         else
                         {
                             Logger.LogSystem("No valid video options found for " + moniker, "FindDevice");
                         }
-                        break;
+                        continue;
                     }
                 }
 
@@ -180,7 +179,7 @@ Input #0, video4linux2,v4l2, from '/dev/video0':
             // A "{...}" range holds spaces, so it is kept as one entry rather than split into
             // tokens. Tokens such as "yuyv422" or "4:2:2" have no single 'x' and are skipped.
             string[] entries = containsVariables
-                ? new[] { optionsLine }
+                ? new[] { optionsLine.Substring(optionsLine.IndexOf('{')) }
                 : optionsLine.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
             foreach (var entry in entries)
