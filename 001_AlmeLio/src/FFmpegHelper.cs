@@ -267,7 +267,7 @@ namespace AlmeLio
                     while ((codec = ffmpeg.av_codec_iterate(&iterator)) != null)
                     {
                         // Entries with no codec id are skipped.
-                        if (codec->id != AVCodecID.AV_CODEC_ID_NONE) // Check if codec is valid
+                        if (codec->id != AVCodecID.AV_CODEC_ID_NONE && ffmpeg.av_codec_is_encoder(codec) != 0) // Check if codec is valid
                         {
                             string codecName = Marshal.PtrToStringAnsi((IntPtr)codec->name);
                             AVMediaType mediaType = codec->type;
