@@ -1,6 +1,7 @@
 using System;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
+using Emgu.CV.Structure;
 using SkiaSharp;
 using AlmeLio.Utilities;
 
@@ -24,9 +25,10 @@ namespace AlmeLio
                 case 3:
                     using (Mat img = new Mat(m.Height, m.Width, DepthType.Cv8U, 4))
                     {
-                        // Pairs of source and destination channels: 0→0, 1→1, 2→2. The source -1
-                        // fills destination channel 3 with zeros.
-                        int[] mixingTable = new[] { 0, 0, 1, 1, 2, 2, -1, 3 };
+                        // Pairs of source and destination channels: 0→0, 1→1, 2→2. Destination
+                        // channel 3 keeps the opaque value set beforehand.
+                        img.SetTo(new MCvScalar(0, 0, 0, 255));
+                        int[] mixingTable = new[] { 0, 0, 1, 1, 2, 2 };
                         CvInvoke.MixChannels(m, img, mixingTable);
                         return GetBytes(img, quality, format);
                     }
