@@ -236,8 +236,8 @@ namespace AlmeLio.JPEG
         /// <param name="ms">MemoryStream to write to</param>
         public void Flush(MemoryStream ms)
         {
-            // Flush the encoder
-            ffmpeg.avcodec_send_frame(codecContext, null);
+            // MJPEG holds no frames back, so the packets left are drained without a null frame,
+            // which would end the stream and fail every later frame.
             while (ffmpeg.avcodec_receive_packet(codecContext, pkt) == 0)
             {
                 ms.Write(new ReadOnlySpan<byte>(pkt->data, pkt->size));
@@ -251,6 +251,7 @@ namespace AlmeLio.JPEG
             {
                 var frame = convertedFrame;
                 ffmpeg.av_frame_free(&frame);
+                convertedFrame = null;
             }
 
             if (pConvertCtx != null)
