@@ -109,6 +109,21 @@ namespace AlmeLio.LDAP
                 await WithTimeout(conn.BindAsync(GetProtocolVersion(cfg), userDn, password), DefaultTimeoutMs).ConfigureAwait(false);
                 Logger.LogDebug("User authentication successful");
 
+                // A constructed AD identity is a UPN, not a DN; look up the real DN under the user's own bind.
+                if (cfg.IsActiveDirectory && !userDn.Contains('='))
+                {
+                    try
+                    {
+                        var boundUserDn = await FindUserDnAsync(conn, cfg, username, domain).ConfigureAwait(false);
+                        if (!string.IsNullOrEmpty(boundUserDn))
+                            userDn = boundUserDn;
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.LogDebug($"User DN lookup after user bind failed: {ex.Message}");
+                    }
+                }
+
                 // Resolve groups - if serviceAccountAvailable, we can search groups with service account
                 // Otherwise, we'll try to search with user's credentials or fall back to empty groups
                 var (cns, dns) = await ResolveGroupsWithFallback(conn, cfg, userDn, username, domain, serviceAccountAvailable, svcPassword).ConfigureAwait(false);
@@ -652,10 +667,11 @@ namespace AlmeLio.LDAP
                     // Only a space at the very start or end of a value needs escaping. Inner
                     // spaces are copied as they are.
                     if ((i == 0 || i == v.Length - 1) && c == ' ') { sb.Append(@"\20"); continue; }
+                    if (c == '\\' && i + 1 < v.Length) { sb.Append(c).Append(v[++i]); continue; }
                     if (DnSpecialChars.Contains(c)) { sb.Append('\\').Append(c); }
                     else { sb.Append(c); }
                 }
-                // The value is escaped in two passes. First each DN special character gets a
+                // The value is escaped in two passes. First each unescaped DN special character gets a
                 // backslash; then every backslash becomes \5c, because a filter needs the RFC 4515
                 // hex form. For example, value "A+B" becomes "A\+B" and then "A\5c+B".
                 return sb.ToString().Replace(@"\", @"\5c");
