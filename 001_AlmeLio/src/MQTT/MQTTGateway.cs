@@ -58,7 +58,7 @@ namespace AlmeLio.MQTT
         }
 
         /// <summary>
-        /// Build a topic-safe prefix from Conf.MachineName by stripping '/', '_' and '-'.
+        /// Build a topic-safe prefix from Conf.MachineName by stripping '/', '_', '-', '+' and '#'.
         /// Falls back to "Agent" when nothing is left.
         /// </summary>
         public static string SafeName
@@ -71,9 +71,9 @@ namespace AlmeLio.MQTT
                 var cached = _safeName; // snapshot of the cached entry
                 if (cached.Machine == machine) return cached.Safe;
 
-                // Only '/', '_' and '-' are removed; '+' and '#' are kept here, unlike in
-                // SanitizeTopicSegment. Example: "my-cam_1/a" becomes "mycam1a".
-                var safe = machine.Replace("/", "").Replace("_", "").Replace("-", "");
+                // '/', '_', '-' and the MQTT wildcards '+' and '#' are removed.
+                // Example: "my-cam_1/a" becomes "mycam1a".
+                var safe = machine.Replace("/", "").Replace("_", "").Replace("-", "").Replace("+", "").Replace("#", "");
                 // A name made only of stripped characters, such as "--", falls back to "Agent" as
                 // well.
                 if (string.IsNullOrEmpty(safe)) safe = "Agent";
