@@ -290,12 +290,21 @@ namespace AlmeLio.OAUTH2
 
             // Takes the first claim of the configured type. A missing claim yields null, which the
             // caller rejects.
-            var localUsername = principal.Claims.FirstOrDefault(c => c.Type == oauth.UsernameClaim)?.Value;
+            var localUsername = principal.Claims.FirstOrDefault(c => ClaimTypeMatches(c, oauth.UsernameClaim))?.Value;
             // Each claim of the group type counts as one group. An empty list matches no mapping.
-            var tokenGroups = principal.Claims.Where(c => c.Type == oauth.GroupClaim).Select(c => c.Value).ToList();
+            var tokenGroups = principal.Claims.Where(c => ClaimTypeMatches(c, oauth.GroupClaim)).Select(c => c.Value).ToList();
 
             // The end-session endpoint is returned in the discoveryEndpoint slot.
             return (localUsername, tokenGroups, idToken, endSessionEndpoint);
+        }
+
+        // Matches either the claim type as mapped by the handler or the short name it had in the token.
+        private static bool ClaimTypeMatches(Claim claim, string claimType)
+        {
+            if (claim.Type == claimType)
+                return true;
+            return claim.Properties.TryGetValue(JwtSecurityTokenHandler.ShortClaimTypeProperty, out var shortType)
+                && shortType == claimType;
         }
 
         private static void CombineOAuthPermissions(ConfigurationData.configurationOAuth2Group target, ConfigurationData.configurationOAuth2Group source)
