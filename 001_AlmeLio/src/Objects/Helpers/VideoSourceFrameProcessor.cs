@@ -59,11 +59,18 @@ namespace AlmeLio.Objects.Helpers
                     if (cancellationToken.IsCancellationRequested)
                         break;
 
-                    if (_rawFrameCache.TakeLatest(ref frame))
+                    try
                     {
-                        Mat processed = _camera.ProcessNewFrame(frame);
-                        if (processed is not null)
-                            _processedFrameCache.UpdateFrame(processed);
+                        if (_rawFrameCache.TakeLatest(ref frame))
+                        {
+                            Mat processed = _camera.ProcessNewFrame(frame);
+                            if (processed is not null)
+                                _processedFrameCache.UpdateFrame(processed);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // A frame that cannot be processed is skipped; the loop waits for the next one.
                     }
                 }
             }
