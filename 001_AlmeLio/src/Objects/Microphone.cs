@@ -820,15 +820,20 @@ public class Microphone : AgentControlBase, IAgentControl, IDisposable, IAsyncTi
             try
             {
 
+                byte[] processed;
                 if (_pluginConfig.V2Audio)
-                        bytes = (byte[])pluginType.GetMethod("ProcessAudioFrame")?.Invoke(plugin,
+                        processed = (byte[])pluginType.GetMethod("ProcessAudioFrame")?.Invoke(plugin,
                             [bytes, bytesRecorded, format.SampleRate, format.Channels]);
                     else
-                        bytes = (byte[])pluginType.GetMethod("ProcessAudioFrame")?.Invoke(plugin, [bytes, bytesRecorded]);
+                        processed = (byte[])pluginType.GetMethod("ProcessAudioFrame")?.Invoke(plugin, [bytes, bytesRecorded]);
 
-                    // A null result from the plugin keeps the old length, but bytes itself is now
-                    // null for all later processing of this frame.
-                    if (bytes != null) bytesRecorded = bytes.Length;
+                    // A null result from the plugin keeps the old bytes and length for all later
+                    // processing of this frame.
+                    if (processed != null)
+                    {
+                        bytes = processed;
+                        bytesRecorded = bytes.Length;
+                    }
 
                     _pluginErrCount = 0;
                 }
@@ -1420,7 +1425,7 @@ public class Microphone : AgentControlBase, IAgentControl, IDisposable, IAsyncTi
     }
 
     /// <summary>
-    /// Disposal runs only once. The source is disposed before Release, and the housekeeping
+    /// Disposal runs only once. An owned source is disposed before Release, and the housekeeping
     /// registration is removed first so no tick runs during teardown.
     /// </summary>
     protected virtual void Dispose(bool disposing)
@@ -1431,7 +1436,8 @@ public class Microphone : AgentControlBase, IAgentControl, IDisposable, IAsyncTi
         if (disposing)
         {
             HousekeepingService.Instance.Unregister(this);
-            Source?.Dispose();
+            if (OwnsMediaSource)
+                Source?.Dispose();
             Release();
         }
 
