@@ -335,7 +335,7 @@ namespace AlmeLio.Onvif.Helpers
                     continue;
                 // Detector phrases get the same between-tag whitespace removal as the payload so a
                 // phrase pasted with line breaks still matches.
-                var flippedTag = RemoveWS.Replace(detector, "><").Trim();
+                var flippedTag = NormalizeForCustomDetectors(detector);
                 if (plainXml.Contains(flippedTag, StringComparison.OrdinalIgnoreCase))
                 {
                     // This config entry is the event: treat as active even if
