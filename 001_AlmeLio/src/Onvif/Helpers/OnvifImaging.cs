@@ -143,7 +143,7 @@ namespace AlmeLio.Onvif.Helpers
             _focusMoveActive = false;
             try
             {
-                await _soap.CallAsync(Ns + "/FocusStop", new XElement(Timg + "Stop", OnvifSoapClient.Text(Timg + "VideoSourceToken", _owner.Profile.videoSourceToken)), CancellationToken.None).ConfigureAwait(false);
+                await _soap.CallAsync(Ns + "/Stop", new XElement(Timg + "Stop", OnvifSoapClient.Text(Timg + "VideoSourceToken", _owner.Profile.videoSourceToken)), CancellationToken.None).ConfigureAwait(false);
                 if (Statics.Conf.Logging.ONVIFDebug)
                     Logger.LogDebug("Focus stop sent", _owner._camera);
             }
@@ -172,7 +172,7 @@ namespace AlmeLio.Onvif.Helpers
                 {
                     moveOptions.Continuous = new ContinuousFocus
                     {
-                        Speed = (focusIn ? _focusOptions.Continuous.Speed.Min : -_focusOptions.Continuous.Speed.Min) * speedFactor
+                        Speed = (focusIn ? _focusOptions.Continuous.Speed.Max : -_focusOptions.Continuous.Speed.Max) * speedFactor
                     };
                 }
                 else if (_focusOptions?.Relative != null)
