@@ -168,8 +168,8 @@ namespace AlmeLio.Onvif.OnvifHelpers
 
             try
             {
-                // ONVIFPresets catches its own failures and returns an empty array, so a device
-                // without preset support yields an empty token list here.
+                // ONVIFPresets catches its own failures and returns null, so a failed request
+                // skips token reconciliation below.
                 PTZPreset[] presets = await ONVIFPresets(_owner.Profile.token).ConfigureAwait(false);
                 // Token reconciliation runs only when the device returned a preset array; the
                 // command list is still regenerated from the same result.
@@ -259,7 +259,7 @@ namespace AlmeLio.Onvif.OnvifHelpers
             catch
             {
                 Logger.LogError("Presets not supported", _owner._camera);
-                return Array.Empty<PTZPreset>();
+                return null;
             }
         }
 
