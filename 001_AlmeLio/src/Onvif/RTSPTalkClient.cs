@@ -135,10 +135,23 @@ namespace AlmeLio.Onvif
             { "MP4A", ONVIFTalkEncoder.AAC }   // Map MP4A to AAC encoder
         };
 
+        private EventHandler<string>? _rtspError;
+        private string? _constructionError;
+
         /// <summary>
         /// Event triggered when an RTSP error occurs.
         /// </summary>
-        public event EventHandler<string>? RtspError;
+        public event EventHandler<string>? RtspError
+        {
+            add
+            {
+                _rtspError += value;
+                // An error raised by the constructor had no subscriber yet, so it is replayed here.
+                if (_constructionError != null)
+                    value?.Invoke(this, _constructionError);
+            }
+            remove => _rtspError -= value;
+        }
 
         /// <summary>
         /// Event triggered when RTP data is received (typically back channel acknowledgments or status).
@@ -176,7 +189,7 @@ namespace AlmeLio.Onvif
                 {
                     _tcpSocket.Dispose();
                     Logger.LogError($"Failed to connect to {uri.Host}:{port}", null!);
-                    OnRtspError("Connection failed.");
+                    OnRtspError(_constructionError = "Connection failed.");
                     return;
                 }
                 else
@@ -198,13 +211,13 @@ namespace AlmeLio.Onvif
             catch (UriFormatException uriEx)
             {
                 Logger.LogException(uriEx, $"Invalid URL format: {Statics.MaskCredentials(_url, _password)}");
-                OnRtspError("Invalid URL format.");
+                OnRtspError(_constructionError = "Invalid URL format.");
             }
             catch (Exception ex)
             {
                 _tcpSocket?.Dispose();
                 Logger.LogException(ex, "Exception in RTSPTalkClient constructor.");
-                OnRtspError("Initialization failed.");
+                OnRtspError(_constructionError = "Initialization failed.");
             }
         }
 
@@ -1371,7 +1384,7 @@ namespace AlmeLio.Onvif
         private void OnRtspError(string error)
         {
             Logger.LogError(error);
-            RtspError?.Invoke(this, error);
+            _rtspError?.Invoke(this, error);
         }
 
         /// <summary>
