@@ -218,9 +218,14 @@ namespace AlmeLio.P2P
       byte[] pFrmInfoBuf,
       int nFrmInfoBufSize);
 
-    [DllImport(AVAPILibrary,
+    [DllImport(AVAPILibrary, EntryPoint = "avServStartEx",
       CallingConvention = CallingConvention.Cdecl)]
-    public static extern int avServStartEx(ref AVServStartInConfig st_AVServStartInConfig, ref AVServStartOutConfig st_AVServStartOutConfig);
+    private static extern int avServStartExNative([In] AVServStartInConfig st_AVServStartInConfig, [In, Out] AVServStartOutConfig st_AVServStartOutConfig);
+
+    public static int avServStartEx(ref AVServStartInConfig st_AVServStartInConfig, ref AVServStartOutConfig st_AVServStartOutConfig)
+    {
+      return avServStartExNative(st_AVServStartInConfig, st_AVServStartOutConfig);
+    }
 
     /// <summary>
     /// Strings without MarshalAs use CharSet.Ansi, which means the system code page on Windows and
