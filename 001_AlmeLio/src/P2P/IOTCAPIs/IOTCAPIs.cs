@@ -68,7 +68,7 @@ namespace AlmeLio.P2P.IOTCAPIs
     public static extern int IOTC_Initialize(ushort nUDPPort, string m1, string m2, string m3, string m4);
 
     [DllImport(IOTCAPILibrary, CallingConvention = CallingConvention.Cdecl)]
-    public static extern int IOTC_Get_Version_String();
+    public static extern IntPtr IOTC_Get_Version_String();
 
     [DllImport(IOTCAPILibrary, CallingConvention = CallingConvention.Cdecl)]
     public static extern int IOTC_Connect_Stop_By_SID(int SID);
