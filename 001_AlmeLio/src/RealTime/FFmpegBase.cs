@@ -254,7 +254,7 @@ namespace AlmeLio.RealTime
                     vss = vss.AddAuth(username, password);
                     break;
             }
-            manual.Add("tls_verify=0");
+            manual.Add((_control as Camera)?.CameraObject.settings.validatecertificate == true ? "tls_verify=1" : "tls_verify=0");
             if (_lowDelay)
             {
                 _checkSleep = false;
