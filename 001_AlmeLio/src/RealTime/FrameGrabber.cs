@@ -34,6 +34,7 @@ internal class FrameGrabber
             PlaySpeed = 1, OneShot = true
         };
 
+        _frame = null;
         _newFrame = new ManualResetEvent(false);
         try
         {
