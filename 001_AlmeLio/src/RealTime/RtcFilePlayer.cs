@@ -130,9 +130,9 @@ public class RtcFilePlayer
       {
          var viewWidth = Convert.ToInt32(Width / ZFactor);
          var viewHeight = Convert.ToInt32(Height / ZFactor);
-         var xRatio = Convert.ToDouble(Math.Max(0, ZPoint.X)) / Width;
+         var xRatio = Width > 0 ? Convert.ToDouble(Math.Max(0, ZPoint.X)) / Width : 0;
          var x = ZPoint.X - Convert.ToInt32(xRatio * viewWidth);
-         var yRatio = Convert.ToDouble(Math.Max(0, ZPoint.Y)) / Height;
+         var yRatio = Height > 0 ? Convert.ToDouble(Math.Max(0, ZPoint.Y)) / Height : 0;
          var y = ZPoint.Y - Convert.ToInt32(yRatio * viewHeight);
          return new Rectangle(x, y, viewWidth, viewHeight);
       }
