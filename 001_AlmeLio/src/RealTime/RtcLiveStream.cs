@@ -43,6 +43,7 @@ public class GenericLiveStream : Compositor, IAsyncDisposable
          var converted = converter.Process(data);
 
          convertedData = new ReadOnlySpan<byte>(converter.OutputBuffer, 0, converted);
+         wf = Statics.OutFormat;
       }
 
       if (!convertedData.IsEmpty)
