@@ -592,13 +592,13 @@ namespace AlmeLio.Server
                         var tagList = tags.Distinct().OrderBy(p => p).Aggregate("", (current, enc) => current + JsonSerializer.Serialize(enc) + ",");
                         result = result.Replace("\"FILETAGS\"", "[" + tagList.Trim(',') + "]");
 
-                        // GetVar is called with a null default and its result is used without a
-                        // check. An empty "id" keeps the current type.
-                        var typ = Statics.GetVar(fullcmd, "id", null).ToUpper();
+                        // GetVar is called with an empty default. An empty or missing "id" keeps
+                        // the current type.
+                        var typ = Statics.GetVar(fullcmd, "id", "").ToUpper();
                         if (typ != "")
                             action.type = typ;
 
-                        var mode = Statics.GetVar(fullcmd, "mode", null);
+                        var mode = Statics.GetVar(fullcmd, "mode", "");
                         if (mode != "")
                             action.mode = mode;
 
@@ -653,7 +653,7 @@ namespace AlmeLio.Server
                         // or too-large index skips the removal but still marks objects as updated.
                         var ind = Convert.ToInt32(Statics.GetVar(fullcmd, "ind", null));
                         cleanup = true;
-                        if (Statics.Locations.Count > ind)
+                        if (ind >= 0 && Statics.Locations.Count > ind)
                         {
                             // Controls store a location by index. Controls at the removed index
                             // lose their location, and those above it shift down by one so they
@@ -713,7 +713,7 @@ namespace AlmeLio.Server
                     {
                         var ind = Convert.ToInt32(Statics.GetVar(fullcmd, "ind", null));
                         cleanup = true;
-                        if (Statics.AlertGroups.Count > ind)
+                        if (ind >= 0 && Statics.AlertGroups.Count > ind)
                         {
                             // This uses the same reindexing as locations: a control in the removed
                             // group gets -1 and higher indexes move down by one.
