@@ -122,9 +122,9 @@ public static partial class JsonProcessor
                     break;
                 }
             case "getcameragrabs":
-                string startdate = Statics.GetVar(fullcmd, "startdate", null);
+                string startdate = Statics.GetVar(fullcmd, "startdate", "");
                 bool prepend = startdate != "";
-                string enddate = Statics.GetVar(fullcmd, "enddate", null);
+                string enddate = Statics.GetVar(fullcmd, "enddate", "");
                 bool compress = Statics.GetVar(fullcmd, "compress", null) == "1";
                 var snapLimit = Math.Min(SnapshotsLimit, Math.Max(1, GetInt(fullcmd, "limit", SnapshotsLimit)));
 
@@ -268,7 +268,7 @@ public static partial class JsonProcessor
                                 agentFile.AlertData = null;
                                 agentFile.AlertDataBlob = Helper.Gzip(JsonSerializer.Serialize(ad));
                             }
-                            if (agentFile.AlertDataBlob is not null)
+                            else if (agentFile.AlertDataBlob is not null)
                             {
                                 var adbl = Json.Deserialize<AlertData>(Helper.Gunzip(agentFile.AlertDataBlob));
                                 adbl.video = AlertData.Extract(adbl.video, oldDuration, from, duration);
