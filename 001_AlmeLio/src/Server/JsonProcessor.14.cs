@@ -78,7 +78,7 @@ namespace AlmeLio.Server
 					// The index text is the fallback name, used when no existing profile holds the
 					// index.
 					string name3 = pind3.ToString();
-					if (pind3 < Statics.Profiles.Count)
+					if (pind3 >= 0 && pind3 < Statics.Profiles.Count)
 						name3 = Statics.Profiles[pind3].name;
 
 					// The profile is a snapshot of every control's current settings. It replaces
