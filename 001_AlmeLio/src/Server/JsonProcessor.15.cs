@@ -228,6 +228,11 @@ public static partial class JsonProcessor
             {
                 // Remove a named task from the object
                 string name = Statics.GetVar(fullcmd, "value", null);
+                if (io == null)
+                {
+                    msg = noobject;
+                    break;
+                }
                 // Every entry equal to the name is removed, so duplicates go together; a name that
                 // is absent leaves the list unchanged but still saves.
                 io.Tasks = io.Tasks.Where(p => p != name).ToArray();
@@ -240,6 +245,11 @@ public static partial class JsonProcessor
             {
                 // Add a new named task to the object
                 string name = Statics.GetVar(fullcmd, "name", null);
+                if (io == null)
+                {
+                    msg = noobject;
+                    break;
+                }
                 // Names are appended without a duplicate or null check, so the same name can be
                 // added more than once.
                 var tasks = io.Tasks.ToList();
@@ -254,6 +264,11 @@ public static partial class JsonProcessor
             {
                 // Execute a named task immediately
                 string name = Statics.GetVar(fullcmd, "value", null);
+                if (io == null)
+                {
+                    msg = noobject;
+                    break;
+                }
                 io.RunTask(name);
                 msg = ok;
                 break;
@@ -273,6 +288,11 @@ public static partial class JsonProcessor
 
             case "toggle-scheduleactive":
                 // Toggle whether the object's schedule is used
+                if (io == null)
+                {
+                    msg = noobject;
+                    break;
+                }
                 io.ScheduleActive = !io.ScheduleActive;
                 msg = ok;
                 break;
