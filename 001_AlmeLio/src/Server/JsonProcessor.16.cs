@@ -336,7 +336,7 @@ namespace AlmeLio.Server
                             // The name and date sit inside markup built by interpolation, then the
                             // whole label is serialized as one JSON string. The icon shows whether
                             // the investigation is open.
-                            text4 += string.Format(format, JsonSerializer.Serialize($"<i class=\"fa {arg} me-1\"></i> {current2.Name}: {current2.Date.ToLocalTime().ToLongDateString()}"), JsonSerializer.Serialize(current2.ID));
+                            text4 += string.Format(format, JsonSerializer.Serialize($"<i class=\"fa {arg} me-1\"></i> {System.Net.WebUtility.HtmlEncode(current2.Name)}: {current2.Date.ToLocalTime().ToLongDateString()}"), JsonSerializer.Serialize(current2.ID));
                         }
                         // Every entry ends with a comma, so the last one is trimmed. With no
                         // investigations the result is "[]".
