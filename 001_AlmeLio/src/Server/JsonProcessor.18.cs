@@ -276,13 +276,12 @@ public static partial class JsonProcessor
                             nameUpdated = nameOld != p.name;
                             Statics.SetObjectsUpdated();
                         }
-                        // Assumes a camera control exists for this id; the null-forgiving operator
-                        // means a missing control throws here.
-                        cameraAction!.UpdateUseRawMonitor();
-                        cameraAction.ReloadSchedule();
+                        // When no camera control exists for this id, these calls are skipped.
+                        cameraAction?.UpdateUseRawMonitor();
+                        cameraAction?.ReloadSchedule();
                         // Changing the decoder needs a restart, so a running camera is disabled
                         // with true, which the source command uses to apply a new stream.
-                        if (p.gpuNew.decoder != decoderOld && cameraAction.IsEnabled)
+                        if (p.gpuNew.decoder != decoderOld && cameraAction?.IsEnabled == true)
                         {
                             cameraAction.Disable(true);
                         }
