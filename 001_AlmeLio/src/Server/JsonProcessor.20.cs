@@ -516,7 +516,7 @@ public static partial class JsonProcessor
                             {
 
                                 io?.ReloadSchedule();
-                                ((Camera)io).PTZ.UpdateSunRiseSchedule();
+                                ((Camera)io)?.PTZ.UpdateSunRiseSchedule();
                             }
                             if (camera.settings.fillmode != oldfillmode) RTCServer.ResetLiveStreamLayouts();
 
