@@ -350,11 +350,15 @@ namespace AlmeLio.Server
                     }
                     else if (!Statics.ValidateStorageDir(ConfDir.ArchiveGrabsDirectory, true))
                     {
+                        ConfDir.Entry = exdir;
                         ConfDir.ArchiveGrabsDirectory = exgrabdir;
+                        ConfDir.ArchiveDirectoryNew = nexdir;
                         resp = FormatResponse(ResponseErrorTemplate, "invaliddirectory", lc);
                     }
                     else if (!Statics.ValidateStorageDir(ConfDir.ArchiveDirectoryNew, true))
                     {
+                        ConfDir.Entry = exdir;
+                        ConfDir.ArchiveGrabsDirectory = exgrabdir;
                         ConfDir.ArchiveDirectoryNew = nexdir;
                         resp = FormatResponse(ResponseErrorTemplate, "invaliddirectory", lc);
                     }
@@ -457,6 +461,10 @@ namespace AlmeLio.Server
                             catch (UnauthorizedAccessException ex)
                             {
                                 Logger.LogException(ex, null, "SaveStorage", false);
+                                ConfDir.Entry = exdir;
+                                ConfDir.ArchiveGrabsDirectory = exgrabdir;
+                                ConfDir.ArchiveDirectoryNew = nexdir;
+                                ConfDir.ArchiveExpires = exdays;
                                 resp = FormatResponse(ResponseErrorTemplate, ex.Message);
                                 break;
                             }
@@ -470,6 +478,9 @@ namespace AlmeLio.Server
                                 if (exdir != "")
                                 {
                                     ConfDir.Entry = exdir;
+                                    ConfDir.ArchiveGrabsDirectory = exgrabdir;
+                                    ConfDir.ArchiveDirectoryNew = nexdir;
+                                    ConfDir.ArchiveExpires = exdays;
                                 }
 
                                 resp = FormatResponse(ResponseErrorTemplate, ex.Message);
