@@ -130,7 +130,7 @@ namespace AlmeLio.Server
             };
             Camera.RaiseRemoteEvent += (cw, alert, type, isVariable) =>
             {
-                _ = _mqttPub.PublishCameraImage(cw, alert?.Snapshot, alert.trigger, alert?.ImagePrediction);
+                _ = _mqttPub.PublishCameraImage(cw, alert?.Snapshot, alert?.trigger, alert?.ImagePrediction);
             };
             // Each change notification rebuilds the named cache.
             DataCache.ListUpdated +=
@@ -484,7 +484,7 @@ namespace AlmeLio.Server
                 // 4-character brand, an 11-character ip:port and a 36-character endpoint give 51 −
                 // 15 = 36. Callers sort on this value in descending order, so entries with longer
                 // endpoints come first.
-                var calLength = CalculateOptionSize(brandString, portString, endpointString) - CalculateOptionSize(brandString, portString, "");
+                var calLength = CalculateOptionSize(brandString, portString, endpointString ?? "") - CalculateOptionSize(brandString, portString, "");
                 _op.Add(new OnvifOption
                 {
                     option = text,
@@ -534,7 +534,7 @@ namespace AlmeLio.Server
             {
                 _ol.Append(string.Format(optionTemplate, System.Text.Json.JsonSerializer.Serialize(_c), System.Text.Json.JsonSerializer.Serialize(_c)));
             }
-            return Json.passSub[false] + System.Net.WebUtility.UrlEncode(Encryption.EncryptMessage($"{{\"html\": \"{_ol.Replace("'", "\\'")}\" }}"));
+            return Json.passSub[false] + System.Net.WebUtility.UrlEncode(Encryption.EncryptMessage($"{{\"html\": \"{_ol.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("'", "\\'")}\" }}"));
         }
 
         public static string GetLayouts(string ident, string selected)
@@ -650,7 +650,7 @@ namespace AlmeLio.Server
                     var e3 = s2.IndexOf("</option>", StringComparison.OrdinalIgnoreCase);
 
                     if (e1 > -1 && e2 > -1 && e3 > -1)
-                        current = s1.Substring(e1 + 1) + s2.Substring(e2 + 1, e3 - (e2 + 1));
+                        current = s2.Substring(e2 + 1, e3 - (e2 + 1));
                     else
                         current = LocRm.GetWebString("localai_option", Statics.Conf.Language, "Local");
                 }
@@ -1111,6 +1111,7 @@ namespace AlmeLio.Server
             }
 
             int emitted = 0;
+            if (includeCollection != 1)
             foreach (var loc in Statics.Locations.location.ToList())
             {
                 if (term != "" && !loc.name.ToLowerInvariant().Contains(term)) continue;
