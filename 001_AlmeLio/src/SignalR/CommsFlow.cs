@@ -452,6 +452,10 @@ namespace AlmeLio.SignalR
                         RelayApi.Handle(json);
                         break;
                     case "action":
+                        if (Statics.Conf.BlockExternalAccess) {
+                            Logger.LogError("External access is blocked in settings");
+                            break;
+                        }
                         var action = json["action"]?.ToString();
 
                         if (string.IsNullOrWhiteSpace(action))
