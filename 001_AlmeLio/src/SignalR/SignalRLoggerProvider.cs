@@ -34,9 +34,11 @@ namespace AlmeLio.SignalR
             string message = _logPrefix;
             if (formatter != null)
                 message += formatter(state, exception);
+            if (exception != null)
+                message += Environment.NewLine + exception;
 
-            // Redaction runs after the prefix and formatter output are joined, so secrets in the
-            // exception text that the formatter includes are masked too.
+            // Redaction runs after the prefix, formatter output and exception text are joined, so
+            // secrets in the exception text are masked too.
             message = $"{eventId.Id} - {CategoryName} - {Redact(message)}";
 
             switch (logLevel)
