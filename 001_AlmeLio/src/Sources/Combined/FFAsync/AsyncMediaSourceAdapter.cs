@@ -26,7 +26,7 @@ namespace AlmeLio.Sources.Combined.FFAsync
 
         private volatile bool _isRunning;
         /// <summary>
-        /// Created once and never recreated. After Dispose clears it, Start becomes a no-op.
+        /// Recreated by Start once cancelled. After Dispose clears it, Start becomes a no-op.
         /// </summary>
         private CancellationTokenSource _masterCts = new CancellationTokenSource();
         private IAgentControl _control;
@@ -188,6 +188,10 @@ namespace AlmeLio.Sources.Combined.FFAsync
             _isRunning = true;
             _reasonToFinish = ReasonToFinishPlaying.StoppedByUser;
 
+            if (_masterCts.IsCancellationRequested)
+            {
+                _masterCts = new CancellationTokenSource();
+            }
             _runTask = _dualStreamManager.StartAsync(_masterCts.Token);
         }
         public string GPUSummary => _primaryConfig?.GPUSummary ?? "";
@@ -199,8 +203,7 @@ namespace AlmeLio.Sources.Combined.FFAsync
             _isRunning = false;
             _reasonToFinish = res;
 
-            // The shared token is cancelled here and never replaced. Start passes the same
-            // cancelled token, so once Stop runs, a later Start or Restart does not run again.
+            // The shared token is cancelled here. A later Start replaces it with a fresh token.
             _dualStreamManager.Abort();
             _masterCts?.Cancel();
         }
