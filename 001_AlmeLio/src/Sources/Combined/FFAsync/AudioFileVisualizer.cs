@@ -110,7 +110,7 @@ namespace AlmeLio.Sources.Combined.FFAsync
                     _levels = new float[value.Length];
 
                 for (int n = 0; n < value.Length; n++)
-                    value[n] = Math.Min(1, value[n] * _control?.Gain ?? 1);
+                    value[n] = Math.Min(1, value[n] * (_control?.Gain ?? 1));
 
                 value.CopyTo(_levels, 0);
                 // The peak across channels feeds the histogram history.
