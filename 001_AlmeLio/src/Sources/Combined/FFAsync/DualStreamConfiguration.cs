@@ -459,7 +459,7 @@ namespace AlmeLio.Sources.Combined.FFAsync
         public bool RequestRecord(EventHandler callback)
         {
             //logic moved out from camera class, as now have dual streams
-            if (SDController.IsRunning)
+            if (SDController != null && SDController.IsRunning)
             {
                 // Only RawMain recordings go to the HD stream; all others use SD.
                 if (_config.Camera != null && _config.Camera.RecordOriginRequested == AlmeLio.Enums.RecordingOrigin.RawMain)
