@@ -266,8 +266,8 @@ public class SourceConfigurator
 									Logger.LogError("Couldn't get Nest URL for "+uri2.AbsoluteUri);
 									break;
 								}
-							var json=Json.Parse(nestUrl);
-							if(json["error"]!=null)
+							var json=JsonNode.Parse(nestUrl);
+							if(json is JsonObject && json["error"]!=null)
 								{
 									Logger.LogError(json["error"].ToString());
 									break;
@@ -292,7 +292,7 @@ public class SourceConfigurator
 												}
 											else
 												{
-													break; //keep the default url
+													ind2++; //keep the default url
 												}
 										}
 									if(overrideUrl=="")
