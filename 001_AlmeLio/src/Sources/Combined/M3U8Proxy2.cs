@@ -88,7 +88,7 @@ namespace AlmeLio.Sources.Combined
 
                 // Keys are unescaped to match the raw playlist text stored in segmentList, because
                 // the rewritten URL escapes it.
-                string segmentKey = Uri.UnescapeDataString(requestUrl);
+                string segmentKey = Uri.UnescapeDataString(requestUrl.Substring(1));
                 if (segmentCache.TryGetValue(segmentKey, out var cachedData))
                 {
                     response.ContentType = GetContentType(segmentKey);
@@ -147,7 +147,7 @@ namespace AlmeLio.Sources.Combined
             var modifiedContent = new StringBuilder();
 
             // The list is rebuilt on every fetch, so segments that leave a live window stop being
-            // prefetched. Their cache entries are kept.
+            // prefetched. Their cache entries are dropped.
             segmentList.Clear();
 
             foreach (var line in lines)
@@ -159,10 +159,16 @@ namespace AlmeLio.Sources.Combined
                 else
                 {
                     string segment = line.Trim();
-                    string localUrl = $"http://{IPAddress.Loopback}:{port}{Uri.EscapeUriString(segment)}";
+                    string localUrl = $"http://{IPAddress.Loopback}:{port}/{Uri.EscapeUriString(segment)}";
                     modifiedContent.AppendLine(localUrl);
                     segmentList.Add(segment);
                 }
+            }
+
+            foreach (var cachedKey in segmentCache.Keys)
+            {
+                if (!segmentList.Contains(cachedKey))
+                    segmentCache.TryRemove(cachedKey, out _);
             }
 
             // Only one prefetch loop runs at a time. It starts on the first playlist request.
@@ -178,7 +184,7 @@ namespace AlmeLio.Sources.Combined
         private async Task PrefetchSegments()
         {
             // The count check assumes cache keys are exactly the listed segments. For live streams
-            // the cache keeps growing, so this loop only ends when the stream ends.
+            // this loop only ends when the stream ends.
             while (isLiveStream || segmentCache.Count < segmentList.Count)
             {
                 foreach (var segmentKey in segmentList.ToArray())
