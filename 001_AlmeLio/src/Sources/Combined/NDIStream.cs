@@ -364,6 +364,7 @@ namespace AlmeLio.Sources.Combined
             // destroyed afterwards.
             SetTallyIndicators(false, false);
             NDIlib.recv_destroy(_recvInstancePtr);
+            _recvInstancePtr = IntPtr.Zero;
             // Signalled before the finished events so a waiting Stop can return.
             _exited.Set();
             _exited.Dispose();
@@ -463,12 +464,14 @@ namespace AlmeLio.Sources.Combined
         public Mat MaxFrame;
 
         /// <summary>
-        /// Only resets the thumbnail flag; no recording starts here, and the result is always
-        /// false.
+        /// Only resets the thumbnail flag and the segment times; no recording starts here, and the
+        /// result is always false.
         /// </summary>
         public bool StartRecording(string filename)
         {
             _savedThumb = false;
+            CreatedDate = DateTime.UtcNow;
+            _recordingEndTime = DateTime.MinValue;
             return false;
         }
 
@@ -501,7 +504,7 @@ namespace AlmeLio.Sources.Combined
             // Freeze segment end time so Duration stops counting.
             _recordingEndTime = DateTime.UtcNow;
 
-            var vok = NDIlib.recv_recording_stop(_recvInstancePtr);
+            var vok = _recvInstancePtr != IntPtr.Zero && NDIlib.recv_recording_stop(_recvInstancePtr);
             
             try
             {
