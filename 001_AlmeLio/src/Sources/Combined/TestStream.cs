@@ -45,7 +45,18 @@ namespace AlmeLio.Sources.Combined
         public void Start()
         {
             // Runs in the background; results are reported only through Message.
-            Task.Run(DoStart).ConfigureAwait(false);
+            Task.Run(() =>
+            {
+                try
+                {
+                    DoStart();
+                }
+                catch (Exception ex)
+                {
+                    Message?.Invoke(this, new MessageEventArgs(ex.Message));
+                    Cleanup();
+                }
+            }).ConfigureAwait(false);
         }
 
         public unsafe int InterruptCb(void* ctx)
