@@ -200,6 +200,7 @@ namespace AlmeLio.Sources
         /// null, so Start must create a new one on every run.
         /// </summary>
         private ManualResetEvent _cancelEvent = new ManualResetEvent(false);
+        private Task _task;
 
         /// <summary>
         /// A port of 0 means the model's default port from DefaultPort.
@@ -252,6 +253,7 @@ namespace AlmeLio.Sources
 
         private void Connect()
         {
+            var cancelEvent = _cancelEvent;
             Logger.LogDebug("creating pipe " + _pipename);
             // One server instance only, so a second client cannot attach to the same pipe name
             // while this relay is running.
@@ -261,8 +263,8 @@ namespace AlmeLio.Sources
                 {
                     // Blocks until a client connects or _cancelEvent is set; the _abort check
                     // below tells the two cases apart.
-                    p.WaitForConnectionEx(_cancelEvent);
-                    if (_abort)
+                    p.WaitForConnectionEx(cancelEvent);
+                    if (_abort || cancelEvent.WaitOne(0))
                         throw new Exception("Aborted DVR connection");
                     // The 5 s receive timeout makes a stalled read throw, which ends the relay
                     // through the catch block.
@@ -273,18 +275,20 @@ namespace AlmeLio.Sources
 
                     do
                     {
-                        // A read that returns zero bytes is not written; the loop then relies on
-                        // Connected or _abort to exit.
+                        // A read that returns zero bytes means the peer closed the connection,
+                        // so the relay ends.
                         int i = ReadBytes(2048, out b);
                         if (i > 0)
                             p.Write(b, 0, i);
-                    } while (_tcp.Connected && !_abort);
+                        else
+                            break;
+                    } while (_tcp.Connected && !_abort && !cancelEvent.WaitOne(0));
                 }
                 catch (Exception ex)
                 {
                     Logger.LogException(ex);
-                    // Only the stream is disposed; the TcpClient reference is cleared after the
-                    // pipe is closed.
+                    // The stream is disposed here; the TcpClient is closed in finally and its
+                    // reference cleared after the pipe is closed.
                     _stream?.Dispose();
                 }
                 finally
@@ -292,8 +296,10 @@ namespace AlmeLio.Sources
                     Logger.LogDebug("closing pipe " + _pipename);
                     // Closing here means a later Stop finds null and skips Set, and the next Start
                     // must create a new event.
-                    _cancelEvent?.Close();
-                    _cancelEvent = null;
+                    _stream?.Dispose();
+                    _tcp?.Close();
+                    cancelEvent?.Close();
+                    Interlocked.CompareExchange(ref _cancelEvent, null, cancelEvent);
                 }
             }
             _tcp = null;
@@ -302,12 +308,13 @@ namespace AlmeLio.Sources
         public void Start()
         {
             _abort = false;
-            // Replaces the event that the previous Connect closed and set to null.
+            // Replaces the event that the previous Connect closes and sets to null.
             _cancelEvent = new ManualResetEvent(false);
-            Task.Run(() =>
+            // Runs after the previous relay, if any, has released the pipe.
+            _task = (_task ?? Task.CompletedTask).ContinueWith(_ =>
             {
                 Connect();
-            });
+            }, TaskScheduler.Default);
         }
 
         public void Stop()
