@@ -51,6 +51,7 @@ internal class DummyStream : VideoBase, IVideoSource
                 return;
             _running = true;
             _res = ReasonToFinishPlaying.DeviceLost;
+            _abortEvent = new(false);
             _task = System.Threading.Tasks.Task.Run(StreamDummy);
         }
     }
@@ -70,7 +71,6 @@ internal class DummyStream : VideoBase, IVideoSource
 
     private void StreamDummy()
     {
-        _abortEvent = new(false);
         Imaging.Decoder decoder = null;
         try
         {
@@ -114,6 +114,7 @@ internal class DummyStream : VideoBase, IVideoSource
         // after listeners have run.
         PlayingFinished?.Invoke(this, new PlayingFinishedEventArgs(_res));
         _img?.Dispose();
+        _img = null;
     }
 
     private void CreateImage(Imaging.Decoder decoder)
@@ -133,6 +134,7 @@ internal class DummyStream : VideoBase, IVideoSource
                 return;
 
             _img?.Dispose();
+            _img = null;
             try
             {
                 var img = System.IO.File.ReadAllBytes(_source.settings.image.Trim('"'));
