@@ -100,7 +100,7 @@ internal class Lib32100 : VideoBase, IVideoSource
 
     public void Restart()
     {
-        if (IsRunning)
+        if (!IsRunning)
             return;
         _res = ReasonToFinishPlaying.Restart;
         _abortEV?.Set();
