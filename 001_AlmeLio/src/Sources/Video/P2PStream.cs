@@ -87,6 +87,7 @@ namespace AlmeLio.Sources.Video
 
                 // Set here, but WorkerThread sets StoppedByUser as soon as it runs.
                 _res = ReasonToFinishPlaying.DeviceLost;
+                _abortEV = new ManualResetEvent(false);
                 // create and start new thread
                 _task = Task.Run(WorkerThread);
             }
@@ -105,7 +106,7 @@ namespace AlmeLio.Sources.Video
 
         public void Restart()
         {
-            if (!IsRunning)
+            if (IsRunning)
             {
                 _res = ReasonToFinishPlaying.Restart;
                 _abortEV?.Set();
@@ -123,7 +124,6 @@ namespace AlmeLio.Sources.Video
             // Stop sets _res again when it signals _abortEV, so the reason it passes is the one
             // reported.
             _res = ReasonToFinishPlaying.StoppedByUser;
-            _abortEV = new ManualResetEvent(false);
 
             try
             {
@@ -134,10 +134,12 @@ namespace AlmeLio.Sources.Video
             }
             catch (ApplicationException e)
             {
+                _res = ReasonToFinishPlaying.DeviceLost;
                 Logger.LogError(e.Message, null, false, "WorkerThread");
             }
             catch (Exception e)
             {
+                _res = ReasonToFinishPlaying.DeviceLost;
                 Logger.LogException(e, null, "WorkerThread", false);
             }
 
@@ -179,10 +181,12 @@ namespace AlmeLio.Sources.Video
             while (true)//check status of up to 5 messages from the camera
             {
                 var received = dg;
-                if (!first)
+                if (!first || received.RemoteEndPoint == null)
                     received = await client.ReceiveAsync();
 
                 first = false;
+                if (dg.RemoteEndPoint == null)
+                    dg = received;
                 //ensure it is from the camera
                 if (dg.RemoteEndPoint.ToString() != received.RemoteEndPoint.ToString())
                     continue;
@@ -241,6 +245,7 @@ namespace AlmeLio.Sources.Video
                             {
                                 CvInvoke.Imdecode(img, ImreadModes.AnyColor, frame);
                                 NewFrameEventArgs eventArgs = new NewFrameEventArgs(frame, null, Enums.FitType.Inherit);
+                                NewFrame?.Invoke(_control, eventArgs);
                             }
                         }
                     }
@@ -323,15 +328,14 @@ namespace AlmeLio.Sources.Video
                             break;
                         }
                     }
-                    // If either marker is missing, the loop keeps receiving datagrams and scans
-                    // again without adding them to imgBuf.
+                    // If either marker is missing, no image is returned for this pass.
                     if (imageStart > -1 && imageEnd > -1)
                     {
                         var imgTrimmed = new byte[imageEnd - imageStart];
                         Buffer.BlockCopy(imgBuf, imageStart, imgTrimmed, 0, imgTrimmed.Length);
                         return imgTrimmed;
                     }
-                    // Retry
+                    return null;
                 }
             }
         }
