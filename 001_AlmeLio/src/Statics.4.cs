@@ -506,7 +506,7 @@ namespace AlmeLio
                         double was = 0;
                         int sWas = -1;
 
-                        Func<double, int> toLevel = v => (int)Math.Round(v);
+                        Func<double, int> toLevel = v => (int)Math.Round(100 - v);
 
                         if (what == "objects" && io is Camera sCam)
                         {
