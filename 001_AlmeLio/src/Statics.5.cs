@@ -194,7 +194,7 @@ namespace AlmeLio
                     }
 
                     //no actions contained? remove obj
-                    _actions = _actions.Where(p => p.actionEntries != null && p.actionEntries.Count > 0).ToList();
+                    _actions = _actions.Where(p => p.actionEntries == null || p.actionEntries.Count > 0).ToList();
 
                     //0.8.6.8 objects instead of objs
                     if (objs.locations == null)
