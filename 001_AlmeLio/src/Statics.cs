@@ -17,6 +17,10 @@ namespace AlmeLio
 {
     public static partial class Statics
     {
+        // Set only once the configuration has been fully built, so readers outside the lock never
+        // see a partly built one.
+        private static volatile ConfigurationData.configuration _confLoaded;
+
         /// <summary>
         /// Loads configuration data from previous configurationdata class
         /// And does some sanity checks
@@ -28,10 +32,12 @@ namespace AlmeLio
             // cache, and the next access rebuilds it.
             get
             {
-                // This check runs without the lock for speed. The second check inside the lock
-                // stops two threads from building the configuration twice.
-                if (_conf != null)
-                    return _conf;
+                // This check runs without the lock for speed and only sees a fully built
+                // configuration. The second check inside the lock stops two threads from building
+                // the configuration twice.
+                var loaded = _confLoaded;
+                if (loaded != null)
+                    return loaded;
 
                 using (_lock.EnterScope())
                 {
@@ -539,6 +545,8 @@ namespace AlmeLio
                     {
                         _conf.Tuning = TuningRecommender.Recommend();
                     }
+
+                    _confLoaded = _conf;
                 }
 
                 return _conf;
@@ -989,6 +997,7 @@ namespace AlmeLio
         public static async Task ReloadConfig()
         {
             await RTMPLiveStreamManager.StopStream("all").ConfigureAwait(false);
+            _confLoaded = null;
             _conf = null;
         }
     }
