@@ -17,7 +17,7 @@ namespace AlmeLio.Talk
     /// </summary>
     internal class TalkAgentDVR : TalkBase
     {
-        private static readonly HttpClient _httpClient = new HttpClient();
+        private static readonly HttpClient _httpClient = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
         private readonly int _port;
         private readonly string _server;
         private Pipe _audioPipe;
