@@ -418,7 +418,7 @@ namespace AlmeLio.Utilities
                     _ftpClient = new AsyncFtpClient(host, username, password, port);
                     // Passive mode uses PASVEX. Otherwise FluentFTP picks an active mode.
                     _ftpClient.Config.DataConnectionType = passive ? FtpDataConnectionType.PASVEX : FtpDataConnectionType.AutoActive;
-                    _ftpClient.Config.EncryptionMode = useFtps ? FtpEncryptionMode.Auto : FtpEncryptionMode.None;
+                    _ftpClient.Config.EncryptionMode = useFtps ? FtpEncryptionMode.Explicit : FtpEncryptionMode.None;
                     // A timeout of -1 or less keeps FluentFTP's own defaults.
                     if (timeout > 0)
                     {
@@ -621,7 +621,7 @@ namespace AlmeLio.Utilities
 
                     _ftpClient = new AsyncFtpClient(hostName, username, password, port);
                     _ftpClient.Config.DataConnectionType = passive ? FtpDataConnectionType.PASVEX : FtpDataConnectionType.AutoActive;
-                    _ftpClient.Config.EncryptionMode = protocol == TransferProtocol.Ftps ? FtpEncryptionMode.Auto : FtpEncryptionMode.None;
+                    _ftpClient.Config.EncryptionMode = protocol == TransferProtocol.Ftps ? FtpEncryptionMode.Explicit : FtpEncryptionMode.None;
                     await _ftpClient.Connect();
                 }
 
