@@ -120,6 +120,7 @@ namespace AlmeLio.Utilities
                         {
                             var tmp = (ConfigurationData.objectsScheduleEntry)Statics.DeepClone(s);
                             tmp.objectid = dest.ObjectID;
+                            tmp.objecttypeid = dest.ObjectTypeID;
 
                             // For these three schedule types the parameter holds the ident of an
                             // action, which must be remapped to an action owned by dest. Other
