@@ -5,6 +5,8 @@ namespace AlmeLio.Utilities
     public class DigestHandler : DelegatingHandler
     {
         private readonly Google.Apis.Http.IHttpClientFactory _httpClientFactory;
+        private readonly AsyncLocal<NetworkCredential> _requestCredential = new AsyncLocal<NetworkCredential>();
+        private volatile NetworkCredential _lastCredential;
         public DigestHandler(Google.Apis.Http.IHttpClientFactory httpClientFactory)
         {
             _httpClientFactory = httpClientFactory;
@@ -15,13 +17,22 @@ namespace AlmeLio.Utilities
                 AllowAutoRedirect = true,
                 PreAuthenticate = true,
                 UseCookies = true,
-                CookieContainer = new CookieContainer()
+                CookieContainer = new CookieContainer(),
+                Credentials = new RequestCredentials(this)
             };
         }
 
+        private sealed class RequestCredentials : ICredentials
+        {
+            private readonly DigestHandler _owner;
+            public RequestCredentials(DigestHandler owner) { _owner = owner; }
+            public NetworkCredential GetCredential(Uri uri, string authType) =>
+                _owner._requestCredential.Value ?? _owner._lastCredential;
+        }
+
         /// <summary>
-        /// Credentials found in the request's "Credentials" property are set on the one shared
-        /// inner handler, so they stay in force for later requests until another request replaces
+        /// Credentials found in the request's "Credentials" property are used for that request and
+        /// stay in force for later requests that carry none, until another request replaces
         /// them.
         /// </summary>
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
@@ -30,7 +41,8 @@ namespace AlmeLio.Utilities
             if (request.Properties.TryGetValue("Credentials", out var credObj) &&
                 credObj is NetworkCredential cred)
             {
-                (InnerHandler as HttpClientHandler).Credentials = cred;
+                _requestCredential.Value = cred;
+                _lastCredential = cred;
             }
 
             return await base.SendAsync(request, cancellationToken);
