@@ -79,9 +79,8 @@ Input #0, video4linux2,v4l2, from '/dev/video0':
         foreach (var line in formats)
         {
           string lowerLine = line.ToLowerInvariant();
-          // Every branch below breaks out of the loop, so only the first line starting with
-          // "[video4linux2" is read. In the sample that is the raw yuyv422 line, and the mjpeg and
-          // h264 lines are never parsed.
+          // Every line starting with "[video4linux2" is read, and the sizes of all format lines
+          // are added to the same device. Only an error line ends the scan.
           if (lowerLine.StartsWith("[video4linux2"))
           {
             Logger.LogSystem(line, nameof(FindLinuxDevice));
@@ -105,12 +104,12 @@ Input #0, video4linux2,v4l2, from '/dev/video0':
               DeviceList.Devices.TryAdd(moniker, device);
               Logger.LogSystem($"Added device {moniker} with {device.VideoOptions.Count} video options.", nameof(FindLinuxDevice));
               deviceFound = true;
-              break;
+              continue;
             }
             else
             {
               Logger.LogSystem($"No valid video options found for {moniker}", nameof(FindLinuxDevice));
-              break;
+              continue;
             }
           }
         }
@@ -143,11 +142,11 @@ Input #0, video4linux2,v4l2, from '/dev/video0':
     {
       List<DeviceList.VideoOption> options = new List<DeviceList.VideoOption>();
 
-      // A brace means a min-max range, so the whole text is handled as a single token instead of
-      // being split on spaces.
+      // A brace means a min-max range, so the text from the first brace on is handled as a single
+      // token instead of being split on spaces.
       bool hasVariableSize = optionsLine.Contains("{");
 
-      string[] codecOptions = hasVariableSize ? new[] { optionsLine } : optionsLine.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+      string[] codecOptions = hasVariableSize ? new[] { optionsLine.Substring(optionsLine.IndexOf('{')) } : optionsLine.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
       foreach (string codec in codecOptions)
       {
