@@ -337,7 +337,7 @@ public static class GpuDetector
     private static string DetectLinuxGpuName(string deviceDir, string vendor)
     {
         // Try to infer the name via lspci
-        var devicePath = Directory.GetParent(deviceDir)?.FullName ?? "";
+        var devicePath = new DirectoryInfo(deviceDir).ResolveLinkTarget(true)?.FullName ?? "";
         var pciAddr = Path.GetFileName(devicePath);
         if (!string.IsNullOrEmpty(pciAddr))
         {
