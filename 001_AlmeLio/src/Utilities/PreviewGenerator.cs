@@ -149,8 +149,13 @@ namespace AlmeLio.Utilities
             double winTo = longRecording ? alertOffsetSeconds + WindowAfterAlertSeconds : 0;
             // Generation is keyed by cache path, so concurrent requests for the same preview await
             // one task.
-            return InFlight.GetOrAdd(cachePath,
+            Task<string?> task = InFlight.GetOrAdd(cachePath,
                 _ => GenerateCached(cam, af, cachePath, isLive, winFrom, winTo));
+            // A generation that finished before it was stored is not kept for later requests.
+            if (task.IsCompleted)
+                ((ICollection<KeyValuePair<string, Task<string?>>>)InFlight).Remove(
+                    new KeyValuePair<string, Task<string?>>(cachePath, task));
+            return task;
         }
 
         private static async Task<string?> GenerateCached(Camera cam, AgentFile af, string cachePath, bool refresh,
