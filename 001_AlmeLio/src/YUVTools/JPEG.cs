@@ -31,9 +31,8 @@ namespace AlmeLio.YUVTools
             }
             else
             {
-                // Without centring, the source's own size is used as the rectangle and ResizeInto
-                // clamps it to the target, so a larger source is cropped.
-                rect = new Rectangle(0, 0, realSize.Width, realSize.Height);
+                // Without centring, the whole source is scaled to fill the target rectangle.
+                rect = new Rectangle(0, 0, sz.Width, sz.Height);
             }
             YuvResizer.ResizeInto(src, output, rect);
             return Imaging.Encoder.EncodeStatic(output, sz);
