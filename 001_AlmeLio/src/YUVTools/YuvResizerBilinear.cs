@@ -106,9 +106,9 @@ public class YuvResizerBilinear
                 byte v11 = pSrcY[(yIdx + 1) * srcWidth + (xIdx + 1)];
                 float topInterp = v00 * (1 - wX) + v01 * wX;
                 float bottomInterp = v10 * (1 - wX) + v11 * wX;
-                float final = topInterp * (1 - wY) + bottomInterp * wY;
-                // Adding 0.5 before truncation rounds to nearest; the bilinear blend of bytes
-                // always stays within 0..255.
+                float final = Math.Clamp(topInterp * (1 - wY) + bottomInterp * wY, 0f, 255f);
+                // Adding 0.5 before truncation rounds to nearest; the blend is clamped to 0..255
+                // because edge weights may extrapolate.
                 dstRow[outX] = (byte)(final + 0.5f);
             }
         }
@@ -161,7 +161,7 @@ public class YuvResizerBilinear
                 byte v11 = pSrcU[(yIdx + 1) * uvWidth + (xIdx + 1)];
                 float topInterp = v00 * (1 - wX) + v01 * wX;
                 float bottomInterp = v10 * (1 - wX) + v11 * wX;
-                float final = topInterp * (1 - wY) + bottomInterp * wY;
+                float final = Math.Clamp(topInterp * (1 - wY) + bottomInterp * wY, 0f, 255f);
                 dstRow[outX] = (byte)(final + 0.5f);
             }
         }
@@ -181,7 +181,7 @@ public class YuvResizerBilinear
                 byte v11 = pSrcV[(yIdx + 1) * uvWidth + (xIdx + 1)];
                 float topInterp = v00 * (1 - wX) + v01 * wX;
                 float bottomInterp = v10 * (1 - wX) + v11 * wX;
-                float final = topInterp * (1 - wY) + bottomInterp * wY;
+                float final = Math.Clamp(topInterp * (1 - wY) + bottomInterp * wY, 0f, 255f);
                 dstRow[outX] = (byte)(final + 0.5f);
             }
         }
@@ -564,11 +564,10 @@ public class YuvResizerBilinear
                 int alpha = 255;
                 if (alphaPtr != null)
                 {
-                    // Chroma alpha averages the 2x2 luma alpha block at twice the output position,
-                    // in source coordinates; this lines up only when rec is the same size as the
-                    // source.
-                    int alphaY = outY * 2;
-                    int alphaX = outX * 2;
+                    // Chroma alpha averages the 2x2 luma alpha block at twice the sampled chroma
+                    // source position, in source coordinates.
+                    int alphaY = y0 * 2;
+                    int alphaX = x0 * 2;
                     // When the 2x2 block would leave the source, alpha stays at 255 (opaque)
                     // before opacity is applied.
                     if (alphaY + 1 < srcH && alphaX + 1 < srcW)
