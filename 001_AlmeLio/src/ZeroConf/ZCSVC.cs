@@ -23,6 +23,7 @@ namespace AlmeLio.ZeroConf
         private static bool _created = false;
         private static readonly Lock _stateLock = new();
         private static bool _networkHooked = false;
+        private static bool _initFailed = false;
 
         private static DateTime _pendingNetworkChange = DateTime.MinValue;
         private static DateTime _lastSelfHeard = DateTime.MinValue;
@@ -77,7 +78,7 @@ namespace AlmeLio.ZeroConf
                     // With no IPv4 address found, null is passed rather than an empty array.
                     SP = new ServiceProfile(Statics.Conf.UniqueID, "_agentdvr._tcp", (ushort)port,
                         localIPs.Length == 0 ? null : localIPs);
-                    SP.AddProperty("HTTPS", (Statics.Conf.SSLServerPort > 0).ToString().ToLowerInvariant());
+                    SP.AddProperty("HTTPS", (Statics.Conf.SSLServerPort > 0 && Statics.Conf.SSLOnly).ToString().ToLowerInvariant());
                     SP.AddProperty("UNIQUEID", Statics.Conf.UniqueID.ToString().ToLowerInvariant());
 
                     SD.Advertise(SP);
@@ -99,6 +100,7 @@ namespace AlmeLio.ZeroConf
                 {
                     Logger.LogException(ex);
                     Cleanup();
+                    _initFailed = true;
                 }
             }
         }
@@ -160,6 +162,7 @@ namespace AlmeLio.ZeroConf
                 if (SD != null || MDNS != null)
                     Logger.LogMessage("Shutdown ZeroConf");
                 Cleanup();
+                _initFailed = false;
             }
         }
 
@@ -220,10 +223,17 @@ namespace AlmeLio.ZeroConf
         private static bool CheckNeedsRestart(out string reason)
         {
             reason = null;
-            if (!_created)
-                return false;
-
             DateTime now = DateTime.UtcNow;
+            if (!_created)
+            {
+                // A failed start is retried at most once per watchdog interval.
+                if (!_initFailed || now - _lastWatchdogRestart <= TimeSpan.FromSeconds(WatchdogMinRestartIntervalSeconds))
+                    return false;
+                _initFailed = false;
+                _lastWatchdogRestart = now;
+                reason = "retry after failed start";
+                return true;
+            }
 
             // 1) network topology changed (wifi reconnect with new IP, VPN toggle, etc.)
             if (_pendingNetworkChange != DateTime.MinValue)
