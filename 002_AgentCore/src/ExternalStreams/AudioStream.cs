@@ -97,6 +97,9 @@ namespace AgentCore.ExternalStreams
             // stream straight away.
             _lastFrame = DateTime.UtcNow;
 
+            // A fresh event per run, because the previous run closes and nulls its own event on
+            // exit. It is created before the task starts so an early Stop signals this run.
+            _abort = new ManualResetEvent(false);
             _stopRequested = false;
             // A null result here is allowed; Init then takes the first audio input device it
             // finds.
@@ -121,9 +124,8 @@ namespace AgentCore.ExternalStreams
                 return;
             }
 
-            // A fresh event per run, because the previous run closes and nulls its own event on
-            // exit.
-            _abort = new ManualResetEvent(false);
+            // The event for this run is created in Start; one is only made here if it is missing.
+            _abort = _abort ?? new ManualResetEvent(false);
 
             AudioGrabber sampleGrabber = null;
 
