@@ -129,6 +129,7 @@ namespace AgentCore.ExternalStreams
                 return;
 
             _lastFrame = DateTime.UtcNow;
+            _abort = new ManualResetEvent(false);
             _stopRequested = false;
             var dev = DeviceList.VideoDevices.FirstOrDefault(p => p.Moniker == EDS.Camera.CameraObject.settings.videosourcestring);
             int propIndex = 0;
@@ -162,8 +163,8 @@ namespace AgentCore.ExternalStreams
                 return;
             }
 
-            // A fresh event per run, because each run closes and nulls its own event on exit.
-            _abort = new ManualResetEvent(false);
+            // A fresh event per run is created in Start, because each run closes and nulls its own event on exit.
+            _abort = _abort ?? new ManualResetEvent(false);
 
             VideoGrabber videoGrabber = null;
 
