@@ -34,6 +34,7 @@ namespace AlmeLio.AI
         private DateTime _lastProcess = DateTime.MinValue;
 
         private readonly SemaphoreSlim _authLock = new SemaphoreSlim(1, 1);
+        private static readonly object HeaderLock = new object();
         private DateTime _bearerTokenUtc = DateTime.MinValue;
 
         public DoubleTakeFaceRecognizer(Camera camera) : base("face")
@@ -206,8 +207,14 @@ namespace AlmeLio.AI
 
         private static void SetAuthHeader(HttpClient cl, string token)
         {
-            cl.DefaultRequestHeaders.Remove("Authorization");
-            cl.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", token);
+            lock (HeaderLock)
+            {
+                if (cl.DefaultRequestHeaders.TryGetValues("Authorization", out var current)
+                    && current.Count() == 1 && current.First() == token)
+                    return;
+                cl.DefaultRequestHeaders.Remove("Authorization");
+                cl.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", token);
+            }
         }
 
         private static string ExtractToken(string authJson)
