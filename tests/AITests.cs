@@ -3,6 +3,8 @@ using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
 using AlmeLio;
+using AlmeLio.AI;
+using AlmeLio.AI.Models;
 using AlmeLio.Analytics;
 using AlmeLio.Enums;
 using AlmeLio.Objects;
@@ -167,6 +169,21 @@ public class AITests
             Stop(cam);
             (Statics.Conf.Ollama.URL, Statics.Conf.Ollama.Model) = (url, model);
         }
+    }
+
+    // The face tracker heals an unknown face that sits on a known person's track to that person,
+    // but only once: a second unknown face on the same track in the same frame stays unknown.
+    [Fact]
+    public void FaceTrackerHealsOnlyOneFaceFromATrack()
+    {
+        var tracker = new PermanenceTracker<FaceResponse.Face>();
+        static FaceResponse.Face Face(string id, int x) => new() { userid = id, unknown = id == "unknown", confidence = 0.9f, x_min = x, y_min = 60, x_max = x + 100, y_max = 180 };
+        for (int i = 0; i < 3; i++)
+            tracker.SmoothFrame(new List<FaceResponse.Face> { Face("alice", 100) });
+
+        var frame = new List<FaceResponse.Face> { Face("unknown", 100), Face("unknown", 120) };
+        tracker.SmoothFrame(frame);
+        Assert.Equal(new[] { "alice", "unknown" }, frame.Select(f => f.userid));
     }
 
     // Analytics events go through the sink into the analytics store, and the "analyticsstats"
