@@ -186,6 +186,27 @@ public class AITests
         Assert.Equal(new[] { "alice", "unknown" }, frame.Select(f => f.userid));
     }
 
+    // A model's classes are matched to the camera's find list whatever their case: a custom
+    // model listing "Person" keeps "person".
+    [Fact]
+    public void ObjectClassesMatchTheModelsLabelsIgnoringCase()
+    {
+        var model = new configurationAIModel { name = "custom", classes = "Person,Car" };
+        Statics.Conf.AIModels.Add(model);
+        var cam = Statics.NewCamera(DeviceTypesVideo.File);
+        try
+        {
+            cam.CameraObject.objectdetect.modelident = model.ident;
+            cam.ObjectController.Translate("person,dog", "en", out var valid);
+            Assert.Equal("person", valid);
+        }
+        finally
+        {
+            CameraTests.Stop(cam);
+            Statics.Conf.AIModels.Remove(model);
+        }
+    }
+
     // Analytics events go through the sink into the analytics store, and the "analyticsstats"
     // command of the API reads the counts back from it.
     [Fact]
