@@ -98,6 +98,49 @@ public class IntegrationsTests
         }
     }
 
+    // A machine name with an MQTT wildcard in it ("Yard #2") still gives topics the broker
+    // takes: the commands topic is subscribed and an alert is published.
+    [Fact]
+    public async Task AlertIsPublishedForAMachineNameWithAWildcard()
+    {
+        int port = HttpStandIn.FreePort();
+        using var broker = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder().WithDefaultEndpoint().WithDefaultEndpointPort(port).Build());
+        var subscribed = new TaskCompletionSource();
+        broker.ClientSubscribedTopicAsync += e =>
+        {
+            if (e.TopicFilter.Topic.EndsWith("/commands")) subscribed.TrySetResult();
+            return Task.CompletedTask;
+        };
+        var received = new ConcurrentQueue<string>();
+        broker.InterceptingPublishAsync += e =>
+        {
+            received.Enqueue(e.ApplicationMessage.Topic);
+            return Task.CompletedTask;
+        };
+        await broker.StartAsync();
+
+        var mqtt = Statics.Conf.MQTT;
+        var (server, p, enable, machine) = (mqtt.Server, mqtt.Port, mqtt.Enable, Statics.Conf.MachineName);
+        try
+        {
+            (mqtt.Server, mqtt.Port, mqtt.Enable, Statics.Conf.MachineName) = ("127.0.0.1", port, true, "Yard #2");
+            await MQTTGateway.Init();
+            await subscribed.Task.WaitAsync(Wait);
+
+            var io = await AddCamera("Mqtt Gate");
+            io.MQTTPush = true;
+            io.Alerts = true;
+            Assert.True(await io.DoAlert("alert"));
+            Assert.True(await Until(() => received.Contains("Yard 2/cameras/mqtt gate/alert")));
+        }
+        finally
+        {
+            (mqtt.Server, mqtt.Port, mqtt.Enable, Statics.Conf.MachineName) = (server, p, enable, machine);
+            await MQTTGateway.Shutdown();
+            await broker.StopAsync();
+        }
+    }
+
     // A recording queued for a camera whose cloud provider is Nextcloud is put into the remote
     // folder and path of its settings over WebDAV, signed in with the stored account.
     [Fact]
