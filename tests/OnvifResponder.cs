@@ -56,14 +56,17 @@ internal sealed class OnvifResponder : IDisposable
     public IEnumerable<XElement> Received(string name) => Requests.Where(r => r.Name.LocalName == name);
 
     /// <summary>Hands out one motion notification on the next PullMessages.</summary>
-    public void QueueMotion(bool active) => _notifications.Enqueue(
+    public void QueueMotion(bool active) => QueueEvent("tns1:RuleEngine/CellMotionDetector/Motion", "IsMotion", active ? "true" : "false");
+
+    /// <summary>Hands out one notification on the next PullMessages: a topic and one data item.</summary>
+    public void QueueEvent(string topic, string item, string value) => _notifications.Enqueue(
         new XElement(Wsnt + "NotificationMessage",
             new XElement(Wsnt + "Topic", new XAttribute("Dialect", "http://www.onvif.org/ver10/tev/topicExpression/ConcreteSet"),
-                "tns1:RuleEngine/CellMotionDetector/Motion"),
+                topic),
             new XElement(Wsnt + "Message",
                 new XElement(Tt + "Message", new XAttribute("UtcTime", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ")), new XAttribute("PropertyOperation", "Changed"),
                     new XElement(Tt + "Source", new XElement(Tt + "SimpleItem", new XAttribute("Name", "VideoSourceConfigurationToken"), new XAttribute("Value", "vs1"))),
-                    new XElement(Tt + "Data", new XElement(Tt + "SimpleItem", new XAttribute("Name", "IsMotion"), new XAttribute("Value", active ? "true" : "false")))))));
+                    new XElement(Tt + "Data", new XElement(Tt + "SimpleItem", new XAttribute("Name", item), new XAttribute("Value", value)))))));
 
     /// <summary>Answers WS-Discovery probes (multicast on each interface, and unicast) with this device.</summary>
     public void StartDiscovery()

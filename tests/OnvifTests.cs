@@ -209,6 +209,43 @@ public class OnvifTests
         }
     }
 
+    // A custom detector phrase written as the device sends it (Value="1") raises the alert.
+    [Fact]
+    public void CustomDetectorPhraseRaisesTheCameraAlert()
+    {
+        using var device = new OnvifResponder();
+        var media = new configurationDirectory
+        {
+            ID = Statics.Conf.MediaDirectories.Max(d => d.ID) + 1,
+            Entry = Path.Combine(Path.GetTempPath(), $"onviftest-{Guid.NewGuid():N}") + Path.DirectorySeparatorChar
+        };
+        Statics.Conf.MediaDirectories.Add(media);
+        var detectors = Statics.Conf.ONVIFDetectors;
+        Statics.Conf.ONVIFDetectors = "Name=\"Alarm\" Value=\"1\"";
+        var cam = OnvifCamera(device, oc =>
+        {
+            oc.settings.directoryIndex = media.ID;
+            oc.settings.substream = CameraTests.VideoFile(false);
+            oc.settings.loopfile = true;
+            oc.detector.type = "onvif";
+            oc.detector.enabled = true;
+            oc.alerts.active = true;
+            oc.alerts.mode = "detected";
+        });
+        try
+        {
+            cam.Enable();
+            Assert.True(CameraTests.WaitFor(() => device.Received("PullMessages").Any(), 30));
+            device.QueueEvent("tns1:Device/Trigger/DigitalInput", "Alarm", "1");
+            Assert.True(CameraTests.WaitFor(() => cam.AlertCount > 0, 30));
+        }
+        finally
+        {
+            Statics.Conf.ONVIFDetectors = detectors;
+            Remove(cam);
+        }
+    }
+
     [Fact]
     public async Task ViscaMoveReachesTheCamerasSocket()
     {
