@@ -67,9 +67,8 @@ namespace AlmeLio.Server.WebRTC
 
         public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
         {
-            // The formatter builds the text from state and exception, so a message is only as
-            // detailed as its formatter makes it.
-            _callback(logLevel, formatter(state, exception));
+            // Standard formatters leave the exception out, so its text is appended.
+            _callback(logLevel, formatter(state, exception) + (exception != null ? Environment.NewLine + exception : ""));
         }
     }
 }
