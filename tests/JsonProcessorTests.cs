@@ -91,6 +91,14 @@ public class JsonProcessorTests
     }
 
     [Fact]
+    public async Task SavingANewProfileAddsIt()
+    {
+        int before = Statics.Profiles.Count;
+        await Run("saveprofile", "&ind=-1");
+        Assert.Equal(before + 1, Statics.Profiles.Count);
+    }
+
+    [Fact]
     public async Task NewStorageLocationIsAdded()
     {
         string folder = Path.Combine(Path.GetTempPath(), "json-storage-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
