@@ -99,6 +99,17 @@ public class JsonProcessorTests
     }
 
     [Fact]
+    public async Task CameraGrabsAreListedWithoutADateRange()
+    {
+        var cam = await AddCamera();
+        Directory.CreateDirectory(Path.Combine(cam.Folder, "grabs"));
+        File.WriteAllBytes(Path.Combine(cam.Folder, "grabs", "grab1.jpg"), [0xFF, 0xD8, 0xFF, 0xD9]);
+        var grabs = await Run("getcameragrabs", oid: cam.ObjectID, ot: 2);
+        Assert.Equal("grab1.jpg", grabs["results"]!.AsArray().Single()!["name"]!.ToString());
+        Assert.False((bool)grabs["prepend"]!);
+    }
+
+    [Fact]
     public async Task NewStorageLocationIsAdded()
     {
         string folder = Path.Combine(Path.GetTempPath(), "json-storage-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
