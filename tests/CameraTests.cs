@@ -334,4 +334,24 @@ public class CameraTests
             Stop(cam);
         }
     }
+
+    // A camera whose stream is not up yet (an ONVIF camera still choosing its profile, or one
+    // that could not) declines a raw recording, so the recorder encodes instead.
+    [Fact]
+    public void SourceNotYetStreamingDeclinesARawRecording()
+    {
+        var cam = Statics.NewCamera(DeviceTypesVideo.File);
+        try
+        {
+            var source = new AlmeLio.Sources.Combined.FFAsync.AsyncMediaSourceAdapter(cam);
+            source.InitForCamera();
+            Assert.False(source.RequestRecord((_, _) => { }));
+            source.Dispose();
+        }
+        finally
+        {
+            Statics.Controls.Remove(cam);
+            cam.Dispose();
+        }
+    }
 }
