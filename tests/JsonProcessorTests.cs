@@ -226,6 +226,18 @@ public class JsonProcessorTests
         Assert.DoesNotContain("first look", form);
     }
 
+    // The object sensitivity level reads back as it was set, so "higher" goes up from there and
+    // lowers the confidence the detection needs.
+    [Fact]
+    public async Task HigherSensitivityLevelStepsUpFromTheSetLevel()
+    {
+        var cam = await AddCamera();
+        await Run("setsensitivitylevel", "&what=objects&level=low", oid: cam.ObjectID, ot: 2);
+        var reply = await Run("setsensitivitylevel", "&what=objects&level=higher", oid: cam.ObjectID, ot: 2);
+        Assert.Equal((25, 40), ((int)reply["was"]!, (int)reply["level"]!));
+        Assert.Equal(60, cam.CameraObject.objectdetect.confidence);
+    }
+
     [Fact]
     public async Task UnknownCommandIsReportedAsNotFound()
     {
