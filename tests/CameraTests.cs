@@ -3,6 +3,7 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
 using AlmeLio;
+using AlmeLio.Analyzers;
 using AlmeLio.Enums;
 using AlmeLio.FFmpegHelpers;
 using AlmeLio.LocalServer;
@@ -293,6 +294,53 @@ public class CameraTests
         finally
         {
             Stop(cam);
+        }
+    }
+
+    // A Hikvision camera that ends its event stream (as it does when it restarts) has the stream
+    // opened again, so its motion events keep coming.
+    [Fact]
+    public void HikvisionEventStreamIsOpenedAgainWhenTheCameraEndsIt()
+    {
+        int port = HttpStandIn.FreePort();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        int streams = 0;
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = await listener.GetContextAsync(); }
+                catch { return; }
+                if (ctx.Request.Url!.AbsolutePath == "/ISAPI/Event/notification/alertStream")
+                {
+                    Interlocked.Increment(ref streams);
+                    ctx.Response.ContentType = "multipart/mixed; boundary=boundary";
+                    await ctx.Response.OutputStream.WriteAsync(Encoding.ASCII.GetBytes(
+                        "--boundary\r\nContent-Type: application/xml\r\n\r\n<EventNotificationAlert><eventType>VMD</eventType><eventState>active</eventState></EventNotificationAlert>\r\n"));
+                }
+                else
+                    ctx.Response.StatusCode = 404;
+                ctx.Response.Close();
+            }
+        });
+        var cam = Statics.NewCamera(DeviceTypesVideo.File);
+        cam.CameraObject.settings.substream = $"http://127.0.0.1:{port}/video";
+        cam.CameraObject.detector.hikvisionPort = port;
+        var hikvision = new MotionHikvision(cam);
+        try
+        {
+            hikvision.Initialise();
+            Assert.True(WaitFor(() => Volatile.Read(ref streams) >= 2, 15));
+        }
+        finally
+        {
+            hikvision.Close();
+            listener.Stop();
+            Statics.Controls.Remove(cam);
+            cam.Dispose();
         }
     }
 
