@@ -27,7 +27,7 @@ namespace AlmeLio.FFmpegHelpers
         {
             // The flag makes a second call return at once while a load is running; it is not
             // atomic, so two threads can still both pass this check.
-            if (Statics.LoadingDevices || !File.Exists(ffmpegFilename))
+            if (Statics.LoadingDevices || (ffmpegFilename != "ffmpeg" && !File.Exists(ffmpegFilename)))
                 return;
 
             Statics.LoadingDevices = true;
