@@ -19,27 +19,27 @@ namespace AlmeLio.Server
 
         /// <summary>
         /// What a command handler gives back. A default (or parameterless) result is unhandled, so
-        /// the dispatcher goes on to the next handler. Flag1 asks the dispatcher to save the
-        /// objects, Flag2 to tell the clients that the object list changed.
+        /// the dispatcher goes on to the next handler. SaveObjects asks the dispatcher to save the
+        /// objects, ObjectsChanged to tell the clients that the object list changed.
         /// </summary>
         public readonly struct CommandResult
         {
             public bool Handled { get; }
             public string Response { get; }
-            public bool Flag1 { get; }
-            public bool Flag2 { get; }
+            public bool SaveObjects { get; }
+            public bool ObjectsChanged { get; }
 
-            private CommandResult(string response, bool flag1, bool flag2)
+            private CommandResult(string response, bool saveObjects, bool objectsChanged)
             {
                 Handled = true;
                 Response = response;
-                Flag1 = flag1;
-                Flag2 = flag2;
+                SaveObjects = saveObjects;
+                ObjectsChanged = objectsChanged;
             }
 
             public static CommandResult Unhandled => default;
 
-            public static CommandResult Ok(string response, bool flag1, bool flag2 = false) => new CommandResult(response, flag1, flag2);
+            public static CommandResult Ok(string response, bool saveObjects, bool objectsChanged = false) => new CommandResult(response, saveObjects, objectsChanged);
         }
 
         private delegate Task<CommandResult> LoadHandler(string command, int oid, int ot, string lc, string fullcmd, string data, RTCSession session, IAgentControl io);
@@ -110,9 +110,9 @@ namespace AlmeLio.Server
                 return FormatResponse(ResponseErrorTemplate, ex.Message);
             }
 
-            if (r.Flag1)
+            if (r.SaveObjects)
                 Statics.SaveObjects(true);
-            if (r.Flag2)
+            if (r.ObjectsChanged)
             {
                 Statics.SetObjectsUpdated();
                 CommsFlow.UpdateObjects();
