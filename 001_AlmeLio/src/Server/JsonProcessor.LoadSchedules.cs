@@ -136,32 +136,32 @@ namespace AlmeLio.Server
                     }
                 case "editschedule":
                     {
-                        string text2 = Statics.GetVar(fullcmd, "ident");
+                        string ident = Statics.GetVar(fullcmd, "ident");
                         response = Helper.GetResourceText("api/editschedule.json");
                         // Actions and profiles are merged into the template before population, so
                         // the form has its choices for both new and existing entries.
                         response = Statics.MergeScheduleActions(response, ot, oid, lc);
                         response = Statics.MergeProfiles(response);
-                        if (text2 != "new")
+                        if (ident != "new")
                         {
                             // The ident is an index into this object's own schedule entries, in
                             // their order within Statics.Schedule, not a global index.
-                            int num3 = Convert.ToInt32(text2);
+                            int index = Convert.ToInt32(ident);
                             List<ConfigurationData.objectsScheduleEntry> list = Statics.Schedule.Where(p => p.objectid == oid && p.objecttypeid == ot).ToList();
                             // An index past the end leaves the unpopulated template as the
                             // response rather than failing.
-                            if (list.Count > num3)
+                            if (list.Count > index)
                             {
-                                JsonNode jsonNode = PopulateResponse(response, list[num3], lc);
-                                ((JsonObject)jsonNode)["ident"] = num3;
+                                JsonNode jsonNode = PopulateResponse(response, list[index], lc);
+                                ((JsonObject)jsonNode)["ident"] = index;
                                 response = JsonSerializer.Serialize(jsonNode);
                             }
                         }
                         else
                         {
-                            JsonNode jsonNode2 = PopulateResponse(response, new ConfigurationData.objectsScheduleEntry(), lc);
-                            ((JsonObject)jsonNode2)["ident"] = "new";
-                            response = JsonSerializer.Serialize(jsonNode2);
+                            JsonNode jsonNode = PopulateResponse(response, new ConfigurationData.objectsScheduleEntry(), lc);
+                            ((JsonObject)jsonNode)["ident"] = "new";
+                            response = JsonSerializer.Serialize(jsonNode);
                         }
                         // The {TIME} token is replaced after serialization, so it must survive
                         // PopulateResponse and JSON encoding unchanged.
@@ -185,9 +185,9 @@ namespace AlmeLio.Server
                             if (objectsCameraPtzscheduleEntry != null)
                             {
                                 response = Statics.MergePTZCommands(response, camera, objectsCameraPtzscheduleEntry.command);
-                                JsonNode jsonNode3 = PopulateResponse(response, objectsCameraPtzscheduleEntry, lc);
-                                ((JsonObject)jsonNode3)["ident"] = ident;
-                                response = JsonSerializer.Serialize(jsonNode3);
+                                JsonNode jsonNode = PopulateResponse(response, objectsCameraPtzscheduleEntry, lc);
+                                ((JsonObject)jsonNode)["ident"] = ident;
+                                response = JsonSerializer.Serialize(jsonNode);
                             }
                             else
                             {
@@ -206,29 +206,29 @@ namespace AlmeLio.Server
                     }
                 case "editptzpatrol":
                     {
-                        string text3 = Statics.GetVar(fullcmd, "ident");
+                        string ident = Statics.GetVar(fullcmd, "ident");
                         response = Helper.GetResourceText("api/editptzpatrol.json");
-                        AlmeLio.Objects.Camera camera2 = io as AlmeLio.Objects.Camera;
-                        if (camera2 == null)
+                        AlmeLio.Objects.Camera camera = io as AlmeLio.Objects.Camera;
+                        if (camera == null)
                         {
                             break;
                         }
                         // PTZ commands are merged with no selection before either branch, so an
                         // existing patrol and a new one both get the same command list.
-                        response = Statics.MergePTZCommands(response, camera2, "");
-                        if (text3 != "new")
+                        response = Statics.MergePTZCommands(response, camera, "");
+                        if (ident != "new")
                         {
-                            int num4 = Convert.ToInt32(text3);
-                            List<ConfigurationData.objectsCameraPtzpatrolEntry> list2 = camera2.CameraObject.ptzpatrol.entries.ToList();
+                            int index = Convert.ToInt32(ident);
+                            List<ConfigurationData.objectsCameraPtzpatrolEntry> entries = camera.CameraObject.ptzpatrol.entries.ToList();
                             // An out-of-range index breaks out with the merged but unpopulated
                             // template as the response.
-                            if (list2.Count <= num4)
+                            if (entries.Count <= index)
                             {
                                 break;
                             }
-                            JsonNode jsonNode4 = PopulateResponse(response, list2[num4], lc);
-                            ((JsonObject)jsonNode4)["ident"] = num4;
-                            response = JsonSerializer.Serialize(jsonNode4);
+                            JsonNode jsonNode = PopulateResponse(response, entries[index], lc);
+                            ((JsonObject)jsonNode)["ident"] = index;
+                            response = JsonSerializer.Serialize(jsonNode);
                         }
                         else
                         {
@@ -238,17 +238,17 @@ namespace AlmeLio.Server
                     }
                 case "deleteschedule":
                     {
-                        int num5 = Convert.ToInt32(Statics.GetVar(fullcmd, "ident"));
+                        int index = Convert.ToInt32(Statics.GetVar(fullcmd, "ident"));
                         // Removal works on a per-object copy so the index means the same as in
                         // editschedule; the object's entries are then removed from the shared list
                         // and the shortened copy is appended, moving them to the end of
                         // Statics.Schedule.
-                        List<ConfigurationData.objectsScheduleEntry> list3 = Statics.Schedule.Where(p => p.objectid == oid && p.objecttypeid == ot).ToList();
-                        if (list3.Count > num5)
+                        List<ConfigurationData.objectsScheduleEntry> entries = Statics.Schedule.Where(p => p.objectid == oid && p.objecttypeid == ot).ToList();
+                        if (entries.Count > index)
                         {
-                            list3.RemoveAt(num5);
+                            entries.RemoveAt(index);
                             Statics.Schedule.RemoveAll(p => p.objectid == oid && p.objecttypeid == ot);
-                            Statics.Schedule.AddRange(list3);
+                            Statics.Schedule.AddRange(entries);
                             // The object reloads so it runs on the updated entries right away.
                             io?.ReloadSchedule();
                         }
@@ -267,10 +267,10 @@ namespace AlmeLio.Server
                     break;
                 case "deleteptzschedule":
                     {
-                        string ident2 = Statics.GetVar(fullcmd, "ident");
+                        string ident = Statics.GetVar(fullcmd, "ident");
                         // First throws if no camera has this oid; removal by id does nothing if no
                         // entry matches.
-                        Statics.Cameras.First(p => p.id == oid).ptzschedule.entries.RemoveAll((ConfigurationData.objectsCameraPtzscheduleEntry p) => p.id == ident2);
+                        Statics.Cameras.First(p => p.id == oid).ptzschedule.entries.RemoveAll((ConfigurationData.objectsCameraPtzscheduleEntry p) => p.id == ident);
                         changed = true;
                         response = "{\"actionResult\":\"reloadPTZSchedule\"}";
                         break;
@@ -282,17 +282,17 @@ namespace AlmeLio.Server
                     break;
                 case "deleteptzpatrol":
                     {
-                        int num6 = Convert.ToInt32(Statics.GetVar(fullcmd, "ident"));
+                        int index = Convert.ToInt32(Statics.GetVar(fullcmd, "ident"));
                         // First throws on no match, so the null-conditional after it never takes
                         // the null path.
                         ConfigurationData.objectsCamera objectsCamera = Statics.Cameras.First(p => p.id == oid);
-                        List<ConfigurationData.objectsCameraPtzpatrolEntry> list4 = objectsCamera?.ptzpatrol.entries.ToList();
-                        if (list4?.Count > num6)
+                        List<ConfigurationData.objectsCameraPtzpatrolEntry> entries = objectsCamera?.ptzpatrol.entries.ToList();
+                        if (entries?.Count > index)
                         {
-                            list4.RemoveAt(num6);
+                            entries.RemoveAt(index);
                             // The patrol list is replaced as a whole with the shortened copy, not
                             // edited in place.
-                            objectsCamera.ptzpatrol.entries = list4;
+                            objectsCamera.ptzpatrol.entries = entries;
                         }
                         changed = true;
                         response = "{\"actionResult\":\"reloadPTZPatrol\"}";
