@@ -31,16 +31,16 @@ namespace AlmeLio
         public static bool Compare(byte[] array, byte[] needle, int startIndex)
         {
             int length = needle.Length;
-            int num = 0;
-            int num2 = startIndex;
-            while (num < length)
+            int i = 0;
+            int position = startIndex;
+            while (i < length)
             {
-                if (array[num2] != needle[num])
+                if (array[position] != needle[i])
                 {
                     return false;
                 }
-                num++;
-                num2++;
+                i++;
+                position++;
             }
             return true;
 
@@ -62,30 +62,30 @@ namespace AlmeLio
             {
                 // Searches only starts where the whole needle still fits, e.g. sourceLength 10 and
                 // needle 3 gives 8 candidate starts.
-                int num = Array.IndexOf(array, needle[0], startIndex, sourceLength - needleLength + 1);
-                if (num == -1)
+                int candidate = Array.IndexOf(array, needle[0], startIndex, sourceLength - needleLength + 1);
+                if (candidate == -1)
                 {
                     return -1;
                 }
-                int num2 = 0;
-                int num3 = num;
-                while (num2 < needleLength)
+                int matched = 0;
+                int position = candidate;
+                while (matched < needleLength)
                 {
-                    if (array[num3] != needle[num2])
+                    if (array[position] != needle[matched])
                     {
                         break;
                     }
-                    num2++;
-                    num3++;
+                    matched++;
+                    position++;
                 }
-                if (num2 == needleLength)
+                if (matched == needleLength)
                 {
-                    return num;
+                    return candidate;
                 }
                 // Window shrinks by the bytes skipped plus one, e.g. start 0 and a false match at
                 // 4 leaves sourceLength reduced by 5 from index 5.
-                sourceLength -= num - startIndex + 1;
-                startIndex = num + 1;
+                sourceLength -= candidate - startIndex + 1;
+                startIndex = candidate + 1;
             }
             return -1;
         }
