@@ -651,8 +651,7 @@ public static partial class JsonProcessor
                 }
 
                 // Resources are refreshed for both the form path and the plugin path.
-                var item4 = io;
-                item4?.UpdateResources();
+                io?.UpdateResources();
                 break;
 
             case "screenarea":
