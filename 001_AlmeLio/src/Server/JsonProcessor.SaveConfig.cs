@@ -543,14 +543,14 @@ public static partial class JsonProcessor
                 }
                 else
                 {
-                    var obj1 = io?.Plugin;
+                    var plugin = io?.Plugin;
 
-                    if (obj1 == null) break;
-                    var method = obj1.GetType().GetMethod("SetConfiguration");
+                    if (plugin == null) break;
+                    var method = plugin.GetType().GetMethod("SetConfiguration");
                     if (method == null) break;
                     // The request is serialized in its own format and passed on unchanged to the
                     // plugin's SetConfiguration.
-                    method.Invoke(obj1, new object[] { JsonSerializer.Serialize(d) }); //own serialization method - send to plugin the same format as it is already
+                    method.Invoke(plugin, new object[] { JsonSerializer.Serialize(d) }); //own serialization method - send to plugin the same format as it is already
                 }
                 break;
 
