@@ -11,10 +11,9 @@ namespace ConfigurationData
         {
             Entry = "NotSet";
             EnableManagement = false;
-            // Written with a long cast so the default keeps the same type as the property; the
-            // unit is not fixed here.
-            MaxSize = (long)200;
-            MaxAge = (long)0;
+            // The unit is not fixed here.
+            MaxSize = 200;
+            MaxAge = 0;
             ID = 0;
             DeleteToRecycleBin = false;
             ArchiveDirectory = "";

@@ -395,14 +395,14 @@ namespace AlmeLio.Server
         private static (long from, long to) AssistantWindow(string fullcmd)
         {
             long to = DateTime.UtcNow.Ticks;
-            long from = to - (long)(10 * TimeSpan.TicksPerDay);
+            long from = to - 10 * TimeSpan.TicksPerDay;
             if (long.TryParse(Statics.GetVar(fullcmd, "toMs", ""), NumberStyles.Integer, CultureInfo.InvariantCulture, out long toMs) && toMs > 0)
                 to = toMs * TimeSpan.TicksPerMillisecond + JsEpochTicks;
             if (long.TryParse(Statics.GetVar(fullcmd, "fromMs", ""), NumberStyles.Integer, CultureInfo.InvariantCulture, out long fromMs) && fromMs > 0)
                 from = fromMs * TimeSpan.TicksPerMillisecond + JsEpochTicks;
             else
-                from = to - (long)(10 * TimeSpan.TicksPerDay);
-            const long maxRange = (long)(31 * TimeSpan.TicksPerDay);
+                from = to - 10 * TimeSpan.TicksPerDay;
+            const long maxRange = 31 * TimeSpan.TicksPerDay;
             if (to - from > maxRange)
                 from = to - maxRange;
             return (from, to);

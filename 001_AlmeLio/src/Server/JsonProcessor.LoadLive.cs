@@ -186,7 +186,7 @@ public static partial class JsonProcessor
                                 level = Enumerable.Max(mic.Levels);
                                 if (level > 0)
                                 {
-                                    db = (float)(20 * Math.Log10((double)level));
+                                    db = (float)(20 * Math.Log10(level));
                                 }
                             }
                         }
