@@ -1198,7 +1198,7 @@ namespace AlmeLio
                     var date2 = fileAdd.CreationTimeUtc;
                     if (timestampS2 != "0" && long.TryParse(timestampS2, out var ts2))
                     {
-                        if (ts2 > 621355968000000000L)
+                        if (ts2 > Server.JsonProcessor.JsEpochTicks)
                         {
                             date1 = new DateTime(ts2);
                         }

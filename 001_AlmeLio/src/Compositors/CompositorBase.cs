@@ -1100,7 +1100,7 @@ namespace AlmeLio.Compositors
         {
             // Timer period is half a frame, so ticks run at twice the framerate; at 25 fps the
             // period is 20 ms. Emission is then throttled by MinEmitIntervalForFps.
-            return TimeSpan.FromTicks((long)(10_000_000 / (fps * 2.0)));
+            return TimeSpan.FromTicks((long)(TimeSpan.TicksPerSecond / (fps * 2.0)));
         }
         internal static long MinEmitIntervalForFps(int fps)
         {

@@ -306,7 +306,7 @@ namespace AlmeLio.Onvif
                 }
                 else
                 {
-                    Array.Copy(data, 0, rtpPacket, 12, count);
+                    Array.Copy(data, 0, rtpPacket, RtpHeaderSize, count);
                 }
 
                 // The timestamp advances after writing, so each packet carries the start time of

@@ -107,7 +107,7 @@ namespace AlmeLio.Utilities
             // This looks for the first file starting within 60 s after t, for an alert raised just
             // before a new file began.
             return await AgentDatabase.Database.GetAgentFileAfterTimeAsync(cam.ObjectTypeID,
-                cam.ObjectID, t, t + (long)(60 * 1e7)).ConfigureAwait(false);
+                cam.ObjectID, t, t + (long)(RecordingStartLagSeconds * 1e7)).ConfigureAwait(false);
         }
 
         public static Task<string?> GetPreviewPathForFile(Camera cam, AgentFile af, double alertOffsetSeconds = -1)
