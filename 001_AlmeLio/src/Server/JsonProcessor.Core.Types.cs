@@ -165,42 +165,42 @@ namespace AlmeLio.Server
         internal sealed class SpanAcc
         {
             private readonly StringBuilder _out = new StringBuilder();
-            private long _s = -1, _e = -1, _n;
-            private double _a;
+            private long _start = -1, _end = -1, _covered;
+            private double _maxAlarm;
 
             public void Add(long start, long end, long gap, double alarm)
             {
                 // Rows come ordered by start; one that starts within gap of the open span extends
                 // it, and only the part past its end counts as covered.
-                if (_s >= 0 && start <= _e + gap)
+                if (_start >= 0 && start <= _end + gap)
                 {
-                    long ns = Math.Max(start, _e);
-                    if (end > ns) _n += end - ns;
-                    if (end > _e) _e = end;
-                    _a = Math.Max(_a, alarm);
+                    long ns = Math.Max(start, _end);
+                    if (end > ns) _covered += end - ns;
+                    if (end > _end) _end = end;
+                    _maxAlarm = Math.Max(_maxAlarm, alarm);
                     return;
                 }
                 Flush();
-                _s = start;
-                _e = end;
-                _n = end > start ? end - start : 0;
-                _a = alarm;
+                _start = start;
+                _end = end;
+                _covered = end > start ? end - start : 0;
+                _maxAlarm = alarm;
             }
 
             private void Flush()
             {
-                if (_s < 0) return;
+                if (_start < 0) return;
                 if (_out.Length > 0) _out.Append(',');
-                _out.Append('[').Append((_s - JsEpochTicks) / TimeSpan.TicksPerMillisecond)
-                    .Append(',').Append((_e - JsEpochTicks) / TimeSpan.TicksPerMillisecond)
-                    .Append(',').Append(_n / TimeSpan.TicksPerMillisecond)
-                    .Append(',').Append(Math.Round(_a).ToString(CultureInfo.InvariantCulture)).Append(']');
+                _out.Append('[').Append((_start - JsEpochTicks) / TimeSpan.TicksPerMillisecond)
+                    .Append(',').Append((_end - JsEpochTicks) / TimeSpan.TicksPerMillisecond)
+                    .Append(',').Append(_covered / TimeSpan.TicksPerMillisecond)
+                    .Append(',').Append(Math.Round(_maxAlarm).ToString(CultureInfo.InvariantCulture)).Append(']');
             }
 
             public void WriteTo(StringBuilder sb)
             {
                 Flush();
-                _s = -1;
+                _start = -1;
                 sb.Append('[').Append(_out).Append(']');
             }
         }
