@@ -173,7 +173,7 @@ public class StreamController
         _runTask = ProcessingLoopAsync(_cts.Token);
         return _runTask;
     }
-    private readonly FFTimer2 _ff = new FFTimer2();
+    private readonly FFTimer _ff = new FFTimer();
 
     /// <summary>
     /// Setting the speed also changes how many frames the current decoder drops. A decoder created
@@ -837,7 +837,7 @@ public class StreamController
                     _noDecodeFrame = AlmeLio.YUVTools.Processing.CreateMat(new Size(420, 240), Statics.DefaultBackground);
                     if (_config.Camera?.CameraObject != null)
                     {
-                        AlmeLio.Utilities.Drawing2.DrawText(_noDecodeFrame, LocRm.GetString("nodecode"), _config.Camera.CameraObject.settings);
+                        AlmeLio.Utilities.YuvDrawing.DrawText(_noDecodeFrame, LocRm.GetString("nodecode"), _config.Camera.CameraObject.settings);
                     }
                 }
                 FrameReady?.Invoke(_config.Id, _noDecodeFrame);

@@ -255,14 +255,14 @@ namespace AlmeLio.AI
         {
             if (string.IsNullOrEmpty(txt))
                 return;
-            Drawing2.DrawText(target, p, txt, _camera.CameraObject.settings, Color, LabelColor);
+            YuvDrawing.DrawText(target, p, txt, _camera.CameraObject.settings, Color, LabelColor);
         }
         public void OverlayText(Mat target, string txt)
         {
             if (string.IsNullOrEmpty(txt))
                 return;
 
-            Drawing2.DrawText(target, txt, _camera.CameraObject.settings, Color, LabelColor);
+            YuvDrawing.DrawText(target, txt, _camera.CameraObject.settings, Color, LabelColor);
         }
 
         internal Mat CurrentFrame => _sharedFrame?.Frame;

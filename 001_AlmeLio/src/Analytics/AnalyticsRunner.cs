@@ -521,12 +521,12 @@ namespace AlmeLio.Analytics
                         if (rect.Width <= 0 || rect.Height <= 0) continue;
                         OverlayStyle.DrawRectangle(frame, rect, OverlayStyle.Idle, lw);
                         var speed = AnalyticsCounters.SpeedText(t.Id);
-                        Drawing2.DrawText(frame, rect.Location, AI.ObjectController.Translate(t.Label) + " #" + t.DisplayId.ToString(CultureInfo.InvariantCulture) + (speed == null ? "" : " " + speed), oc.settings, OverlayStyle.Idle, OverlayLabelColor);
+                        YuvDrawing.DrawText(frame, rect.Location, AI.ObjectController.Translate(t.Label) + " #" + t.DisplayId.ToString(CultureInfo.InvariantCulture) + (speed == null ? "" : " " + speed), oc.settings, OverlayStyle.Idle, OverlayLabelColor);
                     }
                 }
                 var counts = _zones.Summary;
                 if (counts.Length > 0)
-                    Drawing2.DrawText(frame, counts, Enums.OverlayLocation.TopRight);
+                    YuvDrawing.DrawText(frame, counts, Enums.OverlayLocation.TopRight);
             }
             catch (Exception ex) { Logger.LogException(ex, _camera); }
         }

@@ -383,7 +383,7 @@ namespace AlmeLio.Analyzers{
     internal void OverlayText(Point p,Mat target,string txt) {
       if(string.IsNullOrEmpty(txt))return;
       var p2=ScaleMotionToFrame(p);
-      Drawing2.DrawText(target,p2,txt,Camera.CameraObject.settings);
+      YuvDrawing.DrawText(target,p2,txt,Camera.CameraObject.settings);
     }
 
     #endregion

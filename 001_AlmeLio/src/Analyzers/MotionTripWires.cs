@@ -267,7 +267,7 @@ namespace AlmeLio.Analyzers
 
             if (CountMode == Enums.TripWireMode.Total)
             {
-                AlmeLio.Utilities.Drawing2.DrawTextCentered(f, mid, (l.LeftTripCount + l.RightTripCount).ToString(System.Globalization.CultureInfo.InvariantCulture), s);
+                AlmeLio.Utilities.YuvDrawing.DrawTextCentered(f, mid, (l.LeftTripCount + l.RightTripCount).ToString(System.Globalization.CultureInfo.InvariantCulture), s);
                 return;
             }
 
@@ -287,11 +287,11 @@ namespace AlmeLio.Analyzers
 
             if (CountMode == Enums.TripWireMode.Left || CountMode == Enums.TripWireMode.Both)
             {
-                AlmeLio.Utilities.Drawing2.DrawTextBeside(f, mid, -nx, -ny, gap, l.LeftTripCount.ToString(System.Globalization.CultureInfo.InvariantCulture), s);
+                AlmeLio.Utilities.YuvDrawing.DrawTextBeside(f, mid, -nx, -ny, gap, l.LeftTripCount.ToString(System.Globalization.CultureInfo.InvariantCulture), s);
             }
             if (CountMode == Enums.TripWireMode.Right || CountMode == Enums.TripWireMode.Both)
             {
-                AlmeLio.Utilities.Drawing2.DrawTextBeside(f, mid, nx, ny, gap, l.RightTripCount.ToString(System.Globalization.CultureInfo.InvariantCulture), s);
+                AlmeLio.Utilities.YuvDrawing.DrawTextBeside(f, mid, nx, ny, gap, l.RightTripCount.ToString(System.Globalization.CultureInfo.InvariantCulture), s);
             }
         }
 
@@ -304,7 +304,7 @@ namespace AlmeLio.Analyzers
             var len = Math.Sqrt(dx * dx + dy * dy);
             if (len < 1) { return; }
             var gap = Math.Max(lineWidth * 2, 4);
-            AlmeLio.Utilities.Drawing2.DrawTextBeside(f, a, dx / len, dy / len, gap, name, Camera.CameraObject.settings, true);
+            AlmeLio.Utilities.YuvDrawing.DrawTextBeside(f, a, dx / len, dy / len, gap, name, Camera.CameraObject.settings, true);
         }
 
         private static void DrawArrowHead(Mat f, Point a, Point b, Bgr col, int lineWidth)

@@ -133,7 +133,7 @@ namespace AlmeLio.Imaging
                           alpha: CaptionBarAlpha);
                     if (font != null && !string.IsNullOrEmpty(tiles[i].Caption))
                     {
-                        Drawing2.DrawTextAt(sheet, new Point(x + 5, y + imageH - CaptionBarHeight + 3),
+                        YuvDrawing.DrawTextAt(sheet, new Point(x + 5, y + imageH - CaptionBarHeight + 3),
                                             tiles[i].Caption, font, captionTextColor);
                     }
                 }

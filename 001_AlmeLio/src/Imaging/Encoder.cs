@@ -124,7 +124,7 @@ public sealed unsafe partial class Encoder : IDisposable
         // Mat, which changes the caller's pixels.
         if (!string.IsNullOrEmpty(overlayText) && mat.NumberOfChannels == 1)
         {
-            Drawing2.DrawText(mat, [overlayText], Enums.OverlayLocation.BottomMiddle);
+            YuvDrawing.DrawText(mat, [overlayText], Enums.OverlayLocation.BottomMiddle);
         }
         _reusableStream.SetLength(0);
         PrepareSourceFrame(mat);
@@ -140,7 +140,7 @@ public sealed unsafe partial class Encoder : IDisposable
         if (_isDisposed) throw new ObjectDisposedException(nameof(Encoder));
         if (!string.IsNullOrEmpty(overlayText) && mat.NumberOfChannels == 1)
         {
-            Drawing2.DrawText(mat, [overlayText], Enums.OverlayLocation.BottomMiddle);
+            YuvDrawing.DrawText(mat, [overlayText], Enums.OverlayLocation.BottomMiddle);
         }
         _reusableStream.SetLength(0);
         PrepareSourceFrame(mat);

@@ -140,7 +140,7 @@ namespace AlmeLio.RealTime
                             // recording has finished.
                             if (frame == null || frame.Ptr == IntPtr.Zero || _config.Finished)
                             {
-                                Drawing2.DrawText(bmpFinal, ["-"], OverlayLocation.Middle, this.BackBrush, textColor);
+                                YuvDrawing.DrawText(bmpFinal, ["-"], OverlayLocation.Middle, this.BackBrush, textColor);
                             }
                             else if (fitType == FitType.Zoom)
                             {

@@ -101,7 +101,7 @@ namespace AlmeLio.RealTime
                         {
                             var text = Helper.GetStatus(cam, out var _);
 
-                            Drawing2.DrawText(bmpFinal, text, OverlayLocation.Middle, b, textColor);
+                            YuvDrawing.DrawText(bmpFinal, text, OverlayLocation.Middle, b, textColor);
                         }
                         else
                         {

@@ -8,7 +8,7 @@ using Font = SixLabors.Fonts.Font;
 namespace AlmeLio.Utilities
 {
     /// <summary>
-    /// Text overlay measures and colours shared by the overlay renderers (Drawing2, timestamps):
+    /// Text overlay measures and colours shared by the overlay renderers (YuvDrawing, timestamps):
     /// fonts, padding, text box sizes, overlay positions, and colours from "r,g,b" settings.
     /// </summary>
     public static class Drawing

@@ -1258,7 +1258,7 @@ namespace AlmeLio.Utilities
             try
             {
                 // Any drawing failure is ignored. The frame is still written without its caption.
-                Drawing2.DrawText(target, new[] { caption }, Enums.OverlayLocation.BottomMiddle);
+                YuvDrawing.DrawText(target, new[] { caption }, Enums.OverlayLocation.BottomMiddle);
             }
             catch { }
         }

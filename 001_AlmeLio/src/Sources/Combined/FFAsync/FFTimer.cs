@@ -10,7 +10,7 @@ namespace AlmeLio.Sources.Combined.FFAsync
     /// speed and pause state only influence how fast the PTS clock is allowed to advance
     /// between successive anchor updates.
     /// </summary>
-    internal class FFTimer2
+    internal class FFTimer
     {
         // PTS at Init and its associated wall-clock epoch.
         private double _initialPTSSeconds;

@@ -14,7 +14,7 @@ namespace AlmeLio.Utilities
     /// Renders text into planar 4:2:0 YUV frames held in a Mat: a luma plane followed by
     /// quarter-size U and V planes, as laid out in BlendMask.
     /// </summary>
-    public class Drawing2
+    public class YuvDrawing
     {
 
         public static void DrawText(Mat target, Point p, string txt, objectsCameraSettings settings)

@@ -10,7 +10,7 @@ namespace AlmeLio.Sources.Combined
     /// with each URI line rewritten to point here, and every other path is served as a segment,
     /// from the cache when present.
     /// </summary>
-    public class M3U8Proxy2
+    public class M3U8Proxy
     {
         private readonly HttpListener listener;
         private readonly int port;
@@ -23,7 +23,7 @@ namespace AlmeLio.Sources.Combined
 
         public int Port => port;
 
-        public M3U8Proxy2(string m3u8Url)
+        public M3U8Proxy(string m3u8Url)
         {
             originalM3U8Url = m3u8Url;
             // The port is released before the listener binds it, so another process may claim it
