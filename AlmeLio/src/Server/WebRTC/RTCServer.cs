@@ -438,7 +438,7 @@ namespace AlmeLio.Server.WebRTC
         private static string _turnAddress = "";
 
         /// <summary>
-        /// Starts the local TURN relay (003_RTC TurnServerManager) announcing ip, unless the relay
+        /// Starts the local TURN relay (RTC TurnServerManager) announcing ip, unless the relay
         /// is disabled in the settings.
         /// </summary>
         public static void InitialiseTURNServer(string ip)
