@@ -602,8 +602,8 @@ namespace AlmeLio
 				// 2.
 				if (migrateActions)
 				{
-					List<objectsActionsEntry> list2 = objects.actions.entries.ToList();
-					list2.AddRange(from a in mic.alertevents.entries
+					List<objectsActionsEntry> actions = objects.actions.entries.ToList();
+					actions.AddRange(from a in mic.alertevents.entries
 					select new objectsActionsEntry
 					{
 						mode = "alert",
@@ -618,7 +618,7 @@ namespace AlmeLio
 					});
 					if (!string.IsNullOrEmpty(mic.settings.emailondisconnect))
 					{
-						list2.Add(new objectsActionsEntry
+						actions.Add(new objectsActionsEntry
 						{
 							mode = "disconnect",
 							objectid = mic.id,
@@ -629,7 +629,7 @@ namespace AlmeLio
 							ident = Guid.NewGuid().ToString()
 						});
 					}
-					objects.actions.entries = list2;
+					objects.actions.entries = actions;
 				}
 				if (mic.x < 0)
 				{

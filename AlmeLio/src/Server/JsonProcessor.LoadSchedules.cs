@@ -324,26 +324,26 @@ namespace AlmeLio.Server
                 case "showinvestigations":
                     {
                         response = Helper.GetResourceText("api/showinvestigations.json");
-                        List<Investigations> result3 = await AgentDatabase.Database.GetInvestigations().ConfigureAwait(false);
+                        List<Investigations> investigations = await AgentDatabase.Database.GetInvestigations().ConfigureAwait(false);
                         // Doubled braces are literal braces for string.Format, and {1} is used
                         // twice. For ID 7, the entry gets value 7 and filename
                         // investigation_7.zip.
                         string format = "{{\"text\":{0},\"value\":{1},\"filename\":\"investigation_{1}.zip\",\"isInvestigation\":true,\"noTranslate\":true}},";
-                        string text4 = "[";
-                        foreach (Investigations current2 in result3)
+                        string items = "[";
+                        foreach (Investigations investigation in investigations)
                         {
-                            string arg = (current2.Open ? "fa-check" : "fa-xmark");
+                            string arg = (investigation.Open ? "fa-check" : "fa-xmark");
                             // The name and date sit inside markup built by interpolation, then the
                             // whole label is serialized as one JSON string. The icon shows whether
                             // the investigation is open.
-                            text4 += string.Format(format, JsonSerializer.Serialize($"<i class=\"fa {arg} me-1\"></i> {System.Net.WebUtility.HtmlEncode(current2.Name)}: {current2.Date.ToLocalTime().ToLongDateString()}"), JsonSerializer.Serialize(current2.ID));
+                            items += string.Format(format, JsonSerializer.Serialize($"<i class=\"fa {arg} me-1\"></i> {System.Net.WebUtility.HtmlEncode(investigation.Name)}: {investigation.Date.ToLocalTime().ToLongDateString()}"), JsonSerializer.Serialize(investigation.ID));
                         }
                         // Every entry ends with a comma, so the last one is trimmed. With no
                         // investigations the result is "[]".
-                        text4 = text4.Trim(',') + "]";
+                        items = items.Trim(',') + "]";
                         // The quoted placeholder is replaced, so the array is put in as JSON
                         // rather than as a string.
-                        response = response.Replace("\"INVESTIGATIONS\"", text4);
+                        response = response.Replace("\"INVESTIGATIONS\"", items);
                         response = Translate(response, lc);
                         break;
                     }
