@@ -72,7 +72,7 @@ namespace AlmeLio.Analyzers
                     // Ten second timeout on the request.
                     using var client = new ImpatientHttpClient(10000, new NetworkCredential(Camera.CameraObject.settings.login, Camera.CameraObject.settings.password), true);
                     var resultString = await client.GetStringAsync(urib.Uri).ConfigureAwait(false);
-                    var json = JsonNode.Parse(resultString)?.AsArray();
+                    var json = Json.Parse(resultString)?.AsArray();
                     // An error entry in the first array element is raised so the catch below
                     // starts the back-off.
                     if (json?[0]?["error"] != null) throw new ApplicationException(json[0]["error"]["detail"]?.ToString());

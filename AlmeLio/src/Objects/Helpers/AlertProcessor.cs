@@ -423,7 +423,7 @@ namespace AlmeLio.Objects.Helpers
                 return "";
             try
             {
-                var o = Json.Parse(aijson);
+                var o = Json.Parse(aijson) as System.Text.Json.Nodes.JsonObject;
                 foreach (string k in new[] { "description", "text", "message", "result" })
                 {
                     var v = o?[k];

@@ -266,7 +266,7 @@ public class SourceConfigurator
 									Logger.LogError("Couldn't get Nest URL for "+uri2.AbsoluteUri);
 									break;
 								}
-							var json=JsonNode.Parse(nestUrl);
+							var json=Json.Parse(nestUrl);
 							if(json is JsonObject && json["error"]!=null)
 								{
 									Logger.LogError(json["error"].ToString());
