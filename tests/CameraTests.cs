@@ -1,6 +1,10 @@
 using System.Drawing;
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using AlmeLio;
 using AlmeLio.Analyzers;
@@ -342,6 +346,80 @@ public class CameraTests
             Statics.Controls.Remove(cam);
             cam.Dispose();
         }
+    }
+
+    // A Hikvision camera on HTTPS with a self-signed certificate is reached while its settings
+    // leave the certificate unchecked, and refused once they ask for it to be checked.
+    [Fact]
+    public async Task HikvisionChecksTheCertificateOnlyWhenTheCameraAsks()
+    {
+        using var listener = SelfSignedHttps();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        async Task<bool> Connects(bool validate)
+        {
+            var cam = Statics.NewCamera(DeviceTypesVideo.File);
+            cam.CameraObject.settings.substream = $"http://127.0.0.1:{port}/video";
+            cam.CameraObject.settings.validatecertificate = validate;
+            cam.CameraObject.detector.hikvisionSSL = true;
+            cam.CameraObject.detector.hikvisionPort = port;
+            var hikvision = new MotionHikvision(cam);
+            try
+            {
+                hikvision.Initialise();
+                return await hikvision.TestConnectionAsync();
+            }
+            finally
+            {
+                hikvision.Close();
+                Statics.Controls.Remove(cam);
+                cam.Dispose();
+            }
+        }
+        Assert.True(await Connects(false));
+        Assert.False(await Connects(true));
+    }
+
+    // An HTTPS server on 127.0.0.1 with a self-signed certificate that answers each request with
+    // an empty 200; reached is called for each request that comes through the handshake.
+    internal static TcpListener SelfSignedHttps(Action reached = null)
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        var certificate = X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                TcpClient client;
+                try { client = await listener.AcceptTcpClientAsync(); }
+                catch { return; }
+                _ = Task.Run(async () =>
+                {
+                    using (client)
+                    using (var ssl = new SslStream(client.GetStream()))
+                    {
+                        try
+                        {
+                            await ssl.AuthenticateAsServerAsync(certificate);
+                            var reader = new StreamReader(ssl, Encoding.ASCII, false, 1024, true);
+                            if (await reader.ReadLineAsync() == null)
+                                return;
+                            while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
+                            reached?.Invoke();
+                            await ssl.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+                        }
+                        catch
+                        {
+                            // a client that refuses the certificate closes the connection
+                        }
+                    }
+                });
+            }
+        });
+        return listener;
     }
 
     [Fact]

@@ -78,11 +78,12 @@ namespace AlmeLio.Analyzers
                 };
                 BaseUrl = baseUri.ToString().Trim('/');
 
-                // Configure HTTP client with authentication
+                // Configure HTTP client with authentication; the camera's certificate is checked
+                // only when its settings ask for it, so self-signed certificates stay accepted by default
                 var handler = new HttpClientHandler
                 {
                     Credentials = new NetworkCredential(username, password),
-                    ServerCertificateCustomValidationCallback = (message, certificate, chain, sslPolicyErrors) => true
+                    ServerCertificateCustomValidationCallback = Camera.CameraObject.settings.validatecertificate ? null : HttpClientHandler.DangerousAcceptAnyServerCertificateValidator
                 };
 
                 // Reset closing flag and dispose previous resources
