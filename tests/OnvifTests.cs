@@ -125,6 +125,36 @@ public class OnvifTests
         }
     }
 
+    // A camera's ONVIF device on HTTPS with a self-signed certificate is reached while the
+    // camera's settings leave the certificate unchecked, and not once they ask for it to be checked.
+    [Fact]
+    public async Task OnvifChecksTheCertificateOnlyWhenTheCameraAsks()
+    {
+        int reached = 0;
+        using var listener = CameraTests.SelfSignedHttps(() => Interlocked.Increment(ref reached));
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        async Task<int> Requests(bool validate)
+        {
+            Volatile.Write(ref reached, 0);
+            var cam = Statics.NewCamera(DeviceTypesVideo.File);
+            cam.CameraObject.settings.onvifident = $"https://127.0.0.1:{port}/onvif/device_service";
+            cam.CameraObject.settings.onvif.timeout = 5;
+            cam.CameraObject.settings.validatecertificate = validate;
+            try
+            {
+                await cam.OnvifDevice.Profiles();
+                return Volatile.Read(ref reached);
+            }
+            finally
+            {
+                cam.OnvifDevice.Close();
+                Remove(cam);
+            }
+        }
+        Assert.True(await Requests(false) > 0);
+        Assert.Equal(0, await Requests(true));
+    }
+
     [Fact]
     public async Task OnvifPtzMovesAndGoesToAPreset()
     {

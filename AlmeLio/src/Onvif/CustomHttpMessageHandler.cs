@@ -32,11 +32,11 @@ internal class CustomHttpMessageHandler : DelegatingHandler {
 	private int _ncCounter;
 	private readonly Lock _authSync = new();
 
-	public CustomHttpMessageHandler(HttpClientHandler innerHandler, NetworkCredential? credentials = null) : base(innerHandler) {
+	/// <param name="validateCertificate">Checks the device's certificate; without it any certificate,
+	/// such as a camera's self-signed one, is accepted.</param>
+	public CustomHttpMessageHandler(HttpClientHandler innerHandler, NetworkCredential? credentials = null, bool validateCertificate = false) : base(innerHandler) {
 		_credentials = credentials;
-		innerHandler.ServerCertificateCustomValidationCallback = (httpRequestMessage, certificate, chain, sslPolicyErrors) => {
-			return true;
-		};
+		innerHandler.ServerCertificateCustomValidationCallback = validateCertificate ? null : HttpClientHandler.DangerousAcceptAnyServerCertificateValidator;
 	}
 
 	private static void LogDebug(string msg) {

@@ -28,7 +28,7 @@ namespace AlmeLio.Onvif.Soap
         /// fallback retry runs.
         /// </summary>
         private readonly ONVIFBase _clockOwner;                     // nullable; supplies the auth clock and the retry claims
-        private readonly Objects.Camera _camera;                    // for log attribution
+        private readonly Objects.Camera _camera;                    // for log attribution and its certificate setting
         private HttpClient _http;
 
         // Minimum difference between the device-stamped token clock and the host clock that triggers a host-clock retry.
@@ -47,7 +47,7 @@ namespace AlmeLio.Onvif.Soap
             _http = CreateHttpClient();
         }
 
-        private HttpClient CreateHttpClient() => new(new CustomHttpMessageHandler(new HttpClientHandler(), _credentials), true) { Timeout = _timeout };
+        private HttpClient CreateHttpClient() => new(new CustomHttpMessageHandler(new HttpClientHandler(), _credentials, _camera?.CameraObject.settings.validatecertificate == true), true) { Timeout = _timeout };
 
         /// <summary>
         /// Replaces the HTTP client so later calls reconnect clean, and disposes the old one
