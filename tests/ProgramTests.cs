@@ -287,6 +287,33 @@ public sealed class ProgramTests : IDisposable
         }
     }
 
+    // An older face detector loads as the objects detector with the cascade its type named.
+    [Fact]
+    public async Task ACatFaceDetectorLoadsWithTheCatFaceCascade()
+    {
+        int port = HttpStandIn.FreePort();
+        WriteConfig(new JsonObject { ["ServerPort"] = port });
+        var (p, _) = await Serve();
+        try
+        {
+            await Post(port, "adddevice&sourceTypeID=2", ot: 2);
+            string file = Path.Combine(XmlDir, "objects.json");
+            for (int i = 0; i < 50 && !(File.Exists(file) && File.ReadAllText(file).Contains("Camera 1")); i++)
+                await Task.Delay(100);
+            var objects = JsonNode.Parse(File.ReadAllText(file))!.AsObject();
+            objects["cameras"]![0]!["detector"]!["type"] = "catface";
+            string upload = new JsonObject { ["filename"] = "objects.json", ["xml"] = objects.ToJsonString() }.ToJsonString();
+            Assert.Contains("ok", await Post(port, "setobjectsxml", upload));
+
+            var detector = JsonNode.Parse(await Post(port, "getobject", ot: 2, oid: 1))!["detector"]!;
+            Assert.Equal(("objects", "catface.xml"), (detector["type"]!.ToString(), detector["haarcascade"]!.ToString()));
+        }
+        finally
+        {
+            Stop(p);
+        }
+    }
+
     [Fact]
     public void ShowIdPrintsTheUniqueIdOfTheConfig()
     {

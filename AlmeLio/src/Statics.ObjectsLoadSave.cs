@@ -460,11 +460,11 @@ namespace AlmeLio
 					};
 				}
 				// Face-based detector types are mapped onto the "objects" detector. The
-				// haarcascade name is built after the type has been reassigned.
+				// haarcascade name is built from the old type before it is reassigned.
 				if (cam.detector.type == "face" || cam.detector.type == "catface")
 				{
-					cam.detector.type = "objects";
 					cam.detector.haarcascade = cam.detector.type + ".xml";
+					cam.detector.type = "objects";
 				}
 				if (cam.settings.useragent == null)
 				{
