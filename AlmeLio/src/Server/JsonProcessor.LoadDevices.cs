@@ -386,8 +386,8 @@ namespace AlmeLio.Server
 
                     if (createdCamera != null)
                     {
-                        // Toggles the camera's enabled state: an enabled camera is disabled,
-                        // otherwise it is enabled.
+                        // An enabled camera is restarted with the new settings (Disable(true)
+                        // requests a restart); otherwise it is enabled.
                         if (createdCamera.IsEnabled)
                             createdCamera.Disable(true);
                         else
