@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -13,6 +14,7 @@ using AlmeLio.FFmpegHelpers;
 using AlmeLio.LocalServer;
 using AlmeLio.Objects;
 using AlmeLio.RealTime;
+using AlmeLio.Sources.Combined;
 using AlmeLio.Sources.Video;
 using AlmeLio.SQL;
 using AlmeLio.Utilities;
@@ -223,6 +225,45 @@ public class CameraTests
         finally
         {
             Stop(cam);
+        }
+    }
+
+    // A DVR channel of the Qt504 model, relayed to its pipe: the DVR answers the login and the
+    // setup packet, then sends the channel's stream once the channel is asked for.
+    [Fact]
+    public void DvrChannelIsRelayedToItsPipeAfterTheLogin()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var stream = Encoding.ASCII.GetBytes("the channel's stream");
+        TcpClient device = null;
+        _ = Task.Run(() =>
+        {
+            device = listener.AcceptTcpClient();
+            var s = device.GetStream();
+            s.ReadExactly(new byte[144]);
+            s.Write(new byte[532]);
+            s.ReadExactly(new byte[88]);
+            s.Write(new byte[532]);
+            s.ReadExactly(new byte[60]);
+            s.Write(new byte[124]);
+            s.Write(stream);
+        });
+        var pipe = new NamedPipe("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, 0, "admin", "secret", DVRModel.Qt504);
+        pipe.Start();
+        try
+        {
+            using var client = new NamedPipeClientStream(".", pipe.PipeName, PipeDirection.In);
+            client.Connect(5000);
+            var relayed = new byte[stream.Length];
+            client.ReadExactly(relayed);
+            Assert.Equal(stream, relayed);
+        }
+        finally
+        {
+            pipe.Stop();
+            device?.Dispose();
+            listener.Stop();
         }
     }
 

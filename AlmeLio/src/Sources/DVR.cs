@@ -517,9 +517,9 @@ namespace AlmeLio.Sources
             packet[64] = 65;
             packet[65] = 248;
             WriteBytes(packet);
-            // Drains replies until a read returns zero; with a 5 s ReceiveTimeout, a silent socket
-            // makes this throw instead.
-            while (ReadBytes(532, out b) > 0)
+            // Waits for the first reply, then drains the replies already received; with a 5 s
+            // ReceiveTimeout, a silent socket makes this throw instead.
+            while (ReadBytes(532, out b) > 0 && _stream.DataAvailable)
             {
             }
 
