@@ -92,12 +92,17 @@ namespace Agent.Sources.Audio.streams
         }
 
         /// <summary>
-        /// Runs on every stop, including Restart and device errors. It reports whichever reason was
-        /// stored last.
+        /// Runs on every stop, including Restart and device errors. A device error is passed to
+        /// ErrorHandler and reported as DeviceLost; any other stop reports the reason stored last.
         /// </summary>
         private void WaveIn_RecordingStopped(object sender, StoppedEventArgs e)
         {
             _isRunning = false;
+            if (e.Exception != null)
+            {
+                ErrorHandler?.Invoke(e.Exception.Message);
+                _res = ReasonToFinishPlaying.DeviceLost;
+            }
             AudioFinished?.Invoke(this, new PlayingFinishedEventArgs(_res));
         }
 
