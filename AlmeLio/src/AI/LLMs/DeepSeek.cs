@@ -14,13 +14,17 @@ namespace AlmeLio.AI.LLMs
     {
         public string Name => "DeepSeek";
 
-        public async Task<AIResult> Describe(Objects.Camera _camera, byte[] jpegData)
+        // Nothing here is held back: a rate-limited reply comes back from Ask as result.Error.
+        public bool RateLimited => false;
+
+        public async Task<AIResult> Describe(Objects.Camera _camera, IReadOnlyList<ArraySegment<byte>> jpegs)
         {
-            // Describe passes no frame, so result.Frame stays null for descriptions.
-            return await Ask(_camera, jpegData,null, _camera.CameraObject.openai.describeprompt);
+            // Describe passes no frame, so result.Frame stays null for descriptions. One image is
+            // sent: the last, the one the alert actions show.
+            return await Ask(_camera, jpegs[jpegs.Count - 1],null, _camera.CameraObject.openai.describeprompt);
         }
 
-        public async Task<AIResult> Ask(Objects.Camera _camera, byte[] jpegData, Mat? frame, string prompt)
+        public async Task<AIResult> Ask(Objects.Camera _camera, ArraySegment<byte> jpegData, Mat? frame, string prompt)
         {
             AIResult result = new();
             try
