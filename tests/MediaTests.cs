@@ -157,6 +157,80 @@ public class MediaTests
         }
     }
 
+    // The number of a played frame of Record's clip (below frame 64), read from where its square
+    // stands on row 120.
+    private static int FrameNumber(Mat frame)
+    {
+        var row = new byte[Width];
+        System.Runtime.InteropServices.Marshal.Copy(frame.DataPointer + 120 * frame.Step, row, 0, row.Length);
+        return (int)Math.Round(Array.FindIndex(row, y => y > 190) / 4.0);
+    }
+
+    [Fact]
+    public async Task SeekMadeWhileAnotherSeekRunsIsPlayed()
+    {
+        var cam = await JsonProcessorTests.AddCamera();
+        Directory.CreateDirectory(cam.Folder);
+        string name = "seek-" + Guid.NewGuid().ToString("N") + ".mp4";
+        var writer = Record(new MediaWriter(cam, true), cam.Folder + name, 60);
+        var af = new AgentFile
+        {
+            Filename = name,
+            CreatedDateTicksUTC = writer.CreatedDate,
+            DurationSeconds = writer.Duration,
+            ObjectId = cam.ObjectID,
+            ObjectTypeId = 2
+        };
+        var player = new AlmeLio.Sources.Combined.FFAsync.AsyncFileSourceAdapter(cam, af, Size.Empty, new Emgu.CV.Structure.Bgr(0, 0, 0), 0);
+        using var started = new ManualResetEventSlim();
+        using var landed = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        using var next = new ManualResetEventSlim();
+        int after = -1, phase = 0, streamFps = Statics.Conf.StreamFPS;
+        // Every frame is passed on, so the first seek's frame is not held back by the rate limit.
+        Statics.Conf.StreamFPS = 1000;
+        player.NewFrame += (_, e) =>
+        {
+            int n = FrameNumber(e.Frame);
+            started.Set();
+            // The first seek's landing frame (1 s, frame 25) holds that seek until the second
+            // seek has been asked for; then the frame shown next is noted.
+            if (phase == 0 && n >= 20)
+            {
+                phase = 1;
+                landed.Set();
+                release.Wait(10000);
+            }
+            else if (phase == 1)
+            {
+                after = n;
+                phase = 2;
+                next.Set();
+            }
+        };
+        try
+        {
+            // Paused first, so no frame played on its own reaches frame 20 before the seek's.
+            player.Start();
+            Assert.True(started.Wait(10000));
+            player.Pause();
+            Thread.Sleep(300);
+            player.Seek(1);
+            Assert.True(landed.Wait(10000));
+            player.Seek(2);
+            release.Set();
+            Assert.True(next.Wait(10000));
+            Assert.InRange(after, 48, 59);
+        }
+        finally
+        {
+            release.Set();
+            Statics.Conf.StreamFPS = streamFps;
+            await player.DisposeAsync();
+            File.Delete(cam.Folder + name);
+        }
+    }
+
     [Fact]
     public unsafe void JpegOfAFrameDecodesToTheFrame()
     {

@@ -500,11 +500,13 @@ public class StreamController
                 await WaitForPauseAsync(token, false).ConfigureAwait(false);
             }
 
-            // Seeks requested from other threads run here, on the reading thread.
-            if (_pendingSeekTargetSeconds >= 0)
+            // Seeks requested from other threads run here, on the reading thread. One requested
+            // while a seek runs stays pending for the next round.
+            var seekTarget = _pendingSeekTargetSeconds;
+            if (seekTarget >= 0)
             {
-                await SeekToTimeAsync(_pendingSeekTargetSeconds, token).ConfigureAwait(false);
-                _pendingSeekTargetSeconds = -1;
+                await SeekToTimeAsync(seekTarget, token).ConfigureAwait(false);
+                Interlocked.CompareExchange(ref _pendingSeekTargetSeconds, -1, seekTarget);
                 continue;
             }
 
