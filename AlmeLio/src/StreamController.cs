@@ -779,8 +779,9 @@ public class StreamController
     }
 
     /// <summary>
-    /// The caller owns and frees framePtr. Pacing happens here, on the consumer thread, so a long
-    /// wait holds the video seek gate and delays any seek.
+    /// framePtr is the video decoder's own frame: its next ReceiveFrame releases it, so nobody
+    /// frees it. Pacing happens here, on the consumer thread, so a long wait holds the video seek
+    /// gate and delays any seek.
     /// </summary>
     private async Task HandleDecodedVideoFrame(AVRational timebase, nint framePtr, CancellationToken token)
     {
