@@ -166,12 +166,12 @@ public class MediaTests
         return (int)Math.Round(Array.FindIndex(row, y => y > 190) / 4.0);
     }
 
-    [Fact]
-    public async Task SeekMadeWhileAnotherSeekRunsIsPlayed()
+    // A player of a camera's new recording of 60 frames (2.4 s), and the recording's path.
+    private static async Task<(AlmeLio.Sources.Combined.FFAsync.AsyncFileSourceAdapter, string)> PlayerOfARecording()
     {
         var cam = await JsonProcessorTests.AddCamera();
         Directory.CreateDirectory(cam.Folder);
-        string name = "seek-" + Guid.NewGuid().ToString("N") + ".mp4";
+        string name = "play-" + Guid.NewGuid().ToString("N") + ".mp4";
         var writer = Record(new MediaWriter(cam, true), cam.Folder + name, 60);
         var af = new AgentFile
         {
@@ -181,7 +181,13 @@ public class MediaTests
             ObjectId = cam.ObjectID,
             ObjectTypeId = 2
         };
-        var player = new AlmeLio.Sources.Combined.FFAsync.AsyncFileSourceAdapter(cam, af, Size.Empty, new Emgu.CV.Structure.Bgr(0, 0, 0), 0);
+        return (new AlmeLio.Sources.Combined.FFAsync.AsyncFileSourceAdapter(cam, af, Size.Empty, new Emgu.CV.Structure.Bgr(0, 0, 0), 0), cam.Folder + name);
+    }
+
+    [Fact]
+    public async Task SeekMadeWhileAnotherSeekRunsIsPlayed()
+    {
+        var (player, path) = await PlayerOfARecording();
         using var started = new ManualResetEventSlim();
         using var landed = new ManualResetEventSlim();
         using var release = new ManualResetEventSlim();
@@ -227,7 +233,51 @@ public class MediaTests
             release.Set();
             Statics.Conf.StreamFPS = streamFps;
             await player.DisposeAsync();
-            File.Delete(cam.Folder + name);
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public async Task SeekWhilePausedShowsItsFrameAtOnce()
+    {
+        var (player, path) = await PlayerOfARecording();
+        using var started = new ManualResetEventSlim();
+        using var moved = new ManualResetEventSlim();
+        var sinceSeek = new Stopwatch();
+        int pausedAt = -1, shown = -1, first = -1;
+        player.NewFrame += (_, e) =>
+        {
+            int n = FrameNumber(e.Frame);
+            shown = n;
+            started.Set();
+            // The paused frame is shown again and again until the seek's frame comes.
+            if (Volatile.Read(ref pausedAt) >= 0 && n != pausedAt && first < 0)
+            {
+                first = n;
+                sinceSeek.Stop();
+                moved.Set();
+            }
+        };
+        try
+        {
+            player.Start();
+            Assert.True(started.Wait(10000));
+            player.Pause();
+            Thread.Sleep(500);
+            Volatile.Write(ref pausedAt, shown);
+            sinceSeek.Start();
+            player.Seek(2);
+            Assert.True(moved.Wait(10000));
+            Assert.Equal(50, first);
+            // Not held back by a packet read from the old position after the seek was asked for:
+            // decoded and paced against the paused clock, it waits as far ahead as the reader had
+            // read (the 30 queued video packets, 1.2 s) before the seek can start.
+            Assert.InRange(sinceSeek.ElapsedMilliseconds, 0, 800);
+        }
+        finally
+        {
+            await player.DisposeAsync();
+            File.Delete(path);
         }
     }
 

@@ -536,11 +536,14 @@ public class StreamController
             while (!token.IsCancellationRequested && !sourceToken.IsCancellationRequested && !_endOfStreamReached && _pendingSeekTargetSeconds < 0)
             {
                 // Re-check the queue fill before every read (a file's audio queue too, so its end
-                // sentinel finds room).
+                // sentinel finds room), and a seek asked for meanwhile: a packet read now would
+                // carry the new seek token though it comes from the old position.
                 while ((_videoPacketQueue.Count >= VIDEO_BUFFER_CAPACITY || _mediaSource._isFile && _audioPacketQueue.Count >= AUDIO_BUFFER_CAPACITY) && !token.IsCancellationRequested)
                 {
                     await Task.Delay(10, token).ConfigureAwait(false);
                 }
+                if (_pendingSeekTargetSeconds >= 0)
+                    break;
                 // An aborted HD source ends the attempt. Other sources instead get a null packet
                 // from ReadPacket.
                 if (_config.IsHDSource && _mediaSource.Aborted)
