@@ -282,6 +282,38 @@ public class MediaTests
     }
 
     [Fact]
+    public async Task StepWhilePausedShowsTheNextFrameAndStaysPaused()
+    {
+        var (player, path) = await PlayerOfARecording();
+        using var started = new ManualResetEventSlim();
+        var shown = new System.Collections.Concurrent.ConcurrentQueue<int>();
+        player.NewFrame += (_, e) =>
+        {
+            shown.Enqueue(FrameNumber(e.Frame));
+            started.Set();
+        };
+        try
+        {
+            player.Start();
+            Assert.True(started.Wait(10000));
+            player.Pause();
+            Thread.Sleep(500);
+            int paused = shown.Last();
+            shown.Clear();
+            player.StepForward();
+            Thread.Sleep(1000);
+            // The next frame, shown again and again as the paused frame, and no frame after it.
+            Assert.NotEmpty(shown);
+            Assert.All(shown, n => Assert.Equal(paused + 1, n));
+        }
+        finally
+        {
+            await player.DisposeAsync();
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
     public unsafe void JpegOfAFrameDecodesToTheFrame()
     {
         using var frame = Frame(0);

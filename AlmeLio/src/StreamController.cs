@@ -1113,8 +1113,8 @@ public class StreamController
     /// </summary>
     private async Task WaitForPauseAsync(CancellationToken token, bool isVideo)
     {
-        // A seek while paused changes the seek token and ends the wait.
-        while (Paused && _currentSeekToken == _pauseSeekToken && !token.IsCancellationRequested)
+        // A seek while paused changes the seek token and ends the wait; so does one still pending.
+        while (Paused && _currentSeekToken == _pauseSeekToken && _pendingSeekTargetSeconds < 0 && !token.IsCancellationRequested)
         {
             if (isVideo)
             {
@@ -1529,6 +1529,12 @@ public class StreamController
                     TimeUpdate?.Invoke(_config.Id, (long)(actualSeekTime * 1000));
                     _ff.Init(_currentAudioPts * ffmpeg.av_q2d(_mediaSource.AudioStream->time_base));
                     }
+                    // While paused, hold again at the new position with the clock stopped.
+                    if (Paused)
+                    {
+                        _pauseSeekToken = _currentSeekToken;
+                        _ff.Paused = true;
+                    }
                     return;
                 }
 
@@ -1647,10 +1653,13 @@ public class StreamController
                             _needsToCapturePauseFrame = true;
                             await HandleDecodedVideoFrame(_mediaSource.VideoStreamTimeBase, framePtr, token).ConfigureAwait(false);
 
-                            // While paused, reject frames produced before this seek.
+                            // While paused, reject frames produced before this seek, and hold
+                            // again on the landing frame with the clock stopped.
                             if (Paused)
                             {
                                 _currentSeekToken = new object();
+                                _pauseSeekToken = _currentSeekToken;
+                                _ff.Paused = true;
                             }
                             // This runs after HandleDecodedVideoFrame, so packets that arrived
                             // while the frame was waiting for its time are dropped as well.
