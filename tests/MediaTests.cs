@@ -112,19 +112,7 @@ public class MediaTests
     [Fact]
     public async Task ContactSheetOfARecording()
     {
-        var cam = await JsonProcessorTests.AddCamera();
-        Directory.CreateDirectory(cam.Folder);
-        string name = "sheet-" + Guid.NewGuid().ToString("N") + ".mp4";
-        var writer = Record(new MediaWriter(cam, true), cam.Folder + name, 75);
-        var af = new AgentFile
-        {
-            Filename = name,
-            CreatedDateTicksUTC = writer.CreatedDate,
-            DurationSeconds = writer.Duration,
-            AlertData = writer.AlertData,
-            ObjectId = cam.ObjectID,
-            ObjectTypeId = 2
-        };
+        var (cam, af) = await RecordingOfACamera(75);
 
         var sample = await PreviewGenerator.SampleFrames(cam, af, 4, 160);
         Assert.Equal("motion", sample.Selection);
@@ -136,7 +124,7 @@ public class MediaTests
             640, 80);
         using var decoded = Decoder.DecodeStatic(sheet);
         Assert.Equal(640, AlmeLio.YUVTools.Processing.RealSize(decoded).Width);
-        File.Delete(cam.Folder + name);
+        File.Delete(cam.Folder + af.Filename);
     }
 
     [Fact]
@@ -166,22 +154,29 @@ public class MediaTests
         return (int)Math.Round(Array.FindIndex(row, y => y > 190) / 4.0);
     }
 
-    // A player of a camera's new recording of 60 frames (2.4 s), and the recording's path.
-    private static async Task<(AlmeLio.Sources.Combined.FFAsync.AsyncFileSourceAdapter, string)> PlayerOfARecording()
+    // A new camera's recording of Record's clip, in the camera's folder, and its file entry.
+    private static async Task<(AlmeLio.Objects.Camera, AgentFile)> RecordingOfACamera(int frames)
     {
         var cam = await JsonProcessorTests.AddCamera();
         Directory.CreateDirectory(cam.Folder);
-        string name = "play-" + Guid.NewGuid().ToString("N") + ".mp4";
-        var writer = Record(new MediaWriter(cam, true), cam.Folder + name, 60);
-        var af = new AgentFile
+        string name = "rec-" + Guid.NewGuid().ToString("N") + ".mp4";
+        var writer = Record(new MediaWriter(cam, true), cam.Folder + name, frames);
+        return (cam, new AgentFile
         {
             Filename = name,
             CreatedDateTicksUTC = writer.CreatedDate,
             DurationSeconds = writer.Duration,
+            AlertData = writer.AlertData,
             ObjectId = cam.ObjectID,
             ObjectTypeId = 2
-        };
-        return (new AlmeLio.Sources.Combined.FFAsync.AsyncFileSourceAdapter(cam, af, Size.Empty, new Emgu.CV.Structure.Bgr(0, 0, 0), 0), cam.Folder + name);
+        });
+    }
+
+    // A player of a camera's new recording of 60 frames (2.4 s), and the recording's path.
+    private static async Task<(AlmeLio.Sources.Combined.FFAsync.AsyncFileSourceAdapter, string)> PlayerOfARecording()
+    {
+        var (cam, af) = await RecordingOfACamera(60);
+        return (new AlmeLio.Sources.Combined.FFAsync.AsyncFileSourceAdapter(cam, af, Size.Empty, new Emgu.CV.Structure.Bgr(0, 0, 0), 0), cam.Folder + af.Filename);
     }
 
     [Fact]
